@@ -1,0 +1,6 @@
+namespace Rendario.Applications.Perseus.ViewModels.Utility
+{
+    public class Alignment
+    {
+    }
+}
