@@ -1,0 +1,78 @@
+// Stands in for the maker's logging library (Rendario.Logging.Log): appends to a plain text file.
+using System;
+using System.Globalization;
+using System.IO;
+
+namespace Rendario.Logging
+{
+    /// <summary>
+    /// Writes log lines to <see cref="LogFilePath"/>. The folder defaults to "Logs" under the
+    /// application data folder (PERSEUS_APPDATA, else LocalApplicationData\Perseus); the bug
+    /// report collects this folder. Logging never throws.
+    /// </summary>
+    public static class Log
+    {
+        private static readonly object Sync = new object();
+        private static string logDirectory;
+
+        public const string LogFileName = "Perseus.log";
+
+        public static string LogDirectory
+        {
+            get
+            {
+                if (logDirectory == null)
+                {
+                    string appData = Environment.GetEnvironmentVariable("PERSEUS_APPDATA");
+                    if (string.IsNullOrEmpty(appData))
+                        appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Perseus");
+                    logDirectory = System.IO.Path.Combine(appData, "Logs");
+                }
+                return logDirectory;
+            }
+            set { logDirectory = value; }
+        }
+
+        public static string LogFilePath => System.IO.Path.Combine(LogDirectory, LogFileName);
+
+        public static void Write(string message)
+        {
+            Write(message, LogSeverity.Information, EventId.Notification.ToString(), null);
+        }
+
+        public static void Write(Exception ex)
+        {
+            WriteException(ex?.Message, EventId.InternalError.ToString(), null, ex);
+        }
+
+        public static void Write(string message, LogSeverity severity, string category, string source)
+        {
+            Append(severity, category, source, message);
+        }
+
+        public static void WriteException(string message, string category, string source, Exception ex)
+        {
+            Append(LogSeverity.Error, category, source, message + (ex == null ? "" : Environment.NewLine + ex));
+        }
+
+        private static void Append(LogSeverity severity, string category, string source, string text)
+        {
+            string line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss.fff}\t{1}\t{2}\t{3}\t{4}{5}",
+                DateTime.Now, severity, category, source, text, Environment.NewLine);
+            try
+            {
+                lock (Sync)
+                {
+                    Directory.CreateDirectory(LogDirectory);
+                    File.AppendAllText(LogFilePath, line);
+                }
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
+        }
+    }
+}
