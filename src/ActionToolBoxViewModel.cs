@@ -402,7 +402,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 			if (e.PropertyName == "DisplayName" && CurrentTileLayer != null)
 			{
 				Asynchronize(
-					delegate
+					(Action)delegate
 					{
 						CurrentTileSetText = CurrentLayer.DisplayName;
 					});

@@ -6,6 +6,7 @@ namespace Rendario.Applications.Perseus.ViewModels
     public enum AlignmentMode
     {
         None = 0,
+        Off = None,
         Local = 1,
         Global = 2,
         Align = 3,

@@ -77,8 +77,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             #region Properties
 
             /// <summary>
-            /// Maps the tile's side to the parent's neighbour key. Any other TilePosition maps to
-            /// None.
+            /// Maps the tile's side to the parent's neighbour key; the centre tile maps to Self and any
+            /// other TilePosition to None.
             /// </summary>
             private AdjacentPosition AdjacentPosition
             {
@@ -88,6 +88,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                         if (this.NeighborPosition == TilePosition.Top) return AdjacentPosition.TopNeighbor;
                         if (this.NeighborPosition == TilePosition.Right) return AdjacentPosition.RightNeighbor;
                         if (this.NeighborPosition == TilePosition.Bottom) return AdjacentPosition.BottomNeighbor;
+                        if (this.NeighborPosition == TilePosition.Center) return AdjacentPosition.Self;
                         return AdjacentPosition.None;
                   }
             }

@@ -312,6 +312,39 @@ namespace Rendario.Applications.Perseus.ViewModels
         public string Value { get; set; }
     }
 
+    /// <summary>
+    /// The view writes Ok, the name, the manager and the template back into this object.
+    /// </summary>
+    public class NewTileLayerPromptEventArgs : EventArgs
+    {
+        public NewTileLayerPromptEventArgs(string initialName, Plugin.Interfaces.ITileLayerManager initialManager)
+        {
+            TileLayerName = initialName;
+            TileLayerManager = initialManager;
+        }
+
+        public bool Ok { get; set; }
+        public string TileLayerName { get; set; }
+        public Plugin.Interfaces.ITileLayerManager TileLayerManager { get; set; }
+        public TileSetTemplate TileSetTemplate { get; set; }
+    }
+
+    public class NewTileLayerPromptResults
+    {
+        public NewTileLayerPromptResults(bool ok, string tileLayerName, Plugin.Interfaces.ITileLayerManager tileLayerManager, TileSetTemplate tileSetTemplate)
+        {
+            Ok = ok;
+            TileLayerName = tileLayerName;
+            TileLayerManager = tileLayerManager;
+            TileSetTemplate = tileSetTemplate;
+        }
+
+        public bool Ok { get; private set; }
+        public string TileLayerName { get; private set; }
+        public Plugin.Interfaces.ITileLayerManager TileLayerManager { get; private set; }
+        public TileSetTemplate TileSetTemplate { get; private set; }
+    }
+
     public class ScreenshotRequestEventArgs : EventArgs
     {
         /// <summary>

@@ -153,6 +153,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     colorMap.Color = value;
                     UpdateSegment();
                     OnPropertyChanged("Color");
+                    OnPropertyChanged("IsTransparent");
                 }
             }
         }

@@ -13,6 +13,7 @@ using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Services;
+using ITileLayerManager = Rendario.Applications.Perseus.Interfaces.ITileLayerManager;
 
 namespace Rendario.Applications.Perseus.ViewModels
 {

@@ -27,7 +27,7 @@ namespace Rendario.Applications.Perseus.ViewModels
     {
         public int NumAlignmentPoints {get; set;}
 
-        public string ToString()
+        public override string ToString()
         {
             // Writes the bare number, so "5" round-trips through Parse to five alignment points.
             string result = string.Format("{0}", NumAlignmentPoints);

@@ -90,7 +90,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             OpenProjectFolderEnabled = application.ProjectManager.CurrentProject != null;
 
             //Update the "Save As" filename
-            if (e.PreviousProject != null
+            if (e.PreviousProject != null && e.CurrentProject != null
                 && lastSaveFilename.StartsWith(e.PreviousProject.FileSystemLocation))
             {
                 //The last screenshot filename is in the previous project directory. Change the directory to the current project directory.
@@ -455,9 +455,9 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
 
             string currentFilename = filename + "_" + currentFileVersion.ToString(string.Format("D{0}", numberCount));
-            // Searches any extension, so "x_001.png" also blocks "x_001.tif". The search is always
-            // in defaultDirectoryName, even when the name carries its own directory.
-            while (Directory.GetFiles(defaultDirectoryName, currentFilename + ".*", SearchOption.TopDirectoryOnly)
+            // Searches any extension, so "x_001.png" also blocks "x_001.tif". The search is in the
+            // directory the file is written to.
+            while (Directory.GetFiles(directoryName, currentFilename + ".*", SearchOption.TopDirectoryOnly)
                             .Length > 0)
             {
                 currentFileVersion++;
@@ -473,8 +473,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 return "";
             }
 
-            // Numbering always checks the current project's folder, even when the last name
-            // pointed elsewhere.
+            // The current project's folder is used when the last name carries no folder.
             string filename = IncrementFilename(lastSaveFilename, application.ProjectManager.CurrentProject.FileSystemLocation);
 
             // The filter order has to match lastFilterIndex: 1 is tif, 2 is jpg, 3 is bmp.

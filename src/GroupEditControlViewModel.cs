@@ -65,9 +65,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                         // An error is reported and logged but is not rethrown, so the dispatcher
                         // loop keeps running.
                         messageService.ShowMessage(
-                            "Error occurred In AnnotationViewModel while handling a layer selection change. Error: " +
+                            "Error occurred In GroupEditControlViewModel while handling a layer selection change. Error: " +
                             e.Message, "Error");
-                        Rendario.Logging.Log.WriteException(e.ToString(), "InternalError", "AnnotationViewModel", e);
+                        Rendario.Logging.Log.WriteException(e.ToString(), "InternalError", "GroupEditControlViewModel", e);
                     }
                 }));            
         }

@@ -15,6 +15,7 @@ namespace Rendario.Applications.Perseus.ViewModels
     public abstract class HistogramSliderViewModel : ViewModelBase, IHistogramSliderViewModel
     {
         protected IHistogramSettings histogramSettings;
+        private ChannelDefinition setupChannel;
 
         public HistogramSliderViewModel(IHistogramSettings histogramSettings)
         {
@@ -28,6 +29,11 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </summary>
         protected void Setup(ChannelDefinition channelDefinition)
         {
+            if (setupChannel != null)
+            {
+                setupChannel.PropertyChanged -= channelDefinition_PropertyChanged;
+            }
+            setupChannel = channelDefinition;
             if (channelDefinition != null)
             {
                 // UpdateHistogram runs before GrayMin and GrayMax are set, because it sets
@@ -39,8 +45,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 TitleBackgroundColor = channelDefinition.DisplayColor;
                 Title = channelDefinition.DisplayName;
                 IsInverted = channelDefinition.InvertIntensity;
-                // The handler is attached on every call with a channel and never detached here, so
-                // calling Setup again with the same channel adds a second subscription.
+                // The previous channel's handler was detached above, so one subscription stays.
                 channelDefinition.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(channelDefinition_PropertyChanged);
                 ApplyEnabled = true;
                 AutoRangeEnabled = true;

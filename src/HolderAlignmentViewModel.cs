@@ -22,7 +22,6 @@ using Rendario.Applications.Common.LargeImage;
 using Rendario.Applications.Common.ImageAnalysis;
 using Rendario.Applications.Perseus.Common.ViewModels;
 using Rendario.Applications.Perseus.HolderManager.Layer;
-using Rendario.Applications.Perseus.ViewModels.Interfaces;
 using AdjustResponse = Rendario.Applications.Perseus.Project.AdjustResponse;
 using System.Windows.Controls;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
@@ -500,7 +499,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
          }
 
-         AcquireFiducials(fiducialRequests, UpdateState);
+         AcquireFiducials(requests, UpdateState);
       }
       /// <summary>
       /// Acquires then aligns the holder

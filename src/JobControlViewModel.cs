@@ -152,7 +152,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     SendToBackEnabled = false;
                     break;
             }
-            DequeueCommand.CanExecute(DequeueEnabled);
+            ((RelayCommand)DequeueCommand).SetCanExecute(DequeueEnabled);
             // Clear is computed for every state from the queue snapshot taken above.
             ClearQueueEnabled = EnabledClearQueue(queue);
         }

@@ -136,17 +136,17 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                     if (points.Count > 0)
                     {
-                        layerPointOne = points[0].MicroscopeD;
+                        layerPointOne = points[0].ReferenceD;
                         microscopePointOne = points[0].MicroscopeD;
                     }
                     if (points.Count > 1)
                     {
-                        layerPointTwo = points[1].MicroscopeD;
+                        layerPointTwo = points[1].ReferenceD;
                         microscopePointTwo = points[1].MicroscopeD;
                     }
                     if (points.Count > 2)
                     {
-                        layerPointThree = points[2].MicroscopeD;
+                        layerPointThree = points[2].ReferenceD;
                         microscopePointThree = points[2].MicroscopeD;
                     }
                 }

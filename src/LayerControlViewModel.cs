@@ -71,6 +71,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             systemLockService = Application.ServiceContainer.GetService<ISystemLockService>();
             selectionServiceHandler = Application.ServiceContainer.GetService<ISelectionServiceHandler>();
             messageService = Application.ServiceContainer.GetService<IMessageService>();
+            layerLockService = Application.ServiceContainer.GetService<ILayerLockService>();
             selectionServiceHandler.SelectedLayersChanged += new EventHandler(selectionService_SelectedLayersChanged);
             // Selects the first project group before the view models exist, so the first selection
             // change after construction has a current layer to report.
@@ -97,7 +98,6 @@ namespace Rendario.Applications.Perseus.ViewModels
             SelectedLayers = new ObservableCollection<LayerViewModelBase>();
             removeWorker.DoWork += new DoWorkEventHandler(removeWorker_DoWork);
             removeWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(removeWorker_RunWorkerCompleted);
-            layerLockService = Application.ServiceContainer.GetService<ILayerLockService>();
             layerLockService.LockChanged += layerLockService_LockChanged;
         }
 
@@ -140,7 +140,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 // Replaces the selection (AddMode is false) and skips the work when every item is
                 // already selected (SelectIfNeeded is true).
-                SelectItems(new ItemSelectArgs(e.SelectedItem, false, true, false, false));
+                SelectItems(new ItemSelectArgs(e.SelectedItem, false, false, false, true));
             }
         }
 
@@ -332,6 +332,11 @@ namespace Rendario.Applications.Perseus.ViewModels
         }
 
         private void JobDirector_QueuedJobsChanged(object sender, EventArgs e)
+        {
+            UpdateState();
+        }
+
+        private void JobDirector_JobCompleted(object sender, JobEventArgs e)
         {
             UpdateState();
         }
@@ -2458,7 +2463,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 return;
             }
             var dirResults = PromptForDirectory(null, "Select view to import", false);
-            if (dirResults.Result == Interfaces.PromptResult.Ok)
+            if (dirResults.Result == PromptResult.Ok)
             {
                 string dir = dirResults.SelectedPath;
                 // A null location means the directory is not an HD view, and nothing is created.

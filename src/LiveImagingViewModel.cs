@@ -33,6 +33,10 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// that it started does not set it.
         /// </summary>
         private readonly EventHandler<EventArgs<bool>> lockReleased = (o, e) => { if (!e.Data) LockReleasedSignal.Set(); };
+        /// <summary>
+        /// Sets the shared signal only when the source reports it is running.
+        /// </summary>
+        private readonly EventHandler<EventArgs<bool>> runningStarted = (o, e) => { if (e.Data) LockReleasedSignal.Set(); };
 
         public LiveImagingViewModel(Rendario.Applications.Perseus.Interfaces.IPerseusApplication application)
         {
@@ -123,7 +127,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     // Same ordering as in StopLiveImaging: subscribe before Start so an immediate
                     // change is not missed.
                     LockReleasedSignal.Reset();
-                    source.IsRunningChanged += lockReleased;
+                    source.IsRunningChanged += runningStarted;
                 }
 
                 source.Start();
@@ -131,7 +135,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 if (wait)
                 {
                     LockReleasedSignal.WaitOne(TimeSpan.FromSeconds(10));
-                    source.IsRunningChanged -= lockReleased;
+                    source.IsRunningChanged -= runningStarted;
                 }
             }
         }

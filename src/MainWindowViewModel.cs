@@ -698,10 +698,9 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             string msg = string.Format("Warning during job execution: {0} \nDo you want to continue?", e.Warning);
 
-            // The answer is written back to the event arguments from the dispatcher callback.
-            // Whether the job director sees it depends on the callback running before the director
-            // reads CanContinue.
-            Asynchronize(() =>
+            // The answer is written back to the event arguments before the handler returns, so the
+            // job director reads it.
+            Synchronize(() =>
             {
                 // Only an explicit No stops the job. Any other result leaves CanContinue as it
                 // was.
@@ -757,7 +756,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                             // on the licence.
                             if (HolderAlignmentViewModel != null)
                             {
-                                HolderAlignmentViewModel.QuickAlignToHolder(AlignmentMethod.InheritedBySmartAlign, lastPlatform, currentPlatform);
+                                HolderAlignmentViewModel.QuickAlignToHolder(0, lastPlatform, currentPlatform);
                             }
 
                             fixAlign = true;

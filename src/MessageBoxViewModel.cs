@@ -145,8 +145,8 @@ namespace Rendario.Applications.Perseus.ViewModels
                         break;
                     case ShowMessageButtons.YesNoCancel:
                         ButtonsCollection.Add( new MessageBoxViewButton( "Yes", ShowMessageResult.Yes ) { IsDefault = true } );
-                        ButtonsCollection.Add( new MessageBoxViewButton( "No", ShowMessageResult.No ) { IsCancel = true } );
-                        ButtonsCollection.Add( new MessageBoxViewButton( "Cancel", ShowMessageResult.Cancel ) );
+                        ButtonsCollection.Add( new MessageBoxViewButton( "No", ShowMessageResult.No ) );
+                        ButtonsCollection.Add( new MessageBoxViewButton( "Cancel", ShowMessageResult.Cancel ) { IsCancel = true } );
                         break;
                     case ShowMessageButtons.Ok:
                     // Any value not listed elsewhere falls back to a single OK button.

@@ -45,11 +45,11 @@ namespace Rendario.Applications.Perseus.ViewModels {
             if (this.MessageServiceHandler != null) {
                 this.MessageServiceHandler.MessagePromted += new EventHandler<MessagePromptEventArgs>(this.MessageService_MessagePromted);
                 this.MessageServiceHandler.CustomDialogPrompted += new EventHandler<CustomDialogPromptEventArgs>(this.MessageServiceHandler_CustomDialogPrompted);
-                this.MessageServiceHandler.ColorPrompted += new EventHandler<ColorPromptEventArgs>(this.messageService_ColorPrompted);
-                this.MessageServiceHandler.DirectoryPrompted += new EventHandler<DirectoryPromptEventArgs>(this.MessageService_DirectoryPrompted);
+                this.MessageServiceHandler.ColorPrompted += new EventHandler<Plugin.Services.ColorPromptEventArgs>(this.messageService_ColorPrompted);
+                this.MessageServiceHandler.DirectoryPrompted += new EventHandler<Plugin.Services.DirectoryPromptEventArgs>(this.MessageService_DirectoryPrompted);
                 this.MessageServiceHandler.OpenFilePrompted += new EventHandler<FilePromptEventArgs>(this.MessageService_OpenFilePrompted);
                 this.MessageServiceHandler.SaveFilePrompted += new EventHandler<FileSavePromptEventArgs>(this.MessageService_SaveFilePrompted);
-                this.MessageServiceHandler.StringPrompted += new EventHandler<StringPromptEventArgs>(this.MessageService_StringPrompted);
+                this.MessageServiceHandler.StringPrompted += new EventHandler<Plugin.Services.StringPromptEventArgs>(this.MessageService_StringPrompted);
                 this.MessageServiceHandler.ProgressPrompted += new EventHandler<ProgressPromptEventArgs>(this.MessageServiceHandler_ProgressPrompted);
                 this.MessageServiceHandler.WorkingPrompted += new EventHandler<WorkingPromptEventArgs>(this.MessageServiceHandler_WorkingPrompted);
             }
@@ -82,7 +82,7 @@ namespace Rendario.Applications.Perseus.ViewModels {
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="Rendario.Applications.Perseus.Plugin.Services.StringPromptEventArgs"/> instance containing the event data.</param>
-        private void MessageService_StringPrompted(object sender, StringPromptEventArgs e) {
+        private void MessageService_StringPrompted(object sender, Plugin.Services.StringPromptEventArgs e) {
             // Each prompt result is converted from the view-model type to the plugin interface
             // type, so plugins never see view-model enums.
             this.Synchronize(() => e.Result = this.Convert(this.PromptForString(e.Title, e.Prompt, e.InitialValue)));
@@ -113,7 +113,7 @@ namespace Rendario.Applications.Perseus.ViewModels {
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="Rendario.Applications.Perseus.Plugin.Services.DirectoryPromptEventArgs"/> instance containing the event data.</param>
-        private void MessageService_DirectoryPrompted(object sender, DirectoryPromptEventArgs e) {
+        private void MessageService_DirectoryPrompted(object sender, Plugin.Services.DirectoryPromptEventArgs e) {
             this.Synchronize(() => e.Result = this.Convert(this.PromptForDirectory(e.StartPath, e.Description, e.ShowNewFolderButton, e.RootFolder)));
         }
 
@@ -122,7 +122,7 @@ namespace Rendario.Applications.Perseus.ViewModels {
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="Rendario.Applications.Perseus.Plugin.Services.ColorPromptEventArgs"/> instance containing the event data.</param>
-        private void messageService_ColorPrompted(object sender, ColorPromptEventArgs e) {
+        private void messageService_ColorPrompted(object sender, Plugin.Services.ColorPromptEventArgs e) {
             this.Synchronize(() => e.Result = this.Convert(this.PromptForColor(e.OriginalColor)));
         }
 

@@ -250,7 +250,7 @@ namespace Rendario.Applications.Perseus.ViewModels {
 
         public void BrowseNewProjectDataFolder()
         {
-            Rendario.Applications.Perseus.Base.DirectoryPromptResults results = 
+            DirectoryPromptResults results = 
                 PromptForDirectory(this.NewProjectDataFolder, "New Project Folder", true, System.Environment.SpecialFolder.MyComputer);
 
             if (results.Result == PromptResult.Ok)
@@ -516,7 +516,7 @@ namespace Rendario.Applications.Perseus.ViewModels {
         {
             try
             {
-                Base.ShowMessageResult result =
+                ShowMessageResult result =
                     ShowMessage("Would you like to delete the project data as well?", "Remove Project", ShowMessageButtons.YesNoCancel, ShowMessageImage.Question);
                                 
                 // Yes deletes the project through the manager in the background, and errors come

@@ -58,9 +58,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 if (fullResolutionPixelWidth != value)
                 {
                     fullResolutionPixelWidth = value;
-                    // The event name raised here differs from the property name, so bindings on
-                    // FullResolutionPixelWidth get no change notification from this setter.
-                    OnPropertyChanged("FullResoltionPixelWidth");
+                    OnPropertyChanged("FullResolutionPixelWidth");
                 }
             }
         }

@@ -105,7 +105,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             set
             {
                 //Only need to drive the stage if we were told to do so:
-                if (!currentStagePosition.HasR || currentStagePosition.R != value && value != null)
+                if ((!currentStagePosition.HasR || currentStagePosition.R != value) && value != null)
                 {
                     if (application.ActiveMicroscopeManager != null)
                     {

@@ -243,6 +243,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                         // The field is set directly; UpdateState below applies the HD View rules
                         // once.
                         imageFormat = ImageFormat.HdView;
+                        OnPropertyChanged("ImageFormat");
                     }
 
                     UpdateState();
@@ -373,6 +374,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                     imageFormat = value;
                     UpdateState();
+                    OnPropertyChanged("ImageFormat");
                 }
             }
         }

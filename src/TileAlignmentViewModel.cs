@@ -12,8 +12,6 @@ using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.StitchManager;
-using Rendario.Applications.Perseus.ViewModels.Common;
-using Rendario.Applications.Perseus.ViewModels.Messages;
 using Rendario.Applications.SAL;
 using Rendario.Imaging;
 using Rendario.Stitching.Types;

@@ -17,6 +17,7 @@ using System.Windows.Data;
 using System.Timers;
 using Rendario.Applications.Perseus.Base.Interfaces;
 using Rendario.Applications.Perseus.Common.ViewModels;
+using ITileLayerManager = Rendario.Applications.Perseus.Plugin.Interfaces.ITileLayerManager;
 
 namespace Rendario.Applications.Perseus.ViewModels
 {
@@ -459,15 +460,15 @@ namespace Rendario.Applications.Perseus.ViewModels
                     bool useAllPlanes = false;
                     if (tileLayer != null && tileLayer.Planes > 1)
                     {
-                        Length planeSpacing = CurrentTileLayer.PlaneSpacing;
-                        Length firstPlaneDistance = CurrentTileLayer.FirstPlaneDistance;
-                        int numPlanes = CurrentTileLayer.Planes;
-                        ZPlaneSelectViewModel zPlaneSelectViewModel = new ZPlaneSelectViewModel(CurrentTileLayer, numPlanes, firstPlaneDistance, planeSpacing);
+                        Length planeSpacing = tileLayer.PlaneSpacing;
+                        Length firstPlaneDistance = tileLayer.FirstPlaneDistance;
+                        int numPlanes = tileLayer.Planes;
+                        ZPlaneSelectViewModel zPlaneSelectViewModel = new ZPlaneSelectViewModel(tileLayer, numPlanes, firstPlaneDistance, planeSpacing);
                         // The dialog shows planes counted from 1, while the layer counts from 0,
                         // so a display plane of 2 appears as 3.
                         zPlaneSelectViewModel.ZIndex = tileLayer.DisplayPlane + 1;
                         zPlaneSelectViewModel.UseAllPlanesIsVisible = 
-                            !CurrentTileLayer.PlanesUnaligned;
+                            !tileLayer.PlanesUnaligned;
                         PromptResult result = ShowZPlaneSelectDialog(zPlaneSelectViewModel);
                         if (result != PromptResult.Ok)
                         {
@@ -478,11 +479,11 @@ namespace Rendario.Applications.Perseus.ViewModels
 
                         // Unaligned planes are each aligned on their own, so the chosen plane
                         // becomes the reference plane and the "all planes" option is hidden.
-                        if (CurrentTileLayer.PlanesUnaligned)
+                        if (tileLayer.PlanesUnaligned)
                         {
-                            if (zIndex != CurrentTileLayer.ReferencePlane)
+                            if (zIndex != tileLayer.ReferencePlane)
                             {
-                                CurrentTileLayer.ReferencePlane = zIndex;
+                                tileLayer.ReferencePlane = zIndex;
                             }
                             // all planes are independently aligned - so only
                             // align the selected plane
@@ -498,9 +499,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                         // A layer with a single plane always uses plane 0 as its reference.
                         zIndex = 0;
 
-                        if (zIndex != CurrentTileLayer.ReferencePlane)
+                        if (zIndex != tileLayer.ReferencePlane)
                         {
-                            CurrentTileLayer.ReferencePlane = zIndex;
+                            tileLayer.ReferencePlane = zIndex;
                         }
                     }
 

@@ -272,7 +272,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 		/// <param name="addExtension">Whether to automatically add extension to the selected file if none is specified.</param>
 		/// <param name="filterIndex">The one-based index of the initial filter to use in the dialog.</param>
 		/// <returns></returns>
-		protected FilePromptResults PromptForSaveFile(string title, string initialDirectory, string defaultFilename, string filter, string defaultExt, bool addExtension, int? filterIndex)
+		protected FilePromptResults PromptForSaveFile(string title, string initialDirectory, string defaultFilename, string filter, string defaultExt, bool addExtension = true, int? filterIndex = null)
 		{
 			// A null filterIndex becomes 1, because the dialog filter index is one-based. The
 			// filter index the user finally chose is read back from the same property.
@@ -589,7 +589,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 		/// </summary>
 		public static event EventHandler<ColorPromptEventArgs> ColorPrompted;
 
-		protected NewTileLayerPromptResults PromptForNewTileLayer(string initialName, ITileLayerManager initialManager)
+		protected NewTileLayerPromptResults PromptForNewTileLayer(string initialName = null, ITileLayerManager initialManager = null)
 		{
 			var promptEventArgs = new NewTileLayerPromptEventArgs(initialName, initialManager);
 			if (NewTileLayerPrompt != null)

@@ -1114,8 +1114,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 				// bounding box is taken from the minimum and maximum of all four.
 				left = Math.Min(Math.Min(pts[0].X, pts[1].X), Math.Min(pts[2].X, pts[3].X));
 				right = Math.Max(Math.Max(pts[0].X, pts[1].X), Math.Max(pts[2].X, pts[3].X));
-				top = Math.Min(Math.Min(pts[0].Y, pts[1].Y), Math.Min(pts[2].Y, pts[3].Y));
-				bottom = Math.Max(Math.Max(pts[0].Y, pts[1].Y), Math.Max(pts[2].Y, pts[3].Y));
+				top = Math.Max(Math.Max(pts[0].Y, pts[1].Y), Math.Max(pts[2].Y, pts[3].Y));
+				bottom = Math.Min(Math.Min(pts[0].Y, pts[1].Y), Math.Min(pts[2].Y, pts[3].Y));
 
 				// translate points in x,y system meters to u,v in image xy system: 
 				// translate each point from origin at layer's center to origin at layer's upper left.
@@ -1185,7 +1185,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 		
 		private bool CanStitchSelection(AreaSelectionEventArgs args)
 		{
-			if (CurrentTileLayer != null)
+			if (CurrentTileLayer != null && args != null)
 			{
 				var selection = GetTileLayerSelection(CurrentTileLayer, args);
 				return CanStitchSelection(selection, CurrentTileLayer);

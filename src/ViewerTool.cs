@@ -7,5 +7,6 @@ namespace Rendario.Applications.Perseus.ViewModels
     {
         MoveResize = 0,
         Ruler = 1,
+        ScrollZoom = 2,
     }
 }

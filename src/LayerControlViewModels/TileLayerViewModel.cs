@@ -718,7 +718,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         public void ResetTileSet()
         {
             // Nothing happens unless the user confirms with OK.
-            if (this.ShowMessage("Confirm acquisition reset.  All tile images will be deleted.", "Reset Acquisition", ShowMessageButtons.OkCancel, ShowMessageImage.Warning) == MessageBoxViewResult.Ok)
+            if (this.ShowMessage("Confirm acquisition reset.  All tile images will be deleted.", "Reset Acquisition", ShowMessageButtons.OkCancel, ShowMessageImage.Warning) == ShowMessageResult.Ok)
             {
                 resetWorkDialog = MessageService.ShowWorkingDialog("Please wait", "Resetting tiles...", false);
 
