@@ -1,0 +1,6 @@
+namespace Rendario.Applications.Perseus.Plugin.Interfaces
+{
+    public interface ITileLayer : IPluginLayer
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Rendario.Applications.Perseus.Plugin.Interfaces
+{
+    /// <summary>The basic tab of the tile set panel.</summary>
+    public interface ITileLayerEditControl : ITileLayerControl
+    {
+    }
+}

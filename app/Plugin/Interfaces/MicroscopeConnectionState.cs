@@ -1,0 +1,9 @@
+namespace Rendario.Applications.Perseus.Plugin.Interfaces
+{
+    public enum MicroscopeConnectionState
+    {
+        NotConnected,
+        Connecting,
+        Connected
+    }
+}
