@@ -5,7 +5,10 @@ using Rendario.Common.Types;
 
 namespace Rendario.Common.Quantities
 {
-    /// <summary>An immutable length in meters.</summary>
+    /// <summary>
+    /// An immutable length in meters. This namespace has no LinearUnit on purpose: src imports it
+    /// beside Rendario.Types and uses that LinearUnit bare. Use Length(meters) and Value, or SIPrefix.
+    /// </summary>
     public class Length : Quantity
     {
         public Length(double meters)
