@@ -18,6 +18,9 @@ namespace Rendario.Stitching.Types
 
         public float MinimumScore { get; set; } = 0.5f;
 
+        /// <summary>Narrowest overlap (pixels) worth comparing; thinner strips correlate by chance.</summary>
+        private const int MinimumOverlap = 8;
+
         /// <summary>Samples per axis used to compare an overlap.</summary>
         private const int Samples = 48;
 
@@ -103,7 +106,7 @@ namespace Rendario.Stitching.Types
         {
             int x0 = Math.Max(0, dx), x1 = Math.Min(first.Descriptor.Width, dx + second.Descriptor.Width);
             int y0 = Math.Max(0, dy), y1 = Math.Min(first.Descriptor.Height, dy + second.Descriptor.Height);
-            if (x1 - x0 < 4 || y1 - y0 < 4)
+            if (x1 - x0 < MinimumOverlap || y1 - y0 < MinimumOverlap)
                 return 0;
             int stepX = Math.Max(1, (x1 - x0) / Samples), stepY = Math.Max(1, (y1 - y0) / Samples);
             double sa = 0, sb = 0, saa = 0, sbb = 0, sab = 0;
