@@ -1,0 +1,8 @@
+namespace Rendario.Applications.Perseus.HolderManager
+{
+    public enum ShapeTypeEnum
+    {
+        Rectangle,
+        Ellipse
+    }
+}
