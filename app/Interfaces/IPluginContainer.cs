@@ -20,6 +20,6 @@ namespace Rendario.Applications.Perseus.Interfaces
         T GetCurrentService<T>() where T : class;
 
         /// <summary>The plug-in tile layer manager that serves <paramref name="tileLayer"/>, or null.</summary>
-        ITileLayerManager GetTileLayerManager(ITileLayer tileLayer);
+        Plugin.Interfaces.ITileLayerManager GetTileLayerManager(ITileLayer tileLayer);
     }
 }

@@ -17,10 +17,10 @@ namespace Rendario.Applications.Perseus.Interfaces
         event EventHandler CurrentLayerChanged;
         /// <summary>A property of a layer group changed.</summary>
         event EventHandler<GroupPropertyChangedEventArgs> GroupPropertyChanged;
-        event EventHandler<LayerEventArgs> LayerAdded;
-        event EventHandler<LayerEventArgs> LayerRemoved;
+        event EventHandler<LayerTreeEventArgs> LayerAdded;
+        event EventHandler<LayerTreeEventArgs> LayerRemoved;
         /// <summary>A layer moved inside its group or to another group.</summary>
-        event EventHandler<LayerEventArgs> LayerMoved;
+        event EventHandler<LayerTreeEventArgs> LayerMoved;
         event EventHandler<TileLayerChangedEventArgs> TileLayerChanged;
         event EventHandler<TileChangedEventArgs> TileChanged;
         event EventHandler<LayerChangedEventArgs> AnnotationLayerChanged;

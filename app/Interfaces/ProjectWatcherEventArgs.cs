@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Rendario.Applications.Perseus.HolderManager;
 using Rendario.Applications.Perseus.Project;
 
 namespace Rendario.Applications.Perseus.Interfaces
@@ -31,9 +30,9 @@ namespace Rendario.Applications.Perseus.Interfaces
         public PropertyChangedEventArgs PropertyChangedEventArgs { get; }
     }
 
-    public class LayerEventArgs : EventArgs
+    public class LayerTreeEventArgs : EventArgs
     {
-        public LayerEventArgs(ILayer layer, LayerGroup group)
+        public LayerTreeEventArgs(ILayer layer, LayerGroup group)
         {
             Layer = layer;
             Group = group;

@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using Rendario.Applications.Perseus.App;
+using Rendario.Applications.Perseus.Base;
+using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Base.Interfaces.Settings;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Xunit;
+
+// Several test classes point PERSEUS_APPDATA (one process-wide variable) at their own folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Perseus.Tests
+{
+    public class CoreTests : IDisposable
+    {
+        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-core-" + Guid.NewGuid().ToString("N"));
+
+        public CoreTests()
+        {
+            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
+            try { Directory.Delete(appData, true); } catch (IOException) { }
+        }
+
+        private static PerseusApplication Start()
+        {
+            var app = new PerseusApplication();
+            app.Initialize();
+            return app;
+        }
+
+        private static Exception Await(Action<EventHandler<ProjectLoadInBackgroundFinishedEventArgs>> subscribe, Action start)
+        {
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            subscribe((s, e) => { error = e.Exception; done.Set(); });
+            start();
+            Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+            return error;
+        }
+
+        [Fact]
+        public void ProjectIsSavedAndReadBackByTheNextStartAndListedInTheHistory()
+        {
+            var app = Start();
+            string dataFolder = app.ProjectManager.ProjectDataFolder;
+            var project = app.ProjectManager.NewProject("Sample A", "first sample", dataFolder, true);
+            Assert.Same(project, app.ProjectManager.CurrentProject);
+            Assert.False(app.ProjectManager.IsProjectDataFolderAvailable("Sample A", dataFolder));
+            project.LayerGroups.Add(new LayerGroup { DisplayName = "Overview" });
+            project.Description = "first sample, edited";
+            app.ProjectManager.SaveProject(false);
+            app.Quit();
+
+            var next = Start();
+            var entry = next.ConfigurationManager.GetSettings<IProjectHistory>().Projects.Single();
+            Assert.Equal(project.Guid, entry.Guid);
+            Assert.Equal("Sample A", next.ProjectManager.ReadProjectName(entry.FileSystemLocation));
+            var error = Await(h => next.ProjectManager.ProjectLoadInBackgroundFinished += h,
+                () => next.ProjectManager.LoadProjectInBackground(entry.FileSystemLocation));
+            Assert.Null(error);
+            var read = next.ProjectManager.CurrentProject;
+            Assert.Equal("first sample, edited", read.Description);
+            Assert.Equal(project.LayerGroups.Select(g => g.DisplayName), read.LayerGroups.Select(g => g.DisplayName));
+            Assert.Throws<Rendario.Applications.Perseus.BaseExceptions.ProjectException>(
+                () => next.ProjectManager.NewProject("Sample A", "", dataFolder, false));
+        }
+
+        [Fact]
+        public void ImportMakesANamedCopyAndDeleteRemovesFolderAndHistoryEntry()
+        {
+            var app = Start();
+            var source = app.ProjectManager.NewProject("Original", "d", Path.Combine(appData, "elsewhere"), false);
+            var error = Await(h => app.ProjectManager.ProjectLoadInBackgroundFinished += h,
+                () => app.ProjectManager.ImportProjectInBackground("Copy", source.FileSystemLocation));
+            Assert.Null(error);
+            var copy = app.ProjectManager.CurrentProject;
+            Assert.Equal("Copy", copy.DisplayName);
+            Assert.NotEqual(source.Guid, copy.Guid);
+            Assert.Equal(Path.Combine(app.ProjectManager.ProjectDataFolder, "Copy"), copy.FileSystemLocation);
+
+            var done = new ManualResetEventSlim();
+            app.ProjectManager.ProjectDeleteInBackgroundFinished += (s, e) => { error = e.Exception; done.Set(); };
+            app.ProjectManager.DeleteProjectInBackground(copy.Guid);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Null(error);
+            Assert.False(Directory.Exists(copy.FileSystemLocation));
+            Assert.Null(app.ProjectManager.CurrentProject);
+            Assert.Equal(new[] { source.Guid }, app.ConfigurationManager.GetSettings<IProjectHistory>().Projects.Select(p => p.Guid));
+        }
+
+        [Fact]
+        public void SettingsChangedAreReadBackAfterARestart()
+        {
+            var app = Start();
+            app.ConfigurationManager.GetSettings<IStitchingSettings>().StitchingPreset = 3;
+            app.ConfigurationManager.GetSettings<IHistogramSettings>().WhiteTailPercent = 2.5f;
+            app.ConfigurationManager.GetSettings<IUserInterfaceSettings>().LastWindowPosition = new System.Windows.Point(10, 20);
+            app.ConfigurationManager.GetSettings<IProjectSettings>().ProjectDataFolder = Path.Combine(appData, "data");
+            Assert.Null(app.ConfigurationManager.GetSettings<IDisposable>());
+
+            var next = new PerseusConfigurationManager();
+            Assert.Equal(3, next.GetSettings<IStitchingSettings>().StitchingPreset);
+            Assert.Equal(2.5f, next.GetSettings<IHistogramSettings>().WhiteTailPercent);
+            Assert.Equal(new System.Windows.Point(10, 20), next.GetSettings<IUserInterfaceSettings>().LastWindowPosition);
+            Assert.Equal(Path.Combine(appData, "data"), next.GetSettings<IProjectSettings>().ProjectDataFolder);
+            Assert.Equal("MapsProject.xml", next.GetSettings<IProjectSettings>().ProjectDataFilename);
+        }
+
+        [Fact]
+        public void BugReportHoldsTheDescriptionContactAndLogs()
+        {
+            var app = Start();
+            string zip = new BugReport().GenerateBugReport(app, "The stage stops", "Ann", "ann@example.org");
+            Assert.StartsWith(Path.Combine(appData, "BugReports"), zip);
+            using (var archive = ZipFile.OpenRead(zip))
+            {
+                string report = new StreamReader(archive.GetEntry("Report.txt").Open()).ReadToEnd();
+                Assert.Contains("The stage stops", report);
+                Assert.Contains("ann@example.org", report);
+                Assert.Contains(archive.Entries, e => e.FullName.StartsWith("Logs/"));
+            }
+        }
+
+        /// <summary>Reports half way, asks once, and waits for <see cref="Gate"/> when given one.</summary>
+        private sealed class TestJob : Job
+        {
+            public TestJob(string name) : base(name) { }
+            public ManualResetEventSlim Gate;
+            public bool? WarningAnswer;
+
+            protected override void Execute()
+            {
+                ReportProgress(0.5, "half way");
+                WarningAnswer = RaiseWarning("check");
+                while (Gate != null && !Gate.Wait(10))
+                {
+                    if (StopRequested)
+                        return;
+                }
+            }
+        }
+
+        [Fact]
+        public void QueuedJobRunsToCompletedAndTheDirectorEventsFollow()
+        {
+            var director = new JobDirector();
+            var job = new TestJob("A");
+            var events = new List<string>();
+            var done = new ManualResetEventSlim();
+            director.StateChanged += (s, e) => events.Add("State:" + director.State);
+            director.JobStarted += (s, e) => events.Add("Started:" + e.Job.DisplayName);
+            director.ProgressChanged += (s, e) => { if (director.Progress == 0.5) events.Add("Progress:0.5"); };
+            director.Warning += (s, e) => { events.Add("Warning:" + e.Warning); e.CanContinue = false; };
+            director.JobCompleted += (s, e) => events.Add("Completed:" + e.Job.State);
+            director.CurrentJobChanged += (s, e) => { if (e.CurrentJob == null) done.Set(); };
+
+            director.QueueJob(job);
+            Assert.True(director.CanStart);
+            director.Start();
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+
+            Assert.Equal(JobState.Completed, job.State);
+            Assert.False(job.WarningAnswer);
+            Assert.Empty(director.QueuedJobs);
+            Assert.Equal(JobState.Idle, director.State);
+            Assert.Equal(new[] { "State:Running", "Started:A", "Progress:0.5", "Warning:check", "Completed:Completed", "State:Idle" }, events);
+        }
+
+        [Fact]
+        public void QueueReorderingKeepsTheRunningJobFirst()
+        {
+            var director = new JobDirector();
+            var a = new TestJob("A") { Gate = new ManualResetEventSlim() };
+            var b = new TestJob("B");
+            var c = new TestJob("C");
+            foreach (var job in new[] { a, b, c })
+                director.QueueJob(job);
+            Func<string> order = () => string.Concat(director.QueuedJobs.Select(j => j.DisplayName));
+
+            director.BringJobToFront(c);
+            Assert.Equal("CAB", order());
+            director.SendJobToBack(c);
+            director.BringJobForward(b);
+            Assert.Equal("BAC", order());
+            director.SendJobBack(b);
+            Assert.Equal("ABC", order());
+
+            var started = new ManualResetEventSlim();
+            director.JobStarted += (s, e) => started.Set();
+            director.Start();
+            Assert.True(started.Wait(TimeSpan.FromSeconds(10)));
+            director.BringJobToFront(c);
+            director.DequeueJob(a);
+            director.BringJobForward(c);
+            Assert.Equal("ACB", order());
+            director.ClearQueueOfAllButCurrentJob();
+            Assert.Equal("A", order());
+
+            // Stopping leaves the interrupted job queued for the next start.
+            var idle = new ManualResetEventSlim();
+            director.StateChanged += (s, e) => { if (director.State == JobState.Idle) idle.Set(); };
+            director.Stop();
+            Assert.True(idle.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(JobState.Stopped, a.State);
+            Assert.Equal("A", order());
+        }
+    }
+}
