@@ -1,0 +1,27 @@
+using System;
+using System.Windows.Threading;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+
+namespace Rendario.Applications.Perseus.Plugin.Services
+{
+    /// <summary>Queues work on the dispatcher of the thread that created the service (the user-interface thread).</summary>
+    public class DispatcherService : IDispatcherService
+    {
+        private readonly Dispatcher dispatcher;
+
+        public DispatcherService()
+            : this(Dispatcher.CurrentDispatcher)
+        {
+        }
+
+        public DispatcherService(Dispatcher dispatcher)
+        {
+            this.dispatcher = dispatcher;
+        }
+
+        public void BeginInvoke(Action action)
+        {
+            dispatcher.BeginInvoke(action);
+        }
+    }
+}

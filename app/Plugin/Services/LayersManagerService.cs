@@ -1,0 +1,93 @@
+using System;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Rendario.Applications.Perseus.Project;
+
+namespace Rendario.Applications.Perseus.Plugin.Services
+{
+    /// <summary>
+    /// Deletes and moves layers of the current project, given through their plug-in adapters, and
+    /// reports every layer added to the project (by whatever means) as <see cref="LayerAdded"/>.
+    /// </summary>
+    public class LayersManagerService : ILayersManagerService
+    {
+        private readonly IProjectManager projectManager;
+        private readonly ProjectLayerObserver observer;
+
+        public LayersManagerService(IProjectManager projectManager)
+        {
+            this.projectManager = projectManager;
+            observer = new ProjectLayerObserver(projectManager);
+            observer.LayerAdded += layer => LayerAdded?.Invoke(this, new LayerEventArgs(layer.CreateAdapter()));
+        }
+
+        public event EventHandler<LayerEventArgs> LayerAdded;
+
+        public void DeleteLayer(IPluginLayer layer)
+        {
+            PerseusProject project = CurrentProject();
+            Project.ILayer target = layer.ToProjectLayer();
+            lock (project)
+            {
+                LayerGroup owner = project.FindOwnerGroup(target);
+                if (owner == null)
+                    throw new InvalidOperationException("The layer '" + target.DisplayName + "' is not part of the current project.");
+                if (owner == target)
+                    project.LayerGroups.Remove(owner);
+                else
+                    owner.Layers.Remove(target);
+                if (project.CurrentLayer != null && (project.CurrentLayer == target || IsInside(project.CurrentLayer, target)))
+                    project.CurrentLayer = null;
+            }
+        }
+
+        public void MoveLayer(IPluginLayer layer, Interfaces.ILayerGroup targetGroup, int? index)
+        {
+            PerseusProject project = CurrentProject();
+            Project.ILayer moving = layer.ToProjectLayer();
+            var target = (Project.ILayerGroup)targetGroup.ToProjectLayer();
+            lock (project)
+            {
+                if (moving == target || IsInside(target, moving))
+                    throw new InvalidOperationException("A layer cannot be moved into itself.");
+                LayerGroup owner = project.FindOwnerGroup(moving);
+                if (owner == null || owner == moving)
+                    throw new InvalidOperationException("Only layers inside a group of the current project can be moved.");
+                var layers = target.Layers;
+                if (owner == target)
+                {
+                    int from = layers.IndexOf(moving);
+                    int to = Math.Max(0, Math.Min(index ?? layers.Count - 1, layers.Count - 1));
+                    if (from != to)
+                        layers.Move(from, to);
+                }
+                else
+                {
+                    owner.Layers.Remove(moving);
+                    layers.Insert(Math.Max(0, Math.Min(index ?? layers.Count, layers.Count)), moving);
+                }
+            }
+        }
+
+        private PerseusProject CurrentProject()
+        {
+            PerseusProject project = projectManager.CurrentProject;
+            if (project == null)
+                throw new InvalidOperationException("No project is open.");
+            return project;
+        }
+
+        /// <summary>True when <paramref name="layer"/> lies somewhere inside <paramref name="group"/>.</summary>
+        private static bool IsInside(Project.ILayer layer, Project.ILayer group)
+        {
+            var g = group as Project.ILayerGroup;
+            if (g == null)
+                return false;
+            foreach (Project.ILayer inner in g.Layers)
+                if (inner == layer || IsInside(layer, inner))
+                    return true;
+            return false;
+        }
+    }
+}

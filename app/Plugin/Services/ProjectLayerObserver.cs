@@ -1,0 +1,154 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+
+namespace Rendario.Applications.Perseus.Plugin.Services
+{
+    /// <summary>
+    /// Follows the current project's layer tree: which project is open, the layers added to it,
+    /// and the property changes of the project and of every layer in it. Used by the services that
+    /// must notice changes made directly on the project.
+    /// </summary>
+    internal sealed class ProjectLayerObserver
+    {
+        private readonly IProjectManager projectManager;
+        private readonly HashSet<object> hooked = new HashSet<object>();
+        private PerseusProject project;
+
+        public ProjectLayerObserver(IProjectManager projectManager)
+        {
+            this.projectManager = projectManager;
+            projectManager.CurrentProjectChanged += (s, e) => Attach(projectManager.CurrentProject);
+            Attach(projectManager.CurrentProject);
+        }
+
+        /// <summary>The project changed (also raised for the project closed: then the current project is null).</summary>
+        public event EventHandler ProjectChanged;
+        /// <summary>A property of the project itself changed.</summary>
+        public event PropertyChangedEventHandler ProjectPropertyChanged;
+        /// <summary>A property of a layer changed; the sender is the layer.</summary>
+        public event PropertyChangedEventHandler LayerPropertyChanged;
+        /// <summary>A layer was added to the project or to one of its groups.</summary>
+        public event Action<ILayer> LayerAdded;
+
+        public PerseusProject Project => projectManager.CurrentProject;
+
+        /// <summary>Every layer of the project, groups before their content.</summary>
+        public static IEnumerable<ILayer> AllLayers(PerseusProject project)
+        {
+            return project == null ? new ILayer[0] : Walk(project.LayerGroups);
+        }
+
+        private static IEnumerable<ILayer> Walk(IEnumerable layers)
+        {
+            foreach (ILayer layer in layers)
+            {
+                yield return layer;
+                if (layer is ILayerGroup group)
+                    foreach (ILayer inner in Walk(group.Layers))
+                        yield return inner;
+            }
+        }
+
+        private void Attach(PerseusProject newProject)
+        {
+            lock (hooked)
+            {
+                if (project != null)
+                {
+                    if (project is INotifyPropertyChanged oldNotify)
+                        oldNotify.PropertyChanged -= OnProjectPropertyChanged;
+                    Unhook(project.LayerGroups);
+                }
+                hooked.Clear();
+                project = newProject;
+                if (project != null)
+                {
+                    if (project is INotifyPropertyChanged notify)
+                        notify.PropertyChanged += OnProjectPropertyChanged;
+                    Hook(project.LayerGroups, null);
+                }
+            }
+            ProjectChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void OnProjectPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            ProjectPropertyChanged?.Invoke(sender, e);
+        }
+
+        private void OnLayerPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            LayerPropertyChanged?.Invoke(sender, e);
+        }
+
+        private void Hook(IEnumerable collection, List<ILayer> added)
+        {
+            if (collection is INotifyCollectionChanged notify && hooked.Add(collection))
+                notify.CollectionChanged += OnCollectionChanged;
+            foreach (ILayer layer in collection)
+            {
+                if (!hooked.Add(layer))
+                    continue;
+                added?.Add(layer);
+                layer.PropertyChanged += OnLayerPropertyChanged;
+                if (layer is ILayerGroup group)
+                    Hook(group.Layers, added);
+            }
+        }
+
+        private void Unhook(IEnumerable collection)
+        {
+            if (collection is INotifyCollectionChanged notify && hooked.Remove(collection))
+                notify.CollectionChanged -= OnCollectionChanged;
+            foreach (ILayer layer in collection)
+            {
+                if (hooked.Remove(layer))
+                    layer.PropertyChanged -= OnLayerPropertyChanged;
+                if (layer is ILayerGroup group)
+                    Unhook(group.Layers);
+            }
+        }
+
+        private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            var added = new List<ILayer>();
+            lock (hooked)
+            {
+                if (e.Action == NotifyCollectionChangedAction.Reset || e.OldItems != null)
+                {
+                    // Unhook whatever left the tree: everything hooked that the tree no longer holds.
+                    var present = new HashSet<object>();
+                    if (project != null)
+                    {
+                        present.Add(project.LayerGroups);
+                        foreach (ILayer layer in AllLayers(project))
+                        {
+                            present.Add(layer);
+                            if (layer is ILayerGroup group)
+                                present.Add(group.Layers);
+                        }
+                    }
+                    foreach (object gone in new List<object>(hooked))
+                    {
+                        if (present.Contains(gone))
+                            continue;
+                        hooked.Remove(gone);
+                        if (gone is ILayer layer)
+                            layer.PropertyChanged -= OnLayerPropertyChanged;
+                        else if (gone is INotifyCollectionChanged collection)
+                            collection.CollectionChanged -= OnCollectionChanged;
+                    }
+                }
+                if (project != null)
+                    Hook(project.LayerGroups, added);
+            }
+            foreach (ILayer layer in added)
+                LayerAdded?.Invoke(layer);
+        }
+    }
+}

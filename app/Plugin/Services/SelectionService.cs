@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Rendario.Applications.Perseus.Project;
+
+namespace Rendario.Applications.Perseus.Plugin.Services
+{
+    /// <summary>
+    /// The selection of the current project. The state lives on the project (each layer's
+    /// IsSelected, the project's CurrentLayer), so changes made directly on the project are seen
+    /// too: the events follow the layers' "IsSelected" and the project's "CurrentLayer" changes.
+    /// </summary>
+    public class SelectionService : ISelectionServiceHandler, ISelectionService
+    {
+        private readonly ProjectLayerObserver observer;
+        private readonly object sync = new object();
+
+        public SelectionService(IProjectManager projectManager)
+        {
+            observer = new ProjectLayerObserver(projectManager);
+            observer.ProjectChanged += (s, e) => { OnSelectedLayersChanged(); OnCurrentLayerChanged(); };
+            observer.ProjectPropertyChanged += (s, e) => { if (e.PropertyName == nameof(PerseusProject.CurrentLayer)) OnCurrentLayerChanged(); };
+            observer.LayerPropertyChanged += (s, e) => { if (e.PropertyName == nameof(Project.ILayer.IsSelected)) OnSelectedLayersChanged(); };
+        }
+
+        public event EventHandler CurrentLayerChanged;
+        public event EventHandler SelectedLayersChanged;
+
+        public Project.ILayer CurrentLayer => observer.Project?.CurrentLayer;
+
+        IPluginLayer ISelectionService.CurrentLayer => CurrentLayer.CreateAdapter();
+
+        void ISelectionService.SelectLayer(IPluginLayer layer)
+        {
+            Select(layer.ToProjectLayer());
+        }
+
+        public IList<Project.ILayer> SelectedLayers => ProjectLayerObserver.AllLayers(observer.Project).Where(l => l.IsSelected).ToList();
+
+        public void Select(Project.ILayer layer)
+        {
+            Select(layer, SelectMode.Replace);
+        }
+
+        public void Select(Project.ILayer layer, SelectMode mode)
+        {
+            PerseusProject project = observer.Project;
+            if (project == null)
+                return;
+            Project.ILayer before;
+            lock (sync)
+            {
+                before = project.CurrentLayer;
+                Project.ILayer current = layer;
+                if (mode == SelectMode.Replace || layer == null)
+                {
+                    foreach (Project.ILayer l in ProjectLayerObserver.AllLayers(project))
+                        l.IsSelected = l == layer;
+                }
+                else if (mode == SelectMode.Add || !layer.IsSelected)
+                {
+                    layer.IsSelected = true;
+                }
+                else
+                {
+                    // Toggled off: the last layer still selected becomes current.
+                    layer.IsSelected = false;
+                    current = ProjectLayerObserver.AllLayers(project).LastOrDefault(l => l.IsSelected);
+                }
+                project.CurrentLayer = current;
+            }
+            // A project that does not announce its CurrentLayer changes is covered here.
+            if (!(project is INotifyPropertyChanged) && before != project.CurrentLayer)
+                OnCurrentLayerChanged();
+        }
+
+        private void OnCurrentLayerChanged()
+        {
+            CurrentLayerChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void OnSelectedLayersChanged()
+        {
+            SelectedLayersChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}

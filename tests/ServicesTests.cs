@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Base.Types.Conversions;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Rendario.Applications.Perseus.Plugin.Services;
+using Xunit;
+
+namespace Perseus.Tests
+{
+    public class ServicesTests
+    {
+        [Fact]
+        public void AMessageAskedThroughTheServiceReturnsTheHandlersAnswer()
+        {
+            var service = new MessageService();
+            IMessageServiceHandler handler = service;
+            MessagePromptEventArgs asked = null;
+            handler.MessagePromted += (s, e) => { asked = e; e.Result = ShowMessageResult.No; e.NotAgain = true; };
+            handler.StringPrompted += (s, e) => e.Result = new StringPromptResults(PromptResult.Ok, e.InitialValue + "!");
+            handler.SaveFilePrompted += (s, e) => e.Result = new FilePromptResults(PromptResult.Ok, "a.tif", e.FilterIndex ?? 0);
+
+            bool notAgain = false;
+            var answer = ((IMessageService)service).ShowMessage("Go on?", "Question", ShowMessageButtons.YesNoCancel, ShowMessageImage.Question, null, ref notAgain);
+
+            Assert.Equal(ShowMessageResult.No, answer);
+            Assert.True(notAgain);
+            Assert.True(asked.ShowNotAgain);
+            Assert.Equal(ShowMessageButtons.YesNoCancel, asked.Buttons);
+            Assert.Equal("hi!", service.PromptForString("t", "p", "hi").Value);
+            var file = service.PromptForSaveFile("t", "/tmp", "a", "*.tif|*.tif", ".tif", true, 2);
+            Assert.Equal(PromptResult.Ok, file.Result);
+            Assert.Equal(2, file.SelectedFilterIndex);
+        }
+
+        [Fact]
+        public void AQuestionNobodyAnswersIsCancelledAndItsDialogKeepsWhatItIsTold()
+        {
+            var service = new MessageService();
+
+            Assert.Equal(ShowMessageResult.Cancel, service.ShowMessage("m", "c"));
+            Assert.Equal(PromptResult.Cancel, service.PromptForDirectory("/tmp", "d").Result);
+            var dialog = service.ShowProgressDialog("Export", "start", (s, e) => { });
+            dialog.UpdateProgress(40);
+            dialog.Close();
+            var unshown = (MessageService.UnshownDialog)dialog;
+            Assert.Equal(40, unshown.Progress);
+            Assert.True(unshown.IsClosed);
+        }
+
+        [Fact]
+        public void TheLicenceGrantsNothingAndRefusesATrial()
+        {
+            ILicenseManager licence = new LicenseManager();
+
+            foreach (LicensingOption option in Enum.GetValues(typeof(LicensingOption)))
+                Assert.False(licence.IsLicensed(option));
+            Assert.False(licence.IsValid);
+            Assert.False(licence.IsTrialLicense);
+            Assert.False(licence.CanCreateProjects);
+            Assert.Empty(licence.CurrentLicensingOptions);
+            Assert.Throws<InvalidOperationException>(() => licence.StartTrialLicense());
+            Assert.False(licence.IsTrialLicense);
+        }
+
+        [Fact]
+        public void LayoutsAreEnteredAndLeftInOrder()
+        {
+            var layouts = new LayoutService();
+            var changed = new List<string>();
+            layouts.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            Assert.True(layouts.CanChangeProject);
+
+            layouts.ProceedToLayout(layouts.LiveImagingLayout);
+            Assert.Same(layouts.LiveImagingLayout, layouts.ActualLayout);
+            Assert.False(layouts.CanChangeProject);
+            Assert.Contains("ActualLayout", changed);
+            Assert.Contains("LiveImagingVisibility", changed);
+
+            layouts.ProceedToLayout(layouts.ZStackViewerLayout);
+            layouts.ReturnFromLayout(layouts.LiveImagingLayout);      // not shown: only forgotten
+            Assert.Same(layouts.ZStackViewerLayout, layouts.ActualLayout);
+            layouts.ReturnFromLayout(layouts.ZStackViewerLayout);
+            Assert.Same(layouts.MainLayout, layouts.ActualLayout);
+            Assert.True(layouts.CanChangeProject);
+        }
+
+        [Fact]
+        public void SystemLockHoldsUntilTheLastHolderUnlocks()
+        {
+            var locks = new SystemLockService();
+            int changes = 0;
+            locks.IsLockedChanged += (s, e) => changes++;
+            object a = new object(), b = new object();
+
+            locks.Lock(a);
+            locks.Lock(b);
+            locks.Unlock(a);
+            Assert.True(locks.IsLocked);
+            locks.Unlock(b);
+            Assert.False(locks.IsLocked);
+            Assert.Equal(2, changes);
+        }
+
+        [Fact]
+        public void ALayerLockBlocksOnlyWhatItsHoldersBlock()
+        {
+            var locks = new LayerLockService();
+            var layer = Guid.NewGuid();
+            var seen = new List<bool>();
+            locks[layer].IsLockedChanged += (s, e) => seen.Add(e.IsLocked);
+            int serviceEvents = 0;
+            locks.LockChanged += (s, e) => serviceEvents++;
+            object acquisition = new object(), stitching = new object();
+
+            Assert.False(locks[layer].IsLocked);
+            locks[layer].Lock(acquisition, Rendario.Applications.Perseus.Base.Interfaces.LayerPermission.Remove);
+            locks[layer].Lock(stitching, Rendario.Applications.Perseus.Base.Interfaces.LayerPermission.Move);
+            Assert.True(locks[layer].IsLockedFor(Rendario.Applications.Perseus.Base.Interfaces.LayerPermission.Remove));
+            Assert.False(locks[layer].IsLockedFor(Rendario.Applications.Perseus.Base.Interfaces.LayerPermission.EditLayerName));
+            locks[layer].Unlock(acquisition);
+            Assert.False(locks[layer].IsLockedFor(Rendario.Applications.Perseus.Base.Interfaces.LayerPermission.Remove));
+            locks[layer].Unlock(stitching);
+
+            Assert.False(locks[Guid.NewGuid()].IsLocked);
+            Assert.Equal(new[] { true, true, true, false }, seen);
+            Assert.Equal(4, serviceEvents);
+        }
+
+        [Fact]
+        public void ConversionsKeepValuesAndMissingAxes()
+        {
+            var position = new Position(Length.FromMicrometers(1500), Length.FromMeters(-0.002), null, Angle.FromDegrees(90));
+
+            var sal = position.ToSalPosition();
+            Assert.Equal(0.0015, sal.X.Value, 12);
+            Assert.Null(sal.Z);
+            Assert.True(sal.HasR);
+            var back = sal.ToBase();
+            Assert.Equal(-0.002, back.Y.Value.Meters, 12);
+            Assert.Null(back.Z);
+            Assert.Equal(90, back.R.Value.Degrees, 9);
+
+            var rendarioLength = Length.FromMeters(0.25).ToRendarioType();
+            Assert.Equal(0.25, rendarioLength.ToBase().Meters, 12);
+            Assert.Equal(45, new Rendario.Types.Angle(45, Rendario.Types.AngleUnit.Degrees).ToBase().Degrees, 9);
+            Assert.Equal(Math.PI, Angle.FromDegrees(180).ToQuantity().Value, 12);
+        }
+
+        [Fact]
+        public void AFieldOfViewIsBuiltFromPointsAndCorners()
+        {
+            var fov = FovRectangle.FromPointMeters(new System.Windows.Point(0, 0), new System.Windows.Point(2, 1));
+            Assert.Equal(1, fov.X.Meters);
+            Assert.Equal(1, fov.Top.Meters);
+            fov.Inflate(Length.FromMeters(2), Length.FromMeters(1));
+            Assert.Equal(-1, fov.Left.Meters);
+
+            var fromTopLeft = FovRectangle.FromTopLeft(new Rendario.Types.PointLength(0, 0, Rendario.Types.LinearUnit.Meters), new Rendario.Types.SizeLength(2, 2, Rendario.Types.LinearUnit.Meters));
+            Assert.Equal(-1, fromTopLeft.Y.Meters);
+            Assert.True(fov.IntersectsWith(fromTopLeft));
+        }
+    }
+}
