@@ -28,18 +28,18 @@ namespace Rendario.Applications.Perseus.Project
             FileName = sourceFile;
         }
 
-        /// <summary>Width of the image on the stage, metres.</summary>
-        public double HorizontalFieldWidth
+        /// <summary>Width of the image on the stage (WidthMeters).</summary>
+        public Rendario.Types.Length HorizontalFieldWidth
         {
-            get { return WidthMeters; }
-            set { WidthMeters = value; OnPropertyChanged("HorizontalFieldWidth"); }
+            get { return Units.Meters(WidthMeters); }
+            set { WidthMeters = Units.Meters(value); OnPropertyChanged("HorizontalFieldWidth"); }
         }
 
-        /// <summary>Height of the image on the stage, metres.</summary>
-        public double VerticalFieldWidth
+        /// <summary>Height of the image on the stage (HeightMeters).</summary>
+        public Rendario.Types.Length VerticalFieldWidth
         {
-            get { return HeightMeters; }
-            set { HeightMeters = value; OnPropertyChanged("VerticalFieldWidth"); }
+            get { return Units.Meters(HeightMeters); }
+            set { HeightMeters = Units.Meters(value); OnPropertyChanged("VerticalFieldWidth"); }
         }
 
         public int NumPlanes
