@@ -9,7 +9,7 @@ namespace Rendario.Applications.Perseus.HolderManager
 {
     /// <summary>
     /// The catalogue of holder types, read once from the holder definitions file that ships with
-    /// the program (Holders.xml, embedded in this assembly; a Holders.xml beside the assembly
+    /// the program (Holders.xml, embedded in this assembly; a Holders.xml in the program folder
     /// takes its place when present).
     /// </summary>
     public class HolderManager
@@ -49,9 +49,12 @@ namespace Rendario.Applications.Perseus.HolderManager
 
         private static XDocument LoadDefinitionsFile()
         {
-            string beside = Path.Combine(Path.GetDirectoryName(typeof(HolderManager).Assembly.Location) ?? ".", "Holders.xml");
-            if (File.Exists(beside))
-                return XDocument.Load(beside);
+            foreach (string folder in new[] { AppDomain.CurrentDomain.BaseDirectory, Path.GetDirectoryName(typeof(HolderManager).Assembly.Location) })
+            {
+                string beside = Path.Combine(folder ?? ".", "Holders.xml");
+                if (File.Exists(beside))
+                    return XDocument.Load(beside);
+            }
             var assembly = typeof(HolderManager).Assembly;
             string name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("Holders.xml", StringComparison.OrdinalIgnoreCase));
             if (name == null)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -15,13 +16,15 @@ namespace Rendario.Applications.Perseus.Project
     /// file records the project's Guid, name, description, format version, holder, history and
     /// its layer groups with all their layers.
     /// </summary>
-    public class PerseusProject
+    public class PerseusProject : INotifyPropertyChanged
     {
         /// <summary>Format version written by this program.</summary>
         public static readonly Version CurrentVersion = new Version(2, 1);
 
         private HolderDefinition holderDefinition = HolderDefinition.GetEmptyHolderDefinition();
         private readonly List<ProjectHistoryEntry> history = new List<ProjectHistoryEntry>();
+        private string displayName, description, lastAlignedOn;
+        private ILayer currentLayer;
 
         public PerseusProject() : this(string.Empty, string.Empty, null)
         {
@@ -37,11 +40,21 @@ namespace Rendario.Applications.Perseus.Project
             LayerGroups = new ObservableCollection<LayerGroup>();
         }
 
+        public event PropertyChangedEventHandler PropertyChanged;
+
         public Guid Guid { get; set; }
 
-        public string DisplayName { get; set; }
+        public string DisplayName
+        {
+            get { return displayName; }
+            set { Set(ref displayName, value, "DisplayName"); }
+        }
 
-        public string Description { get; set; }
+        public string Description
+        {
+            get { return description; }
+            set { Set(ref description, value, "Description"); }
+        }
 
         /// <summary>The project folder.</summary>
         public string FileSystemLocation { get; set; }
@@ -52,7 +65,11 @@ namespace Rendario.Applications.Perseus.Project
         public ObservableCollection<LayerGroup> LayerGroups { get; }
 
         /// <summary>The layer being worked on (not saved).</summary>
-        public ILayer CurrentLayer { get; set; }
+        public ILayer CurrentLayer
+        {
+            get { return currentLayer; }
+            set { Set(ref currentLayer, value, "CurrentLayer"); }
+        }
 
         /// <summary>The holder the samples sit in; the empty holder when there is none.</summary>
         public HolderDefinition HolderDefinition
@@ -69,6 +86,8 @@ namespace Rendario.Applications.Perseus.Project
                 Holder = value.IsEmpty ? null : new HolderLayer(value);
                 if (Holder != null)
                     LayerGroups.Insert(0, Holder);
+                OnPropertyChanged("HolderDefinition");
+                OnPropertyChanged("Holder");
             }
         }
 
@@ -79,7 +98,11 @@ namespace Rendario.Applications.Perseus.Project
         public IList<ProjectHistoryEntry> History => history;
 
         /// <summary>The machine the project was last aligned on.</summary>
-        public string LastAlignedOn { get; private set; }
+        public string LastAlignedOn
+        {
+            get { return lastAlignedOn; }
+            private set { Set(ref lastAlignedOn, value, "LastAlignedOn"); }
+        }
 
         /// <summary>Records that the project is opened on this machine with the given microscope platform.</summary>
         public void AddHistoryEntry(Guid platform)
@@ -240,6 +263,16 @@ namespace Rendario.Applications.Perseus.Project
             var a = root.Attribute("Version");
             return a == null ? null : Version.Parse(a.Value);
         }
+
+        private void Set<T>(ref T field, T value, string name)
+        {
+            if (Equals(field, value))
+                return;
+            field = value;
+            OnPropertyChanged(name);
+        }
+
+        private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
         private static string NullIfEmpty(string s) => string.IsNullOrEmpty(s) ? null : s;
 
