@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Rendario.Applications.Perseus.App;
@@ -53,6 +52,8 @@ namespace Perseus.Tests
         public void ProjectIsSavedAndReadBackByTheNextStartAndListedInTheHistory()
         {
             var app = Start();
+            // The microscope is the plug-in found beside the application.
+            Assert.Equal(global::Perseus.Microscope.Offline.OfflineMicroscopePlugin.OfflinePluginGuid, app.ActiveMicroscopeManager.PluginGuid);
             string dataFolder = app.ProjectManager.ProjectDataFolder;
             var project = app.ProjectManager.NewProject("Sample A", "first sample", dataFolder, true);
             Assert.Same(project, app.ProjectManager.CurrentProject);
@@ -121,15 +122,12 @@ namespace Perseus.Tests
         public void BugReportHoldsTheDescriptionContactAndLogs()
         {
             var app = Start();
-            string zip = new BugReport().GenerateBugReport(app, "The stage stops", "Ann", "ann@example.org");
-            Assert.StartsWith(Path.Combine(appData, "BugReports"), zip);
-            using (var archive = ZipFile.OpenRead(zip))
-            {
-                string report = new StreamReader(archive.GetEntry("Report.txt").Open()).ReadToEnd();
-                Assert.Contains("The stage stops", report);
-                Assert.Contains("ann@example.org", report);
-                Assert.Contains(archive.Entries, e => e.FullName.StartsWith("Logs/"));
-            }
+            string folder = new BugReport().GenerateBugReport(app, "The stage stops", "Ann", "ann@example.org");
+            Assert.StartsWith(Path.Combine(appData, "BugReports"), folder);
+            string report = File.ReadAllText(Path.Combine(folder, "Report.txt"));
+            Assert.Contains("The stage stops", report);
+            Assert.Contains("ann@example.org", report);
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Logs")));
         }
 
         /// <summary>Reports half way, asks once, and waits for <see cref="Gate"/> when given one.</summary>
@@ -158,7 +156,7 @@ namespace Perseus.Tests
             var job = new TestJob("A");
             var events = new List<string>();
             var done = new ManualResetEventSlim();
-            director.StateChanged += (s, e) => events.Add("State:" + director.State);
+            director.StateChanged += (s, e) => events.Add(director.State == JobState.Idle ? "State:Idle" : "State:" + director.State);
             director.JobStarted += (s, e) => events.Add("Started:" + e.Job.DisplayName);
             director.ProgressChanged += (s, e) => { if (director.Progress == 0.5) events.Add("Progress:0.5"); };
             director.Warning += (s, e) => { events.Add("Warning:" + e.Warning); e.CanContinue = false; };

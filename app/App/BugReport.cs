@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Text;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Logging;
@@ -10,12 +8,12 @@ using Rendario.Logging;
 namespace Rendario.Applications.Perseus.App
 {
     /// <summary>
-    /// Writes a bug report: a zip file in &lt;AppDataDirectoryPath&gt;\&lt;BugReportFolderName&gt;
+    /// Writes a bug report: a folder in &lt;AppDataDirectoryPath&gt;\&lt;BugReportFolderName&gt;
     /// holding the description, the contact, what the program runs with, and the log files.
     /// </summary>
     public class BugReport
     {
-        /// <summary>Writes the report and returns the path of its zip file.</summary>
+        /// <summary>Writes the report and returns its folder.</summary>
         public string GenerateBugReport(IPerseusApplication application, string description, string name, string email)
         {
             string appData = application?.ConfigurationManager?.AppDataDirectoryPath ?? new PerseusConfigurationManager().AppDataDirectoryPath;
@@ -39,24 +37,22 @@ namespace Rendario.Applications.Perseus.App
             text.AppendLine("Description:");
             text.AppendLine(description);
 
-            string zipPath = Path.Combine(folder, "BugReport_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".zip");
-            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            string reportFolder = Path.Combine(folder, "BugReport_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
+            Directory.CreateDirectory(reportFolder);
+            File.WriteAllText(Path.Combine(reportFolder, "Report.txt"), text.ToString());
+            if (Directory.Exists(Log.LogDirectory))
             {
-                using (var writer = new StreamWriter(zip.CreateEntry("Report.txt").Open()))
-                    writer.Write(text.ToString());
-                if (Directory.Exists(Log.LogDirectory))
+                string logs = Directory.CreateDirectory(Path.Combine(reportFolder, "Logs")).FullName;
+                foreach (string log in Directory.GetFiles(Log.LogDirectory))
                 {
-                    foreach (string log in Directory.GetFiles(Log.LogDirectory))
-                    {
-                        // Read shared: the log may be open for writing.
-                        using (var source = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                        using (var target = zip.CreateEntry("Logs/" + Path.GetFileName(log)).Open())
-                            source.CopyTo(target);
-                    }
+                    // Read shared: the log may be open for writing.
+                    using (var source = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (var target = File.Create(Path.Combine(logs, Path.GetFileName(log))))
+                        source.CopyTo(target);
                 }
             }
-            Log.Write("Bug report written: " + zipPath);
-            return zipPath;
+            Log.Write("Bug report written: " + reportFolder);
+            return reportFolder;
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Rendario.Applications.Perseus.Base.Interfaces;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
@@ -28,8 +29,23 @@ namespace Rendario.Applications.Perseus.App
 
         public PerseusApplication()
         {
-            serviceContainer.AddService(new MessageService());
             serviceContainer.AddService<IConfigurationManager>(configurationManager);
+            try
+            {
+                AddMessageService();
+            }
+            catch (TypeLoadException ex)
+            {
+                // The message service's dialogs are WPF types; where WPF is missing (Mono) the
+                // class can't load and the program has no message service.
+                Log.WriteException("The message service needs WPF.", "Warning", "PerseusApplication", ex);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void AddMessageService()
+        {
+            serviceContainer.AddService(new MessageService());
         }
 
         public event EventHandler<RestartRequestedEventArgs> RestartRequested;
@@ -85,7 +101,7 @@ namespace Rendario.Applications.Perseus.App
             pluginContainer = new PluginContainer();
             serviceContainer.AddService<IPluginContainer>(pluginContainer);
             serviceContainer.AddService<IUIPluginContainer>(pluginContainer);
-            pluginContainer.Load(Path.GetDirectoryName(typeof(PerseusApplication).Assembly.Location));
+            pluginContainer.Load(ApplicationFolder);
             pluginContainer.Initialize(this);
             ActiveMicroscopeManager = ChooseMicroscope(pluginContainer, OfflinePluginGuid);
             pluginContainer.CurrentPlugin = ActiveMicroscopeManager == null ? null
@@ -97,7 +113,12 @@ namespace Rendario.Applications.Perseus.App
         /// <summary>The stitching, pyramid, tile layer and image analysis managers.</summary>
         private void CreateManagers()
         {
+            StitchManager = new global::Rendario.Applications.Perseus.StitchManager.PerseusStitchManager(projectManager, ProjectWatcher);
+            ImagePyramidManager = new global::Rendario.Applications.Perseus.ImagePyramidManager.PerseusImagePyramidManager(projectManager, ProjectWatcher);
         }
+
+        /// <summary>The folder of this assembly (where it was loaded from, also under shadow copying).</summary>
+        public static string ApplicationFolder => Path.GetDirectoryName(new Uri(typeof(PerseusApplication).Assembly.CodeBase).LocalPath);
 
         /// <summary>A real microscope when a plug-in offers one, else the offline stand-in, else null.</summary>
         public static IMicroscopeManager ChooseMicroscope(IPluginContainer plugins, Guid offlinePluginGuid)
