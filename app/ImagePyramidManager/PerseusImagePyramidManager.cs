@@ -185,9 +185,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         /// <summary>Builds the pyramids of every channel of the layer's display plane from its acquired tiles.</summary>
         public void UpdateTileLayerPyramids(TileLayer layer, string projectDir)
         {
-            var store = StitchingDataStoreManager.LoadTileLayerStitchData(layer, projectDir);
-            if (store.TileSet == null)
-                store = TileLayerRegistration.CreateStore(layer, projectDir);
+            var store = StitchingDataStoreManager.GetSharedStore(layer, projectDir, false) ?? TileLayerRegistration.CreateStore(layer, projectDir);
             var positions = TileLayerRegistration.Place(store, layer);
             for (int c = 0; c < Math.Max(1, layer.ChannelDefinitions.Count); c++)
             {

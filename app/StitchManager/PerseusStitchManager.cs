@@ -20,7 +20,6 @@ namespace Rendario.Applications.Perseus.StitchManager
 
         private readonly IProjectManager projectManager;
         private readonly object sync = new object();
-        private readonly Dictionary<string, StitchingDataStore> stores = new Dictionary<string, StitchingDataStore>();
         private readonly Queue<TileLayer> queue = new Queue<TileLayer>();
         private TileLayer registering;
         private volatile bool stopCurrent;
@@ -39,7 +38,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                     if (e.PropertyName == "Acquired" && e.TileData.Acquired && projectManager.CurrentProject != null)
                         QueueRegistration(e.TileData.TileLayer);
                 };
-                projectWatcher.ProjectChanged += (s, e) => { lock (sync) stores.Clear(); };
+                projectWatcher.ProjectChanged += (s, e) => StitchingDataStoreManager.Forget(null);
             }
         }
 
@@ -47,36 +46,11 @@ namespace Rendario.Applications.Perseus.StitchManager
 
         public StitchingDataStore GetStitchingDataStore(TileLayer tileLayer, string projectDir, bool create)
         {
-            string key = Key(tileLayer, projectDir);
-            StitchingDataStore store;
-            lock (sync)
-            {
-                if (stores.TryGetValue(key, out store))
-                    return store;
-            }
-            store = StitchingDataStoreManager.LoadTileLayerStitchData(tileLayer, projectDir);
-            if (store.TileSet == null)
-            {
-                if (!create)
-                    return null;
-                store = TileLayerRegistration.CreateStore(tileLayer, projectDir);
-                TileLayerRegistration.Register(store, tileLayer, null);
-                StitchingDataStoreManager.SaveTileLayerStitchData(tileLayer, store, projectDir);
-            }
-            lock (sync)
-            {
-                StitchingDataStore existing;
-                if (stores.TryGetValue(key, out existing))
-                    return existing;
-                stores[key] = store;
-            }
-            return store;
+            return StitchingDataStoreManager.GetSharedStore(tileLayer, projectDir, create);
         }
 
         public void SaveStitchingDataStore(StitchingDataStore store, TileLayer tileLayer, string projectDir)
         {
-            lock (sync)
-                stores[Key(tileLayer, projectDir)] = store;
             StitchingDataStoreManager.SaveTileLayerStitchData(tileLayer, store, projectDir);
         }
 
@@ -121,12 +95,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                 }
                 if (registering == tileLayer)
                     stopCurrent = true;
-                var prefix = tileLayer.Guid.ToString("N") + "|";
-                foreach (var key in new List<string>(stores.Keys))
-                {
-                    if (key.StartsWith(prefix, StringComparison.Ordinal))
-                        stores.Remove(key);
-                }
+                StitchingDataStoreManager.Forget(tileLayer);
             }
         }
 
@@ -169,11 +138,6 @@ namespace Rendario.Applications.Perseus.StitchManager
                         RegistrationSuccessiveErrors?.Invoke(this, EventArgs.Empty);
                 }
             }
-        }
-
-        private static string Key(TileLayer layer, string projectDir)
-        {
-            return layer.Guid.ToString("N") + "|" + Path.GetFullPath(projectDir ?? ".");
         }
     }
 }

@@ -71,14 +71,10 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
         {
             OutputFiles.Clear();
             ReportProgress(0, "Placing tiles");
-            var store = StitchingDataStoreManager.LoadTileLayerStitchData(TileLayer, projectLocation);
-            if (store.TileSet == null)
-            {
-                store = TileLayerRegistration.CreateStore(TileLayer, projectLocation);
-                if (TileLayerRegistration.Register(store, TileLayer, () => StopRequested) < 0)
-                    return;
-                StitchingDataStoreManager.SaveTileLayerStitchData(TileLayer, store, projectLocation);
-            }
+            var store = StitchingDataStoreManager.GetSharedStore(TileLayer, projectLocation, true);
+            if (TileLayerRegistration.Register(store, TileLayer, () => StopRequested) < 0)
+                return;
+            StitchingDataStoreManager.SaveTileLayerStitchData(TileLayer, store, projectLocation);
             var positions = TileLayerRegistration.Place(store, TileLayer);
             var tiles = TileLayer.Tiles.Cast<TileData>()
                 .Where(t => t.Acquired && (selection == null || selection.IsEmpty || selection.Contains(t)) && positions.ContainsKey(new TileKey(t.Row, t.Column)))
