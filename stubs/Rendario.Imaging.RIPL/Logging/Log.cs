@@ -6,9 +6,8 @@ using System.IO;
 namespace Rendario.Logging
 {
     /// <summary>
-    /// Writes log lines to <see cref="LogFilePath"/>. The folder defaults to "Logs" under the
-    /// application data folder (PERSEUS_APPDATA, else LocalApplicationData\Perseus); the bug
-    /// report collects this folder. Logging never throws.
+    /// Appends tab-separated lines (time, severity, category, source, message and exception) to
+    /// <see cref="LogFilePath"/>; the bug report collects <see cref="LogDirectory"/>. Logging never throws.
     /// </summary>
     public static class Log
     {
@@ -17,18 +16,20 @@ namespace Rendario.Logging
 
         public const string LogFileName = "Perseus.log";
 
+        /// <summary>
+        /// The log folder. Unless set, it follows PERSEUS_APPDATA at each write, so a test that
+        /// points the application data elsewhere finds the log there too.
+        /// </summary>
         public static string LogDirectory
         {
             get
             {
-                if (logDirectory == null)
-                {
-                    string appData = Environment.GetEnvironmentVariable("PERSEUS_APPDATA");
-                    if (string.IsNullOrEmpty(appData))
-                        appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Perseus");
-                    logDirectory = System.IO.Path.Combine(appData, "Logs");
-                }
-                return logDirectory;
+                if (logDirectory != null)
+                    return logDirectory;
+                string appData = Environment.GetEnvironmentVariable("PERSEUS_APPDATA");
+                if (string.IsNullOrEmpty(appData))
+                    appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Perseus");
+                return System.IO.Path.Combine(appData, "Logs");
             }
             set { logDirectory = value; }
         }
@@ -63,8 +64,9 @@ namespace Rendario.Logging
             {
                 lock (Sync)
                 {
-                    Directory.CreateDirectory(LogDirectory);
-                    File.AppendAllText(LogFilePath, line);
+                    string directory = LogDirectory;
+                    Directory.CreateDirectory(directory);
+                    File.AppendAllText(System.IO.Path.Combine(directory, LogFileName), line);
                 }
             }
             catch (IOException)
