@@ -96,11 +96,11 @@ namespace Rendario.Applications.Perseus.App
             ProjectWatcher = new ProjectWatcher(projectManager, selectionService);
             serviceContainer.AddService<IProjectWatcher>(ProjectWatcher);
 
-            CreateManagers();
-
             pluginContainer = new PluginContainer();
             serviceContainer.AddService<IPluginContainer>(pluginContainer);
             serviceContainer.AddService<IUIPluginContainer>(pluginContainer);
+            CreateManagers(selectionService);
+
             pluginContainer.Load(ApplicationFolder);
             pluginContainer.Initialize(this);
             ActiveMicroscopeManager = ChooseMicroscope(pluginContainer, OfflinePluginGuid);
@@ -111,8 +111,11 @@ namespace Rendario.Applications.Perseus.App
         }
 
         /// <summary>The stitching, pyramid, tile layer and image analysis managers.</summary>
-        private void CreateManagers()
+        private void CreateManagers(ISelectionServiceHandler selection)
         {
+            TileLayerManager = new global::Rendario.Applications.Perseus.Tiling.TileLayerManager(configurationManager, projectManager, pluginContainer,
+                selection, () => ActiveMicroscopeManager);
+            ImageAnalysisManager = new global::Rendario.Applications.Perseus.Tiling.ImageAnalysisManager(projectManager, ProjectWatcher);
             StitchManager = new global::Rendario.Applications.Perseus.StitchManager.PerseusStitchManager(projectManager, ProjectWatcher);
             ImagePyramidManager = new global::Rendario.Applications.Perseus.ImagePyramidManager.PerseusImagePyramidManager(projectManager, ProjectWatcher);
         }
