@@ -7,7 +7,7 @@ namespace Rendario.Logging
 {
     /// <summary>
     /// Appends tab-separated lines (time, severity, category, source, message and exception) to
-    /// <see cref="LogFilePath"/>; the bug report collects <see cref="LogDirectory"/>. Logging never throws.
+    /// <see cref="LogFileName"/> in <see cref="LogDirectory"/>; the bug report collects that folder. Logging never throws.
     /// </summary>
     public static class Log
     {
@@ -33,8 +33,6 @@ namespace Rendario.Logging
             }
             set { logDirectory = value; }
         }
-
-        public static string LogFilePath => System.IO.Path.Combine(LogDirectory, LogFileName);
 
         public static void Write(string message)
         {

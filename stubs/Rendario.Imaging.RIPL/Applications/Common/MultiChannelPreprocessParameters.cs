@@ -26,9 +26,7 @@ namespace Rendario.Applications.Common
             new XElement("Channels", Channels.Select(ch => new XElement("Channel",
                 new XAttribute("Guid", ch.Guid),
                 new XAttribute("IsVisible", ch.IsVisible),
-                new XAttribute("Color", ch.ColorArgb.ToString("X8", c)),
-                new XAttribute("Black", ch.BlackLevel.ToString("R", c)),
-                new XAttribute("White", ch.WhiteLevel.ToString("R", c)))))
+                new XAttribute("Color", ch.ColorArgb.ToString("X8", c)))))
                 .Save(System.IO.Path.Combine(directory, FileName));
         }
 
@@ -41,9 +39,7 @@ namespace Rendario.Applications.Common
                 result.Channels.Add(new ChannelParameters((Guid)e.Attribute("Guid"))
                 {
                     IsVisible = (bool)e.Attribute("IsVisible"),
-                    ColorArgb = uint.Parse((string)e.Attribute("Color"), NumberStyles.HexNumber, c),
-                    BlackLevel = double.Parse((string)e.Attribute("Black"), c),
-                    WhiteLevel = double.Parse((string)e.Attribute("White"), c)
+                    ColorArgb = uint.Parse((string)e.Attribute("Color"), NumberStyles.HexNumber, c)
                 });
             }
             return result;

@@ -59,11 +59,6 @@ namespace Rendario.Stitching.Types
             set { data.Method = value; }
         }
 
-        /// <summary>True for the view that stores the position as given (not the inverse).</summary>
-        internal bool IsForward => !inverted;
-
-        internal bool SharesDataWith(TileRegistration other) => other != null && other.data == data;
-
         private sealed class Data
         {
             public PointF Position;

@@ -80,7 +80,5 @@ namespace Rendario.Stitching.Types
         }
 
         public int Count => table.Count / 2;
-
-        public void Clear() => table.Clear();
     }
 }

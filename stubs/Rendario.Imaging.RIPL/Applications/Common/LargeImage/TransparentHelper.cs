@@ -32,7 +32,7 @@ namespace Rendario.Applications.Common.LargeImage
         }
 
         /// <summary>Maps an intensity to 0..255 through the window [min, max] (fractions of fullRange).</summary>
-        public static byte Window(int intensity, int fullRange, float min, float max)
+        private static byte Window(int intensity, int fullRange, float min, float max)
         {
             double low = min * fullRange;
             double span = Math.Max((max - min) * fullRange, 1e-9);

@@ -41,7 +41,7 @@ namespace Rendario.Applications.Common.Pyramid
         /// <summary>The pyramid written, once Finished has been raised without an exception.</summary>
         public ImagePyramid Result { get; private set; }
 
-        public static int LevelCountFor(int width, int height)
+        private static int LevelCountFor(int width, int height)
         {
             int levels = 1;
             while (Math.Max(width, height) > SmallestLevelSize)
