@@ -18,10 +18,13 @@ namespace Perseus.Tests
         public ProjectModelTests()
         {
             Directory.CreateDirectory(folder);
+            // Holder calibrations are saved machine-wide, under the application data folder.
+            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", Path.Combine(folder, "appdata"));
         }
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
         }
@@ -155,6 +158,34 @@ namespace Perseus.Tests
             Assert.Same(withFiducials, manager.GetHolderTypeByGuid(withFiducials.Guid));
             Assert.NotEmpty(withFiducials.SampleAreaDefinitons);
             Assert.False(empty.HasFiducials);
+        }
+
+        [Fact]
+        public void AHolderCalibrationIsKeptForTheMachineAndExpectedByTheNextHolder()
+        {
+            var definition = HolderManager.GetHolderManager().AvailableHolders.Values.First(h => h.HasFiducials);
+            var zero = new Rendario.Types.Angle(0, Rendario.Types.AngleUnit.Degrees);
+            var holder = new HolderLayer(definition);
+            Assert.False(holder.FiducialInitialized);
+            var defined = holder.Fiducials[0].GetExpectedStageLocation(zero);
+            // Found 1 mm to the right of its defined place, with the stage turned by 90 degrees: (x, y) shows at (-y, x).
+            holder.Fiducials[0].SetFound(-defined.Y.RawValue, defined.X.RawValue + 1e-3, 90, null);
+            foreach (var f in holder.Fiducials.Skip(1))
+            {
+                var p = f.GetExpectedStageLocation(zero);
+                f.SetFound(p.X.RawValue, p.Y.RawValue, 0, null);
+            }
+
+            holder.Initialize();
+            Assert.True(holder.CalibrationSaveRequired);
+            holder.SaveLocalCalibration();
+            Assert.False(holder.CalibrationSaveRequired);
+            var next = new HolderLayer(definition);
+
+            Assert.True(next.FiducialInitialized);
+            Assert.Equal(defined.X.RawValue + 1e-3, next.Fiducials[0].GetExpectedStageLocation(zero).X.RawValue, 9);
+            next.DeleteLocalCalibration();
+            Assert.False(new HolderLayer(definition).FiducialInitialized);
         }
 
         [Fact]

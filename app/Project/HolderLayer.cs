@@ -124,6 +124,17 @@ namespace Rendario.Applications.Perseus.Project
             {
                 var e = new XElement("Fiducial", new XAttribute("Name", f.Name ?? string.Empty));
                 FiducialInfo.Put(e, "Location", f.CalibratedLocation);
+                string image = f.InitialImage?.GetFullImagePath(null);
+                if (image != null && File.Exists(image))
+                {
+                    // The calibration keeps its own copy of the picture, as the project may go.
+                    string copy = Path.Combine(Path.GetDirectoryName(MachineFile("calibration")),
+                        HolderDefinition.Guid.ToString("N") + "." + FileNameHelper.MakeValid(f.Name) + ".initial" + Path.GetExtension(image));
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    if (!string.Equals(Path.GetFullPath(image), Path.GetFullPath(copy), StringComparison.OrdinalIgnoreCase))
+                        File.Copy(image, copy, true);
+                    e.Add(new XElement("Image", new XAttribute("File", copy), Xml.Attr("Hfw", f.InitialImage.FieldWidthMeters)));
+                }
                 root.Add(e);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(MachineFile("calibration")));
@@ -131,16 +142,26 @@ namespace Rendario.Applications.Perseus.Project
             CalibratedChanged?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>Takes this machine's saved calibration; without one the fiducials have no calibrated location.</summary>
         public void LoadLocalCalibration()
         {
             if (!Calibrated)
+            {
+                foreach (var f in fiducials)
+                    f.CalibratedLocation = null;
+                OnPropertyChanged("FiducialInitialized");
                 return;
+            }
             var root = XDocument.Load(MachineFile("calibration")).Root;
             foreach (var e in root.Elements("Fiducial"))
             {
                 var f = fiducials.FirstOrDefault(x => x.Name == Xml.String(e, "Name"));
-                if (f != null)
-                    f.CalibratedLocation = FiducialInfo.Get(e, "Location");
+                if (f == null)
+                    continue;
+                f.CalibratedLocation = FiducialInfo.Get(e, "Location");
+                var image = e.Element("Image");
+                if (image != null)
+                    f.InitialImage = new FiducialImage(Xml.String(image, "File"), Xml.Double(image, "Hfw"));
             }
             OnPropertyChanged("FiducialInitialized");
         }
@@ -172,12 +193,19 @@ namespace Rendario.Applications.Perseus.Project
             LocalOffsetChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        /// <summary>Deletes the temporary fiducial pictures in the project folder.</summary>
+        /// <summary>Deletes the fiducial pictures in the project's Fiducials folder that no fiducial refers to any more.</summary>
         public void CleanUp(string projectDir)
         {
-            string temp = Path.Combine(projectDir ?? string.Empty, "Holder", "Temp");
-            if (Directory.Exists(temp))
-                Directory.Delete(temp, true);
+            string folder = Path.Combine(projectDir ?? string.Empty, "Fiducials");
+            if (!Directory.Exists(folder))
+                return;
+            var kept = new HashSet<string>(fiducials.SelectMany(f => new[] { f.TargetImage, f.InitialImage })
+                .Where(i => i != null).Select(i => Path.GetFullPath(i.GetFullImagePath(projectDir))), StringComparer.OrdinalIgnoreCase);
+            foreach (var file in Directory.GetFiles(folder))
+            {
+                if (!kept.Contains(Path.GetFullPath(file)))
+                    File.Delete(file);
+            }
         }
 
         /// <summary>Binds the layer to its holder type (used when a project is read back).</summary>
