@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.HolderManager;
 using Rendario.Applications.Perseus.LayerManager;
 using Rendario.Applications.Perseus.Project;
@@ -216,6 +217,33 @@ namespace Perseus.Tests
             Assert.Empty(target.LayerGroups[0].Layers);
             Assert.Equal(before, Directory.GetFileSystemEntries(target.FileSystemLocation, "*", SearchOption.AllDirectories));
             Assert.Single(PerseusProject.ReadFrom(Path.Combine(target.FileSystemLocation, "MapsProject.xml")).LayerGroups);
+        }
+
+        [Fact]
+        public void ExportedLayersAndTheirFilesReachTheTargetProject()
+        {
+            var app = new PerseusApplication();
+            app.Initialize();
+            var projects = app.ProjectManager;
+            var source = projects.NewProject("source", "", folder, false);
+            var tiles = new TileLayer("Grid", 1, 1);
+            source.LayerGroups[0].Layers.Add(tiles);
+            string name = tiles.Tiles[0, 0].GetImageFilename(0, 0, 0);
+            Directory.CreateDirectory(tiles.GetTilesLocation(source.FileSystemLocation));
+            File.WriteAllText(tiles.GetFullTileName(source.FileSystemLocation, name), "pixels");
+            var target = projects.NewProject("target", "", folder, false);
+            var activities = new List<string>();
+            var exporter = new LayerExporter(projects, app);
+            exporter.ActivityChanged += (s, e) => activities.Add(e.CurrentLayer.DisplayName);
+
+            var result = exporter.ExportLayers(source, target, new List<ILayer> { tiles });
+
+            Assert.Equal(ExportLayersResult.ExportState.Success, result.Result);
+            Assert.Contains("Grid", activities);
+            var copy = projects.ReadProject(target.FileSystemLocation, false).AllLayers<TileLayer>(false).Single();
+            Assert.Equal("Grid", copy.DisplayName);
+            Assert.NotEqual(tiles.Guid, copy.Guid);
+            Assert.Equal("pixels", File.ReadAllText(copy.GetFullTileName(target.FileSystemLocation, name)));
         }
 
         private static void AssertNear(Point expected, Point actual)
