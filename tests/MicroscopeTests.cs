@@ -111,5 +111,25 @@ namespace Perseus.Tests
             scanRotation.ScanRotationAngle = Angle.FromDegrees(400);
             Assert.Equal(2, changes);
         }
+
+        [Fact]
+        public void AfterQuittingTheMicroscopeIsDisconnectedAndRefusesMoves()
+        {
+            PerseusApplication application = StartApplication();
+            IMicroscopeManager microscope = application.ActiveMicroscopeManager;
+            var source = application.PluginContainer.GetService<ILiveImagingSource>();
+            source.Start();
+            int connectionChanges = 0;
+            microscope.IsConnectedChanged += (s, e) => connectionChanges++;
+
+            application.Quit();
+
+            Assert.False(source.IsRunning);
+            Assert.False(microscope.IsConnected);
+            Assert.Equal(MicroscopeConnectionState.NotConnected, microscope.ConnectionState);
+            Assert.Equal(1, connectionChanges);
+            Assert.Throws<InvalidOperationException>(() => microscope.MoveTo(this, new Position(Length.FromMeters(0.001), null)));
+            Assert.Throws<InvalidOperationException>(() => source.Start());
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stands in for a microscope plug-in: the plug-in container finds this type in
 // Perseus.Microscope.Offline.dll beside the application. Initialize connects the simulated
-// microscope and offers it with its camera, tile layer manager and panel controls.
+// microscope and offers it with its camera, tile layer manager and panel controls; Dispose (on
+// quitting) stops the camera and disconnects.
 using System;
 using System.Collections.Generic;
 using Rendario.Applications.Perseus.Interfaces;
@@ -8,12 +9,14 @@ using Rendario.Applications.Perseus.Plugin.Interfaces;
 
 namespace Perseus.Microscope.Offline
 {
-    public class OfflineMicroscopePlugin : IPlugin
+    public class OfflineMicroscopePlugin : IPlugin, IDisposable
     {
         /// <summary>Also the App.config value OfflinePluginGuid.</summary>
         public static readonly Guid OfflinePluginGuid = new Guid("6f1c2b7e-4d3a-4e59-9b0c-2a8d5e7f1c34");
 
         private readonly List<object> services = new List<object>();
+        private OfflineMicroscope microscope;
+        private OfflineCamera camera;
 
         public Guid Guid => OfflinePluginGuid;
 
@@ -27,8 +30,8 @@ namespace Perseus.Microscope.Offline
         {
             if (services.Count > 0)
                 return;
-            var microscope = new OfflineMicroscope(Guid);
-            var camera = new OfflineCamera(microscope);
+            microscope = new OfflineMicroscope(Guid);
+            camera = new OfflineCamera(microscope);
             microscope.Connect();
             services.AddRange(new object[]
             {
@@ -40,6 +43,12 @@ namespace Perseus.Microscope.Offline
                 new AutoFocusToolbarControl(microscope, Guid),
                 new TemplateSettingsControl()
             });
+        }
+
+        public void Dispose()
+        {
+            camera?.Stop();
+            microscope?.Disconnect();
         }
     }
 }
