@@ -119,7 +119,7 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
             int range = result.MaxSampleValue;
             for (int k = 0; k < sum.Length; k++)
             {
-                long v = technique == ProjectionTechnique.MaximumIntensityProjection ? sum[k] : (long)Math.Round((double)sum[k] / count);
+                long v = technique == ProjectionTechnique.MaximumIntensityProjection ? sum[k] : (long)Math.Round((double)sum[k] / count, MidpointRounding.AwayFromZero);
                 result.SetIntensity(k % result.Descriptor.Width, k / result.Descriptor.Width, (int)(inverse ? range - v : v));
             }
             return result;
