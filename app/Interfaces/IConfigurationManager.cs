@@ -8,8 +8,5 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         /// <summary>The live settings object for a settings interface (changes are saved at once), or null for an unknown one.</summary>
         T GetSettings<T>() where T : class;
-
-        /// <summary>Writes every settings object to disk.</summary>
-        void Save();
     }
 }
