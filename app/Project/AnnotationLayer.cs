@@ -12,7 +12,7 @@ namespace Rendario.Applications.Perseus.Project
         private double fillOpacity = 0.3;
         private int colorArgb = unchecked((int)0xFFFFFF00);
 
-        public AnnotationLayer() : base(LayerPermission.All & ~(LayerPermission.AddTileLayer | LayerPermission.IsTileLayerCreationAllowed | LayerPermission.StitchTarget | LayerPermission.SplitChannels | LayerPermission.Parent))
+        public AnnotationLayer() : base(LayerPermission.All & ~(LayerPermission.AddTileLayer | LayerPermission.IsTileLayerCreationAllowed | LayerPermission.StitchTarget | LayerPermission.SplitChannels | LayerPermission.Parent | LayerPermission.CreateLayer))
         {
         }
 

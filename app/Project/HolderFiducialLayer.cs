@@ -5,7 +5,7 @@ namespace Rendario.Applications.Perseus.Project
     /// <summary>The group of the holder's fiducial pictures.</summary>
     public class HolderFiducialLayer : LayerGroup
     {
-        public HolderFiducialLayer() : base(LayerPermission.Selection)
+        public HolderFiducialLayer() : base(LayerPermission.None)
         {
             DisplayName = "Fiducials";
         }

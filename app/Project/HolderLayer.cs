@@ -23,7 +23,7 @@ namespace Rendario.Applications.Perseus.Project
         private readonly List<FiducialInfo> fiducials = new List<FiducialInfo>();
         private bool aligned;
 
-        public HolderLayer() : base(LayerPermission.Selection | LayerPermission.Align)
+        public HolderLayer() : base(LayerPermission.Align | LayerPermission.Alignable)
         {
             HolderDefinition = HolderDefinition.GetEmptyHolderDefinition();
         }

@@ -11,7 +11,8 @@ namespace Rendario.Applications.Perseus.Project
         private bool aligned;
         private string fileName = string.Empty;
 
-        protected ImageLayerBase() : base(LayerPermission.All & ~(LayerPermission.AddTileLayer | LayerPermission.IsTileLayerCreationAllowed | LayerPermission.StitchTarget | LayerPermission.SplitChannels))
+        protected ImageLayerBase() : base(LayerPermission.All & ~(LayerPermission.AddTileLayer | LayerPermission.IsTileLayerCreationAllowed | LayerPermission.StitchTarget
+            | LayerPermission.SplitChannels | LayerPermission.Parent | LayerPermission.CreateLayer))
         {
             ChannelDefinitions.Add(new ChannelDefinition("Channel 1"));
         }

@@ -25,7 +25,8 @@ namespace Rendario.Applications.Perseus.Project
         private int scanWidth = 1024, scanHeight = 1024;
         private List<string> planeLabels = new List<string>();
 
-        public TileLayer() : base(LayerPermission.All)
+        public TileLayer() : base(LayerPermission.All & ~(LayerPermission.Parent | LayerPermission.StitchTarget | LayerPermission.CreateLayer
+            | LayerPermission.AddTileLayer | LayerPermission.IsTileLayerCreationAllowed))
         {
         }
 
