@@ -4,6 +4,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Base.Types.Conversions;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;
+using Rendario.Applications.Perseus.Project;
 using Xunit;
 
 namespace Perseus.Tests
@@ -83,6 +84,102 @@ namespace Perseus.Tests
             layouts.ReturnFromLayout(layouts.ZStackViewerLayout);
             Assert.Same(layouts.MainLayout, layouts.ActualLayout);
             Assert.True(layouts.CanChangeProject);
+        }
+
+        [Fact]
+        public void SelectionReplacesAddsAndToggles()
+        {
+            var projects = new Rendario.Applications.Perseus.App.ProjectManager(null, null);
+            var selection = new SelectionService(projects);
+            var project = new PerseusProject("p", "", null);
+            LayerGroup a = new LayerGroup { DisplayName = "A" }, b = new LayerGroup { DisplayName = "B" }, inner = new LayerGroup { DisplayName = "inner" };
+            a.Layers.Add(inner);
+            project.LayerGroups.Add(a);
+            project.LayerGroups.Add(b);
+            int selectionEvents = 0, currentEvents = 0;
+            selection.SelectedLayersChanged += (s, e) => selectionEvents++;
+            selection.CurrentLayerChanged += (s, e) => currentEvents++;
+            projects.SetCurrentProject(project);
+
+            selection.Select(a);
+            selection.Select(inner, SelectMode.Add);
+            Assert.Equal(new ILayer[] { a, inner }, selection.SelectedLayers);
+            Assert.Same(inner, selection.CurrentLayer);
+
+            selection.Select(inner, SelectMode.Toggle);
+            Assert.Equal(new ILayer[] { a }, selection.SelectedLayers);
+            Assert.Same(a, selection.CurrentLayer);
+
+            selection.Select(b);
+            Assert.Equal(new ILayer[] { b }, selection.SelectedLayers);
+            Assert.Same(b, ((ISelectionService)selection).CurrentLayer.ToProjectLayer());
+            Assert.True(selectionEvents >= 5);
+            Assert.True(currentEvents >= 4);
+        }
+
+        [Fact]
+        public void LayersAreMovedAndDeletedThroughTheirAdapters()
+        {
+            var projects = new Rendario.Applications.Perseus.App.ProjectManager(null, null);
+            var manager = new LayersManagerService(projects);
+            var project = new PerseusProject("p", "", null);
+            LayerGroup a = new LayerGroup { DisplayName = "A" }, b = new LayerGroup { DisplayName = "B" };
+            LayerGroup x = new LayerGroup { DisplayName = "x" }, y = new LayerGroup { DisplayName = "y" }, z = new LayerGroup { DisplayName = "z" };
+            project.LayerGroups.Add(a);
+            project.LayerGroups.Add(b);
+            projects.SetCurrentProject(project);
+            var added = new List<string>();
+            manager.LayerAdded += (s, e) => added.Add(e.Layer.DisplayName);
+            a.Layers.Add(x);
+            a.Layers.Add(y);
+            a.Layers.Add(z);
+
+            manager.MoveLayer(z.CreateAdapter(), a.CreateAdapter(), 0);
+            Assert.Equal(new ILayer[] { z, x, y }, a.Layers);
+            manager.MoveLayer(x.CreateAdapter(), b.CreateAdapter(), null);
+            Assert.Equal(new ILayer[] { x }, b.Layers);
+            Assert.Throws<InvalidOperationException>(() => manager.MoveLayer(b.CreateAdapter(), b.CreateAdapter(), 0));
+            project.CurrentLayer = y;
+            manager.DeleteLayer(a.CreateAdapter());
+            Assert.Equal(new[] { b }, project.LayerGroups);
+            Assert.Null(project.CurrentLayer);
+            Assert.Equal(new[] { "x", "y", "z" }, added);
+        }
+
+        private sealed class Task : Rendario.Applications.Perseus.Base.Interfaces.IJobTask
+        {
+            private Rendario.Applications.Perseus.Base.Interfaces.JobState state;
+            public string DisplayName => "task";
+            public double? Progress => null;
+            public string CurrentActivityDescription => null;
+            public TimeSpan? TimeRemaining => null;
+            public Rendario.Applications.Perseus.Base.Interfaces.JobState State
+            {
+                get { return state; }
+                set { state = value; StateChanged?.Invoke(this, EventArgs.Empty); }
+            }
+            public event EventHandler DisplayNameChanged, ProgressChanged, StateChanged, CurrentActivityDescriptionChanged, TimeRemainingChanged;
+        }
+
+        [Fact]
+        public void ALayersBackgroundTasksAreListedAndTheirRunningStateReported()
+        {
+            var service = new JobTaskService();
+            var layer = new LayerGroup();
+            var task = new Task();
+            var running = new List<bool>();
+            service.JobTaskStateChanged += (s, e) => { if (e.LayerGuid == layer.Guid) running.Add(e.TasksRunning); };
+
+            service.AddTask(layer.Guid, task);
+            Assert.Same(task, Assert.Single(service.GetBackgroundLayerTasks(layer)));
+            Assert.Empty(service.GetBackgroundLayerTasks(new LayerGroup()));
+            Assert.Empty(service.GetBackgroundLayerTasks(null));
+            task.State = Rendario.Applications.Perseus.Base.Interfaces.JobState.Running;
+            task.State = Rendario.Applications.Perseus.Base.Interfaces.JobState.Completed;
+            service.RemoveTask(task);
+
+            Assert.Empty(service.GetBackgroundLayerTasks(layer));
+            Assert.Equal(new[] { false, true, false, false }, running);
         }
 
         [Fact]

@@ -6,10 +6,30 @@ using Rendario.Applications.Perseus.Project;
 
 namespace Rendario.Applications.Perseus.Plugin.Services
 {
-    /// <summary>Keeps the registered background tasks per layer and reports their list and running state.</summary>
+    /// <summary>
+    /// Keeps the background tasks per layer and reports their list and running state. Besides the
+    /// tasks registered with <see cref="AddTask"/>, the queued and running jobs of the given job
+    /// director that work on a tile layer and report as tasks (<see cref="ITileLayerJob"/> and
+    /// <see cref="IJobTask"/>) are that layer's tasks until they leave the director.
+    /// </summary>
     public class JobTaskService : IJobTaskServiceHandler
     {
         private readonly List<KeyValuePair<Guid, IJobTask>> tasks = new List<KeyValuePair<Guid, IJobTask>>();
+        private readonly HashSet<IJobTask> directorTasks = new HashSet<IJobTask>();
+        private readonly IJobDirector director;
+
+        public JobTaskService()
+        {
+        }
+
+        public JobTaskService(IJobDirector director)
+        {
+            this.director = director;
+            director.QueuedJobsChanged += (s, e) => FollowDirector();
+            director.CurrentJobChanged += (s, e) => FollowDirector();
+            director.JobCompleted += (s, e) => FollowDirector();
+            FollowDirector();
+        }
 
         public event EventHandler<JobTasksChangedEventArgs> JobTaskCollectionChanged;
         public event EventHandler<JobTasksStateChangedEventArgs> JobTaskStateChanged;
@@ -49,6 +69,28 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             task.StateChanged -= Task_StateChanged;
             JobTaskCollectionChanged?.Invoke(this, new JobTasksChangedEventArgs(layerGuid));
             RaiseState(layerGuid);
+        }
+
+        private void FollowDirector()
+        {
+            var jobs = new List<IJob>(director.QueuedJobs);
+            if (director.CurrentJob != null && director.CurrentJob.State != JobState.Completed && director.CurrentJob.State != JobState.Failed)
+                jobs.Add(director.CurrentJob);
+            var present = jobs.OfType<ITileLayerJob>().Where(j => j is IJobTask).ToList();
+            List<IJobTask> gone;
+            lock (directorTasks)
+            {
+                gone = directorTasks.Where(t => !present.Contains(t as ITileLayerJob)).ToList();
+                foreach (var task in gone)
+                    directorTasks.Remove(task);
+                present.RemoveAll(j => directorTasks.Contains((IJobTask)j));
+                foreach (var job in present)
+                    directorTasks.Add((IJobTask)job);
+            }
+            foreach (var task in gone)
+                RemoveTask(task);
+            foreach (var job in present)
+                AddTask(job.TileLayerGuid, (IJobTask)job);
         }
 
         private void Task_StateChanged(object sender, EventArgs e)

@@ -14,12 +14,14 @@ namespace Rendario.Applications.Perseus.Plugin.Services
     {
         private readonly IProjectManager projectManager;
         private readonly ProjectLayerObserver observer;
+        private Project.ILayer moving;
 
         public LayersManagerService(IProjectManager projectManager)
         {
             this.projectManager = projectManager;
             observer = new ProjectLayerObserver(projectManager);
-            observer.LayerAdded += layer => LayerAdded?.Invoke(this, new LayerEventArgs(layer.CreateAdapter()));
+            // A layer moved between groups re-enters the tree; that is not an addition.
+            observer.LayerAdded += layer => { if (moving == null || (layer != moving && !IsInside(layer, moving))) LayerAdded?.Invoke(this, new LayerEventArgs(layer.CreateAdapter())); };
         }
 
         public event EventHandler<LayerEventArgs> LayerAdded;
@@ -64,8 +66,16 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 }
                 else
                 {
-                    owner.Layers.Remove(moving);
-                    layers.Insert(Math.Max(0, Math.Min(index ?? layers.Count, layers.Count)), moving);
+                    this.moving = moving;
+                    try
+                    {
+                        owner.Layers.Remove(moving);
+                        layers.Insert(Math.Max(0, Math.Min(index ?? layers.Count, layers.Count)), moving);
+                    }
+                    finally
+                    {
+                        this.moving = null;
+                    }
                 }
             }
         }

@@ -64,11 +64,11 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             return e.Result ?? new DirectoryPromptResults(PromptResult.Cancel, null);
         }
 
-        public ColorPromptResults PromptForColor(System.Windows.Media.Color originalColor)
+        public ColorPromptResults PromptForColor(uint originalArgb)
         {
-            var e = new ColorPromptEventArgs(originalColor);
+            var e = new ColorPromptEventArgs(originalArgb);
             ColorPrompted?.Invoke(this, e);
-            return e.Result ?? new ColorPromptResults(PromptResult.Cancel, originalColor);
+            return e.Result ?? new ColorPromptResults(PromptResult.Cancel, originalArgb);
         }
 
         public IProgressDialog ShowProgressDialog(string title, string text, EventHandler cancelHandler)
@@ -90,20 +90,20 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             return e.WorkHandler ?? new UnshownDialog(title, text);
         }
 
-        public void ShowCustomDialog(string caption, System.Windows.Controls.Control view, System.Windows.Point? position = null, System.Windows.Size? size = null)
+        public void ShowCustomDialog(string caption, object view, System.Windows.Point? position = null, System.Windows.Size? size = null)
         {
             CustomDialogPrompted?.Invoke(this, new CustomDialogPromptEventArgs(caption, view, position, size, false));
         }
 
-        public System.Windows.Window ShowCustomWindow(string caption, System.Windows.Controls.Control view, System.Windows.Point? position = null, System.Windows.Size? size = null)
+        public object ShowCustomWindow(string caption, object view, System.Windows.Point? position = null, System.Windows.Size? size = null)
         {
             var e = new CustomDialogPromptEventArgs(caption, view, position, size, true);
             CustomDialogPrompted?.Invoke(this, e);
-            return e.Window;
+            return e.WindowObject;
         }
 
         /// <summary>The dialog handed out when no screen answers: it keeps what it is told.</summary>
-        internal sealed class UnshownDialog : IProgressDialog, IWorkingDialog
+        public sealed class UnshownDialog : IProgressDialog, IWorkingDialog
         {
             public UnshownDialog(string title, string text)
             {

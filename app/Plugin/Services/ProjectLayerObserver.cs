@@ -92,10 +92,11 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 notify.CollectionChanged += OnCollectionChanged;
             foreach (ILayer layer in collection)
             {
-                if (!hooked.Add(layer))
-                    continue;
-                added?.Add(layer);
-                layer.PropertyChanged += OnLayerPropertyChanged;
+                if (hooked.Add(layer))
+                {
+                    added?.Add(layer);
+                    layer.PropertyChanged += OnLayerPropertyChanged;
+                }
                 if (layer is ILayerGroup group)
                     Hook(group.Layers, added);
             }

@@ -98,17 +98,17 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
     public class ColorPromptEventArgs : EventArgs
     {
-        // ARGB bytes: no WPF type in a field.
-        private readonly byte[] original;
-
-        public ColorPromptEventArgs(System.Windows.Media.Color originalColor)
+        public ColorPromptEventArgs(uint originalArgb)
         {
-            original = new[] { originalColor.A, originalColor.R, originalColor.G, originalColor.B };
+            OriginalArgb = originalArgb;
         }
+
+        /// <summary>The starting colour as 0xAARRGGBB.</summary>
+        public uint OriginalArgb { get; private set; }
 
         public System.Windows.Media.Color OriginalColor
         {
-            get { return System.Windows.Media.Color.FromArgb(original[0], original[1], original[2], original[3]); }
+            get { return System.Windows.Media.Color.FromArgb((byte)(OriginalArgb >> 24), (byte)(OriginalArgb >> 16), (byte)(OriginalArgb >> 8), (byte)OriginalArgb); }
         }
 
         public ColorPromptResults Result { get; set; }
@@ -156,11 +156,11 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
     public class CustomDialogPromptEventArgs : EventArgs
     {
-        // Kept as object: no WPF type in a field.
+        // Kept as object: no WPF type in a field or in the constructor's signature.
         private readonly object control;
         private object window;
 
-        public CustomDialogPromptEventArgs(string caption, System.Windows.Controls.Control control, System.Windows.Point? position, System.Windows.Size? size, bool modeless)
+        public CustomDialogPromptEventArgs(string caption, object control, System.Windows.Point? position, System.Windows.Size? size, bool modeless)
         {
             Caption = caption;
             this.control = control;
@@ -176,5 +176,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// <summary>True for a window that stays open while the program goes on; the handler returns it in <see cref="Window"/>.</summary>
         public bool Modeless { get; private set; }
         public System.Windows.Window Window { get { return (System.Windows.Window)window; } set { window = value; } }
+
+        internal object WindowObject => window;
     }
 }

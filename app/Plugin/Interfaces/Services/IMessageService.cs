@@ -5,6 +5,8 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
     /// <summary>
     /// Lets plug-ins and back-end parts ask the user something: each call is answered by whatever
     /// handles the program's message service (the screen), and the answer is returned.
+    /// The WPF types (Color, Control, Window) stay out of the signatures: a class implementing an
+    /// interface method with such a signature cannot be loaded where WPF is missing.
     /// </summary>
     public interface IMessageService
     {
@@ -21,7 +23,8 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
 
         DirectoryPromptResults PromptForDirectory(string startPath, string description, bool showNewFolderButton = true, Environment.SpecialFolder rootFolder = Environment.SpecialFolder.Desktop);
 
-        ColorPromptResults PromptForColor(System.Windows.Media.Color originalColor);
+        /// <summary>Asks for a colour, starting from <paramref name="originalArgb"/> (0xAARRGGBB).</summary>
+        ColorPromptResults PromptForColor(uint originalArgb);
 
         IProgressDialog ShowProgressDialog(string title, string text, EventHandler cancelHandler);
 
@@ -29,10 +32,10 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
 
         IWorkingDialog ShowWorkingDialog(string title, string text, bool allowCancel = false, bool isModal = true, EventHandler cancelHandler = null);
 
-        /// <summary>Shows <paramref name="view"/> in a modal dialog and returns when it is closed.</summary>
-        void ShowCustomDialog(string caption, System.Windows.Controls.Control view, System.Windows.Point? position = null, System.Windows.Size? size = null);
+        /// <summary>Shows <paramref name="view"/> (a WPF Control) in a modal dialog and returns when it is closed.</summary>
+        void ShowCustomDialog(string caption, object view, System.Windows.Point? position = null, System.Windows.Size? size = null);
 
-        /// <summary>Shows <paramref name="view"/> in a modeless window and returns that window.</summary>
-        System.Windows.Window ShowCustomWindow(string caption, System.Windows.Controls.Control view, System.Windows.Point? position = null, System.Windows.Size? size = null);
+        /// <summary>Shows <paramref name="view"/> (a WPF Control) in a modeless window and returns that window (a WPF Window).</summary>
+        object ShowCustomWindow(string caption, object view, System.Windows.Point? position = null, System.Windows.Size? size = null);
     }
 }

@@ -41,22 +41,28 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
         public string SelectedPath { get; private set; }
     }
 
-    /// <summary>Answer to a colour prompt. The colour is kept as ARGB bytes (no WPF type in a field).</summary>
+    /// <summary>Answer to a colour prompt. The colour is kept as ARGB (no WPF type in a field).</summary>
     public class ColorPromptResults
     {
-        private readonly byte[] argb;
-
         public ColorPromptResults(PromptResult result, System.Windows.Media.Color color)
+            : this(result, (uint)(color.A << 24 | color.R << 16 | color.G << 8 | color.B))
+        {
+        }
+
+        public ColorPromptResults(PromptResult result, uint argb)
         {
             Result = result;
-            argb = new[] { color.A, color.R, color.G, color.B };
+            Argb = argb;
         }
 
         public PromptResult Result { get; private set; }
 
+        /// <summary>The colour as 0xAARRGGBB.</summary>
+        public uint Argb { get; private set; }
+
         public System.Windows.Media.Color Color
         {
-            get { return System.Windows.Media.Color.FromArgb(argb[0], argb[1], argb[2], argb[3]); }
+            get { return System.Windows.Media.Color.FromArgb((byte)(Argb >> 24), (byte)(Argb >> 16), (byte)(Argb >> 8), (byte)Argb); }
         }
     }
 }
