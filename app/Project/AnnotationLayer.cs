@@ -21,8 +21,7 @@ namespace Rendario.Applications.Perseus.Project
             get { return Units.Size(WidthMeters, HeightMeters); }
             set
             {
-                WidthMeters = value == null ? 0 : Units.Meters(value.Width);
-                HeightMeters = value == null ? 0 : Units.Meters(value.Height);
+                SetSize(value == null ? 0 : Units.Meters(value.Width), value == null ? 0 : Units.Meters(value.Height));
                 OnPropertyChanged("Size");
             }
         }

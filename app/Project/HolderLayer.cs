@@ -224,8 +224,7 @@ namespace Rendario.Applications.Perseus.Project
             }
             if (HolderOutline != null && HolderOutline.WidthMeters == 0)
             {
-                HolderOutline.WidthMeters = definition.Width;
-                HolderOutline.HeightMeters = definition.Height;
+                HolderOutline.SetSize(definition.Width, definition.Height);
             }
             if (Calibrated)
                 LoadLocalCalibration();

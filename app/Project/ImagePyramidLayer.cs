@@ -32,14 +32,14 @@ namespace Rendario.Applications.Perseus.Project
         public Rendario.Types.Length HorizontalFieldWidth
         {
             get { return Units.Meters(WidthMeters); }
-            set { WidthMeters = Units.Meters(value); OnPropertyChanged("HorizontalFieldWidth"); }
+            set { SetSize(Units.Meters(value), HeightMeters); OnPropertyChanged("HorizontalFieldWidth"); }
         }
 
         /// <summary>Height of the image on the stage (HeightMeters).</summary>
         public Rendario.Types.Length VerticalFieldWidth
         {
             get { return Units.Meters(HeightMeters); }
-            set { HeightMeters = Units.Meters(value); OnPropertyChanged("VerticalFieldWidth"); }
+            set { SetSize(WidthMeters, Units.Meters(value)); OnPropertyChanged("VerticalFieldWidth"); }
         }
 
         public int NumPlanes

@@ -84,17 +84,9 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>Width of the whole grid.</summary>
         public Length TotalHfw => Units.Meters(WidthMeters);
 
-        public override double WidthMeters
-        {
-            get { return Extent(Columns, tileHfw, overlapH); }
-            set { }
-        }
+        public override double WidthMeters => Extent(Columns, tileHfw, overlapH);
 
-        public override double HeightMeters
-        {
-            get { return Extent(Rows, tileVfw, overlapV); }
-            set { }
-        }
+        public override double HeightMeters => Extent(Rows, tileVfw, overlapV);
 
         /// <summary>Pixel size of one tile image.</summary>
         public System.Drawing.Size ScanResolution

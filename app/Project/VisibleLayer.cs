@@ -65,17 +65,18 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         /// <summary>Width on the stage, metres.</summary>
-        public virtual double WidthMeters
-        {
-            get { return width; }
-            set { width = value; OnPropertyChanged("WidthMeters"); }
-        }
+        public virtual double WidthMeters => width;
 
         /// <summary>Height on the stage, metres.</summary>
-        public virtual double HeightMeters
+        public virtual double HeightMeters => height;
+
+        /// <summary>Sets the size of a layer whose size is its own (not made from a tile grid).</summary>
+        protected internal void SetSize(double widthMeters, double heightMeters)
         {
-            get { return height; }
-            set { height = value; OnPropertyChanged("HeightMeters"); }
+            width = widthMeters;
+            height = heightMeters;
+            OnPropertyChanged("WidthMeters");
+            OnPropertyChanged("HeightMeters");
         }
 
         public TransformHistory TransformHistory => transformHistory;
