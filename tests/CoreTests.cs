@@ -108,6 +108,12 @@ namespace Perseus.Tests
             app.ConfigurationManager.GetSettings<IHistogramSettings>().WhiteTailPercent = 2.5f;
             app.ConfigurationManager.GetSettings<IUserInterfaceSettings>().LastWindowPosition = new System.Windows.Point(10, 20);
             app.ConfigurationManager.GetSettings<IProjectSettings>().ProjectDataFolder = Path.Combine(appData, "data");
+            var viewer = app.ConfigurationManager.GetSettings<IViewerSettings>();
+            string changed = null;
+            viewer.PropertyChanged += (s, e) => changed = e.PropertyName;
+            viewer.Use360ScanRotationFormat = true;
+            Assert.Equal("Use360ScanRotationFormat", changed);
+            viewer.CursorColor = new ArgbColor(unchecked((int)0xFF102030));
             Assert.Null(app.ConfigurationManager.GetSettings<IDisposable>());
 
             var next = new PerseusConfigurationManager();
@@ -115,6 +121,8 @@ namespace Perseus.Tests
             Assert.Equal(2.5f, next.GetSettings<IHistogramSettings>().WhiteTailPercent);
             Assert.Equal(new System.Windows.Point(10, 20), next.GetSettings<IUserInterfaceSettings>().LastWindowPosition);
             Assert.Equal(Path.Combine(appData, "data"), next.GetSettings<IProjectSettings>().ProjectDataFolder);
+            Assert.True(next.GetSettings<IViewerSettings>().Use360ScanRotationFormat);
+            Assert.Equal(unchecked((int)0xFF102030), next.GetSettings<IViewerSettings>().CursorColor.Argb);
             Assert.Equal("MapsProject.xml", next.GetSettings<IProjectSettings>().ProjectDataFilename);
         }
 

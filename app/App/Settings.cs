@@ -109,31 +109,12 @@ namespace Rendario.Applications.Perseus.App
         }
     }
 
-    /// <summary>The cursor colour is kept as an ARGB number.</summary>
     internal sealed class ViewerSettings : SettingsBase, IViewerSettings
     {
-        public int CursorArgb
+        public ArgbColor CursorColor
         {
-            get { return GetInt(nameof(CursorArgb), unchecked((int)0xFFFFFF00)); }
-            set { Set(nameof(CursorArgb), value); }
-        }
-
-        public System.Windows.Media.Color CursorColor
-        {
-            get
-            {
-                int argb = CursorArgb;
-                return System.Windows.Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
-            }
-            set
-            {
-                int argb = (value.A << 24) | (value.R << 16) | (value.G << 8) | value.B;
-                if (argb != CursorArgb)
-                {
-                    CursorArgb = argb;
-                    Changed(nameof(CursorColor));
-                }
-            }
+            get { return new ArgbColor(GetInt(nameof(CursorColor), unchecked((int)0xFFFFFF00))); }
+            set { Set(nameof(CursorColor), value.Argb); }
         }
 
         public bool Use360ScanRotationFormat
