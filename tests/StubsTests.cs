@@ -1,7 +1,11 @@
 using System;
 using System.Drawing;
+using System.IO;
+using System.Threading;
 using Rendario;
+using Rendario.Applications.Common;
 using Rendario.Applications.Common.ImageAnalysis;
+using Rendario.Applications.Common.Pyramid;
 using Rendario.Applications.Common.TilingMath;
 using Rendario.Common.Types;
 using Rendario.Stitching.Types;
@@ -120,6 +124,51 @@ namespace Perseus.Tests
             Assert.Equal(new PointF(30, 2), rightFromLeft.RelativePosition);
             rightFromLeft.RelativePosition = new PointF(31, 0);
             Assert.Equal(new PointF(31, 0), fromRight.RelativePosition);
+        }
+
+        [Fact]
+        public void PyramidCreatorWritesHalvedLevelsAndItsHistogramCountsLevelZero()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "h1-pyramid-" + Guid.NewGuid());
+            try
+            {
+                var image = new RawImage(600, 300, RawImage.Encoding.Gray16, 12, RawImage.Access.ReadWrite);
+                for (int y = 0; y < 300; y++)
+                    for (int x = 0; x < 600; x++)
+                        image.SetIntensity(x, y, x < 300 ? 100 : 4095);
+                var creator = new ImagePyramidCreator(image, folder);
+                var done = new ManualResetEvent(false);
+                ProcessFinishedEventArgs finished = null;
+                creator.Finished += (s, e) => { finished = e; done.Set(); };
+                creator.Run();
+                Assert.True(done.WaitOne(10000));
+                Assert.Null(finished.Exception);
+
+                var pyramid = ImagePyramid.Open(folder);
+                Assert.Equal(new Size(600, 300), pyramid.ImageSize);
+                Assert.Equal(3, pyramid.LevelCount); // 600, 300, 150 pixels wide
+                using (var smallest = pyramid.LoadLevel(2))
+                    Assert.Equal(150, smallest.Descriptor.Width);
+
+                var histogram = new HistogramData(16, 0, 4095);
+                using (var calculator = new ImagePyramidHistogramCalculator())
+                {
+                    var calculated = new ManualResetEvent(false);
+                    calculator.Finished += (s, e) => calculated.Set();
+                    calculator.Initialize(pyramid, histogram);
+                    calculator.Run();
+                    Assert.True(calculated.WaitOne(10000));
+                    Assert.Null(calculator.Exception);
+                }
+                Assert.Equal(90000, histogram.Bins[0]);
+                Assert.Equal(90000, histogram.Bins[15]);
+                Assert.Equal(4095, histogram.PixelMax);
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
         }
     }
 }
