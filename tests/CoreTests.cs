@@ -101,6 +101,33 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void WatcherFollowsTheLayersOfTheCurrentProjectOnly()
+        {
+            var config = new PerseusConfigurationManager();
+            var manager = new ProjectManager(config, null);
+            var watcher = new ProjectWatcher(manager, null);
+            var seen = new List<string>();
+            watcher.ProjectChanged += (s, e) => seen.Add("project");
+            watcher.LayerAdded += (s, e) => seen.Add("added " + e.Layer.DisplayName);
+            watcher.LayerRemoved += (s, e) => seen.Add("removed " + e.Layer.DisplayName);
+            watcher.TileLayerChanged += (s, e) => seen.Add("tiles " + e.PropertyChangedEventArgs.PropertyName);
+            watcher.GroupPropertyChanged += (s, e) => seen.Add("group " + e.PropertyChangedEventArgs.PropertyName);
+
+            var project = manager.NewProject("Watched", "", Path.Combine(appData, "data"), true);
+            var group = project.LayerGroups[0];
+            var tiles = new TileLayer { DisplayName = "T" };
+            group.Layers.Add(tiles);
+            tiles.DisplayName = "T2";
+            group.Visible = false;
+            group.Layers.Remove(tiles);
+            tiles.DisplayName = "T3";
+            manager.SetCurrentProject(null);
+            group.Visible = true;
+
+            Assert.Equal(new[] { "project", "added T", "tiles DisplayName", "group Visible", "removed T2", "project" }, seen);
+        }
+
+        [Fact]
         public void SettingsChangedAreReadBackAfterARestart()
         {
             var app = Start();
