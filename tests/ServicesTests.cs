@@ -146,7 +146,7 @@ namespace Perseus.Tests
             Assert.Equal(new[] { "x", "y", "z" }, added);
         }
 
-        private sealed class Task : Rendario.Applications.Perseus.Base.Interfaces.IJobTask
+        private sealed class LayerTask : Rendario.Applications.Perseus.Base.Interfaces.IJobTask
         {
             private Rendario.Applications.Perseus.Base.Interfaces.JobState state;
             public string DisplayName => "task";
@@ -166,7 +166,7 @@ namespace Perseus.Tests
         {
             var service = new JobTaskService();
             var layer = new LayerGroup();
-            var task = new Task();
+            var task = new LayerTask();
             var running = new List<bool>();
             service.JobTaskStateChanged += (s, e) => { if (e.LayerGuid == layer.Guid) running.Add(e.TasksRunning); };
 
@@ -180,6 +180,39 @@ namespace Perseus.Tests
 
             Assert.Empty(service.GetBackgroundLayerTasks(layer));
             Assert.Equal(new[] { false, true, false, false }, running);
+        }
+
+        private sealed class LayerJob : Rendario.Applications.Perseus.Base.Interfaces.ITileLayerJob, Rendario.Applications.Perseus.Base.Interfaces.IJobTask
+        {
+            public LayerJob(Guid tileLayerGuid) { TileLayerGuid = tileLayerGuid; }
+            public Guid TileLayerGuid { get; }
+            public Guid Guid { get; } = Guid.NewGuid();
+            public string DisplayName => "job";
+            public Rendario.Applications.Perseus.Base.Interfaces.JobState State { get; private set; }
+            public double Progress => 0;
+            double? Rendario.Applications.Perseus.Base.Interfaces.IJobTask.Progress => 0;
+            public string CurrentActivityDescription => "";
+            public TimeSpan? TimeRemaining => null;
+            public event EventHandler ProgressChanged, CurrentActivityDescriptionChanged, StateChanged, DisplayNameChanged, TimeRemainingChanged;
+            public event EventHandler<Rendario.Applications.Perseus.Base.Interfaces.WarningEventArgs> Warning;
+            public void Run() { State = Rendario.Applications.Perseus.Base.Interfaces.JobState.Completed; StateChanged?.Invoke(this, EventArgs.Empty); }
+            public void Stop() { }
+        }
+
+        [Fact]
+        public void AQueuedTileLayerJobIsItsLayersTaskUntilItLeavesTheDirector()
+        {
+            var director = new Rendario.Applications.Perseus.App.JobDirector();
+            var service = new JobTaskService(director);
+            var layer = new LayerGroup();
+            var job = new LayerJob(layer.Guid);
+
+            director.QueueJob(job);
+            Assert.Same(job, Assert.Single(service.GetBackgroundLayerTasks(layer)));
+            director.Start();
+            for (int i = 0; i < 100 && (director.State != Rendario.Applications.Perseus.Base.Interfaces.JobState.Idle || service.GetBackgroundLayerTasks(layer).Count > 0); i++)
+                System.Threading.Thread.Sleep(50);
+            Assert.Empty(service.GetBackgroundLayerTasks(layer));
         }
 
         [Fact]
