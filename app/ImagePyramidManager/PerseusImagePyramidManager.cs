@@ -187,6 +187,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             var store = StitchingDataStoreManager.GetSharedStore(layer, projectDir, false) ?? TileLayerRegistration.CreateStore(layer, projectDir);
             var positions = TileLayerRegistration.Place(store, layer);
+            WritePreprocessParameters(layer, Path.Combine(PerseusProject.GetLayerDataFolder(projectDir, layer.Guid), "Pyramid"));
             for (int c = 0; c < Math.Max(1, layer.ChannelDefinitions.Count); c++)
             {
                 var placed = new List<PlacedTile>();
@@ -212,6 +213,16 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 }
             }
             ImageChanged?.Invoke(this, new ImageChangedEventArgs(layer.Guid));
+        }
+
+        /// <summary>Writes how each channel is shown (keyed by the channel's Guid) beside the channel pyramids.</summary>
+        private static void WritePreprocessParameters(TileLayer layer, string folder)
+        {
+            var parameters = new MultiChannelPreprocessParameters(0);
+            foreach (var channel in layer.ChannelDefinitions)
+                parameters.Channels.Add(new ChannelParameters(channel.Guid) { IsVisible = channel.IsVisible, ColorArgb = unchecked((uint)channel.IntensityColorArgb) | 0xFF000000 });
+            Directory.CreateDirectory(folder);
+            parameters.WriteToFile(folder);
         }
 
         /// <summary>True when the pyramid at <paramref name="location"/> holds colour pixels.</summary>
