@@ -18,6 +18,7 @@ using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Base.Types;
 
 using Rendario.Logging;
+using ITileLayerManager = Rendario.Applications.Perseus.Plugin.Interfaces.ITileLayerManager;
 
 namespace Rendario.Applications.Perseus.ViewModels
 {

@@ -19,6 +19,9 @@ using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Common.ViewModels;
 using SIPrefix = Rendario.Common.Types.SIPrefix;
 using TypeExtensions = Rendario.Applications.Perseus.Base.Types.Conversions.TypeExtensions;
+using Angle = Rendario.Common.Quantities.Angle;
+using Length = Rendario.Common.Quantities.Length;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.ViewModels
 {

@@ -754,7 +754,7 @@ namespace Rendario.Applications.Perseus.ViewModels
              Holder.GetAlignmentSupported(out message))
          {
             List<PointMapping> pointMappings = new List<PointMapping>();
-            Position stagePosition = perseusApplication.ActiveMicroscopeManager.CurrentStagePosition;
+            Base.Types.Position stagePosition = perseusApplication.ActiveMicroscopeManager.CurrentStagePosition;
             Angle angle = stagePosition.R.GetValueOrDefault().ToRendarioType();
 
             foreach (FiducialInfo fiducial in Holder.Fiducials)

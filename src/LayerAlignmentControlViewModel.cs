@@ -7,6 +7,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
+using Angle = Rendario.Types.Angle;
 using System.Linq;
 using System;
 

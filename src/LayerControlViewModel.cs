@@ -23,6 +23,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Angle = Rendario.Types.Angle;
 using AngleUnit = Rendario.Types.AngleUnit;
 using ILayer = Rendario.Applications.Perseus.Project.ILayer;
+using ITileLayerManager = Rendario.Applications.Perseus.Plugin.Interfaces.ITileLayerManager;
 using System.Threading;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;

@@ -31,6 +31,7 @@ using Point = System.Windows.Point;
 using Color = System.Windows.Media.Color;
 using Angle = Rendario.Types.Angle;
 using Length = Rendario.Types.Length;
+using ITileLayerManager = Rendario.Applications.Perseus.Plugin.Interfaces.ITileLayerManager;
 using Rendario.Applications.Common.TilingMath;
 
 namespace Rendario.Applications.Perseus.ViewModels

@@ -24,6 +24,7 @@ using RENDARIO.Applications.Common.Utils;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Adapters;
+using Length = Rendario.Types.Length;
 
 namespace Rendario.Applications.Perseus.ViewModels
     {

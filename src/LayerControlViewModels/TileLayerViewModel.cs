@@ -13,6 +13,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
     using Rendario.Applications.Perseus.Project;
     using Rendario.Logging;
     using Rendario.Applications.Perseus.Base.Interfaces;
+    using ITileLayerManager = Rendario.Applications.Perseus.Interfaces.ITileLayerManager;
 
     public class TileLayerViewModel : VisibleLayerViewModel
     {
@@ -718,7 +719,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         public void ResetTileSet()
         {
             // Nothing happens unless the user confirms with OK.
-            if (this.ShowMessage("Confirm acquisition reset.  All tile images will be deleted.", "Reset Acquisition", ShowMessageButtons.OkCancel, ShowMessageImage.Warning) == ShowMessageResult.Ok)
+            if (this.ShowMessage("Confirm acquisition reset.  All tile images will be deleted.", "Reset Acquisition", ViewModels.ShowMessageButtons.OkCancel, ViewModels.ShowMessageImage.Warning) == ViewModels.ShowMessageResult.Ok)
             {
                 resetWorkDialog = MessageService.ShowWorkingDialog("Please wait", "Resetting tiles...", false);
 
