@@ -102,6 +102,27 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void GrowingATileGridOnTheLeftKeepsTheTilesAndTheirImages()
+        {
+            var project = new PerseusProject("p", "", folder);
+            var layer = new TileLayer("Grid", 2, 1) { TileHfw = new Rendario.Types.Length(1e-3, Rendario.Types.LinearUnit.Meters) };
+            layer.OverlapHorizontal = new Rendario.Types.Percentage(0);
+            layer.Tiles[1, 0].Acquired = true;
+            string oldName = layer.Tiles[1, 0].GetImageFilename(0, 0, 0);
+            Directory.CreateDirectory(layer.GetTilesLocation(folder));
+            File.WriteAllText(layer.GetFullTileName(folder, oldName), "right tile");
+
+            layer.Resize(null, 3, 1, true, false, true, project);
+
+            Assert.Equal(3, layer.Columns);
+            Assert.True(layer.Tiles[2, 0].Acquired);
+            Assert.False(layer.Tiles[1, 0].Acquired);
+            Assert.Equal("right tile", File.ReadAllText(layer.GetFullTileName(folder, layer.Tiles[2, 0].GetImageFilename(0, 0, 0))));
+            Assert.Equal(-0.5e-3, layer.CenterX, 12);
+            Assert.Equal(3e-3, layer.WidthMeters, 12);
+        }
+
+        [Fact]
         public void CreateMatrixMapsReferencePointsOntoMicroscopePoints()
         {
             var one = TransformData.CreateMatrix(new[] { new PointMapping(new Point(1, 1), new Point(3, 0)) });
