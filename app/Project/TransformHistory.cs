@@ -74,7 +74,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public int LatestNumberOfPoints() => LatestPoints()?.Count ?? 0;
 
-        /// <summary>Replaces the entries with copies of another history's entries.</summary>
+        /// <summary>Replaces the entries with those of another history (entries are immutable, so they are shared).</summary>
         public void CopyFrom(TransformHistory other)
         {
             items.Clear();
