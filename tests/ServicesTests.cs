@@ -111,6 +111,7 @@ namespace Perseus.Tests
             Assert.Same(a, selection.CurrentLayer);
 
             selection.Select(b);
+            selection.Select(new LayerGroup());      // not in the project: ignored
             Assert.Equal(new ILayer[] { b }, selection.SelectedLayers);
             Assert.Same(b, ((ISelectionService)selection).CurrentLayer.ToProjectLayer());
             Assert.True(selectionEvents >= 5);

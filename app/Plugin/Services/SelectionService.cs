@@ -49,7 +49,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         public void Select(Project.ILayer layer, SelectMode mode)
         {
             PerseusProject project = observer.Project;
-            if (project == null)
+            // Only layers of the current project can be selected.
+            if (project == null || (layer != null && !ProjectLayerObserver.AllLayers(project).Contains(layer)))
                 return;
             Project.ILayer before;
             lock (sync)
