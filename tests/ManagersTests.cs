@@ -238,7 +238,7 @@ namespace Perseus.Tests
             var holder = new HolderLayer(definition);
             var requests = holder.Fiducials.Take(2).Select(f => new FiducialRequest(f, null)).ToList();
             var asked = new List<string>();
-            var job = new HolderFiducialAcquireJob(holder, requests, false, false, app.PluginContainer)
+            var job = new HolderFiducialAcquireJob(holder, requests, false, false, null)
             {
                 PromptForUser = (f, text) =>
                 {

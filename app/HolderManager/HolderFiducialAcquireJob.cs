@@ -50,7 +50,7 @@ namespace Rendario.Applications.Perseus.HolderManager
 
         /// <param name="noStageMove">Take the images where the stage is.</param>
         /// <param name="noParameterSet">Keep the microscope's field width.</param>
-        /// <param name="pluginContainer">Gives the microscope and the camera; null takes <see cref="DefaultPluginContainer"/>.</param>
+        /// <param name="pluginContainer">Gives the microscope and the camera; null takes the application's.</param>
         public HolderFiducialAcquireJob(HolderLayer holder, List<FiducialRequest> requests, bool noStageMove, bool noParameterSet, IPluginContainer pluginContainer)
             : base("Acquire fiducials of " + holder.DisplayName)
         {
@@ -60,9 +60,6 @@ namespace Rendario.Applications.Perseus.HolderManager
             this.noParameterSet = noParameterSet;
             this.pluginContainer = pluginContainer;
         }
-
-        /// <summary>The plug-ins the application loaded (set when the application starts).</summary>
-        public static IPluginContainer DefaultPluginContainer { get; set; }
 
         /// <summary>Asks the user to place the fiducial's target in the new image; blocks until answered.</summary>
         public Func<FiducialInfo, string, AdjustResponse> PromptForUser { get; set; }
@@ -75,10 +72,10 @@ namespace Rendario.Applications.Perseus.HolderManager
 
         protected override void Execute()
         {
-            var plugins = pluginContainer ?? DefaultPluginContainer ?? throw new InvalidOperationException("No plug-ins are loaded.");
+            var plugins = pluginContainer ?? JobContext.PluginContainer ?? throw new InvalidOperationException("No plug-ins are loaded.");
             var microscope = plugins.GetCurrentService<IMicroscopeManager>() ?? throw new InvalidOperationException("No microscope is available.");
             var camera = plugins.GetCurrentService<IHolderAcquisition>() ?? throw new InvalidOperationException("The microscope cannot take fiducial images.");
-            var project = JobProject.Current();
+            var project = JobContext.CurrentProject();
             string imageFolder = Path.Combine(project?.FileSystemLocation ?? Path.GetTempPath(), "Fiducials");
             Directory.CreateDirectory(imageFolder);
 

@@ -255,7 +255,7 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
             layer.HorizontalFieldWidth = new Length(TileLayer.WidthMeters, LinearUnit.Meters);
             layer.VerticalFieldWidth = new Length(TileLayer.HeightMeters, LinearUnit.Meters);
             layer.StagePosition = TileLayer.StagePosition;
-            var project = JobProject.Get();
+            var project = JobContext.GetProject();
             var group = project.FindOwnerGroup(TileLayer) ?? throw new InvalidOperationException("The tile layer is not in the current project.");
             project.AssignUniqueLayerName(group, layer);
             group.Layers.Insert(group.Layers.IndexOf(TileLayer) + 1, layer);

@@ -48,7 +48,7 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
         {
             if (planes.Count == 0)
                 throw new InvalidOperationException("No plane of '" + SourceTileLayer.DisplayName + "' was chosen for the projection.");
-            string projectDir = ProjectLocation ?? JobProject.Get().FileSystemLocation;
+            string projectDir = ProjectLocation ?? JobContext.GetProject().FileSystemLocation;
             TargetTileLayer.Planes = 1;
             TargetTileLayer.DisplayPlane = 0;
             TargetTileLayer.ReferencePlane = 0;

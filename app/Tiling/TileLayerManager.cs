@@ -38,7 +38,8 @@ namespace Rendario.Applications.Perseus.Tiling
             this.pluginContainer = pluginContainer;
             this.selection = selection;
             this.microscope = microscope ?? (() => null);
-            JobProject.Current = () => projectManager.CurrentProject;
+            JobContext.CurrentProject = () => projectManager.CurrentProject;
+            JobContext.PluginContainer = pluginContainer;
         }
 
         public event EventHandler<EventArgs<TileSetTemplate>> TemplateAdded;
