@@ -44,8 +44,18 @@ namespace Rendario.Applications.Perseus.App
                     // Not a .NET assembly, or one whose types can't be loaded here: not a plug-in.
                     continue;
                 }
-                foreach (var type in types.Where(t => typeof(IPlugin).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface && t.GetConstructor(Type.EmptyTypes) != null))
+                foreach (var type in types)
                 {
+                    try
+                    {
+                        if (!typeof(IPlugin).IsAssignableFrom(type) || type.IsAbstract || type.GetConstructor(Type.EmptyTypes) == null)
+                            continue;
+                    }
+                    catch (Exception)
+                    {
+                        // A type that can't be loaded here (e.g. one built on WPF under Mono) is no plug-in.
+                        continue;
+                    }
                     try
                     {
                         Add((IPlugin)Activator.CreateInstance(type));

@@ -81,7 +81,11 @@ namespace Rendario.Applications.Perseus.App
                 project.WriteTo(DataFilePath(folder));
             RecordInHistory(project);
             if (makeCurrent)
+            {
+                if (currentProject != null)
+                    SaveProject(currentProject, true, true);
                 SetCurrentProject(project);
+            }
             return project;
         }
 
