@@ -217,6 +217,34 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void DispatchedWorkRunsOnTheCreatingThreadsDispatcher()
+        {
+            int ranOn = -1;
+            Exception error = null;
+            var thread = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    var service = new DispatcherService();
+                    service.BeginInvoke(() =>
+                    {
+                        ranOn = System.Threading.Thread.CurrentThread.ManagedThreadId;
+                        System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeShutdown();
+                    });
+                    System.Windows.Threading.Dispatcher.Run();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            thread.Start();
+            Assert.True(thread.Join(5000));
+            Assert.Null(error);
+            Assert.Equal(thread.ManagedThreadId, ranOn);
+        }
+
+        [Fact]
         public void SystemLockHoldsUntilTheLastHolderUnlocks()
         {
             var locks = new SystemLockService();

@@ -21,7 +21,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public void BeginInvoke(Action action)
         {
-            dispatcher.BeginInvoke(action);
+            // The priority overload: the (Delegate, params object[]) one is missing under Mono.
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
         }
     }
 }
