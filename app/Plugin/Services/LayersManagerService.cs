@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
@@ -26,10 +28,16 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public event EventHandler<LayerEventArgs> LayerAdded;
 
+        /// <summary>
+        /// Removes the layer (a group with its content) from the project and deletes the data
+        /// folders of the removed layers; when files were deleted the project is saved at once, so
+        /// its data file never names layers whose files are gone.
+        /// </summary>
         public void DeleteLayer(IPluginLayer layer)
         {
             PerseusProject project = CurrentProject();
             Project.ILayer target = layer.ToProjectLayer();
+            bool filesDeleted = false;
             lock (project)
             {
                 LayerGroup owner = project.FindOwnerGroup(target);
@@ -41,7 +49,21 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     owner.Layers.Remove(target);
                 if (project.CurrentLayer != null && (project.CurrentLayer == target || IsInside(project.CurrentLayer, target)))
                     project.CurrentLayer = null;
+                if (!string.IsNullOrEmpty(project.FileSystemLocation))
+                {
+                    foreach (Project.ILayer removed in new[] { target }.Concat(ProjectLayerObserver.AllLayers(target)))
+                    {
+                        string folder = PerseusProject.GetLayerDataFolder(project.FileSystemLocation, removed.Guid);
+                        if (Directory.Exists(folder))
+                        {
+                            Directory.Delete(folder, true);
+                            filesDeleted = true;
+                        }
+                    }
+                }
             }
+            if (filesDeleted)
+                projectManager.SaveProject(true);
         }
 
         public void MoveLayer(IPluginLayer layer, Interfaces.ILayerGroup targetGroup, int? index)

@@ -43,6 +43,12 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             return project == null ? new ILayer[0] : Walk(project.LayerGroups);
         }
 
+        /// <summary>Every layer inside <paramref name="layer"/> (none unless it is a group).</summary>
+        public static IEnumerable<ILayer> AllLayers(ILayer layer)
+        {
+            return layer is ILayerGroup group ? Walk(group.Layers) : new ILayer[0];
+        }
+
         private static IEnumerable<ILayer> Walk(IEnumerable layers)
         {
             foreach (ILayer layer in layers)
