@@ -123,6 +123,7 @@ namespace Perseus.Tests
             tiles.DisplayName = "T3";
             manager.SetCurrentProject(null);
             group.Visible = true;
+            group.Layers.Add(new TileLayer { DisplayName = "late" });
 
             Assert.Equal(new[] { "project", "added T", "tiles DisplayName", "group Visible", "removed T2", "project" }, seen);
         }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Linq;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Project;
@@ -17,6 +18,8 @@ namespace Rendario.Applications.Perseus.App
     {
         private readonly IProjectManager projectManager;
         private readonly HashSet<object> hooked = new HashSet<object>();
+        private readonly Dictionary<INotifyCollectionChanged, NotifyCollectionChangedEventHandler> collectionHandlers =
+            new Dictionary<INotifyCollectionChanged, NotifyCollectionChangedEventHandler>();
         private PerseusProject project;
         private HolderLayer holder;
 
@@ -51,15 +54,27 @@ namespace Rendario.Applications.Perseus.App
             lock (hooked)
             {
                 if (project != null)
+                {
                     Unhook(project.LayerGroups, null);
+                    project.PropertyChanged -= Project_PropertyChanged;
+                }
                 hooked.Clear();
                 project = newProject;
                 if (project != null)
+                {
                     Hook(project.LayerGroups, null);
+                    project.PropertyChanged += Project_PropertyChanged;
+                }
             }
             ProjectChanged?.Invoke(this, new ProjectChangeEventArgs(newProject));
             CheckHolder();
             CurrentLayerChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void Project_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "Holder")
+                CheckHolder();
         }
 
         private void CheckHolder()
@@ -73,8 +88,12 @@ namespace Rendario.Applications.Perseus.App
 
         private void Hook(IEnumerable layers, LayerGroup group)
         {
-            if (layers is INotifyCollectionChanged collection && hooked.Add(collection))
-                collection.CollectionChanged += (s, e) => Collection_Changed(e, group);
+            if (layers is INotifyCollectionChanged collection && !collectionHandlers.ContainsKey(collection))
+            {
+                NotifyCollectionChangedEventHandler handler = (s, e) => Collection_Changed(e, group);
+                collectionHandlers.Add(collection, handler);
+                collection.CollectionChanged += handler;
+            }
             foreach (ILayer layer in layers)
                 HookLayer(layer);
         }
@@ -92,6 +111,12 @@ namespace Rendario.Applications.Perseus.App
 
         private void Unhook(IEnumerable layers, LayerGroup group)
         {
+            NotifyCollectionChangedEventHandler handler;
+            if (layers is INotifyCollectionChanged collection && collectionHandlers.TryGetValue(collection, out handler))
+            {
+                collection.CollectionChanged -= handler;
+                collectionHandlers.Remove(collection);
+            }
             foreach (ILayer layer in layers)
             {
                 if (!hooked.Remove(layer))
@@ -120,6 +145,13 @@ namespace Rendario.Applications.Perseus.App
                         Unhook(new[] { layer }, group);
                 foreach (ILayer layer in e.NewItems ?? new ILayer[0])
                     HookLayer(layer);
+                if (e.Action == NotifyCollectionChangedAction.Reset && project != null)
+                {
+                    // A cleared collection names no removed layers: drop those no longer in the tree.
+                    foreach (var layer in hooked.OfType<ILayer>().Where(l => !IsInProject(l)).ToList())
+                        Unhook(new[] { layer }, null);
+                    Hook(project.LayerGroups, null);
+                }
             }
             foreach (ILayer layer in e.OldItems ?? new ILayer[0])
                 LayerRemoved?.Invoke(this, new LayerTreeEventArgs(layer, group));
