@@ -51,13 +51,14 @@ namespace Perseus.Tests
         private TileLayer AcquiredLayer(int columns, int rows, int planes, int size, Func<int, int, int, RawImage> image)
         {
             var layer = new TileLayer("Tiles", columns, rows) { Planes = planes, ScanResolution = new System.Drawing.Size(size, size) };
-            group.Layers.Add(layer);
             foreach (TileData tile in layer.Tiles)
             {
                 for (int p = 0; p < planes; p++)
                     TileImages.Save(image(tile.Column, tile.Row, p), layer, tile, project.FileSystemLocation, 0, p, 0);
                 tile.Acquired = true;
             }
+            // Added once acquired, so no background registration races the test.
+            group.Layers.Add(layer);
             return layer;
         }
 
@@ -207,6 +208,29 @@ namespace Perseus.Tests
             var tiff = new StitchJob(layer, 0, 0, null, project.FileSystemLocation, output, true, true) { ImageFormat = ImageFormat.Tiff };
             tiff.Run();
             Assert.Equal(new byte[] { (byte)'I', (byte)'I', 42, 0 }, File.ReadAllBytes(output + ".tif").Take(4).ToArray());
+        }
+
+        [Fact]
+        public void UnmatchedTilesStayUnregisteredUntilTheEditedRegistrationsAreReviewed()
+        {
+            // Flat images give no correlation, so the pair keeps its nominal offset, marked invalid.
+            var layer = AcquiredLayer(2, 1, 1, 32, (c, r, p) => Gray(32, 32, (x, y) => 500));
+            var manager = app.StitchManager;
+            var store = manager.GetStitchingDataStore(layer, project.FileSystemLocation, true);
+            Assert.Equal(2, layer.GetFailedRegistrationTiles().Count);
+
+            // The view edits the right tile's registration from its side (the inverse) ...
+            var right = store.TileSet.Tiles[0, 1];
+            var edit = store.Registrations.GetRegistration(Rendario.Stitching.Types.AdjacentPosition.LeftNeighbor, right).Inverse;
+            edit.RelativePosition = new System.Drawing.PointF(-20, 0);
+            edit.IsValid = true;
+            manager.SaveStitchingDataStore(store, layer, project.FileSystemLocation);
+            manager.Reoptomize(layer, project.FileSystemLocation);
+
+            // ... which places the right tile 20 pixels from the left one and counts every tile placed.
+            Assert.Empty(layer.GetFailedRegistrationTiles());
+            var positions = TileLayerRegistration.Place(StitchingDataStoreManager.LoadTileLayerStitchData(layer, project.FileSystemLocation), layer);
+            Assert.Equal(20f, positions[new Rendario.Stitching.Types.TileKey(0, 1)].X, 3);
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         private volatile bool stopCurrent;
         private int successiveErrors;
 
-        /// <param name="projectWatcher">When given, a tile layer's pyramids are queued for an update whenever a tile is acquired.</param>
+        /// <param name="projectWatcher">When given, a tile layer's pyramids are queued for an update whenever a tile is acquired or registered.</param>
         public PerseusImagePyramidManager(IProjectManager projectManager, IProjectWatcher projectWatcher)
         {
             this.projectManager = projectManager;
@@ -43,7 +43,8 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             {
                 projectWatcher.TileChanged += (s, e) =>
                 {
-                    if (e.PropertyName == "Acquired" && e.TileData.Acquired)
+                    // A new tile, or tiles placed anew by the registration.
+                    if ((e.PropertyName == "Acquired" && e.TileData.Acquired) || e.PropertyName == "RegistrationDetails")
                         QueuePyramidUpdate(e.TileData.TileLayer);
                 };
             }

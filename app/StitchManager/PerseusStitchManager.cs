@@ -55,13 +55,13 @@ namespace Rendario.Applications.Perseus.StitchManager
         }
 
         /// <summary>
-        /// Takes the (edited) registrations as reviewed: every acquired tile counts as placed,
-        /// and the store is saved so that the next stitch places the tiles from them.
+        /// Takes the (edited) registrations as reviewed: every acquired tile counts as placed, and
+        /// the store is saved. Tile positions are relaxed from the registrations whenever tiles are
+        /// placed (stitching, pyramid updates, which the changed registration state queues).
         /// </summary>
         public void Reoptomize(TileLayer tileLayer, string projectDir)
         {
             var store = GetStitchingDataStore(tileLayer, projectDir, true);
-            TileLayerRegistration.Place(store, tileLayer);
             TileLayerRegistration.UpdateRegisteredFlags(store, tileLayer, true);
             SaveStitchingDataStore(store, tileLayer, projectDir);
         }
