@@ -243,9 +243,7 @@ namespace Perseus.Tests
         [Fact]
         public void ExportedLayersAndTheirFilesReachTheTargetProject()
         {
-            var app = new PerseusApplication();
-            app.Initialize();
-            var projects = app.ProjectManager;
+            var projects = new ProjectManager(new PerseusConfigurationManager(), null);
             var source = projects.NewProject("source", "", folder, false);
             var tiles = new TileLayer("Grid", 1, 1);
             source.LayerGroups[0].Layers.Add(tiles);
@@ -254,7 +252,7 @@ namespace Perseus.Tests
             File.WriteAllText(tiles.GetFullTileName(source.FileSystemLocation, name), "pixels");
             var target = projects.NewProject("target", "", folder, false);
             var activities = new List<string>();
-            var exporter = new LayerExporter(projects, app);
+            var exporter = new LayerExporter(projects, null);
             exporter.ActivityChanged += (s, e) => activities.Add(e.CurrentLayer.DisplayName);
 
             var result = exporter.ExportLayers(source, target, new List<ILayer> { tiles });
