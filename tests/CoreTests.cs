@@ -78,7 +78,7 @@ namespace Perseus.Tests
         }
 
         [Fact]
-        public void ImportMakesANamedCopyAndDeleteRemovesFolderAndHistoryEntry()
+        public void ImportRenamesInPlaceOrClonesAListedProjectAndDeleteRemovesIt()
         {
             var app = Start();
             var source = app.ProjectManager.NewProject("Original", "d", Path.Combine(appData, "elsewhere"), false);
@@ -97,7 +97,18 @@ namespace Perseus.Tests
             Assert.Null(error);
             Assert.False(Directory.Exists(copy.FileSystemLocation));
             Assert.Null(app.ProjectManager.CurrentProject);
-            Assert.Equal(new[] { source.Guid }, app.ConfigurationManager.GetSettings<IProjectHistory>().Projects.Select(p => p.Guid));
+            var history = app.ConfigurationManager.GetSettings<IProjectHistory>().Projects;
+            Assert.Equal(new[] { source.Guid }, history.Select(p => p.Guid));
+
+            // A project not in the history is imported where it is, under the new name.
+            history.Clear();
+            error = Await(h => app.ProjectManager.ProjectLoadInBackgroundFinished += h,
+                () => app.ProjectManager.ImportProjectInBackground("Renamed", source.FileSystemLocation));
+            Assert.Null(error);
+            Assert.Equal(source.Guid, app.ProjectManager.CurrentProject.Guid);
+            Assert.Equal(source.FileSystemLocation, app.ProjectManager.CurrentProject.FileSystemLocation);
+            Assert.Equal("Renamed", app.ProjectManager.ReadProjectName(source.FileSystemLocation));
+            Assert.Equal("Renamed", history.Single().DisplayName);
         }
 
         [Fact]

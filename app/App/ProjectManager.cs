@@ -180,7 +180,12 @@ namespace Rendario.Applications.Perseus.App
             thread.Start();
         }
 
-        /// <summary>Opens the project in <paramref name="folder"/>; with <paramref name="importName"/> a copy of it is made in the data folder first.</summary>
+        /// <summary>
+        /// Opens the project in <paramref name="folder"/>. An import (<paramref name="importName"/>
+        /// given) renames it: a project not yet in the history stays in its folder; a copy of one
+        /// already listed (same Guid) is cloned into the data folder under the new name and gets a
+        /// Guid of its own.
+        /// </summary>
         private void Load(string folder, string importName)
         {
             bool cancelled = false;
@@ -188,22 +193,20 @@ namespace Rendario.Applications.Perseus.App
             ProjectLoadBegin?.Invoke(this, new ProjectLoadBeginEventArgs((s, e) => cancelled = true));
             try
             {
-                if (importName != null)
+                bool clone = importName != null && History.Projects.Any(p => p.Guid == ReadProjectGuid(folder));
+                if (clone)
                 {
                     Activity("Copying project files");
                     folder = CopyIntoDataFolder(folder, importName);
                 }
-                Progress(importName != null ? 60 : 10);
+                Progress(clone ? 60 : 10);
                 Activity("Reading project");
                 var project = ReadProject(folder, false);
                 Progress(80);
                 if (importName != null)
-                {
                     project.DisplayName = importName;
-                    // A copy of a project that is already listed becomes a project of its own.
-                    if (History.Projects.Any(p => p.Guid == project.Guid))
-                        project.Guid = Guid.NewGuid();
-                }
+                if (clone)
+                    project.Guid = Guid.NewGuid();
                 if (!cancelled)
                 {
                     if (currentProject != null)

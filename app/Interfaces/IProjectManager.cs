@@ -35,7 +35,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         /// <summary>Saves <paramref name="project"/> into its folder.</summary>
         void SaveProject(PerseusProject project, bool quietly, bool raiseEvents);
         void LoadProjectInBackground(string fileSystemLocation);
-        /// <summary>Copies the project folder <paramref name="folder"/> into the data folder as <paramref name="projectName"/> and opens the copy.</summary>
+        /// <summary>Opens the project in <paramref name="folder"/> under the name <paramref name="projectName"/>; a copy of a project already in the history is cloned into the data folder with a Guid of its own.</summary>
         void ImportProjectInBackground(string projectName, string folder);
         /// <summary>Deletes the project's folder and its history entry.</summary>
         void DeleteProjectInBackground(Guid projectGuid);
