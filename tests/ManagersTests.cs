@@ -252,6 +252,35 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void AcquiredTilesAreQueuedIntoADownsampledPyramidOfTheLayer()
+        {
+            var layer = new TileLayer("Acquiring", 2, 1) { ScanResolution = new System.Drawing.Size(300, 300) };
+            group.Layers.Add(layer);
+            bool busy = false;
+            app.ImagePyramidManager.IsBusyChanged += (s, e) => busy = e.Data;
+            foreach (TileData tile in layer.Tiles)
+            {
+                TileImages.Save(Gray(300, 300, (x, y) => 1000 + tile.Column), layer, tile, project.FileSystemLocation, 0, 0, 0);
+                tile.Acquired = true;
+            }
+
+            var pyramid = app.ImagePyramidManager.Get(layer.Guid);
+            for (int i = 0; i < 200 && (busy || pyramid == null || pyramid.ImageSize.Width < 570); i++)
+            {
+                Thread.Sleep(100);
+                pyramid = app.ImagePyramidManager.Get(layer.Guid);
+            }
+            // Two tiles 270 pixels apart (10 % overlap), halved down to at most 256 pixels.
+            Assert.Equal(570, pyramid.ImageSize.Width);
+            Assert.Equal(3, pyramid.LevelCount);
+            using (var level = pyramid.LoadLevel(1))
+            {
+                Assert.Equal(285, level.Descriptor.Width);
+                Assert.Equal(1001, level.GetIntensity(284, 10));
+            }
+        }
+
+        [Fact]
         public void FiducialJobAcquiresAtTheFiducialAndFollowsTheAnswers()
         {
             var microscope = (global::Perseus.Microscope.Offline.OfflineMicroscope)app.ActiveMicroscopeManager;

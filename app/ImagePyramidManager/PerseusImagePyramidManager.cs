@@ -149,7 +149,6 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         /// <summary>Queues a rebuild of the tile layer's pyramids (every channel, display plane, last time frame).</summary>
         public void QueuePyramidUpdate(TileLayer layer)
         {
-            bool started = false;
             lock (sync)
             {
                 if (queue.Contains(layer))
@@ -158,12 +157,11 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 if (worker == null)
                 {
                     worker = new Thread(Work) { IsBackground = true, Name = "Pyramid updates" };
-                    started = true;
                     worker.Start();
+                    // Raised under the lock so that busy and idle reach the listeners in order.
+                    IsBusyChanged?.Invoke(this, new EventArgs<bool>(true));
                 }
             }
-            if (started)
-                IsBusyChanged?.Invoke(this, new EventArgs<bool>(true));
         }
 
         public void StopQueuedPyramidUpdates(TileLayer layer)
@@ -267,7 +265,8 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                     {
                         worker = null;
                         updating = null;
-                        break;
+                        IsBusyChanged?.Invoke(this, new EventArgs<bool>(false));
+                        return;
                     }
                     layer = queue.Dequeue();
                     updating = layer;
@@ -287,7 +286,6 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                         ImagePyramidSuccessiveErrors?.Invoke(this, EventArgs.Empty);
                 }
             }
-            IsBusyChanged?.Invoke(this, new EventArgs<bool>(false));
         }
 
         /// <summary>Gray pyramids allow range changes and colour maps; colour ones do not.</summary>
