@@ -121,16 +121,17 @@ namespace Rendario.Applications.Perseus.App
 
         public void Start()
         {
+            Thread thread;
             lock (sync)
             {
                 if (state != JobState.Idle || queue.Count == 0)
                     return;
                 state = JobState.Running;
                 stopRequested = false;
-                worker = new Thread(RunQueue) { IsBackground = true, Name = "Job director" };
+                worker = thread = new Thread(RunQueue) { IsBackground = true, Name = "Job director" };
             }
             RaiseStateChanged();
-            worker.Start();
+            thread.Start();
         }
 
         /// <summary>Stops the running job; the director goes idle once it has returned.</summary>
