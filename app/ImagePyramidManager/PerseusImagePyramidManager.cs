@@ -73,7 +73,11 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         public static ImagePyramid BuildPyramid(RawImage image, string location, SizeLength physicalSize)
         {
             if (Directory.Exists(location))
-                Directory.Delete(location, true);
+            {
+                // Only the files of an earlier pyramid go; anything else in the folder stays.
+                foreach (string file in Directory.GetFiles(location, "level_*.raw").Concat(Directory.GetFiles(location, ImagePyramid.DescriptorFileName)))
+                    File.Delete(file);
+            }
             var creator = new ImagePyramidCreator(image, location, physicalSize);
             using (var done = new ManualResetEvent(false))
             {
