@@ -39,9 +39,9 @@ namespace Rendario.Applications.Perseus.StitchManager
         }
 
         /// <summary>
-        /// The layer's shared store: the one handed out before, else the stored one, else (with
-        /// <paramref name="create"/>) a new one holding the acquired tiles, registered and saved. Null
-        /// when there is none and none is to be made.
+        /// The layer's shared store: the one handed out before, else the stored one (unless it no
+        /// longer fits the layer), else (with <paramref name="create"/>) a new one holding the
+        /// acquired tiles, registered and saved. Null when there is none and none is to be made.
         /// </summary>
         public static StitchingDataStore GetSharedStore(TileLayer layer, string projectLocation, bool create)
         {
@@ -52,7 +52,7 @@ namespace Rendario.Applications.Perseus.StitchManager
                 if (shared.TryGetValue(key, out store))
                     return store;
                 store = LoadTileLayerStitchData(layer, projectLocation);
-                if (store.TileSet == null)
+                if (store.TileSet == null || TileLayerRegistration.IsStale(store, layer))
                 {
                     if (!create)
                         return null;

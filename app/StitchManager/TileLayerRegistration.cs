@@ -169,6 +169,25 @@ namespace Rendario.Applications.Perseus.StitchManager
             return positions;
         }
 
+        /// <summary>
+        /// True when the store no longer fits the layer: another grid size, or a tile that the layer
+        /// no longer has acquired (e.g. after the layer was reset).
+        /// </summary>
+        public static bool IsStale(StitchingDataStore store, TileLayer layer)
+        {
+            var tiles = store.TileSet;
+            if (tiles == null)
+                return false;
+            if (tiles.Rows != layer.Rows || tiles.Columns != layer.Columns)
+                return true;
+            foreach (Tile tile in tiles.Tiles)
+            {
+                if (tile != null && !layer.Tiles[tile.Column, tile.Row].Acquired)
+                    return true;
+            }
+            return false;
+        }
+
         /// <summary>Adds the layer's acquired tiles that the tile set does not hold yet.</summary>
         private static void AddAcquiredTiles(StitchingDataStore store, TileLayer layer)
         {
