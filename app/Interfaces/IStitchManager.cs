@@ -11,14 +11,14 @@ namespace Rendario.Applications.Perseus.Interfaces
         event EventHandler RegistrationSuccessiveErrors;
 
         /// <summary>
-        /// The layer's stitching data, shared by all callers until it is saved; read from the
-        /// project, or (with <paramref name="create"/>) registered from the tile images when none is stored.
+        /// The layer's stitching data, one store shared by all callers; read from the project, or
+        /// (with <paramref name="create"/>) registered from the tile images when none is stored.
         /// </summary>
         StitchingDataStore GetStitchingDataStore(TileLayer tileLayer, string projectDir, bool create);
 
         void SaveStitchingDataStore(StitchingDataStore store, TileLayer tileLayer, string projectDir);
 
-        /// <summary>Places the tiles again from the (edited) registrations and saves the result.</summary>
+        /// <summary>Takes the (edited) registrations as reviewed: every acquired tile counts as placed; saves them.</summary>
         void Reoptomize(TileLayer tileLayer, string projectDir);
 
         /// <summary>Drops queued registration of the layer and stops a running one.</summary>
