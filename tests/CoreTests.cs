@@ -260,5 +260,29 @@ namespace Perseus.Tests
             Assert.Equal(JobState.Stopped, a.State);
             Assert.Equal("A", order());
         }
+
+        [Fact]
+        public void PreemptingJobRunsFirstAndTheInterruptedJobRunsAgainAfterIt()
+        {
+            var director = new JobDirector();
+            var first = new TestJob("first") { Gate = new ManualResetEventSlim() };
+            var urgent = new TestJob("urgent");
+            var started = new List<string>();
+            var firstStarted = new ManualResetEventSlim();
+            var idle = new ManualResetEventSlim();
+            director.JobStarted += (s, e) => { started.Add(e.Job.DisplayName); if (e.Job == first) { firstStarted.Set(); } };
+            director.JobCompleted += (s, e) => first.Gate.Set();
+            director.CurrentJobChanged += (s, e) => { if (e.CurrentJob == null) idle.Set(); };
+
+            director.QueueJob(first);
+            director.Start();
+            Assert.True(firstStarted.Wait(TimeSpan.FromSeconds(10)));
+            director.PreemptJob(urgent);
+            Assert.True(idle.Wait(TimeSpan.FromSeconds(10)));
+
+            Assert.Equal(new[] { "first", "urgent", "first" }, started);
+            Assert.Equal(JobState.Completed, urgent.State);
+            Assert.Equal(JobState.Completed, first.State);
+        }
     }
 }

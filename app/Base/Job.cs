@@ -56,9 +56,9 @@ namespace Rendario.Applications.Perseus.Base
         /// <summary>Does the job's work; throws on failure.</summary>
         protected abstract void Execute();
 
+        /// <summary>Runs the job; a Stop that came just before (while it was being started) is honoured.</summary>
         public void Run()
         {
-            stopRequested = false;
             startTime = DateTime.UtcNow;
             SetProgress(0);
             SetState(JobState.Running);
@@ -68,10 +68,13 @@ namespace Rendario.Applications.Perseus.Base
             }
             catch
             {
+                stopRequested = false;
                 SetState(JobState.Failed);
                 throw;
             }
-            if (stopRequested)
+            bool stopped = stopRequested;
+            stopRequested = false;
+            if (stopped)
             {
                 SetState(JobState.Stopped);
             }
