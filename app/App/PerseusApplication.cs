@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Rendario.Applications.Perseus.Base.Interfaces;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
@@ -29,21 +28,6 @@ namespace Rendario.Applications.Perseus.App
         public PerseusApplication()
         {
             serviceContainer.AddService<IConfigurationManager>(configurationManager);
-            try
-            {
-                AddMessageService();
-            }
-            catch (TypeLoadException ex)
-            {
-                // The message service's dialogs are WPF types; where WPF is missing (Mono) the
-                // class can't load and the program has no message service.
-                Log.WriteException("The message service needs WPF.", "Warning", "PerseusApplication", ex);
-            }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private void AddMessageService()
-        {
             serviceContainer.AddService(new MessageService());
         }
 
@@ -82,11 +66,11 @@ namespace Rendario.Applications.Perseus.App
             serviceContainer.AddService(new DispatcherService());
             serviceContainer.AddService(new SystemLockService());
             serviceContainer.AddService(new LayerLockService());
-            serviceContainer.AddService(new JobTaskService());
             serviceContainer.AddService(new StitchingService());
 
             jobDirector = new JobDirector();
             serviceContainer.AddService<IJobDirector>(jobDirector);
+            serviceContainer.AddService(new JobTaskService(jobDirector));
             projectManager = new ProjectManager(configurationManager, () => ActiveMicroscopeManager?.PluginGuid ?? Guid.Empty);
             serviceContainer.AddService<IProjectManager>(projectManager);
             var selectionService = new SelectionService(projectManager);
