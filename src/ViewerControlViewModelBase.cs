@@ -1115,8 +1115,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 				// bounding box is taken from the minimum and maximum of all four.
 				left = Math.Min(Math.Min(pts[0].X, pts[1].X), Math.Min(pts[2].X, pts[3].X));
 				right = Math.Max(Math.Max(pts[0].X, pts[1].X), Math.Max(pts[2].X, pts[3].X));
-				top = Math.Max(Math.Max(pts[0].Y, pts[1].Y), Math.Max(pts[2].Y, pts[3].Y));
-				bottom = Math.Min(Math.Min(pts[0].Y, pts[1].Y), Math.Min(pts[2].Y, pts[3].Y));
+				top = Math.Min(Math.Min(pts[0].Y, pts[1].Y), Math.Min(pts[2].Y, pts[3].Y));
+				bottom = Math.Max(Math.Max(pts[0].Y, pts[1].Y), Math.Max(pts[2].Y, pts[3].Y));
 
 				// translate points in x,y system meters to u,v in image xy system: 
 				// translate each point from origin at layer's center to origin at layer's upper left.
@@ -1354,8 +1354,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 
 				left = Math.Min(Math.Min(pts[0].X, pts[1].X), Math.Min(pts[2].X, pts[3].X));
 				right = Math.Max(Math.Max(pts[0].X, pts[1].X), Math.Max(pts[2].X, pts[3].X));
-				top = Math.Min(Math.Min(pts[0].Y, pts[1].Y), Math.Min(pts[2].Y, pts[3].Y));
-				bottom = Math.Max(Math.Max(pts[0].Y, pts[1].Y), Math.Max(pts[2].Y, pts[3].Y));
+				top = Math.Max(Math.Max(pts[0].Y, pts[1].Y), Math.Max(pts[2].Y, pts[3].Y));
+				bottom = Math.Min(Math.Min(pts[0].Y, pts[1].Y), Math.Min(pts[2].Y, pts[3].Y));
 
 				// translate points in x,y system meters to u,v in image xy system: 
 				// translate each point from origin at layer's center to origin at layer's upper left.
