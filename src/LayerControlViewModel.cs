@@ -2489,7 +2489,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                             newLayer = new ImagePyramidLayer(layerName);
                             Application.ProjectManager.CurrentProject.AssignUniqueLayerName(targetGroup, newLayer);
                             targetImportGroup = targetGroup;
-                            pyramidCopier = Application.ImagePyramidManager.PrepareCopyPyramidFiles(dir, newLayer);
+                            pyramidCopier = Application.ImagePyramidManager.PrepareCopyPyramidFiles(pyramidLocation, newLayer);
                             pyramidCopier.Started += pyramidCopier_PyramidCopyStarted;
                             pyramidCopier.Finished += pyramidCopier_PyramidCopyFinished;
                             pyramidCopier.ProgressChanged += pyramidCopier_PyramidCopyProgressChanged;

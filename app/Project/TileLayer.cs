@@ -305,12 +305,14 @@ namespace Rendario.Applications.Perseus.Project
             SuspendTileUpdates = false;
         }
 
-        /// <summary>Forgets every acquired tile and deletes the tile images.</summary>
+        /// <summary>Forgets every acquired tile and deletes the tile images and the pyramids made from them.</summary>
         public void Reset(string projectDir)
         {
-            string folder = GetTilesLocation(projectDir);
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            foreach (string folder in new[] { GetTilesLocation(projectDir), Path.Combine(PerseusProject.GetLayerDataFolder(projectDir, Guid), "Pyramid") })
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
             foreach (var t in AllTiles)
                 t.Load(false, true, false);
             foreach (var c in ChannelDefinitions)
@@ -331,12 +333,17 @@ namespace Rendario.Applications.Perseus.Project
             RaiseTilesChanged();
         }
 
-        /// <summary>A copy with a new Guid; with <paramref name="resetTiles"/> its tiles are not acquired.</summary>
+        /// <summary>A copy with a new Guid (and new channel Guids); with <paramref name="resetTiles"/> its tiles are not acquired.</summary>
         public TileLayer Copy(bool resetTiles, bool newGuid)
         {
             var copy = (TileLayer)LayerXml.Read(LayerXml.Write(this));
             if (newGuid)
+            {
                 copy.Guid = System.Guid.NewGuid();
+                // Channels are told apart by Guid (histograms, pyramid parameters).
+                foreach (var c in copy.ChannelDefinitions)
+                    c.Guid = System.Guid.NewGuid();
+            }
             if (resetTiles)
             {
                 foreach (var t in copy.AllTiles)
