@@ -35,7 +35,7 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>Raised by <see cref="ApplyChanges"/>: the display settings are to be used from now on.</summary>
         public event EventHandler ChangesApplied;
 
-        public Guid Guid { get; private set; }
+        public Guid Guid { get; internal set; }
 
         public string DisplayName
         {

@@ -62,12 +62,29 @@ namespace Rendario.Applications.Common.ImageAnalysis
             }
         }
 
-        /// <summary>Adds every pixel's intensity (see RawImage.GetIntensity).</summary>
+        /// <summary>Adds every pixel's intensity (see RawImage.GetIntensity); see <see cref="FitRange"/>.</summary>
         public void Add(RawImage image)
         {
+            FitRange(image);
             for (int y = 0; y < image.Descriptor.Height; y++)
                 for (int x = 0; x < image.Descriptor.Width; x++)
                     Add(image.GetIntensity(x, y));
+        }
+
+        /// <summary>
+        /// While nothing is counted, an image whose samples reach beyond the range (12 or 16 bits
+        /// against the initial 0..255) widens it to 0..its largest sample value.
+        /// </summary>
+        public void FitRange(RawImage image)
+        {
+            lock (sync)
+            {
+                if (image.MaxSampleValue <= MaxPixelIntensity || Bins.Any(b => b != 0))
+                    return;
+                MinPixelIntensity = 0;
+                MaxPixelIntensity = PixelMin = image.MaxSampleValue;
+                PixelMax = 0;
+            }
         }
 
         public void Clear()

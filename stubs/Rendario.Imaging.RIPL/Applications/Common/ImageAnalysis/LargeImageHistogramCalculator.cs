@@ -30,6 +30,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
             if (image == null || histogram == null)
                 throw new InvalidOperationException("Initialize must be called before Run.");
             histogram.Clear();
+            histogram.FitRange(image);
             int height = image.Descriptor.Height;
             int step = Math.Max(1, height / 20);
             for (int y = 0; y < height; y++)
