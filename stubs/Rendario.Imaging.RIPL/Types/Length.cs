@@ -83,8 +83,18 @@ namespace Rendario.Types
 
         public override int GetHashCode() => RawValue.GetHashCode();
 
-        /// <summary>The number in the length's own unit, formatted with <paramref name="format"/>.</summary>
-        public string ToString(string format) => value.ToString(format, CultureInfo.CurrentCulture);
+        /// <summary>
+        /// The number in the largest of m, mm, µm in which it is at least 1 (else nm; zero in its own
+        /// unit), formatted with <paramref name="format"/> and followed by the unit symbol: 2e-5 m gives "20 µm".
+        /// </summary>
+        public string ToString(string format)
+        {
+            LinearUnit unit = RawValue == 0 ? Unit : LinearUnit.Nanometers;
+            foreach (var u in new[] { LinearUnit.Micrometers, LinearUnit.Millimeters, LinearUnit.Meters })
+                if (RawValue != 0 && Math.Abs(RawValue) >= MetersPer(u))
+                    unit = u;
+            return GetValue(unit).ToString(format, CultureInfo.CurrentCulture) + " " + Symbol(unit);
+        }
 
         public override string ToString() => value.ToString(CultureInfo.CurrentCulture) + " " + Symbol(Unit);
     }
