@@ -205,9 +205,16 @@ namespace Rendario.Applications.Perseus.App
                 state = JobState.Idle;
                 worker = null;
                 last = currentJob;
-                currentJob = null;
             }
+            // The last job is still current while the idle state is raised, so handlers can tell which job ended.
             RaiseStateChanged();
+            lock (sync)
+            {
+                if (state == JobState.Idle && currentJob == last)
+                    currentJob = null;
+                else
+                    last = null;
+            }
             if (last != null)
             {
                 CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(last, null));

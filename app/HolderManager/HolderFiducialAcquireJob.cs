@@ -105,11 +105,9 @@ namespace Rendario.Applications.Perseus.HolderManager
                     else
                         response = Ask(PromptForAdjust, fiducial, "Check the target of fiducial '" + fiducial.Name + "' in the new image.");
 
+                    // Ends the job (a stopped job would stay queued and be run again).
                     if (response == AdjustResponse.Abort)
-                    {
-                        Stop();
                         return;
-                    }
                     if (response == AdjustResponse.Skip)
                         break;
                     if (response == AdjustResponse.Continue)
