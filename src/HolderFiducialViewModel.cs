@@ -305,7 +305,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     }
                 }
 
-                return (double)(Rendario.Common.Quantities.Quantity)this.Fiducial.GetDefinedFiducialAngle();
+                return this.Fiducial.GetDefinedFiducialAngle().GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
             }
         }
 

@@ -176,12 +176,13 @@ namespace Rendario.Applications.Perseus.Project
             OnPropertyChanged("FiducialInitialized");
         }
 
-        /// <summary>Saves where the holder's centre sits on this machine's stage.</summary>
+        /// <summary>Saves where the holder's centre sits on this machine's stage (its outline's centre after the outline's alignment).</summary>
         public void SaveLocalOffset()
         {
             var outline = HolderOutline;
+            Point center = outline == null ? new Point() : outline.TransformHistory.Aggregate().Transform(new Point(outline.CenterX, outline.CenterY));
             Directory.CreateDirectory(Path.GetDirectoryName(MachineFile("offset")));
-            new XElement("Offset", Xml.Attr("X", outline?.CenterX ?? 0), Xml.Attr("Y", outline?.CenterY ?? 0)).Save(MachineFile("offset"));
+            new XElement("Offset", Xml.Attr("X", center.X), Xml.Attr("Y", center.Y)).Save(MachineFile("offset"));
             LocalOffsetChanged?.Invoke(this, EventArgs.Empty);
         }
 
