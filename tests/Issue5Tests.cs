@@ -369,7 +369,7 @@ namespace Perseus.Tests
             var source = app.ProjectManager.NewProject("Source", "", dataFolder, true);
             var tiles = TilesWithFiles(source);
             var pluginMessages = new List<string>();
-            var dialog = ShowProgressDialogs(pluginMessages, PluginResult.No);
+            var dialog = ShowProgressDialogs(pluginMessages, PluginResult.Yes);
             var export = new LayerExportViewModel(app);
             object shown = null;
             WithHandler<ShowEventArgs>(h => ViewModelBase.RequestShowProjectHistory += h, h => ViewModelBase.RequestShowProjectHistory -= h,
@@ -379,7 +379,8 @@ namespace Perseus.Tests
             export.NewProjectName = "Target";
             export.NewProject();
             Assert.True(dialog.Closed.Wait(TimeSpan.FromSeconds(20)));
-            Until(() => pluginMessages.Count > 0);
+            // Asked whether to open the target, the user says yes.
+            Until(() => app.ProjectManager.CurrentProject.DisplayName == "Target");
 
             Assert.Equal(new[] { "Export successfull" }, pluginMessages);
             Assert.Equal(100, dialog.Progress);
@@ -388,7 +389,6 @@ namespace Perseus.Tests
             var copy = app.ProjectManager.ReadProject(Path.Combine(dataFolder, "Target"), true).AllLayers<TileLayer>(false).Single();
             Assert.Equal(2, copy.CountAcquiredTiles());
             Assert.Equal(2, Directory.GetFiles(copy.GetTilesLocation(Path.Combine(dataFolder, "Target"))).Length);
-            Assert.Same(source, app.ProjectManager.CurrentProject);
             Assert.Equal(string.Empty, export.NewProjectName);
         }
 
