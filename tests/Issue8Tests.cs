@@ -389,7 +389,8 @@ namespace Perseus.Tests
             holder.SaveLocalCalibration();
             holder.LoadLocalCalibration();
             Assert.True(holder.FiducialInitialized);
-            Assert.True(File.Exists(holder.Fiducials[0].TargetImage.GetFullImagePath(project.FileSystemLocation)));
+            // The fiducial picture is kept as a TIFF (the fiducial views decode it).
+            Assert.Equal(new byte[] { 73, 73, 42, 0 }, File.ReadAllBytes(holder.Fiducials[0].TargetImage.GetFullImagePath(project.FileSystemLocation)).Take(4));
 
             // The holder is put back 0.2 mm further right: acquiring again asks to adjust, and aligning moves every layer with it.
             Acquire(holder, requests, f => { f.SetTargetLocation(new Point(2e-4, 0)); return AdjustResponse.Continue; });

@@ -8,7 +8,6 @@ using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Tiling;
 using Rendario.Applications.SAL;
-using Rendario.Imaging.IO;
 using BaseLength = Rendario.Applications.Perseus.Base.Types.Length;
 using BasePosition = Rendario.Applications.Perseus.Base.Types.Position;
 
@@ -94,9 +93,10 @@ namespace Rendario.Applications.Perseus.HolderManager
                     if (!noStageMove)
                         microscope.MoveTo(this, Target(request, microscope));
                     var stage = microscope.CurrentStagePosition;
-                    string file = Path.Combine(imageFolder, fiducial.Name + ".raw");
+                    // A TIFF, which the fiducial views can decode.
+                    string file = Path.Combine(imageFolder, fiducial.Name + ".tif");
                     using (var image = camera.AcquireImage())
-                        ImageFileWriter.Save(image, file);
+                        TiffWriter.Save(new[] { image }, file);
                     fiducial.TargetImage = new FiducialImage(file, microscope.Hfw.Meters);
 
                     AdjustResponse response;
