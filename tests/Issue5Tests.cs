@@ -191,9 +191,15 @@ namespace Perseus.Tests
             int pulses = 0;
             view.PropertyChanged += (s, e) => { if (e.PropertyName == "ClosingSignal" && view.ClosingSignal) Interlocked.Increment(ref pulses); };
 
-            WithHandler<OpenFilePromptEventArgs>(h => ViewModelBase.OpenFilePrompted += h, h => ViewModelBase.OpenFilePrompted -= h,
-                (s, e) => { e.Result = PromptResult.Ok; e.SelectedFilename = Path.Combine(source.FileSystemLocation, "MapsProject.xml"); },
-                view.BrowseImportProjectDataFolder);
+            string broken = Path.Combine(appData, "broken", "MapsProject.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(broken));
+            File.WriteAllText(broken, "<PerseusProject");
+            foreach (string picked in new[] { broken, Path.Combine(source.FileSystemLocation, "MapsProject.xml") })
+            {
+                WithHandler<OpenFilePromptEventArgs>(h => ViewModelBase.OpenFilePrompted += h, h => ViewModelBase.OpenFilePrompted -= h,
+                    (s, e) => { e.Result = PromptResult.Ok; e.SelectedFilename = picked; }, view.BrowseImportProjectDataFolder);
+            }
+            Assert.Equal("Project format not supported.", messages.Single(m => m.Caption == "Error Importing").Message);
             Assert.Equal("Field trip", view.NewProjectName);
             Assert.Equal(source.FileSystemLocation, new PerseusConfigurationManager().GetSettings<IProjectSettings>().DefaultImportProjectFolder);
             view.NewProjectName = "Field trip 2";
