@@ -76,6 +76,9 @@ namespace Rendario.Applications.Perseus.Tiling
                     entries.Add(new uint[] { 277, 3, 1, (uint)samples });
                     entries.Add(new uint[] { 278, 4, 1, (uint)height });
                     entries.Add(new uint[] { 279, 4, 1, byteCount });
+                    // MaxSampleValue keeps the significant bits (e.g. 4095 for 12-bit gray).
+                    if (!color)
+                        entries.Add(new uint[] { 281, 3, 1, (uint)image.MaxSampleValue });
                     w.Write((ushort)entries.Count);
                     foreach (var e in entries)
                     {

@@ -23,7 +23,11 @@ namespace Rendario.Applications.Perseus.Tiling
         {
             string path = GetPath(layer, tile, projectDir, channel, plane, timeFrame);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            ImageFileWriter.Save(image, path);
+            // Tile names end in ".tif": the Z-stack browser decodes them as TIFF.
+            if (path.EndsWith(".tif", System.StringComparison.OrdinalIgnoreCase))
+                TiffWriter.Save(new[] { image }, path);
+            else
+                ImageFileWriter.Save(image, path);
         }
     }
 }

@@ -140,9 +140,12 @@ namespace Rendario.Applications.Perseus.Tiling
 
         private TileLayer NewLayer(string name, TileSetTemplate template)
         {
+            var layer = template != null ? template.CreateLayer(name, 1, 1) : new TileLayer(name, 1, 1);
+            // A tile set acquires at least one channel (its histogram and display settings).
+            if (layer.ChannelDefinitions.Count == 0)
+                layer.ChannelDefinitions.Add(new ChannelDefinition("Channel 1"));
             if (template != null)
-                return template.CreateLayer(name, 1, 1);
-            var layer = new TileLayer(name, 1, 1);
+                return layer;
             var active = microscope();
             if (active != null && active.Hfw.Meters > 0)
             {
