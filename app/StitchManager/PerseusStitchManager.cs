@@ -101,7 +101,8 @@ namespace Rendario.Applications.Perseus.StitchManager
 
         public ImageFormat[] GetSupportedOutputImageFormats(TileLayer tileLayer)
         {
-            return new[] { ImageFormat.HdView, ImageFormat.Tiff, ImageFormat.OMETiff, ImageFormat.Raw };
+            // The options dialog offers plain and OME Tiff both as OMETiff (the ".ome" in the name decides).
+            return new[] { ImageFormat.HdView, ImageFormat.OMETiff, ImageFormat.Raw };
         }
 
         private void Work()

@@ -172,7 +172,7 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
                         OutputFiles.Add(folder);
                     }
                     break;
-                case ImageFormat.OMETiff:
+                case ImageFormat.OMETiff when !path.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".ome.tif", StringComparison.OrdinalIgnoreCase):
                     path = path.EndsWith(".ome.tif", StringComparison.OrdinalIgnoreCase) ? path : WithExtension(path, ".ome.tif");
                     TiffWriter.Save(pages, path, OmeXml(pages, plane));
                     OutputFiles.Add(path);
