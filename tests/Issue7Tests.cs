@@ -225,6 +225,46 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void TheActionToolBoxFindsTheTileImagesQueuesTogglesGridLinesAndSnapsTheGridToTheStage()
+        {
+            // The tool box needs the main window to be built, so its calls on the current layer are made here.
+            var layer = TexturedLayer(2, 2, 1, out _);
+            layer.SetSelectedTiles(new[] { layer.Tiles[1, 0], layer.Tiles[1, 1] });
+            var selected = layer.GetSelectedTiles();
+            Assert.Equal(JobState.Idle, app.JobDirector.State);
+
+            // OpenCurrentTile / OpenCurrentTileLayerFolder.
+            Assert.True(Directory.Exists(layer.GetTilesLocation(project.FileSystemLocation)));
+            Assert.True(File.Exists(layer.GetFullTileName(project.FileSystemLocation,
+                selected[0].GetImageFilename(layer.ReferenceChannelIndex, layer.DisplayPlane, layer.TimeFrames - 1))));
+
+            // CurrentTileIsQueued = false: every selected tile, with tile updates suspended meanwhile.
+            layer.SuspendTileUpdates = true;
+            foreach (TileData tile in selected)
+                tile.Queued = false;
+            layer.SuspendTileUpdates = false;
+            Assert.Equal(new[] { true, true, false, false }, layer.AllTiles.OrderBy(t => t.Column).ThenBy(t => t.Row).Select(t => t.Queued));
+
+            layer.ShowGridLines = !layer.ShowGridLines;
+            Assert.True(layer.ShowGridLines);
+
+            // SnapGrid: the grid moves by the stage's offset from the clicked point, turned into the layer's frame.
+            microscope.MoveTo(this, new BPosition(BLength.FromMeters(1e-3), BLength.FromMeters(2e-3)));
+            var clicked = new PointD((float)(layer.CenterX + 1e-4), (float)layer.CenterY);
+            Point[] offset = { new Point(microscope.CurrentStagePosition.X.Value.Meters - clicked.X, microscope.CurrentStagePosition.Y.Value.Meters - clicked.Y) };
+            // WPF's new Matrix() is the identity (Mono's is all zeros).
+            var matrix = System.Windows.Media.Matrix.Identity;
+            matrix.Rotate(microscope.CurrentStagePosition.R.Value.Degrees - layer.Origin.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees));
+            matrix.Transform(offset);
+            var origin = new SalPosition { AT = layer.Origin.AT, BT = layer.Origin.BT, R = layer.Origin.R, X = layer.Origin.X, Y = layer.Origin.Y, Z = layer.Origin.Z };
+            origin.X = origin.X + new QLength(offset[0].X);
+            origin.Y = origin.Y + new QLength(offset[0].Y);
+            layer.Origin = origin;
+            Assert.Equal(1e-3 - 1e-4, layer.CenterX, 7);
+            Assert.Equal(2e-3, layer.CenterY, 7);
+        }
+
+        [Fact]
         public void ASiteIsAnnotatedAtTheStageAngleAndEditedThroughTheAnnotationViewModel()
         {
             var viewModel = new AnnotationViewModel(app);
