@@ -59,6 +59,8 @@ namespace Rendario.Applications.Perseus.Project
         {
             var layer = LayerSettings == null ? new TileLayer() : (TileLayer)Layer.LayerXml.Read(new XElement(LayerSettings));
             layer.Guid = Guid.NewGuid();
+            foreach (var channel in layer.ChannelDefinitions)
+                channel.Guid = Guid.NewGuid();
             layer.DisplayName = displayName;
             layer.Resize(null, (uint)columns, (uint)rows, false, false, false, null);
             layer.TransformHistory.Clear();
