@@ -225,7 +225,7 @@ namespace Perseus.Tests
         }
 
         [Fact]
-        public void TheActionToolBoxFindsTheTileImagesQueuesTogglesGridLinesAndSnapsTheGridToTheStage()
+        public async Task TheActionToolBoxFindsTheTileImagesQueuesTogglesGridLinesDrivesTheStageAndSnapsTheGrid()
         {
             // The tool box needs the main window to be built, so its calls on the current layer are made here.
             var layer = TexturedLayer(2, 2, 1, out _);
@@ -249,8 +249,10 @@ namespace Perseus.Tests
             Assert.True(layer.ShowGridLines);
 
             // SnapGrid: the grid moves by the stage's offset from the clicked point, turned into the layer's frame.
-            microscope.MoveTo(this, new BPosition(BLength.FromMeters(1e-3), BLength.FromMeters(2e-3)));
-            var clicked = new PointD((float)(layer.CenterX + 1e-4), (float)layer.CenterY);
+            // DriveStage and SnapGrid take the view's "x;y" command parameter (metres).
+            PointD here = ViewModelBase.ParseCommandParameter("0.001;0.002");
+            await microscope.MoveToAsync(this, new BPosition(BLength.FromMeters(here.X), BLength.FromMeters(here.Y)));
+            var clicked = ViewModelBase.ParseCommandParameter((layer.CenterX + 1e-4).ToString(System.Globalization.CultureInfo.CurrentCulture) + ";" + layer.CenterY);
             Point[] offset = { new Point(microscope.CurrentStagePosition.X.Value.Meters - clicked.X, microscope.CurrentStagePosition.Y.Value.Meters - clicked.Y) };
             // WPF's new Matrix() is the identity (Mono's is all zeros).
             var matrix = System.Windows.Media.Matrix.Identity;
