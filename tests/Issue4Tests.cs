@@ -222,7 +222,8 @@ namespace Perseus.Tests
 
             Assert.Equal("Connecting to microscope", splash.Message);
             Assert.Equal(new[] { "Message", "SubProducts" }, changed);
-            Assert.Equal(new[] { "Offline", "Offline microscope " + app.PluginContainer.Plugins.Values.Single().Version }, splash.SubProducts);
+            Assert.Equal(new[] { "Offline" }.Concat(app.PluginContainer.Plugins.Values.Select(p => p.Name + " " + p.Version)), splash.SubProducts);
+            Assert.Contains("Offline microscope 1.0.0.0", splash.SubProducts);
         }
 
         [Fact]
@@ -232,12 +233,12 @@ namespace Perseus.Tests
             var microscope = (global::Perseus.Microscope.Offline.OfflineMicroscope)app.ActiveMicroscopeManager;
             microscope.Disconnect();
             var about = new AboutViewModel(app);
-            var plugin = app.PluginContainer.Plugins.Values.Single();
+            var plugins = app.PluginContainer.Plugins.Values.ToList();
 
             Assert.Equal("Perseus " + app.PerseusApplicationInfo.Version.Major + "." + app.PerseusApplicationInfo.Version.Minor, about.ProductTitle);
-            Assert.Equal(new[] { "Offline", plugin.Name + " " + plugin.Version, "Offline Viewer" }, about.SubProducts);
-            Assert.Equal(new[] { "Application", "Imaging", plugin.Name }, about.Versions.Select(v => v.Item1));
-            Assert.Equal(plugin.Version.ToString(), about.Versions[2].Item2);
+            Assert.Equal(new[] { "Offline" }.Concat(plugins.Select(p => p.Name + " " + p.Version)).Concat(new[] { "Offline Viewer" }), about.SubProducts);
+            Assert.Equal(new[] { "Application|1.0.0.0" }.Concat(plugins.Select(p => p.Name + "|" + p.Version)),
+                about.Versions.Take(2 + plugins.Count).Where(v => v.Item1 != "Imaging").Select(v => v.Item1 + "|" + v.Item2));
             // The imaging library stands beside the view-model assembly.
             string imaging = Path.Combine(Path.GetDirectoryName(typeof(AboutViewModel).Assembly.Location), "Rendario.Imaging.RIPL.dll");
             Assert.Equal(System.Diagnostics.FileVersionInfo.GetVersionInfo(imaging).FileVersion, about.Versions[1].Item2);
@@ -249,7 +250,7 @@ namespace Perseus.Tests
             microscope.Connect();
             microscope.Disconnect();
             microscope.Connect();
-            Assert.Equal(new[] { "Microscope Model|Offline", "Microscope Version|1.0" }, about.Versions.Skip(3).Select(v => v.Item1 + "|" + v.Item2));
+            Assert.Equal(new[] { "Microscope Model|Offline", "Microscope Version|1.0" }, about.Versions.Skip(2 + plugins.Count).Select(v => v.Item1 + "|" + v.Item2));
         }
 
         [Fact]
