@@ -25,7 +25,7 @@ namespace Perseus.Tests
             var length = new Length(1500, LinearUnit.Micrometers);
             Assert.Equal(1.5e-3, length.RawValue, 12);
             Assert.Equal(1.5, length.GetValue(LinearUnit.Millimeters), 12);
-            Assert.Equal("1500", length.ToString("0.####"));
+            Assert.Equal("1.5 mm", length.ToString("0.####"));
 
             QLength quantity = length;
             Assert.Equal(1.5e-3, quantity.Value, 12);
