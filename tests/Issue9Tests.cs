@@ -305,6 +305,8 @@ namespace Perseus.Tests
             var channel = layer.ChannelDefinitions[0];
             var histogram = (Histogram)Calculator(layer).Histogram;
             Assert.True(SpinWait.SpinUntil(() => histogram.NumValues == 256, 10000));
+            // The new channel's user range (0..65535) now ends where the tiles' intensities can end.
+            Assert.True(SpinWait.SpinUntil(() => channel.UserMaxPixelIntensity == 4095, 10000));
             Assert.Equal(0, histogram.MinPixelIntensity);
             Assert.Equal(4095, histogram.MaxPixelIntensity);
             Assert.Equal(128, histogram.Bins[histogram.GetBinIndex(100)]);

@@ -76,6 +76,7 @@ namespace Rendario.Applications.Perseus.Tiling
                 int index = layer.ChannelDefinitions.IndexOf(channel);
                 foreach (TileData tile in layer.Tiles)
                     AddTile(calculator, layer, tile, index, project.FileSystemLocation);
+                FitUserRange(channel);
             }
             catch (Exception ex)
             {
@@ -102,8 +103,17 @@ namespace Rendario.Applications.Perseus.Tiling
                 else
                 {
                     AddTile(calculator, layer, tile, c, project.FileSystemLocation);
+                    FitUserRange(layer.ChannelDefinitions[c]);
                 }
             }
+        }
+
+        /// <summary>A user range reaching beyond the intensities the tiles can have (a new channel's 0..65535 on 8 or 12-bit tiles) ends at their largest.</summary>
+        private static void FitUserRange(ChannelDefinition channel)
+        {
+            double max = channel.Histogram.MaxPixelIntensity;
+            if (channel.Histogram.NumValues > 0 && channel.UserMaxPixelIntensity > max)
+                channel.UserMaxPixelIntensity = (ushort)max;
         }
 
         private static void AddTile(TileSetHistogramCalculator calculator, TileLayer layer, TileData tile, int channel, string projectDir)
