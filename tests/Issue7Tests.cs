@@ -183,6 +183,26 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void RotatingTheViewToALayerTurnsItByTheLayersNetAngleLessTheStageAngle()
+        {
+            var layer = app.TileLayerManager.CreateNewTileLayer(PluginManager, group, "Turned", new PointLength(1e-3, 2e-3, LinearUnit.Meters),
+                new SizeLength(2e-4, 2e-4, LinearUnit.Meters), null, new Angle(25, AngleUnit.Degrees));
+            layer.Rotation = new Angle(5, AngleUnit.Degrees);
+            var alignment = System.Windows.Media.Matrix.Identity;
+            alignment.Rotate(10);
+            layer.TransformHistory.Add(new TransformData(alignment, "align"));
+            microscope.MoveTo(this, new BPosition(null, null, r: Rendario.Applications.Perseus.Base.Types.Angle.FromDegrees(15)));
+
+            // RotateTo: the layer's transforms turned by its scan rotation about its centre, plus its angle, less the stage's.
+            SalPosition stage = microscope.CurrentStagePosition.ToSalPosition();
+            Angle a = stage.R.ToBase().ToRendarioType();
+            var matrix = layer.TransformHistory.Aggregate();
+            matrix.RotateAt(layer.Rotation.GetValue(AngleUnit.Degrees), layer.StagePosition.ToBase().X.Value.Meters, -layer.StagePosition.ToBase().Y.Value.Meters);
+            Angle angle = Rendario.Applications.Common.MatrixExtensions.GetAngle(matrix) + layer.Angle - a;
+            Assert.Equal(10 + 5 + 25 - 15, angle.GetValue(AngleUnit.Degrees), 6);
+        }
+
+        [Fact]
         public void ATileSetDrawnAsAnOvalIsMadeInTheGroupMaskedAndSelected()
         {
             // CreateLayer: the group allows tile layers; no scan rotation is preferred, so the drawn origin and size are used.
