@@ -247,6 +247,10 @@ namespace Perseus.Tests
             layer.TileHfw = new Length(5e-4, LinearUnit.Meters);
             new TemplateMenuItem(app.TileLayerManager, layer, stored).Command.Execute(null);
             Assert.Equal(5e-4, stored.CreateLayer("T", 1, 1).TileHfw.RawValue, 9);
+            stored.DisplayName = "Renamed";
+            var reread = new PerseusConfigurationManager().GetSettings<ITileSetTemplatesSettings>().Templates.Single();
+            Assert.Equal("Renamed", reread.DisplayName);
+            Assert.Equal(5e-4, reread.CreateLayer("T", 1, 1).TileHfw.RawValue, 9);
 
             // A default template is listed first and cannot be deleted; the other one can.
             var defaultTemplate = app.TileLayerManager.CreateTemplateFromTileLayer(layer);
