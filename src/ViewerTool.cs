@@ -7,6 +7,6 @@ namespace Rendario.Applications.Perseus.ViewModels
     {
         MoveResize = 0,
         Ruler = 1,
-        ScrollZoom = 2,
+        ScrollZoom = MoveResize,
     }
 }
