@@ -13,7 +13,6 @@ using Rendario.Applications.Perseus.Base.Interfaces;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
-using PromptResult = Rendario.Applications.Perseus.ViewModels.PromptResult;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Tiling;
@@ -24,7 +23,7 @@ using Rendario.Types;
 using Xunit;
 using Adapters = Rendario.Applications.Perseus.Plugin.Services.Adapters;
 using ImageFormat = Rendario.Applications.Perseus.Project.ImageFormat;
-using PluginTileLayerManager = Rendario.Applications.Perseus.Plugin.Interfaces.ITileLayerManager;
+using PromptResult = Rendario.Applications.Perseus.ViewModels.PromptResult;
 
 namespace Perseus.Tests
 {
