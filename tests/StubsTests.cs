@@ -92,34 +92,16 @@ namespace Perseus.Tests
         }
 
         [Fact]
-        public void RegistrationEngineFindsTheShiftAndTheInverseViewWritesThrough()
+        public void ARegistrationSeenFromTheOtherTileWritesThrough()
         {
-            // A random scene; the right tile starts 30 px (not the nominal 32) right and 2 px below.
-            var random = new Random(7);
-            var scene = new byte[80, 120];
-            for (int y = 0; y < 80; y++)
-                for (int x = 0; x < 120; x++)
-                    scene[y, x] = (byte)random.Next(256);
-            Func<int, int, RawImage> cut = (ox, oy) =>
-            {
-                var image = new RawImage(48, 48, RawImage.Encoding.Gray8, 8, RawImage.Access.ReadWrite);
-                for (int y = 0; y < 48; y++)
-                    for (int x = 0; x < 48; x++)
-                        image.Data[y * 48 + x] = scene[oy + y, ox + x];
-                return image;
-            };
             var set = new TileSet(1, 2);
             set.Tiles[0, 0] = new Tile(0, 0, "a");
             set.Tiles[0, 1] = new Tile(0, 1, "b");
             var store = new StitchingDataStore(set);
+            store.Registrations.SetRegistration(new TileKey(0, 0), new TileKey(0, 1),
+                new TileRegistration(new PointF(30, 2), 0.9f, true, TileRegistrationMethod.Automatic));
 
-            int failures = new TileRegistrationEngine().RegisterAll(store, t => t.Column == 0 ? cut(10, 10) : cut(40, 12), 32, 40);
-
-            Assert.Equal(0, failures);
             var fromRight = store.Registrations.GetRegistration(AdjacentPosition.Reference, set.Tiles[0, 1]);
-            Assert.Equal(new PointF(30, 2), fromRight.RelativePosition);
-            Assert.True(fromRight.IsValid);
-
             var rightFromLeft = store.Registrations.GetRegistration(AdjacentPosition.RightNeighbor, set.Tiles[0, 0]).Inverse;
             Assert.Equal(new PointF(30, 2), rightFromLeft.RelativePosition);
             rightFromLeft.RelativePosition = new PointF(31, 0);

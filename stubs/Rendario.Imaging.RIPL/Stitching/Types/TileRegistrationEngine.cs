@@ -6,77 +6,17 @@ using System.Drawing;
 namespace Rendario.Stitching.Types
 {
     /// <summary>
-    /// Registers every pair of adjacent tiles of a store. For each pair it tries every offset within
-    /// <see cref="SearchRadius"/> pixels of the nominal one (from the grid spacing) and keeps the
-    /// offset whose overlap has the highest normalised cross-correlation. A pair scoring below
-    /// <see cref="MinimumScore"/>, or whose images are missing, keeps the nominal offset and is
-    /// marked invalid.
+    /// Finds how adjacent tiles overlap: every offset within a radius of the nominal one (from the
+    /// grid spacing) is tried, and the one whose overlap has the highest normalised
+    /// cross-correlation wins.
     /// </summary>
-    public class TileRegistrationEngine
+    public static class TileRegistrationEngine
     {
-        public int SearchRadius { get; set; } = 10;
-
-        public float MinimumScore { get; set; } = 0.5f;
-
         /// <summary>Narrowest overlap (pixels) worth comparing; thinner strips correlate by chance.</summary>
         private const int MinimumOverlap = 8;
 
         /// <summary>Samples per axis used to compare an overlap.</summary>
         private const int Samples = 48;
-
-        /// <param name="loadImage">Loads a tile's image; may return null for a missing image.</param>
-        /// <param name="horizontalSpacing">Nominal pixel distance between columns.</param>
-        /// <param name="verticalSpacing">Nominal pixel distance between rows.</param>
-        /// <returns>The number of pairs marked invalid.</returns>
-        public int RegisterAll(StitchingDataStore store, Func<Tile, RawImage> loadImage, float horizontalSpacing, float verticalSpacing)
-        {
-            var tiles = store.TileSet;
-            int failures = 0;
-            var cache = new RawImage[tiles.Rows, tiles.Columns];
-            Func<int, int, RawImage> image = (r, c) => cache[r, c] ?? (cache[r, c] = loadImage(tiles.Tiles[r, c]));
-            try
-            {
-                for (int row = 0; row < tiles.Rows; row++)
-                {
-                    for (int column = 0; column < tiles.Columns; column++)
-                    {
-                        if (!tiles.HasTile(row, column))
-                            continue;
-                        if (tiles.HasTile(row, column + 1))
-                            failures += Register(store, row, column, row, column + 1, image, new PointF(horizontalSpacing, 0)) ? 0 : 1;
-                        if (tiles.HasTile(row + 1, column))
-                            failures += Register(store, row, column, row + 1, column, image, new PointF(0, verticalSpacing)) ? 0 : 1;
-                    }
-                }
-            }
-            finally
-            {
-                foreach (var cached in cache)
-                    cached?.Dispose();
-            }
-            return failures;
-        }
-
-        private bool Register(StitchingDataStore store, int r1, int c1, int r2, int c2, Func<int, int, RawImage> image, PointF nominal)
-        {
-            RawImage first = image(r1, c1), second = image(r2, c2);
-            var registration = new TileRegistration(nominal, 0f, false, TileRegistrationMethod.Nominal);
-            if (first != null && second != null)
-            {
-                Point best;
-                double score = FindOffset(first, second, Point.Round(nominal), SearchRadius, out best);
-                if (score >= MinimumScore)
-                {
-                    registration.RelativePosition = best;
-                    registration.Score = (float)score;
-                    registration.IsValid = true;
-                    registration.RegistrationMethod = TileRegistrationMethod.Automatic;
-                }
-            }
-            lock (store.SyncObject)
-                store.Registrations.SetRegistration(new TileKey(r1, c1), new TileKey(r2, c2), registration);
-            return registration.IsValid;
-        }
 
         /// <summary>
         /// The offset of <paramref name="second"/>'s origin in <paramref name="first"/>'s pixels,
