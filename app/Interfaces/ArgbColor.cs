@@ -17,13 +17,12 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         public static implicit operator System.Windows.Media.Color(ArgbColor color)
         {
-            int argb = color.Argb;
-            return System.Windows.Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+            return Project.Argb.ToColor(color.Argb);
         }
 
         public static implicit operator ArgbColor(System.Windows.Media.Color color)
         {
-            return new ArgbColor((color.A << 24) | (color.R << 16) | (color.G << 8) | color.B);
+            return new ArgbColor(Project.Argb.FromColor(color));
         }
 
         public bool Equals(ArgbColor other) => Argb == other.Argb;

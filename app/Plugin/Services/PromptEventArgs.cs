@@ -108,15 +108,16 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public System.Windows.Media.Color OriginalColor
         {
-            get { return System.Windows.Media.Color.FromArgb((byte)(OriginalArgb >> 24), (byte)(OriginalArgb >> 16), (byte)(OriginalArgb >> 8), (byte)OriginalArgb); }
+            get { return Project.Argb.ToColor((int)OriginalArgb); }
         }
 
         public ColorPromptResults Result { get; set; }
     }
 
-    public class ProgressPromptEventArgs : EventArgs
+    /// <summary>What the progress and the working dialog are opened with.</summary>
+    public abstract class DialogPromptEventArgs : EventArgs
     {
-        public ProgressPromptEventArgs(string title, string text, bool allowCancel, bool isModal, EventHandler cancelHandler)
+        protected DialogPromptEventArgs(string title, string text, bool allowCancel, bool isModal, EventHandler cancelHandler)
         {
             Title = title;
             Text = text;
@@ -130,26 +131,26 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         public bool AllowCancel { get; private set; }
         public bool IsModal { get; private set; }
         public EventHandler CancelHandler { get; private set; }
+    }
+
+    public class ProgressPromptEventArgs : DialogPromptEventArgs
+    {
+        public ProgressPromptEventArgs(string title, string text, bool allowCancel, bool isModal, EventHandler cancelHandler)
+            : base(title, text, allowCancel, isModal, cancelHandler)
+        {
+        }
+
         /// <summary>The dialog the handler opened; the caller drives it.</summary>
         public IProgressDialog ProgressHandler { get; set; }
     }
 
-    public class WorkingPromptEventArgs : EventArgs
+    public class WorkingPromptEventArgs : DialogPromptEventArgs
     {
         public WorkingPromptEventArgs(string title, string text, bool allowCancel, bool isModal, EventHandler cancelHandler)
+            : base(title, text, allowCancel, isModal, cancelHandler)
         {
-            Title = title;
-            Text = text;
-            AllowCancel = allowCancel;
-            IsModal = isModal;
-            CancelHandler = cancelHandler;
         }
 
-        public string Title { get; private set; }
-        public string Text { get; private set; }
-        public bool AllowCancel { get; private set; }
-        public bool IsModal { get; private set; }
-        public EventHandler CancelHandler { get; private set; }
         /// <summary>The dialog the handler opened; the caller closes it.</summary>
         public IWorkingDialog WorkHandler { get; set; }
     }

@@ -45,7 +45,7 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
     public class ColorPromptResults
     {
         public ColorPromptResults(PromptResult result, System.Windows.Media.Color color)
-            : this(result, (uint)(color.A << 24 | color.R << 16 | color.G << 8 | color.B))
+            : this(result, (uint)Project.Argb.FromColor(color))
         {
         }
 
@@ -62,7 +62,7 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
 
         public System.Windows.Media.Color Color
         {
-            get { return System.Windows.Media.Color.FromArgb((byte)(Argb >> 24), (byte)(Argb >> 16), (byte)(Argb >> 8), (byte)Argb); }
+            get { return Project.Argb.ToColor((int)Argb); }
         }
     }
 }
