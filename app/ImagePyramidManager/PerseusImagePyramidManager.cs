@@ -24,21 +24,17 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
     /// </summary>
     public class PerseusImagePyramidManager : IImagePyramidManager
     {
-        /// <summary>Failed updates in a row after which ImagePyramidSuccessiveErrors is raised.</summary>
-        public const int SuccessiveErrorLimit = 3;
-
         private readonly IProjectManager projectManager;
-        private readonly object sync = new object();
-        private readonly Queue<TileLayer> queue = new Queue<TileLayer>();
-        private Thread worker;
-        private TileLayer updating;
-        private volatile bool stopCurrent;
-        private int successiveErrors;
+        private readonly TileLayerWorkQueue queue;
 
         /// <param name="projectWatcher">When given, a tile layer's pyramids are queued for an update whenever a tile is acquired or registered.</param>
         public PerseusImagePyramidManager(IProjectManager projectManager, IProjectWatcher projectWatcher)
         {
             this.projectManager = projectManager;
+            queue = new TileLayerWorkQueue("Pyramid updates", Update,
+                (layer, ex) => Log.WriteException("Update of the pyramid of '" + layer.DisplayName + "' failed.", "InternalError", "ImagePyramidManager", ex));
+            queue.IsBusyChanged += (s, e) => IsBusyChanged?.Invoke(this, e);
+            queue.SuccessiveErrors += (s, e) => ImagePyramidSuccessiveErrors?.Invoke(this, e);
             if (projectWatcher != null)
             {
                 projectWatcher.TileChanged += (s, e) =>
@@ -153,31 +149,12 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         /// <summary>Queues a rebuild of the tile layer's pyramids (every channel, display plane, last time frame).</summary>
         public void QueuePyramidUpdate(TileLayer layer)
         {
-            lock (sync)
-            {
-                if (queue.Contains(layer))
-                    return;
-                queue.Enqueue(layer);
-                if (worker == null)
-                {
-                    worker = new Thread(Work) { IsBackground = true, Name = "Pyramid updates" };
-                    worker.Start();
-                    // Raised under the lock so that busy and idle reach the listeners in order.
-                    IsBusyChanged?.Invoke(this, new EventArgs<bool>(true));
-                }
-            }
+            queue.Add(layer);
         }
 
         public void StopQueuedPyramidUpdates(TileLayer layer)
         {
-            lock (sync)
-            {
-                var rest = queue.Where(l => l != layer).ToList();
-                queue.Clear();
-                rest.ForEach(queue.Enqueue);
-                if (updating == layer)
-                    stopCurrent = true;
-            }
+            queue.Remove(layer);
         }
 
         public IImagePyramidAttributes GetPyramidAttributes(Guid layerGuid)
@@ -199,13 +176,13 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                     foreach (TileData tile in layer.Tiles)
                     {
                         PointF position;
-                        if (stopCurrent || !tile.Acquired || !positions.TryGetValue(new TileKey(tile.Row, tile.Column), out position))
+                        if (queue.StopRequested || !tile.Acquired || !positions.TryGetValue(new TileKey(tile.Row, tile.Column), out position))
                             continue;
                         var image = TileImages.Load(layer, tile, projectDir, c, layer.DisplayPlane, layer.TimeFrames - 1);
                         if (image != null)
                             placed.Add(new PlacedTile(tile.Column, tile.Row, position, image));
                     }
-                    if (stopCurrent || placed.Count == 0)
+                    if (queue.StopRequested || placed.Count == 0)
                         return;
                     using (var mosaic = TileMosaic.Compose(placed, false, false))
                         BuildPyramid(mosaic, GetPyramidLocation(projectDir, layer.Guid, c, layer.DisplayPlane), null);
@@ -258,38 +235,11 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             return creator;
         }
 
-        private void Work()
+        private void Update(TileLayer layer)
         {
-            while (true)
-            {
-                TileLayer layer;
-                lock (sync)
-                {
-                    if (queue.Count == 0)
-                    {
-                        worker = null;
-                        updating = null;
-                        IsBusyChanged?.Invoke(this, new EventArgs<bool>(false));
-                        return;
-                    }
-                    layer = queue.Dequeue();
-                    updating = layer;
-                    stopCurrent = false;
-                }
-                try
-                {
-                    var project = projectManager.CurrentProject;
-                    if (project != null)
-                        UpdateTileLayerPyramids(layer, project.FileSystemLocation);
-                    successiveErrors = 0;
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteException("Update of the pyramid of '" + layer.DisplayName + "' failed.", "InternalError", "ImagePyramidManager", ex);
-                    if (++successiveErrors == SuccessiveErrorLimit)
-                        ImagePyramidSuccessiveErrors?.Invoke(this, EventArgs.Empty);
-                }
-            }
+            var project = projectManager.CurrentProject;
+            if (project != null)
+                UpdateTileLayerPyramids(layer, project.FileSystemLocation);
         }
 
         /// <summary>Gray pyramids allow range changes and colour maps; colour ones do not.</summary>

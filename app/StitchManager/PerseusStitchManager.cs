@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Tiling;
 using Rendario.Logging;
 using Rendario.Stitching.Types;
 
@@ -15,22 +13,17 @@ namespace Rendario.Applications.Perseus.StitchManager
     /// </summary>
     public class PerseusStitchManager : IStitchManager
     {
-        /// <summary>Failed registration runs in a row after which RegistrationSuccessiveErrors is raised.</summary>
-        public const int SuccessiveErrorLimit = 3;
-
         private readonly IProjectManager projectManager;
-        private readonly object sync = new object();
-        private readonly Queue<TileLayer> queue = new Queue<TileLayer>();
-        private TileLayer registering;
-        private volatile bool stopCurrent;
-        private Thread worker;
-        private int successiveErrors;
+        private readonly TileLayerWorkQueue queue;
 
         /// <param name="projectManager">Gives the project whose layers are registered.</param>
         /// <param name="projectWatcher">When given, layers are registered as their tiles are acquired.</param>
         public PerseusStitchManager(IProjectManager projectManager, IProjectWatcher projectWatcher)
         {
             this.projectManager = projectManager;
+            queue = new TileLayerWorkQueue("Tile registration", Register,
+                (layer, ex) => Log.WriteException("Registration of tile layer '" + layer.DisplayName + "' failed.", "InternalError", "StitchManager", ex));
+            queue.SuccessiveErrors += (s, e) => RegistrationSuccessiveErrors?.Invoke(this, e);
             if (projectWatcher != null)
             {
                 projectWatcher.TileChanged += (s, e) =>
@@ -69,34 +62,13 @@ namespace Rendario.Applications.Perseus.StitchManager
         /// <summary>Registers the layer's not yet registered tiles on the worker thread.</summary>
         public void QueueRegistration(TileLayer tileLayer)
         {
-            lock (sync)
-            {
-                if (queue.Contains(tileLayer))
-                    return;
-                queue.Enqueue(tileLayer);
-                if (worker == null)
-                {
-                    worker = new Thread(Work) { IsBackground = true, Name = "Tile registration" };
-                    worker.Start();
-                }
-            }
+            queue.Add(tileLayer);
         }
 
         public void StopRegistration(TileLayer tileLayer)
         {
-            lock (sync)
-            {
-                var rest = new List<TileLayer>(queue);
-                queue.Clear();
-                foreach (var layer in rest)
-                {
-                    if (layer != tileLayer)
-                        queue.Enqueue(layer);
-                }
-                if (registering == tileLayer)
-                    stopCurrent = true;
-                StitchingDataStoreManager.Forget(tileLayer);
-            }
+            queue.Remove(tileLayer);
+            StitchingDataStoreManager.Forget(tileLayer);
         }
 
         public ImageFormat[] GetSupportedOutputImageFormats(TileLayer tileLayer)
@@ -105,40 +77,14 @@ namespace Rendario.Applications.Perseus.StitchManager
             return new[] { ImageFormat.HdView, ImageFormat.OMETiff, ImageFormat.Raw };
         }
 
-        private void Work()
+        private void Register(TileLayer layer)
         {
-            while (true)
-            {
-                TileLayer layer;
-                lock (sync)
-                {
-                    if (queue.Count == 0)
-                    {
-                        worker = null;
-                        registering = null;
-                        return;
-                    }
-                    layer = queue.Dequeue();
-                    registering = layer;
-                    stopCurrent = false;
-                }
-                var project = projectManager.CurrentProject;
-                if (project == null)
-                    continue;
-                try
-                {
-                    var store = GetStitchingDataStore(layer, project.FileSystemLocation, true);
-                    if (TileLayerRegistration.Register(store, layer, () => stopCurrent) >= 0)
-                        SaveStitchingDataStore(store, layer, project.FileSystemLocation);
-                    successiveErrors = 0;
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteException("Registration of tile layer '" + layer.DisplayName + "' failed.", "InternalError", "StitchManager", ex);
-                    if (++successiveErrors == SuccessiveErrorLimit)
-                        RegistrationSuccessiveErrors?.Invoke(this, EventArgs.Empty);
-                }
-            }
+            var project = projectManager.CurrentProject;
+            if (project == null)
+                return;
+            var store = GetStitchingDataStore(layer, project.FileSystemLocation, true);
+            if (TileLayerRegistration.Register(store, layer, () => queue.StopRequested) >= 0)
+                SaveStitchingDataStore(store, layer, project.FileSystemLocation);
         }
     }
 }
