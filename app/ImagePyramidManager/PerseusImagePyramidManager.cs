@@ -52,17 +52,23 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
         public event EventHandler<ImageChangedEventArgs> ImageChanged;
 
+        /// <summary>The folder holding a layer's channel folders and the preprocess parameters.</summary>
+        public static string GetPyramidFolder(string projectDir, Guid layerGuid)
+        {
+            return Path.Combine(PerseusProject.GetLayerDataFolder(projectDir, layerGuid), "Pyramid");
+        }
+
         /// <summary>The folder of a tile layer's pyramids (-1: the folder holding the channel folders and the preprocess parameters).</summary>
         public static string GetPyramidLocation(PerseusProject project, TileLayer layer, int channelIndex)
         {
-            string root = Path.Combine(PerseusProject.GetLayerDataFolder(project.FileSystemLocation, layer.Guid), "Pyramid");
+            string root = GetPyramidFolder(project.FileSystemLocation, layer.Guid);
             return channelIndex < 0 ? root : Path.Combine(root, "Channel" + channelIndex);
         }
 
         /// <summary>The pyramid folder of one channel and plane of a layer.</summary>
         public static string GetPyramidLocation(string projectDir, Guid layerGuid, int channelIndex, int plane)
         {
-            return Path.Combine(PerseusProject.GetLayerDataFolder(projectDir, layerGuid), "Pyramid", "Channel" + channelIndex, "Plane" + plane);
+            return Path.Combine(GetPyramidFolder(projectDir, layerGuid), "Channel" + channelIndex, "Plane" + plane);
         }
 
         /// <summary>Writes the pyramid of <paramref name="image"/> to <paramref name="location"/> and returns once it is done.</summary>
@@ -114,7 +120,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             if (!ImagePyramid.IsPyramid(location))
                 throw new FileNotFoundException("The layer '" + layer.DisplayName + "' has no image pyramid in the project.", location);
             var pyramid = ImagePyramid.Open(location);
-            int channels = Directory.GetDirectories(Path.GetDirectoryName(Path.GetDirectoryName(location)), "Channel*").Length;
+            int channels = Directory.GetDirectories(GetPyramidFolder(ProjectDir, layer.Guid), "Channel*").Length;
             while (layer.ChannelDefinitions.Count < channels)
                 layer.ChannelDefinitions.Add(new ChannelDefinition("Channel " + (layer.ChannelDefinitions.Count + 1)));
             ImageChanged?.Invoke(this, new ImageChangedEventArgs(layer.Guid));
@@ -137,7 +143,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             if (!IsHdView(sourceDir))
                 throw new ArgumentException("'" + sourceDir + "' is not an HD view.", nameof(sourceDir));
-            var copier = new PyramidFilesCopier(sourceDir, Path.GetDirectoryName(Path.GetDirectoryName(GetPyramidLocation(ProjectDir, layer.Guid, 0, 0))), layer);
+            var copier = new PyramidFilesCopier(sourceDir, GetPyramidFolder(ProjectDir, layer.Guid), layer);
             copier.Finished += (s, e) =>
             {
                 if (e.Exception == null)
@@ -167,7 +173,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             var store = StitchingDataStoreManager.GetSharedStore(layer, projectDir, false) ?? TileLayerRegistration.CreateStore(layer, projectDir);
             var positions = TileLayerRegistration.Place(store, layer);
-            WritePreprocessParameters(layer, Path.Combine(PerseusProject.GetLayerDataFolder(projectDir, layer.Guid), "Pyramid"));
+            WritePreprocessParameters(layer, GetPyramidFolder(projectDir, layer.Guid));
             for (int c = 0; c < Math.Max(1, layer.ChannelDefinitions.Count); c++)
             {
                 var placed = new List<PlacedTile>();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.ImagePyramidManager;
 using Rendario.Applications.Perseus.Layer;
 using Rendario.Applications.SAL;
 using Rendario.Types;
@@ -308,7 +309,7 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>Forgets every acquired tile and deletes the tile images and the pyramids made from them.</summary>
         public void Reset(string projectDir)
         {
-            foreach (string folder in new[] { GetTilesLocation(projectDir), Path.Combine(PerseusProject.GetLayerDataFolder(projectDir, Guid), "Pyramid") })
+            foreach (string folder in new[] { GetTilesLocation(projectDir), PerseusImagePyramidManager.GetPyramidFolder(projectDir, Guid) })
             {
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
