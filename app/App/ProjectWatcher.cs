@@ -164,15 +164,7 @@ namespace Rendario.Applications.Perseus.App
 
         private bool IsInProject(ILayer layer)
         {
-            return project != null && Contains(project.LayerGroups, layer);
-        }
-
-        private static bool Contains(IEnumerable layers, ILayer wanted)
-        {
-            foreach (ILayer layer in layers)
-                if (layer == wanted || (layer is LayerGroup group && Contains(group.Layers, wanted)))
-                    return true;
-            return false;
+            return project != null && project.AllLayers<ILayer>(false).Contains(layer);
         }
 
         private void TileLayer_TileChanged(object sender, TileChangedEventArgs e)

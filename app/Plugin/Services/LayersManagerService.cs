@@ -111,15 +111,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         }
 
         /// <summary>True when <paramref name="layer"/> lies somewhere inside <paramref name="group"/>.</summary>
-        private static bool IsInside(Project.ILayer layer, Project.ILayer group)
-        {
-            var g = group as Project.ILayerGroup;
-            if (g == null)
-                return false;
-            foreach (Project.ILayer inner in g.Layers)
-                if (inner == layer || IsInside(layer, inner))
-                    return true;
-            return false;
-        }
+        private static bool IsInside(Project.ILayer layer, Project.ILayer group) => ProjectLayerObserver.AllLayers(group).Contains(layer);
     }
 }

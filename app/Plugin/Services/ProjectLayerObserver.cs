@@ -37,12 +37,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public PerseusProject Project => projectManager.CurrentProject;
 
-        /// <summary>Every layer of the project, groups before their content.</summary>
-        public static IEnumerable<ILayer> AllLayers(PerseusProject project)
-        {
-            return project == null ? new ILayer[0] : Walk(project.LayerGroups);
-        }
-
         /// <summary>Every layer inside <paramref name="layer"/> (none unless it is a group).</summary>
         public static IEnumerable<ILayer> AllLayers(ILayer layer)
         {
@@ -133,7 +127,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     if (project != null)
                     {
                         present.Add(project.LayerGroups);
-                        foreach (ILayer layer in AllLayers(project))
+                        foreach (ILayer layer in project.AllLayers<ILayer>(false))
                         {
                             present.Add(layer);
                             if (layer is ILayerGroup group)

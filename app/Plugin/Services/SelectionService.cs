@@ -39,7 +39,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             Select(layer.ToProjectLayer());
         }
 
-        public IList<Project.ILayer> SelectedLayers => ProjectLayerObserver.AllLayers(observer.Project).Where(l => l.IsSelected).ToList();
+        public IList<Project.ILayer> SelectedLayers => observer.Project?.AllLayers<Project.ILayer>(true).ToList() ?? new List<Project.ILayer>();
 
         public void Select(Project.ILayer layer)
         {
@@ -50,7 +50,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         {
             PerseusProject project = observer.Project;
             // Only layers of the current project can be selected.
-            if (project == null || (layer != null && !ProjectLayerObserver.AllLayers(project).Contains(layer)))
+            if (project == null || (layer != null && !project.AllLayers<Project.ILayer>(false).Contains(layer)))
                 return;
             Project.ILayer before;
             lock (sync)
@@ -59,7 +59,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 Project.ILayer current = layer;
                 if (mode == SelectMode.Replace || layer == null)
                 {
-                    foreach (Project.ILayer l in ProjectLayerObserver.AllLayers(project))
+                    foreach (Project.ILayer l in project.AllLayers<Project.ILayer>(false))
                         l.IsSelected = l == layer;
                 }
                 else if (mode == SelectMode.Add || !layer.IsSelected)
@@ -70,7 +70,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 {
                     // Toggled off: the last layer still selected becomes current.
                     layer.IsSelected = false;
-                    current = ProjectLayerObserver.AllLayers(project).LastOrDefault(l => l.IsSelected);
+                    current = project.AllLayers<Project.ILayer>(true).LastOrDefault();
                 }
                 project.CurrentLayer = current;
             }
