@@ -9,7 +9,5 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         public static int FromColor(System.Windows.Media.Color c) => (c.A << 24) | (c.R << 16) | (c.G << 8) | c.B;
-
-        public static System.Drawing.Color ToDrawing(int argb) => System.Drawing.Color.FromArgb(argb);
     }
 }

@@ -46,8 +46,6 @@ namespace Rendario.Applications.Perseus.Project
 
         public HolderOutlineLayer HolderOutline => Layers.OfType<HolderOutlineLayer>().FirstOrDefault();
 
-        public HolderFiducialLayer FiducialLayer => Layers.OfType<HolderFiducialLayer>().FirstOrDefault();
-
         public IList<FiducialInfo> Fiducials => fiducials;
 
         public IEnumerable<FiducialInfo> AcquiredFiducials => fiducials.Where(f => f.Acquired);

@@ -61,15 +61,11 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
         /// <summary>Width (pixels) the image is scaled down to; 0 keeps the full size.</summary>
         public int TargetImagePixelWidth { get; set; }
 
-        /// <summary>The files and folders written by the last run.</summary>
-        public IList<string> OutputFiles { get; } = new List<string>();
-
         /// <summary>The layer added by the last run when importing into the project.</summary>
         public ImagePyramidLayer ImportedLayer { get; private set; }
 
         protected override void Execute()
         {
-            OutputFiles.Clear();
             ReportProgress(0, "Placing tiles");
             var store = StitchingDataStoreManager.GetSharedStore(TileLayer, projectLocation, true);
             if (TileLayerRegistration.Register(store, TileLayer, () => StopRequested) < 0)
@@ -103,7 +99,6 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
                     {
                         string location = PerseusImagePyramidManager.GetPyramidLocation(projectLocation, ImportedLayer.Guid, c, p);
                         PerseusImagePyramidManager.BuildPyramid(images[c], location, null);
-                        OutputFiles.Add(location);
                     }
                 }
                 else
@@ -161,7 +156,6 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
                     {
                         string file = pages.Count == 1 ? path : Path.ChangeExtension(path, null) + "_c" + i + ".raw";
                         ImageFileWriter.Save(pages[i], file);
-                        OutputFiles.Add(file);
                     }
                     break;
                 case ImageFormat.HdView:
@@ -169,18 +163,15 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
                     {
                         string folder = pages.Count == 1 ? path : Path.Combine(path, "Channel" + i);
                         PerseusImagePyramidManager.BuildPyramid(pages[i], folder, null);
-                        OutputFiles.Add(folder);
                     }
                     break;
                 case ImageFormat.OMETiff when !path.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".ome.tif", StringComparison.OrdinalIgnoreCase):
                     path = path.EndsWith(".ome.tif", StringComparison.OrdinalIgnoreCase) ? path : WithExtension(path, ".ome.tif");
                     TiffWriter.Save(pages, path, OmeXml(pages, plane));
-                    OutputFiles.Add(path);
                     break;
                 default:
                     path = WithExtension(path, ".tif");
                     TiffWriter.Save(pages, path);
-                    OutputFiles.Add(path);
                     break;
             }
         }
