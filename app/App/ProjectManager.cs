@@ -65,11 +65,7 @@ namespace Rendario.Applications.Perseus.App
         {
             if (string.IsNullOrWhiteSpace(name))
                 throw new ArgumentException("A project needs a name.", nameof(name));
-            dataFolder = string.IsNullOrEmpty(dataFolder) ? ProjectDataFolder : dataFolder;
-            if (!IsProjectDataFolderAvailable(name, dataFolder))
-                throw new ProjectException(string.Format("The folder \"{0}\" already exists.", Path.Combine(dataFolder, name)));
-
-            string folder = Path.Combine(dataFolder, name);
+            string folder = NewProjectFolder(name, string.IsNullOrEmpty(dataFolder) ? ProjectDataFolder : dataFolder);
             Directory.CreateDirectory(folder);
             var project = new PerseusProject(name, description ?? string.Empty, folder);
             project.LayerGroups.Add(new LayerGroup { DisplayName = "Layers" });
@@ -77,8 +73,7 @@ namespace Rendario.Applications.Perseus.App
             if (holder != null)
                 project.HolderDefinition = holder;
             project.AddHistoryEntry(currentPlatform());
-            lock (project)
-                project.WriteTo(DataFilePath(folder));
+            Write(project);
             RecordInHistory(project);
             if (makeCurrent)
             {
@@ -102,8 +97,7 @@ namespace Rendario.Applications.Perseus.App
                 CurrentProjectWillBeSaved?.Invoke(this, new CurrentProjectWillBeSavedEventArgs(quietly));
             try
             {
-                lock (project)
-                    project.WriteTo(DataFilePath(project.FileSystemLocation));
+                Write(project);
             }
             finally
             {
@@ -114,17 +108,17 @@ namespace Rendario.Applications.Perseus.App
 
         public void LoadProjectInBackground(string fileSystemLocation)
         {
-            RunInBackground(() => Load(fileSystemLocation, null));
+            RunInBackground("Project load", () => Load(fileSystemLocation, null));
         }
 
         public void ImportProjectInBackground(string projectName, string folder)
         {
-            RunInBackground(() => Load(folder, projectName));
+            RunInBackground("Project load", () => Load(folder, projectName));
         }
 
         public void DeleteProjectInBackground(Guid projectGuid)
         {
-            var thread = new Thread(() =>
+            RunInBackground("Project delete", () =>
             {
                 Exception error = null;
                 ProjectDeleteBegin?.Invoke(this, new ProjectDeleteBeginEventArgs());
@@ -139,8 +133,7 @@ namespace Rendario.Applications.Perseus.App
                 }
                 ProjectDeleteEnd?.Invoke(this, new ProjectDeleteEndEventArgs());
                 ProjectDeleteInBackgroundFinished?.Invoke(this, new ProjectDeleteInBackgroundFinishedEventArgs(error));
-            }) { IsBackground = true, Name = "Project delete" };
-            thread.Start();
+            });
         }
 
         public PerseusProject ReadProject(string fileSystemLocation, bool quietly)
@@ -174,10 +167,24 @@ namespace Rendario.Applications.Perseus.App
             CurrentProjectChanged?.Invoke(this, new CurrentProjectChangedEventArgs(previous, project));
         }
 
-        private void RunInBackground(Action load)
+        /// <summary>The folder for a new project <paramref name="name"/> in <paramref name="dataFolder"/>; throws when it can't be made there.</summary>
+        private string NewProjectFolder(string name, string dataFolder)
         {
-            var thread = new Thread(() => load()) { IsBackground = true, Name = "Project load" };
-            thread.Start();
+            if (!IsProjectDataFolderAvailable(name, dataFolder))
+                throw new ProjectException(string.Format("The folder \"{0}\" already exists.", Path.Combine(dataFolder, name)));
+            return Path.Combine(dataFolder, name);
+        }
+
+        /// <summary>Writes the project's data file into its folder.</summary>
+        private void Write(PerseusProject project)
+        {
+            lock (project)
+                project.WriteTo(DataFilePath(project.FileSystemLocation));
+        }
+
+        private static void RunInBackground(string name, Action work)
+        {
+            new Thread(() => work()) { IsBackground = true, Name = name }.Start();
         }
 
         /// <summary>
@@ -212,8 +219,7 @@ namespace Rendario.Applications.Perseus.App
                     if (currentProject != null)
                         SaveProject(currentProject, true, true);
                     project.AddHistoryEntry(currentPlatform());
-                    lock (project)
-                        project.WriteTo(DataFilePath(project.FileSystemLocation));
+                    Write(project);
                     RecordInHistory(project);
                     Progress(100);
                     SetCurrentProject(project);
@@ -230,10 +236,7 @@ namespace Rendario.Applications.Perseus.App
 
         private string CopyIntoDataFolder(string source, string name)
         {
-            string dataFolder = ProjectDataFolder;
-            if (!IsProjectDataFolderAvailable(name, dataFolder))
-                throw new ProjectException(string.Format("The folder \"{0}\" already exists.", Path.Combine(dataFolder, name)));
-            string target = Path.Combine(dataFolder, name);
+            string target = NewProjectFolder(name, ProjectDataFolder);
             var files = Directory.GetFiles(source, "*", SearchOption.AllDirectories);
             for (int i = 0; i < files.Length; i++)
             {
