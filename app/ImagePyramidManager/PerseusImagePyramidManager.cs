@@ -13,7 +13,6 @@ using Rendario.Applications.Perseus.Tiling;
 using Rendario.Logging;
 using Rendario.Stitching.Types;
 using Rendario.Types;
-using PointF = System.Drawing.PointF;
 
 namespace Rendario.Applications.Perseus.ImagePyramidManager
 {
@@ -174,28 +173,15 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             var store = StitchingDataStoreManager.GetSharedStore(layer, projectDir, false) ?? TileLayerRegistration.CreateStore(layer, projectDir);
             var positions = TileLayerRegistration.Place(store, layer);
             WritePreprocessParameters(layer, GetPyramidFolder(projectDir, layer.Guid));
+            // Lazy: a stop asked for while the tiles are loaded loads no more of them.
+            var tiles = layer.AllTiles.Where(t => !queue.StopRequested && t.Acquired && positions.ContainsKey(new TileKey(t.Row, t.Column)));
             for (int c = 0; c < Math.Max(1, layer.ChannelDefinitions.Count); c++)
             {
-                var placed = new List<PlacedTile>();
-                try
+                using (var mosaic = TileMosaic.Compose(layer, tiles, positions, projectDir, c, layer.DisplayPlane, layer.TimeFrames - 1, false, false))
                 {
-                    foreach (TileData tile in layer.Tiles)
-                    {
-                        PointF position;
-                        if (queue.StopRequested || !tile.Acquired || !positions.TryGetValue(new TileKey(tile.Row, tile.Column), out position))
-                            continue;
-                        var image = TileImages.Load(layer, tile, projectDir, c, layer.DisplayPlane, layer.TimeFrames - 1);
-                        if (image != null)
-                            placed.Add(new PlacedTile(tile.Column, tile.Row, position, image));
-                    }
-                    if (queue.StopRequested || placed.Count == 0)
+                    if (queue.StopRequested || mosaic == null)
                         return;
-                    using (var mosaic = TileMosaic.Compose(placed, false, false))
-                        BuildPyramid(mosaic, GetPyramidLocation(projectDir, layer.Guid, c, layer.DisplayPlane), null);
-                }
-                finally
-                {
-                    placed.ForEach(t => t.Image.Dispose());
+                    BuildPyramid(mosaic, GetPyramidLocation(projectDir, layer.Guid, c, layer.DisplayPlane), null);
                 }
             }
             ImageChanged?.Invoke(this, new ImageChangedEventArgs(layer.Guid));

@@ -113,28 +113,15 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
 
         private RawImage Stitch(IList<TileData> tiles, Dictionary<TileKey, System.Drawing.PointF> positions, int channel, int plane)
         {
-            var placed = new List<PlacedTile>();
-            try
+            var mosaic = TileMosaic.Compose(TileLayer, tiles, positions, projectLocation, channel, plane, timeFrame, blend, crop)
+                ?? throw new InvalidOperationException("There are no tile images to stitch.");
+            if (!ImportPyramidToProject && TargetImagePixelWidth > 0 && TargetImagePixelWidth < mosaic.Descriptor.Width)
             {
-                foreach (var tile in tiles)
-                {
-                    var image = TileImages.Load(TileLayer, tile, projectLocation, channel, plane, timeFrame);
-                    if (image != null)
-                        placed.Add(new PlacedTile(tile.Column, tile.Row, positions[new TileKey(tile.Row, tile.Column)], image));
-                }
-                var mosaic = TileMosaic.Compose(placed, blend, crop);
-                if (!ImportPyramidToProject && TargetImagePixelWidth > 0 && TargetImagePixelWidth < mosaic.Descriptor.Width)
-                {
-                    var scaled = new LargeRawImage(mosaic).GetPreview(TargetImagePixelWidth);
-                    mosaic.Dispose();
-                    mosaic = scaled;
-                }
-                return mosaic;
+                var scaled = new LargeRawImage(mosaic).GetPreview(TargetImagePixelWidth);
+                mosaic.Dispose();
+                mosaic = scaled;
             }
-            finally
-            {
-                placed.ForEach(t => t.Image.Dispose());
-            }
+            return mosaic;
         }
 
         private void Write(List<RawImage> channelImages, int plane)

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Stitching.Types;
 
 namespace Rendario.Applications.Perseus.Tiling
 {
@@ -26,14 +28,37 @@ namespace Rendario.Applications.Perseus.Tiling
     public static class TileMosaic
     {
         /// <summary>
+        /// The mosaic of the images of <paramref name="tiles"/> (one channel, plane and time frame),
+        /// each at its pixel position; tiles whose image file does not exist are left out. Null when
+        /// none exists.
+        /// </summary>
+        public static RawImage Compose(TileLayer layer, IEnumerable<TileData> tiles, IDictionary<TileKey, PointF> positions, string projectDir,
+            int channel, int plane, int timeFrame, bool blend, bool crop)
+        {
+            var placed = new List<PlacedTile>();
+            try
+            {
+                foreach (var tile in tiles)
+                {
+                    var image = TileImages.Load(layer, tile, projectDir, channel, plane, timeFrame);
+                    if (image != null)
+                        placed.Add(new PlacedTile(tile.Column, tile.Row, positions[new TileKey(tile.Row, tile.Column)], image));
+                }
+                return placed.Count == 0 ? null : Compose(placed, blend, crop);
+            }
+            finally
+            {
+                placed.ForEach(t => t.Image.Dispose());
+            }
+        }
+
+        /// <summary>
         /// The mosaic of <paramref name="tiles"/> in the encoding of the first tile. Where tiles overlap,
         /// <paramref name="blend"/> averages them, otherwise the later tile wins. <paramref name="crop"/>
         /// keeps only the rectangle that the outer rows and columns cover completely.
         /// </summary>
-        public static RawImage Compose(IList<PlacedTile> tiles, bool blend, bool crop)
+        private static RawImage Compose(IList<PlacedTile> tiles, bool blend, bool crop)
         {
-            if (tiles.Count == 0)
-                throw new InvalidOperationException("There are no tile images to stitch.");
             Rectangle bounds = crop ? CroppedBounds(tiles) : FullBounds(tiles);
             if (bounds.Width <= 0 || bounds.Height <= 0)
                 bounds = FullBounds(tiles);
