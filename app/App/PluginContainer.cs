@@ -94,10 +94,7 @@ namespace Rendario.Applications.Perseus.App
 
         public T GetService<T>() where T : class => GetServices<T>().FirstOrDefault();
 
-        public IEnumerable<T> GetServices<T>() where T : class
-        {
-            return plugins.Values.SelectMany(p => p.Services ?? Enumerable.Empty<object>()).OfType<T>().ToList();
-        }
+        public IEnumerable<T> GetServices<T>() where T : class => GetControlInterfaces<T>();
 
         /// <summary>The plug-ins' user-interface parts (edit panels, toolbars) are among their services.</summary>
         public IList<T> GetControlInterfaces<T>()
