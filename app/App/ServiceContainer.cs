@@ -25,25 +25,17 @@ namespace Rendario.Applications.Perseus.App
             }
         }
 
-        public void AddService<T>(T service) where T : class
-        {
-            if (service == null)
-                throw new ArgumentNullException(nameof(service));
-            lock (byType)
-            {
-                byType[typeof(T)] = service;
-                if (!services.Contains(service))
-                    services.Add(service);
-            }
-        }
+        public void AddService<T>(T service) where T : class => Add(typeof(T), service);
 
-        public void AddService(object service)
+        public void AddService(object service) => Add(service?.GetType(), service);
+
+        private void Add(Type type, object service)
         {
             if (service == null)
                 throw new ArgumentNullException(nameof(service));
             lock (byType)
             {
-                byType[service.GetType()] = service;
+                byType[type] = service;
                 if (!services.Contains(service))
                     services.Add(service);
             }
