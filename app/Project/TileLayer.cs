@@ -99,40 +99,40 @@ namespace Rendario.Applications.Perseus.Project
         public int Planes
         {
             get { return planes; }
-            set { SetValue(ref planes, Math.Max(1, value), "Planes"); }
+            set { Set(ref planes, Math.Max(1, value), "Planes"); }
         }
 
         public int TimeFrames
         {
             get { return timeFrames; }
-            set { SetValue(ref timeFrames, Math.Max(1, value), "TimeFrames"); }
+            set { Set(ref timeFrames, Math.Max(1, value), "TimeFrames"); }
         }
 
         /// <summary>The plane shown (0-based).</summary>
         public int DisplayPlane
         {
             get { return displayPlane; }
-            set { SetValue(ref displayPlane, value, "DisplayPlane"); }
+            set { Set(ref displayPlane, value, "DisplayPlane"); }
         }
 
         /// <summary>The plane the tiles are registered on (0-based).</summary>
         public int ReferencePlane
         {
             get { return referencePlane; }
-            set { SetValue(ref referencePlane, value, "ReferencePlane"); }
+            set { Set(ref referencePlane, value, "ReferencePlane"); }
         }
 
         public int ReferenceChannelIndex
         {
             get { return referenceChannelIndex; }
-            set { SetValue(ref referenceChannelIndex, value, "ReferenceChannelIndex"); }
+            set { Set(ref referenceChannelIndex, value, "ReferenceChannelIndex"); }
         }
 
         /// <summary>The planes were not registered together, so each plane must be stitched on its own.</summary>
         public bool PlanesUnaligned
         {
             get { return planesUnaligned; }
-            set { SetValue(ref planesUnaligned, value, "PlanesUnaligned"); }
+            set { Set(ref planesUnaligned, value, "PlanesUnaligned"); }
         }
 
         public Length PlaneSpacing
@@ -154,27 +154,27 @@ namespace Rendario.Applications.Perseus.Project
         public bool ShowGridLines
         {
             get { return showGridLines; }
-            set { SetValue(ref showGridLines, value, "ShowGridLines"); }
+            set { Set(ref showGridLines, value, "ShowGridLines"); }
         }
 
         public bool AutoCBCorrection
         {
             get { return autoCBCorrection; }
-            set { SetValue(ref autoCBCorrection, value, "AutoCBCorrection"); }
+            set { Set(ref autoCBCorrection, value, "AutoCBCorrection"); }
         }
 
         /// <summary>The layer holds a projection of another layer's planes.</summary>
         public bool IsMIPLayer
         {
             get { return isMIPLayer; }
-            set { SetValue(ref isMIPLayer, value, "IsMIPLayer"); }
+            set { Set(ref isMIPLayer, value, "IsMIPLayer"); }
         }
 
         /// <summary>An acquisition is writing this layer's tiles (not saved).</summary>
         public bool IsAcquiring
         {
             get { return isAcquiring; }
-            set { SetValue(ref isAcquiring, value, "IsAcquiring"); }
+            set { Set(ref isAcquiring, value, "IsAcquiring"); }
         }
 
         public bool IsLockedByAcquisition() => isAcquiring;
@@ -385,14 +385,6 @@ namespace Rendario.Applications.Perseus.Project
             OnPropertyChanged("AcquisitionProgress");
             OnPropertyChanged("RegistrationProgress");
             SelectedTilesChanged?.Invoke(this, EventArgs.Empty);
-        }
-
-        private void SetValue<T>(ref T field, T value, string name)
-        {
-            if (Equals(field, value))
-                return;
-            field = value;
-            OnPropertyChanged(name);
         }
 
         private void OnGeometryChanged(string name)
