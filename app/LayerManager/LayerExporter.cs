@@ -51,7 +51,7 @@ namespace Rendario.Applications.Perseus.LayerManager
                 {
                     ILayer copy = LayerXml.CopyWithNewGuids(layer);
                     copies.Add(new KeyValuePair<ILayer, ILayer>(layer, copy));
-                    plan.AddRange(Walk(layer).Zip(Walk(copy), (a, b) => new KeyValuePair<ILayer, ILayer>(a, b)));
+                    plan.AddRange(PerseusProject.Walk(layer).Zip(PerseusProject.Walk(copy), (a, b) => new KeyValuePair<ILayer, ILayer>(a, b)));
                 }
 
                 var files = plan.SelectMany(p => FilesOf(source, target, p.Key, p.Value).Select(f => new { Layer = p.Key, f.Source, f.Target })).ToList();
@@ -153,17 +153,6 @@ namespace Rendario.Applications.Perseus.LayerManager
         }
 
         private static bool IsInside(ILayer layer, IList<ILayer> layers) =>
-            layers.OfType<LayerGroup>().Any(g => !ReferenceEquals(g, layer) && Walk(g).Skip(1).Contains(layer));
-
-        private static IEnumerable<ILayer> Walk(ILayer layer)
-        {
-            yield return layer;
-            if (layer is LayerGroup group)
-            {
-                foreach (var child in group.Layers)
-                    foreach (var l in Walk(child))
-                        yield return l;
-            }
-        }
+            layers.OfType<LayerGroup>().Any(g => !ReferenceEquals(g, layer) && PerseusProject.Walk(g).Skip(1).Contains(layer));
     }
 }

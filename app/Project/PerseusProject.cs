@@ -276,7 +276,8 @@ namespace Rendario.Applications.Perseus.Project
 
         private static string NullIfEmpty(string s) => string.IsNullOrEmpty(s) ? null : s;
 
-        private static IEnumerable<ILayer> Walk(ILayer layer)
+        /// <summary>The layer and, for a group, every layer below it, depth first.</summary>
+        internal static IEnumerable<ILayer> Walk(ILayer layer)
         {
             yield return layer;
             if (layer is LayerGroup group)
