@@ -54,8 +54,8 @@ namespace Rendario.Applications.Perseus.LayerManager
                     plan.AddRange(PerseusProject.Walk(layer).Zip(PerseusProject.Walk(copy), (a, b) => new KeyValuePair<ILayer, ILayer>(a, b)));
                 }
 
-                var files = plan.SelectMany(p => FilesOf(source, target, p.Key, p.Value).Select(f => new { Layer = p.Key, f.Source, f.Target })).ToList();
-                long total = Math.Max(1, files.Sum(f => new FileInfo(f.Source).Length));
+                var files = plan.SelectMany(p => FilesOf(source, target, p.Key, p.Value).Select(f => new { Layer = p.Key, f.Source, f.Target, new FileInfo(f.Source).Length })).ToList();
+                long total = Math.Max(1, files.Sum(f => f.Length));
                 long done = 0;
                 ILayer current = null;
                 foreach (var file in files)
@@ -70,7 +70,7 @@ namespace Rendario.Applications.Perseus.LayerManager
                     Directory.CreateDirectory(Path.GetDirectoryName(file.Target));
                     File.Copy(file.Source, file.Target, true);
                     copiedPaths.Add(file.Target);
-                    done += new FileInfo(file.Source).Length;
+                    done += file.Length;
                     ProgressChanged?.Invoke(this, new ExportLayersProgressChangedEventArgs(100.0 * done / total));
                 }
                 if (cancelRequested)
