@@ -6,7 +6,7 @@ using Rendario.Applications.Perseus.Project;
 namespace Rendario.Applications.Perseus.Plugin.Services
 {
     /// <summary>
-    /// Makes the plug-in views of project objects, and finds the project object behind such a
+    /// Makes the plug-in views of project objects, and finds the project layer behind such a
     /// view. Null gives null.
     /// </summary>
     public static class Adapters
@@ -52,17 +52,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             if (layerAdapter == null)
                 throw new ArgumentException("The layer was not handed out by the program.", nameof(adapter));
             return layerAdapter.Layer;
-        }
-
-        /// <summary>The template behind <paramref name="adapter"/>; throws for an object this class did not make.</summary>
-        public static TileSetTemplate ToTemplate(this ITileSetTemplate adapter)
-        {
-            if (adapter == null)
-                return null;
-            var templateAdapter = adapter as TileSetTemplateAdapter;
-            if (templateAdapter == null)
-                throw new ArgumentException("The template was not handed out by the program.", nameof(adapter));
-            return templateAdapter.Template;
         }
     }
 }
