@@ -11,32 +11,10 @@ using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
 
-// Several test classes point PERSEUS_APPDATA (one process-wide variable) at their own folder.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Perseus.Tests
 {
-    public class CoreTests : IDisposable
+    public class CoreTests : AppDataFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-core-" + Guid.NewGuid().ToString("N"));
-
-        public CoreTests()
-        {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
-        }
-
-        private static PerseusApplication Start()
-        {
-            var app = new PerseusApplication();
-            app.Initialize();
-            return app;
-        }
 
         private static Exception Await(Action<EventHandler<ProjectLoadInBackgroundFinishedEventArgs>> subscribe, Action start)
         {

@@ -14,38 +14,26 @@ using Services = Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 namespace Perseus.Tests
 {
     /// <summary>Messages, prompts and the small windows. The view-model prompts are answered by test subscribers.</summary>
-    public class Issue4Tests : IDisposable
+    public class Issue4Tests : AppDataFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-issue4-" + Guid.NewGuid().ToString("N"));
         private readonly List<Action> unsubscribe = new List<Action>();
 
         public Issue4Tests()
         {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            EventHandler<ViewModelBase.SynchronizeEventArgs> runner = (s, e) => e.Method.DynamicInvoke(e.Args);
-            ViewModelBase.SynchronizeRequested += runner;
-            unsubscribe.Add(() => ViewModelBase.SynchronizeRequested -= runner);
+            On(h => ViewModelBase.SynchronizeRequested += h, h => ViewModelBase.SynchronizeRequested -= h, RunInline);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             unsubscribe.ForEach(a => a());
             ViewModelBase.SplashScreen = null;
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
+            base.Dispose();
         }
 
         private void On<T>(Action<EventHandler<T>> add, Action<EventHandler<T>> remove, EventHandler<T> handler)
         {
             add(handler);
             unsubscribe.Add(() => remove(handler));
-        }
-
-        private static PerseusApplication Start()
-        {
-            var app = new PerseusApplication();
-            app.Initialize();
-            return app;
         }
 
         /// <summary>The message service of a new application, with the screen's handler view model attached as the main window does (internal type).</summary>

@@ -21,22 +21,18 @@ using PluginResult = Rendario.Applications.Perseus.Plugin.Interfaces.Services.Sh
 namespace Perseus.Tests
 {
     /// <summary>Projects, layer export, save-selection options and the job queue, through their view models.</summary>
-    public class Issue5Tests : IDisposable
+    public class Issue5Tests : AppDataFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-issue5-" + Guid.NewGuid().ToString("N"));
         private readonly PerseusApplication app;
         private readonly string dataFolder;
         // Messages asked through ViewModelBase, and the answer the "user" gives (the handler's default when null).
         private readonly List<ShowMessageEventArgs> messages = new List<ShowMessageEventArgs>();
         private Func<ShowMessageEventArgs, ShowMessageResult?> answer = e => null;
-        private readonly EventHandler<ViewModelBase.SynchronizeEventArgs> runner = (s, e) => e.Method.DynamicInvoke(e.Args);
         private readonly EventHandler<ShowMessageEventArgs> messageHandler;
 
         public Issue5Tests()
         {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            app = new PerseusApplication();
-            app.Initialize();
+            app = Start();
             dataFolder = app.ProjectManager.ProjectDataFolder;
             messageHandler = (s, e) =>
             {
@@ -44,17 +40,16 @@ namespace Perseus.Tests
                     messages.Add(e);
                 e.Result = answer(e) ?? e.Result;
             };
-            ViewModelBase.SynchronizeRequested += runner;
+            ViewModelBase.SynchronizeRequested += RunInline;
             ViewModelBase.MessagePrompted += messageHandler;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            ViewModelBase.SynchronizeRequested -= runner;
+            ViewModelBase.SynchronizeRequested -= RunInline;
             ViewModelBase.MessagePrompted -= messageHandler;
             app.Quit();
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
+            base.Dispose();
         }
 
         private IList<ProjectInfo> History => app.ConfigurationManager.GetSettings<IProjectHistory>().Projects;

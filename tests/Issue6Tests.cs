@@ -33,60 +33,26 @@ namespace Perseus.Tests
     /// The layer tree's jobs on a project in a temporary folder. The layer control and its rows don't
     /// load under Mono: their jobs are run here through the same back-end calls in the same order.
     /// </summary>
-    public class Issue6Tests : IDisposable
+    public class Issue6Tests : ProjectFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-issue6-" + Guid.NewGuid().ToString("N"));
-        private readonly PerseusApplication app;
-        private readonly PerseusProject project;
-        private readonly LayerGroup group = new LayerGroup { DisplayName = "Group" };
         private readonly ISelectionServiceHandler selection;
-        private readonly EventHandler<ViewModelBase.SynchronizeEventArgs> runInline = (s, e) => e.Method.DynamicInvoke(e.Args);
 
-        public Issue6Tests()
+        public Issue6Tests() : base(synchronizeInline: true)
         {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            ViewModelBase.SynchronizeRequested += runInline;
-            app = new PerseusApplication();
-            app.Initialize();
-            project = app.ProjectManager.NewProject("P", "", app.ProjectManager.ProjectDataFolder, true);
-            project.LayerGroups.Clear();
-            project.LayerGroups.Add(group);
+            // The test's group is the project's only one.
+            foreach (var other in project.LayerGroups.Where(g => g != group).ToList())
+                project.LayerGroups.Remove(other);
             selection = app.ServiceContainer.GetService<ISelectionServiceHandler>();
-        }
-
-        public void Dispose()
-        {
-            ViewModelBase.SynchronizeRequested -= runInline;
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
         }
 
         private string ProjectDir => project.FileSystemLocation;
 
         private PerseusImagePyramidManager Pyramids => (PerseusImagePyramidManager)app.ImagePyramidManager;
 
-        private static RawImage Gray(int width, int height, Func<int, int, int> value)
-        {
-            var image = new RawImage(width, height, RawImage.Encoding.Gray16, 16, RawImage.Access.ReadWrite);
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    image.SetIntensity(x, y, value(x, y));
-            return image;
-        }
-
         /// <summary>A 2 x 1 tile layer in the group whose tiles are acquired, one image per channel (value 100, 200 ...), with its pyramids.</summary>
         private TileLayer AcquiredLayer(params string[] channels)
         {
-            var layer = new TileLayer("Tiles", 2, 1) { ScanResolution = new System.Drawing.Size(8, 8) };
-            foreach (string channel in channels)
-                layer.ChannelDefinitions.Add(new ChannelDefinition(channel));
-            foreach (TileData tile in layer.Tiles)
-            {
-                for (int c = 0; c < channels.Length; c++)
-                    TileImages.Save(Gray(8, 8, (x, y) => 100 * (c + 1)), layer, tile, ProjectDir, c, 0, 0);
-                tile.Acquired = true;
-            }
-            group.Layers.Add(layer);
+            var layer = AcquiredLayer(2, 1, 1, 8, (c, r, p, ch) => Gray(8, 8, (x, y) => 100 * (ch + 1)), channels);
             Pyramids.UpdateTileLayerPyramids(layer, ProjectDir);
             return layer;
         }

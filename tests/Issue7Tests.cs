@@ -42,29 +42,13 @@ namespace Perseus.Tests
     /// the back-end calls they make, in their order; AnnotationViewModel and ZPlaneSelectViewModel
     /// run themselves.
     /// </summary>
-    public class Issue7Tests : IDisposable
+    public class Issue7Tests : ProjectFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-issue7-" + Guid.NewGuid().ToString("N"));
-        private readonly PerseusApplication app;
-        private readonly PerseusProject project;
-        private readonly LayerGroup group = new LayerGroup { DisplayName = "Group" };
         private readonly IMicroscopeManager microscope;
 
         public Issue7Tests()
         {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            app = new PerseusApplication();
-            app.Initialize();
-            project = app.ProjectManager.NewProject("P", "", app.ProjectManager.ProjectDataFolder, true);
-            project.LayerGroups.Add(group);
             microscope = app.ActiveMicroscopeManager;
-        }
-
-        public void Dispose()
-        {
-            app.Quit();
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
         }
 
         private PluginTileLayerManager PluginManager => app.PluginContainer.GetServices<PluginTileLayerManager>().First();

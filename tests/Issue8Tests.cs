@@ -33,28 +33,8 @@ namespace Perseus.Tests
     /// The alignment jobs. Their view models do not load under Mono (WPF fields), so each test makes
     /// the back-end calls that the view model makes, in its order; the comments name the view-model step.
     /// </summary>
-    public class Issue8Tests : IDisposable
+    public class Issue8Tests : ProjectFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-issue8-" + Guid.NewGuid().ToString("N"));
-        private readonly PerseusApplication app;
-        private readonly PerseusProject project;
-        private readonly LayerGroup group = new LayerGroup { DisplayName = "Group" };
-
-        public Issue8Tests()
-        {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            app = new PerseusApplication();
-            app.Initialize();
-            project = app.ProjectManager.NewProject("P", "", app.ProjectManager.ProjectDataFolder, true);
-            project.LayerGroups.Add(group);
-        }
-
-        public void Dispose()
-        {
-            app.Quit();
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
-        }
 
         private TileLayer Layer(string name, LayerGroup parent = null)
         {

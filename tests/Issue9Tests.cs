@@ -28,53 +28,10 @@ using PromptResult = Rendario.Applications.Perseus.ViewModels.PromptResult;
 namespace Perseus.Tests
 {
     /// <summary>Tile set panel, tile set creation, templates, stitching, projection and channel histograms (issue 9).</summary>
-    public class Issue9Tests : IDisposable
+    public class Issue9Tests : ProjectFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-issue9-" + Guid.NewGuid().ToString("N"));
-        private readonly PerseusApplication app;
-        private readonly PerseusProject project;
-        private readonly LayerGroup group = new LayerGroup { DisplayName = "Group" };
-        private readonly EventHandler<ViewModelBase.SynchronizeEventArgs> runner = (s, e) => e.Method.DynamicInvoke(e.Args);
-
-        public Issue9Tests()
+        public Issue9Tests() : base(synchronizeInline: true)
         {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            app = new PerseusApplication();
-            app.Initialize();
-            project = app.ProjectManager.NewProject("P", "", app.ProjectManager.ProjectDataFolder, true);
-            project.LayerGroups.Add(group);
-            ViewModelBase.SynchronizeRequested += runner;
-        }
-
-        public void Dispose()
-        {
-            ViewModelBase.SynchronizeRequested -= runner;
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
-        }
-
-        /// <summary>A tile layer of acquired tiles (one channel) whose images are given per column, row and plane.</summary>
-        private TileLayer AcquiredLayer(int columns, int rows, int planes, int size, Func<int, int, int, RawImage> image)
-        {
-            var layer = new TileLayer("Tiles", columns, rows) { Planes = planes, ScanResolution = new System.Drawing.Size(size, size) };
-            layer.ChannelDefinitions.Add(new ChannelDefinition("Channel 1"));
-            foreach (TileData tile in layer.Tiles)
-            {
-                for (int p = 0; p < planes; p++)
-                    TileImages.Save(image(tile.Column, tile.Row, p), layer, tile, project.FileSystemLocation, 0, p, 0);
-                tile.Acquired = true;
-            }
-            group.Layers.Add(layer);
-            return layer;
-        }
-
-        private static RawImage Gray(int size, int bits, Func<int, int, int> value)
-        {
-            var image = new RawImage(size, size, RawImage.Encoding.Gray16, bits, RawImage.Access.ReadWrite);
-            for (int y = 0; y < size; y++)
-                for (int x = 0; x < size; x++)
-                    image.SetIntensity(x, y, value(x, y));
-            return image;
         }
 
         /// <summary>Runs <paramref name="queue"/> and waits until the director has completed <paramref name="jobs"/> jobs.</summary>
@@ -119,7 +76,7 @@ namespace Perseus.Tests
         [Fact]
         public void StitchingAllPlanesToAChosenFileQueuesAJobPerPlaneAndWritesEachPlane()
         {
-            var layer = AcquiredLayer(2, 1, 2, 32, (c, r, p) => Gray(32, 16, (x, y) => (x + c * 29) * 50 + p));
+            var layer = AcquiredLayer(2, 1, 2, 32, (c, r, p, ch) => Gray(32, 32, (x, y) => (x + c * 29) * 50 + p), "Channel 1");
             var options = StitchingOptions(layer);
             options.StitchToFile = true;
             // The file dialog offers HD View, Tiff, OME Tiff and RAW; the user takes RAW.
@@ -156,7 +113,7 @@ namespace Perseus.Tests
         [Fact]
         public void StitchingToTheProjectImportsAllPlanesAsOneLayer()
         {
-            var layer = AcquiredLayer(2, 1, 2, 32, (c, r, p) => Gray(32, 16, (x, y) => (x + c * 29) * 50));
+            var layer = AcquiredLayer(2, 1, 2, 32, (c, r, p, ch) => Gray(32, 32, (x, y) => (x + c * 29) * 50), "Channel 1");
             var options = StitchingOptions(layer);
             Assert.True(options.StitchToProject && options.OkayEnabled);
             var jobs = Completed(1, () =>
@@ -176,7 +133,7 @@ namespace Perseus.Tests
         [Fact]
         public void ThePanelShowsTheMicroscopePlugInsControlsWhichSetItsAcquisition()
         {
-            var layer = AcquiredLayer(1, 1, 1, 8, (c, r, p) => Gray(8, 16, (x, y) => 1));
+            var layer = AcquiredLayer(1, 1, 1, 8, (c, r, p, ch) => Gray(8, 8, (x, y) => 1), "Channel 1");
             ITileLayer adapter = Adapters.CreateAdapter(layer);
             var controls = app.ServiceContainer.GetService<IUIPluginContainer>();
             var basic = Assert.IsType<AcquisitionSettingsControl>(controls.GetControlInterfaces<ITileLayerEditControl>().Single(c => c.CanServe(adapter)).Control);
@@ -269,7 +226,7 @@ namespace Perseus.Tests
         [Fact]
         public void AProjectionOfAPlaneRangeIsANewLayerWithItsOwnChannelHistogram()
         {
-            var source = AcquiredLayer(2, 1, 3, 8, (c, r, p) => Gray(8, 12, (x, y) => 1000 * p + x));
+            var source = AcquiredLayer(2, 1, 3, 8, (c, r, p, ch) => Gray(8, 8, (x, y) => 1000 * p + x, 12), "Channel 1");
             // The MIP view model: copy the grid beside the source, name it, project the chosen planes (shown from 1).
             var mip = app.TileLayerManager.CopyGrid(source, project.FindActiveGroup(), "Tiles MIP", false);
             project.AssignUniqueLayerName(project.FindOwnerGroup(mip), mip, true);
@@ -304,7 +261,7 @@ namespace Perseus.Tests
         public void ChannelHistogramsSpanTheTilesSampleRangeAndAppliedSettingsAreKept()
         {
             // 12-bit tiles: half the pixels at 100, half at 4000.
-            var layer = AcquiredLayer(1, 1, 1, 16, (c, r, p) => Gray(16, 12, (x, y) => x < 8 ? 100 : 4000));
+            var layer = AcquiredLayer(1, 1, 1, 16, (c, r, p, ch) => Gray(16, 16, (x, y) => x < 8 ? 100 : 4000, 12), "Channel 1");
             var channel = layer.ChannelDefinitions[0];
             var histogram = (Histogram)Calculator(layer).Histogram;
             Assert.True(SpinWait.SpinUntil(() => histogram.NumValues == 256, 10000));
@@ -351,7 +308,7 @@ namespace Perseus.Tests
         [Fact]
         public void TheZStackReadsEachPlaneOfATileFromATiffInTheLayersTileFolder()
         {
-            var layer = AcquiredLayer(1, 1, 3, 8, (c, r, p) => Gray(8, 16, (x, y) => 20000 + p));
+            var layer = AcquiredLayer(1, 1, 3, 8, (c, r, p, ch) => Gray(8, 8, (x, y) => 20000 + p), "Channel 1");
             var tile = layer.Tiles[0, 0];
             string folder = layer.GetTilesLocation(project.FileSystemLocation);
             for (int plane = 0; plane < 3; plane++)

@@ -20,55 +20,12 @@ using TileLayerManager = Rendario.Applications.Perseus.Tiling.TileLayerManager;
 namespace Perseus.Tests
 {
     /// <summary>Stitching, projection, template and grid managers on a project in a temporary folder.</summary>
-    public class ManagersTests : IDisposable
+    public class ManagersTests : ProjectFixture
     {
-        private readonly string appData = Path.Combine(Path.GetTempPath(), "perseus-managers-" + Guid.NewGuid().ToString("N"));
-        private readonly PerseusApplication app;
-        private readonly PerseusProject project;
-        private readonly LayerGroup group = new LayerGroup { DisplayName = "Group" };
-
-        public ManagersTests()
-        {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            app = new PerseusApplication();
-            app.Initialize();
-            project = app.ProjectManager.NewProject("P", "", app.ProjectManager.ProjectDataFolder, true);
-            project.LayerGroups.Add(group);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            try { Directory.Delete(appData, true); } catch (IOException) { }
-        }
 
         private TileLayerManager NewTileLayerManager(IConfigurationManager configuration = null)
         {
             return new TileLayerManager(configuration ?? app.ConfigurationManager, app.ProjectManager, app.PluginContainer, null, () => app.ActiveMicroscopeManager);
-        }
-
-        /// <summary>A tile layer of acquired tiles whose images are given per column, row and plane.</summary>
-        private TileLayer AcquiredLayer(int columns, int rows, int planes, int size, Func<int, int, int, RawImage> image)
-        {
-            var layer = new TileLayer("Tiles", columns, rows) { Planes = planes, ScanResolution = new System.Drawing.Size(size, size) };
-            foreach (TileData tile in layer.Tiles)
-            {
-                for (int p = 0; p < planes; p++)
-                    TileImages.Save(image(tile.Column, tile.Row, p), layer, tile, project.FileSystemLocation, 0, p, 0);
-                tile.Acquired = true;
-            }
-            // Added once acquired, so no background registration races the test.
-            group.Layers.Add(layer);
-            return layer;
-        }
-
-        private static RawImage Gray(int width, int height, Func<int, int, int> value)
-        {
-            var image = new RawImage(width, height, RawImage.Encoding.Gray16, 16, RawImage.Access.ReadWrite);
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    image.SetIntensity(x, y, value(x, y));
-            return image;
         }
 
         private static int Pattern(int column, int row, int plane, int x, int y) => (x * 7 + y * 13 + plane * 29 + column * 3 + row * 5) % 61 * 100;
@@ -88,7 +45,7 @@ namespace Perseus.Tests
         [InlineData(true)]
         public void MipJobTakesTheMaximumOrWhenInverseTheMinimumOfTheChosenPlanes(bool inverse)
         {
-            var source = AcquiredLayer(2, 1, 3, 8, (c, r, p) => Gray(8, 8, (x, y) => Pattern(c, r, p, x, y)));
+            var source = AcquiredLayer(2, 1, 3, 8, (c, r, p, ch) => Gray(8, 8, (x, y) => Pattern(c, r, p, x, y)));
             var target = NewTileLayerManager().CopyGrid(source, group, "MIP", false);
             Assert.False(target.Tiles[0, 0].Acquired);
 
@@ -115,7 +72,7 @@ namespace Perseus.Tests
         [Fact]
         public void AverageProjectionTakesTheRoundedMean()
         {
-            var source = AcquiredLayer(1, 1, 2, 4, (c, r, p) => Gray(4, 4, (x, y) => p == 0 ? 100 : 301));
+            var source = AcquiredLayer(1, 1, 2, 4, (c, r, p, ch) => Gray(4, 4, (x, y) => p == 0 ? 100 : 301));
             var target = source.Copy(true, true);
             group.Layers.Add(target);
             var job = new MipJob(source, target, new List<int> { 0, 1 }, false, ProjectionTechnique.AverageIntensityProjection) { ProjectLocation = project.FileSystemLocation };
@@ -159,7 +116,7 @@ namespace Perseus.Tests
         public void ExportedGridIsImportedAsANewLayerWithoutTiles()
         {
             var manager = NewTileLayerManager();
-            var layer = AcquiredLayer(3, 2, 1, 4, (c, r, p) => Gray(4, 4, (x, y) => 1));
+            var layer = AcquiredLayer(3, 2, 1, 4, (c, r, p, ch) => Gray(4, 4, (x, y) => 1));
             layer.TileHfw = new Length(3e-4, LinearUnit.Meters);
             string file = Path.Combine(appData, "grid.gridx");
             manager.ExportGrid(layer, file);
@@ -183,7 +140,7 @@ namespace Perseus.Tests
             // Four 64 x 64 tiles cut from one textured image with 16 pixels overlap (25 %).
             var random = new Random(3);
             var whole = Gray(112, 112, (x, y) => random.Next(4096));
-            var layer = AcquiredLayer(2, 2, 1, 64, (c, r, p) => Gray(64, 64, (x, y) => whole.GetIntensity(c * 48 + x, r * 48 + y)));
+            var layer = AcquiredLayer(2, 2, 1, 64, (c, r, p, ch) => Gray(64, 64, (x, y) => whole.GetIntensity(c * 48 + x, r * 48 + y)));
             layer.OverlapHorizontal = new Percentage(25);
             layer.OverlapVertical = new Percentage(25);
             string output = Path.Combine(appData, "out", "stitched");
@@ -214,7 +171,7 @@ namespace Perseus.Tests
         public void UnmatchedTilesStayUnregisteredUntilTheEditedRegistrationsAreReviewed()
         {
             // Flat images give no correlation, so the pair keeps its nominal offset, marked invalid.
-            var layer = AcquiredLayer(2, 1, 1, 32, (c, r, p) => Gray(32, 32, (x, y) => 500));
+            var layer = AcquiredLayer(2, 1, 1, 32, (c, r, p, ch) => Gray(32, 32, (x, y) => 500));
             var manager = app.StitchManager;
             var store = manager.GetStitchingDataStore(layer, project.FileSystemLocation, true);
             Assert.Equal(2, layer.GetFailedRegistrationTiles().Count);
@@ -236,7 +193,7 @@ namespace Perseus.Tests
         [Fact]
         public void StitchJobImportsAPyramidLayerIntoTheProject()
         {
-            var layer = AcquiredLayer(2, 1, 1, 32, (c, r, p) => Gray(32, 32, (x, y) => (x + c * 29) * 50));
+            var layer = AcquiredLayer(2, 1, 1, 32, (c, r, p, ch) => Gray(32, 32, (x, y) => (x + c * 29) * 50));
             var job = new StitchJob(layer, -1, 0, null, project.FileSystemLocation, Path.Combine(project.FileSystemLocation, "Stitched"), false, true)
             {
                 ImportPyramidToProject = true

@@ -10,21 +10,13 @@ using Xunit;
 namespace Perseus.Tests
 {
     /// <summary>The microscope as the program finds it: the plug-in beside the application, made its active microscope.</summary>
-    public class MicroscopeTests
+    public class MicroscopeTests : AppDataFixture
     {
-        private static PerseusApplication StartApplication()
-        {
-            string appData = Path.Combine(Path.GetTempPath(), "perseus-microscope-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", appData);
-            var application = new PerseusApplication();
-            application.Initialize();
-            return application;
-        }
 
         [Fact]
         public async Task TheStageEndsWhereItWasSentAndAnROnlyMoveKeepsXAndY()
         {
-            IMicroscopeManager microscope = StartApplication().ActiveMicroscopeManager;
+            IMicroscopeManager microscope = Start().ActiveMicroscopeManager;
             Assert.NotNull(microscope);
             Assert.True(microscope.IsConnected);
             int positionReports = 0, movingChanges = 0;
@@ -47,7 +39,7 @@ namespace Perseus.Tests
         [Fact]
         public void AMoveBeyondTheStageLimitsStopsAtTheLimit()
         {
-            IMicroscopeManager microscope = StartApplication().ActiveMicroscopeManager;
+            IMicroscopeManager microscope = Start().ActiveMicroscopeManager;
             var limits = ((IStageLimitsGeometry)microscope).StageLimits;
 
             microscope.MoveTo(this, new Position(Length.FromMeters(1), Length.FromMeters(-1)));
@@ -59,7 +51,7 @@ namespace Perseus.Tests
         [Fact]
         public void AStartedLiveSourceDeliversFramesUntilStopped()
         {
-            var source = StartApplication().PluginContainer.GetService<ILiveImagingSource>();
+            var source = Start().PluginContainer.GetService<ILiveImagingSource>();
             Assert.NotNull(source);
             var frameSeen = new ManualResetEventSlim();
             int width = 0, depth = 0, rangeMax = 0, min = int.MaxValue, max = 0;
@@ -97,7 +89,7 @@ namespace Perseus.Tests
         [Fact]
         public void ScanRotationIsClampedToItsLimits()
         {
-            var scanRotation = StartApplication().PluginContainer.GetService<IScanRotation>();
+            var scanRotation = Start().PluginContainer.GetService<IScanRotation>();
             int changes = 0;
             scanRotation.ScanRotationAngleChanged += (s, e) => changes++;
 
@@ -115,7 +107,7 @@ namespace Perseus.Tests
         [Fact]
         public void AfterQuittingTheMicroscopeIsDisconnectedAndRefusesMoves()
         {
-            PerseusApplication application = StartApplication();
+            PerseusApplication application = Start();
             IMicroscopeManager microscope = application.ActiveMicroscopeManager;
             var source = application.PluginContainer.GetService<ILiveImagingSource>();
             source.Start();
