@@ -101,9 +101,9 @@ namespace Rendario.Applications.Perseus.HolderManager
 
                     AdjustResponse response;
                     if (fiducial.TargetOffset == null)
-                        response = Ask(PromptForUser, fiducial, "Place the target on fiducial '" + fiducial.Name + "' in the image.");
+                        response = PromptForUser(fiducial, "Place the target on fiducial '" + fiducial.Name + "' in the image.");
                     else
-                        response = Ask(PromptForAdjust, fiducial, "Check the target of fiducial '" + fiducial.Name + "' in the new image.");
+                        response = PromptForAdjust(fiducial, "Check the target of fiducial '" + fiducial.Name + "' in the new image.");
 
                     // Ends the job (a stopped job would stay queued and be run again).
                     if (response == AdjustResponse.Abort)
@@ -134,11 +134,6 @@ namespace Rendario.Applications.Perseus.HolderManager
             }
             var expected = request.Fiducial.GetExpectedStageLocation(current.R.GetValueOrDefault().ToRendarioType());
             return new BasePosition(expected.X.ToBase(), expected.Y.ToBase(), null, current.R);
-        }
-
-        private static AdjustResponse Ask(Func<FiducialInfo, string, AdjustResponse> prompt, FiducialInfo fiducial, string text)
-        {
-            return prompt == null ? AdjustResponse.Continue : prompt(fiducial, text);
         }
     }
 }
