@@ -60,16 +60,14 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             {
                 if (project != null)
                 {
-                    if (project is INotifyPropertyChanged oldNotify)
-                        oldNotify.PropertyChanged -= OnProjectPropertyChanged;
+                    project.PropertyChanged -= OnProjectPropertyChanged;
                     Unhook(project.LayerGroups);
                 }
                 hooked.Clear();
                 project = newProject;
                 if (project != null)
                 {
-                    if (project is INotifyPropertyChanged notify)
-                        notify.PropertyChanged += OnProjectPropertyChanged;
+                    project.PropertyChanged += OnProjectPropertyChanged;
                     Hook(project.LayerGroups, null);
                 }
             }

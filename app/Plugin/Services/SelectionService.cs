@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
@@ -52,10 +51,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             // Only layers of the current project can be selected.
             if (project == null || (layer != null && !project.AllLayers<Project.ILayer>(false).Contains(layer)))
                 return;
-            Project.ILayer before;
             lock (sync)
             {
-                before = project.CurrentLayer;
                 Project.ILayer current = layer;
                 if (mode == SelectMode.Replace || layer == null)
                 {
@@ -74,9 +71,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 }
                 project.CurrentLayer = current;
             }
-            // A project that does not announce its CurrentLayer changes is covered here.
-            if (!(project is INotifyPropertyChanged) && before != project.CurrentLayer)
-                OnCurrentLayerChanged();
         }
 
         private void OnCurrentLayerChanged()
