@@ -339,12 +339,7 @@ namespace Rendario.Applications.Perseus.Project
         {
             var copy = (TileLayer)LayerXml.Read(LayerXml.Write(this));
             if (newGuid)
-            {
-                copy.Guid = System.Guid.NewGuid();
-                // Channels are told apart by Guid (histograms, pyramid parameters).
-                foreach (var c in copy.ChannelDefinitions)
-                    c.Guid = System.Guid.NewGuid();
-            }
+                copy.RenewGuids();
             if (resetTiles)
             {
                 foreach (var t in copy.AllTiles)
@@ -354,6 +349,14 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         ILayer ICloneableLayer.Copy(bool withContent) => Copy(!withContent, true);
+
+        /// <summary>Gives the layer and its channels new Guids: channels are told apart by Guid (histograms, pyramid parameters).</summary>
+        internal void RenewGuids()
+        {
+            Guid = System.Guid.NewGuid();
+            foreach (var c in ChannelDefinitions)
+                c.Guid = System.Guid.NewGuid();
+        }
 
         internal void OnTilePropertyChanged(TileData tile, string propertyName)
         {

@@ -58,9 +58,7 @@ namespace Rendario.Applications.Perseus.Project
         public TileLayer CreateLayer(string displayName, int columns, int rows)
         {
             var layer = LayerSettings == null ? new TileLayer() : (TileLayer)Layer.LayerXml.Read(new XElement(LayerSettings));
-            layer.Guid = Guid.NewGuid();
-            foreach (var channel in layer.ChannelDefinitions)
-                channel.Guid = Guid.NewGuid();
+            layer.RenewGuids();
             layer.DisplayName = displayName;
             layer.Resize(null, (uint)columns, (uint)rows, false, false, false, null);
             layer.TransformHistory.Clear();
