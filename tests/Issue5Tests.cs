@@ -388,6 +388,7 @@ namespace Perseus.Tests
             Assert.Contains("Exporting Grid", dialog.Texts);
             Assert.Equal("Exporting Grid", export.CurrentActivityDescription);
             var copy = app.ProjectManager.ReadProject(Path.Combine(dataFolder, "Target"), true).AllLayers<TileLayer>(false).Single();
+            Assert.NotEqual(tiles.Guid, copy.Guid);
             Assert.Equal(2, copy.CountAcquiredTiles());
             Assert.Equal(2, Directory.GetFiles(copy.GetTilesLocation(Path.Combine(dataFolder, "Target"))).Length);
             Assert.Equal(string.Empty, export.NewProjectName);

@@ -124,9 +124,10 @@ namespace Perseus.Tests
             });
 
             var imported = ((StitchJob)jobs[0]).ImportedLayer;
-            Assert.Contains(imported, group.Layers);
+            Assert.Equal(group.Layers.IndexOf(layer) + 1, group.Layers.IndexOf(imported));
             Assert.Equal("Tiles (stitched)", imported.DisplayName);
-            Assert.NotNull(app.ImagePyramidManager.Get(imported.Guid));
+            Assert.True(app.ImagePyramidManager.Get(imported.Guid).ImageSize.Width > 32);
+            Assert.True(app.ImagePyramidManager.GetPyramidAttributes(imported.Guid).CanApplyColorMaps);
             Assert.True(Directory.Exists(PerseusImagePyramidManager.GetPyramidLocation(project.FileSystemLocation, imported.Guid, 0, 1)));
         }
 

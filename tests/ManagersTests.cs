@@ -191,24 +191,6 @@ namespace Perseus.Tests
         }
 
         [Fact]
-        public void StitchJobImportsAPyramidLayerIntoTheProject()
-        {
-            var layer = AcquiredLayer(2, 1, 1, 32, (c, r, p, ch) => Gray(32, 32, (x, y) => (x + c * 29) * 50));
-            var job = new StitchJob(layer, -1, 0, null, project.FileSystemLocation, Path.Combine(project.FileSystemLocation, "Stitched"), false, true)
-            {
-                ImportPyramidToProject = true
-            };
-            job.Run();
-            Assert.Equal(JobState.Completed, job.State);
-            var imported = job.ImportedLayer;
-            Assert.Equal(group.Layers.IndexOf(layer) + 1, group.Layers.IndexOf(imported));
-            var pyramid = app.ImagePyramidManager.Get(imported.Guid);
-            Assert.NotNull(pyramid);
-            Assert.True(pyramid.ImageSize.Width > 32);
-            Assert.True(app.ImagePyramidManager.GetPyramidAttributes(imported.Guid).CanApplyColorMaps);
-        }
-
-        [Fact]
         public void AcquiredTilesAreQueuedIntoADownsampledPyramidOfTheLayer()
         {
             var layer = new TileLayer("Acquiring", 2, 1) { ScanResolution = new System.Drawing.Size(300, 300) };

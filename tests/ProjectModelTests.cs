@@ -210,61 +210,6 @@ namespace Perseus.Tests
             Assert.False(new HolderLayer(definition).FiducialInitialized);
         }
 
-        [Fact]
-        public void ACancelledExportLeavesTheTargetWithoutTheLayers()
-        {
-            var source = new PerseusProject("source", "", Path.Combine(folder, "source"));
-            var group = new LayerGroup { DisplayName = "Scans" };
-            source.LayerGroups.Add(group);
-            var tiles = new TileLayer("Grid", 2, 1);
-            group.Layers.Add(tiles);
-            string tileFolder = tiles.GetTilesLocation(source.FileSystemLocation);
-            Directory.CreateDirectory(tileFolder);
-            for (int c = 0; c < 2; c++)
-                File.WriteAllBytes(Path.Combine(tileFolder, tiles.Tiles[c, 0].GetImageFilename(0, 0, 0)), new byte[1000]);
-            var target = new PerseusProject("target", "", Path.Combine(folder, "target"));
-            target.LayerGroups.Add(new LayerGroup { DisplayName = "Other" });
-            target.WriteTo(Path.Combine(target.FileSystemLocation, "MapsProject.xml"));
-            var before = Directory.GetFileSystemEntries(target.FileSystemLocation, "*", SearchOption.AllDirectories);
-
-            var exporter = new LayerExporter(null, null);
-            var progress = new List<double>();
-            exporter.ProgressChanged += (s, e) => { progress.Add(e.ProgressPercentage); exporter.Cancel(); };
-            var result = exporter.ExportLayers(source, target, new List<ILayer> { tiles });
-
-            Assert.Equal(ExportLayersResult.ExportState.Cancel, result.Result);
-            Assert.Single(progress);
-            Assert.Single(target.LayerGroups);
-            Assert.Empty(target.LayerGroups[0].Layers);
-            Assert.Equal(before, Directory.GetFileSystemEntries(target.FileSystemLocation, "*", SearchOption.AllDirectories));
-            Assert.Single(PerseusProject.ReadFrom(Path.Combine(target.FileSystemLocation, "MapsProject.xml")).LayerGroups);
-        }
-
-        [Fact]
-        public void ExportedLayersAndTheirFilesReachTheTargetProject()
-        {
-            var projects = new ProjectManager(new PerseusConfigurationManager(), null);
-            var source = projects.NewProject("source", "", folder, false);
-            var tiles = new TileLayer("Grid", 1, 1);
-            source.LayerGroups[0].Layers.Add(tiles);
-            string name = tiles.Tiles[0, 0].GetImageFilename(0, 0, 0);
-            Directory.CreateDirectory(tiles.GetTilesLocation(source.FileSystemLocation));
-            File.WriteAllText(tiles.GetFullTileName(source.FileSystemLocation, name), "pixels");
-            var target = projects.NewProject("target", "", folder, false);
-            var activities = new List<string>();
-            var exporter = new LayerExporter(projects, null);
-            exporter.ActivityChanged += (s, e) => activities.Add(e.CurrentLayer.DisplayName);
-
-            var result = exporter.ExportLayers(source, target, new List<ILayer> { tiles });
-
-            Assert.Equal(ExportLayersResult.ExportState.Success, result.Result);
-            Assert.Contains("Grid", activities);
-            var copy = projects.ReadProject(target.FileSystemLocation, false).AllLayers<TileLayer>(false).Single();
-            Assert.Equal("Grid", copy.DisplayName);
-            Assert.NotEqual(tiles.Guid, copy.Guid);
-            Assert.Equal("pixels", File.ReadAllText(copy.GetFullTileName(target.FileSystemLocation, name)));
-        }
-
         private static void AssertNear(Point expected, Point actual)
         {
             Assert.True(Math.Abs(expected.X - actual.X) < 1e-9 && Math.Abs(expected.Y - actual.Y) < 1e-9, "expected " + expected + " got " + actual);

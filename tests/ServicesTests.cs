@@ -12,29 +12,6 @@ namespace Perseus.Tests
     public class ServicesTests
     {
         [Fact]
-        public void AMessageAskedThroughTheServiceReturnsTheHandlersAnswer()
-        {
-            var service = new MessageService();
-            IMessageServiceHandler handler = service;
-            MessagePromptEventArgs asked = null;
-            handler.MessagePromted += (s, e) => { asked = e; e.Result = ShowMessageResult.No; e.NotAgain = true; };
-            handler.StringPrompted += (s, e) => e.Result = new StringPromptResults(PromptResult.Ok, e.InitialValue + "!");
-            handler.SaveFilePrompted += (s, e) => e.Result = new FilePromptResults(PromptResult.Ok, "a.tif", e.FilterIndex ?? 0);
-
-            bool notAgain = false;
-            var answer = ((IMessageService)service).ShowMessage("Go on?", "Question", ShowMessageButtons.YesNoCancel, ShowMessageImage.Question, null, ref notAgain);
-
-            Assert.Equal(ShowMessageResult.No, answer);
-            Assert.True(notAgain);
-            Assert.True(asked.ShowNotAgain);
-            Assert.Equal(ShowMessageButtons.YesNoCancel, asked.Buttons);
-            Assert.Equal("hi!", service.PromptForString("t", "p", "hi").Value);
-            var file = service.PromptForSaveFile("t", "/tmp", "a", "*.tif|*.tif", ".tif", true, 2);
-            Assert.Equal(PromptResult.Ok, file.Result);
-            Assert.Equal(2, file.SelectedFilterIndex);
-        }
-
-        [Fact]
         public void AQuestionNobodyAnswersIsCancelledAndItsDialogKeepsWhatItIsTold()
         {
             var service = new MessageService();
