@@ -30,37 +30,27 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         /// <summary>The intensity below which <paramref name="tailPercent"/> percent of the pixels lie.</summary>
-        public double GetPixelMin(double tailPercent)
-        {
-            long[] bins = (long[])Bins.Clone();
-            long total = bins.Sum();
-            if (total == 0)
-                return MinPixelIntensity;
-            long sum = 0;
-            for (int i = 0; i < bins.Length; i++)
-            {
-                sum += bins[i];
-                if (sum > total * tailPercent / 100.0)
-                    return BinIntensity(i);
-            }
-            return MaxPixelIntensity;
-        }
+        public double GetPixelMin(double tailPercent) => TailEnd(tailPercent, false);
 
         /// <summary>The intensity above which <paramref name="tailPercent"/> percent of the pixels lie.</summary>
-        public double GetPixelMax(double tailPercent)
+        public double GetPixelMax(double tailPercent) => TailEnd(tailPercent, true);
+
+        /// <summary>The intensity of the bin where the pixels counted from the low (or <paramref name="fromTop"/>) end pass <paramref name="tailPercent"/> percent.</summary>
+        private double TailEnd(double tailPercent, bool fromTop)
         {
             long[] bins = (long[])Bins.Clone();
             long total = bins.Sum();
             if (total == 0)
-                return MaxPixelIntensity;
+                return fromTop ? MaxPixelIntensity : MinPixelIntensity;
             long sum = 0;
-            for (int i = bins.Length - 1; i >= 0; i--)
+            for (int k = 0; k < bins.Length; k++)
             {
+                int i = fromTop ? bins.Length - 1 - k : k;
                 sum += bins[i];
                 if (sum > total * tailPercent / 100.0)
                     return BinIntensity(i);
             }
-            return MinPixelIntensity;
+            return fromTop ? MinPixelIntensity : MaxPixelIntensity;
         }
 
         private double BinIntensity(int bin) => MinPixelIntensity + bin * (MaxPixelIntensity - MinPixelIntensity) / (NumBins - 1);
