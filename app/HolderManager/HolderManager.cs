@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -93,7 +92,7 @@ namespace Rendario.Applications.Perseus.HolderManager
                         Y = Mm(f, "Y"),
                         Width = Mm(f, "Width"),
                         Height = Mm(f, "Height"),
-                        AngleDegrees = Number(f, "Angle"),
+                        AngleDegrees = Project.Xml.Double(f, "Angle"),
                         ReferenceImage = (string)f.Attribute("ReferenceImage") ?? string.Empty,
                         ReferencePixelSize = Mm(f, "ReferencePixelSize"),
                         GuidanceImage = (string)f.Attribute("GuidanceImage") ?? string.Empty
@@ -103,12 +102,6 @@ namespace Rendario.Applications.Perseus.HolderManager
             }
         }
 
-        private static double Number(XElement e, string name)
-        {
-            var a = e.Attribute(name);
-            return a == null ? 0 : double.Parse(a.Value, CultureInfo.InvariantCulture);
-        }
-
-        private static double Mm(XElement e, string name) => Number(e, name) / 1000.0;
+        private static double Mm(XElement e, string name) => Project.Xml.Double(e, name) / 1000.0;
     }
 }
