@@ -96,13 +96,6 @@ namespace Perseus.Tests
             Assert.True(condition());
         }
 
-        private static void WithHandler<T>(Action<EventHandler<T>> add, Action<EventHandler<T>> remove, EventHandler<T> handler, Action action)
-        {
-            add(handler);
-            try { action(); }
-            finally { remove(handler); }
-        }
-
         [Fact]
         public void ANewProjectNameIsCheckedThenTheProjectIsOpenedWithItsFirstSelectableGroupSelected()
         {

@@ -54,13 +54,6 @@ namespace Perseus.Tests
             return completed;
         }
 
-        private static void Answer<T>(Action<EventHandler<T>> subscribe, Action<EventHandler<T>> unsubscribe, EventHandler<T> handler, Action action)
-        {
-            subscribe(handler);
-            try { action(); }
-            finally { unsubscribe(handler); }
-        }
-
         /// <summary>The stitching options that the tile set panel (EnqueueForStitching, which does not load here) shows for a layer.</summary>
         private StitchingOptionsViewModel StitchingOptions(TileLayer layer)
         {
@@ -81,7 +74,7 @@ namespace Perseus.Tests
             options.StitchToFile = true;
             // The file dialog offers HD View, Tiff, OME Tiff and RAW; the user takes RAW.
             string output = Path.Combine(appData, "out", "mosaic.raw");
-            Answer<SaveFilePromptEventArgs>(h => ViewModelBase.SaveFilePrompted += h, h => ViewModelBase.SaveFilePrompted -= h, (s, e) =>
+            WithHandler<SaveFilePromptEventArgs>(h => ViewModelBase.SaveFilePrompted += h, h => ViewModelBase.SaveFilePrompted -= h, (s, e) =>
             {
                 Assert.Equal(4, e.Filter.Split('|').Length / 2);
                 e.FilterIndex = 4;
@@ -191,7 +184,7 @@ namespace Perseus.Tests
             var templates = new TileSetTemplatesViewModel(app.TileLayerManager, uiPlugins);
 
             // "New Template..." on the layer's menu asks for a new template; its editor shows it as new.
-            Answer<EventArgs<TileSetTemplate>>(h => ViewModelBase.CreateTemplate += h, h => ViewModelBase.CreateTemplate -= h,
+            WithHandler<EventArgs<TileSetTemplate>>(h => ViewModelBase.CreateTemplate += h, h => ViewModelBase.CreateTemplate -= h,
                 (s, e) => create.Template = e.Data, () => new TemplateMenuItem(app.TileLayerManager, layer, null).Command.Execute(null));
             var editor = Assert.IsType<TemplateSettingsControl>(create.SettingsContent);
             Assert.True(editor.TemplateIsNew);

@@ -12,7 +12,6 @@ namespace Perseus.Tests
     /// <summary>The microscope as the program finds it: the plug-in beside the application, made its active microscope.</summary>
     public class MicroscopeTests : AppDataFixture
     {
-
         [Fact]
         public async Task TheStageEndsWhereItWasSentAndAnROnlyMoveKeepsXAndY()
         {

@@ -32,6 +32,14 @@ namespace Perseus.Tests
             return app;
         }
 
+        /// <summary>Runs <paramref name="action"/> with <paramref name="handler"/> subscribed to a static event, e.g. a prompt that the test answers.</summary>
+        protected static void WithHandler<T>(Action<EventHandler<T>> add, Action<EventHandler<T>> remove, EventHandler<T> handler, Action action)
+        {
+            add(handler);
+            try { action(); }
+            finally { remove(handler); }
+        }
+
         public virtual void Dispose()
         {
             Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
