@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Rendario.Applications.Perseus.Base.Types.Conversions;
 using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.Base.Types
@@ -21,8 +22,7 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         /// <summary>A rectangle centred on <paramref name="centre"/> with the given size.</summary>
         public FovRectangle(PointLength centre, SizeLength size)
-            : this(Length.FromMeters(centre.X.RawValue), Length.FromMeters(centre.Y.RawValue),
-                   Length.FromMeters(size.Width.RawValue), Length.FromMeters(size.Height.RawValue))
+            : this(centre.X.ToBase(), centre.Y.ToBase(), size.Width.ToBase(), size.Height.ToBase())
         {
         }
 
