@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -197,7 +196,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             parameters.WriteToFile(folder);
         }
 
-        /// <summary>True when the pyramid at <paramref name="location"/> holds colour pixels.</summary>
+        /// <summary>True when the layer's pyramid (see <see cref="Get"/>) holds colour pixels.</summary>
         internal bool IsColor(Guid layerGuid)
         {
             var pyramid = Get(layerGuid);
