@@ -60,9 +60,7 @@ namespace Rendario.Applications.Perseus.App
         {
             Log.Write("Initializing; application data in " + configurationManager.AppDataDirectoryPath);
             serviceContainer.AddService(new LicenseManager());
-            var layoutService = new LayoutService();
-            serviceContainer.AddService(layoutService);
-            serviceContainer.AddService<ILayoutService>(layoutService);
+            serviceContainer.AddService(new LayoutService());
             serviceContainer.AddService(new DispatcherService());
             serviceContainer.AddService(new SystemLockService());
             serviceContainer.AddService(new LayerLockService());
@@ -80,8 +78,7 @@ namespace Rendario.Applications.Perseus.App
             serviceContainer.AddService<IProjectWatcher>(ProjectWatcher);
 
             pluginContainer = new PluginContainer();
-            serviceContainer.AddService<IPluginContainer>(pluginContainer);
-            serviceContainer.AddService<IUIPluginContainer>(pluginContainer);
+            serviceContainer.AddService(pluginContainer);
             CreateManagers(selectionService);
 
             pluginContainer.Load(ApplicationFolder);
