@@ -12,29 +12,19 @@ using Xunit;
 
 namespace Perseus.Tests
 {
-    public class ProjectModelTests : IDisposable
+    /// <remarks>Holder calibrations are saved machine-wide, under the application data folder.</remarks>
+    public class ProjectModelTests : AppDataFixture
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "perseus-model-" + Guid.NewGuid().ToString("N"));
-
         public ProjectModelTests()
         {
-            Directory.CreateDirectory(folder);
-            // Holder calibrations are saved machine-wide, under the application data folder.
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", Path.Combine(folder, "appdata"));
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            Directory.CreateDirectory(appData);
         }
 
         [Fact]
         public void AProjectReadsBackAsItWasWritten()
         {
             var holder = HolderManager.GetHolderManager().AvailableHolders.Values.First(h => h.HasFiducials);
-            var project = new PerseusProject("Rocks", "thin sections", folder) { HolderDefinition = holder };
+            var project = new PerseusProject("Rocks", "thin sections", appData) { HolderDefinition = holder };
             project.AddHistoryEntry(Guid.NewGuid());
             project.SetAlignedStatus();
             var group = new LayerGroup { DisplayName = "Scans", Opacity = 0.5 };
@@ -47,7 +37,7 @@ namespace Perseus.Tests
                 new[] { new PointMapping(new Point(0, 0), new Point(5e-3, -2e-3)) }));
             group.Layers.Add(tiles);
             group.Layers.Add(new AnnotationLayer { DisplayName = "Site", Notes = "look here", IsArea = true });
-            string file = Path.Combine(folder, "MapsProject.xml");
+            string file = Path.Combine(appData, "MapsProject.xml");
 
             project.WriteTo(file);
             var read = PerseusProject.ReadFrom(file);
@@ -82,7 +72,7 @@ namespace Perseus.Tests
         [Fact]
         public void LayerNamesAreMadeUniqueWithinTheirGroup()
         {
-            var project = new PerseusProject("p", "", folder);
+            var project = new PerseusProject("p", "", appData);
             var group = new LayerGroup { DisplayName = "Layer" };
             project.LayerGroups.Add(group);
             var a = new AnnotationLayer { DisplayName = "Site" };
@@ -104,20 +94,20 @@ namespace Perseus.Tests
         [Fact]
         public void GrowingATileGridOnTheLeftKeepsTheTilesAndTheirImages()
         {
-            var project = new PerseusProject("p", "", folder);
+            var project = new PerseusProject("p", "", appData);
             var layer = new TileLayer("Grid", 2, 1) { TileHfw = new Rendario.Types.Length(1e-3, Rendario.Types.LinearUnit.Meters) };
             layer.OverlapHorizontal = new Rendario.Types.Percentage(0);
             layer.Tiles[1, 0].Acquired = true;
             string oldName = layer.Tiles[1, 0].GetImageFilename(0, 0, 0);
-            Directory.CreateDirectory(layer.GetTilesLocation(folder));
-            File.WriteAllText(layer.GetFullTileName(folder, oldName), "right tile");
+            Directory.CreateDirectory(layer.GetTilesLocation(appData));
+            File.WriteAllText(layer.GetFullTileName(appData, oldName), "right tile");
 
             layer.Resize(null, 3, 1, true, false, true, project);
 
             Assert.Equal(3, layer.Columns);
             Assert.True(layer.Tiles[2, 0].Acquired);
             Assert.False(layer.Tiles[1, 0].Acquired);
-            Assert.Equal("right tile", File.ReadAllText(layer.GetFullTileName(folder, layer.Tiles[2, 0].GetImageFilename(0, 0, 0))));
+            Assert.Equal("right tile", File.ReadAllText(layer.GetFullTileName(appData, layer.Tiles[2, 0].GetImageFilename(0, 0, 0))));
             Assert.Equal(-0.5e-3, layer.CenterX, 12);
             Assert.Equal(3e-3, layer.WidthMeters, 12);
         }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Perseus.Tests
 {
-    public class ServicesTests
+    public class ServicesTests : AppDataFixture
     {
         [Fact]
         public void AQuestionNobodyAnswersIsCancelledAndItsDialogKeepsWhatItIsTold()
@@ -224,31 +224,21 @@ namespace Perseus.Tests
         [Fact]
         public void DeletingALayerDeletesItsFilesAndSavesTheProject()
         {
-            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "perseus-services-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("PERSEUS_APPDATA", System.IO.Path.Combine(root, "appdata"));
-            try
-            {
-                var projects = new Rendario.Applications.Perseus.App.ProjectManager(new Rendario.Applications.Perseus.App.PerseusConfigurationManager(), null);
-                var manager = new LayersManagerService(projects);
-                var project = new PerseusProject("p", "", System.IO.Path.Combine(root, "p"));
-                LayerGroup group = new LayerGroup { DisplayName = "A" }, inner = new LayerGroup { DisplayName = "inner" };
-                group.Layers.Add(inner);
-                project.LayerGroups.Add(group);
-                projects.SetCurrentProject(project);
-                string innerFolder = PerseusProject.GetLayerDataFolder(project.FileSystemLocation, inner.Guid);
-                System.IO.Directory.CreateDirectory(innerFolder);
-                System.IO.File.WriteAllText(System.IO.Path.Combine(innerFolder, "tile.raw"), "x");
+            var projects = new Rendario.Applications.Perseus.App.ProjectManager(new Rendario.Applications.Perseus.App.PerseusConfigurationManager(), null);
+            var manager = new LayersManagerService(projects);
+            var project = new PerseusProject("p", "", System.IO.Path.Combine(appData, "p"));
+            LayerGroup group = new LayerGroup { DisplayName = "A" }, inner = new LayerGroup { DisplayName = "inner" };
+            group.Layers.Add(inner);
+            project.LayerGroups.Add(group);
+            projects.SetCurrentProject(project);
+            string innerFolder = PerseusProject.GetLayerDataFolder(project.FileSystemLocation, inner.Guid);
+            System.IO.Directory.CreateDirectory(innerFolder);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(innerFolder, "tile.raw"), "x");
 
-                manager.DeleteLayer(group.CreateAdapter());
+            manager.DeleteLayer(group.CreateAdapter());
 
-                Assert.False(System.IO.Directory.Exists(innerFolder));
-                Assert.Empty(projects.ReadProject(project.FileSystemLocation, true).LayerGroups);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PERSEUS_APPDATA", null);
-                try { System.IO.Directory.Delete(root, true); } catch (System.IO.IOException) { }
-            }
+            Assert.False(System.IO.Directory.Exists(innerFolder));
+            Assert.Empty(projects.ReadProject(project.FileSystemLocation, true).LayerGroups);
         }
 
         [Fact]
