@@ -39,9 +39,14 @@ namespace Rendario.Applications.Perseus.App
                         continue;
                     types = assembly.GetExportedTypes();
                 }
-                catch (Exception)
+                catch (BadImageFormatException)
                 {
-                    // Not a .NET assembly, or one whose types can't be loaded here: not a plug-in.
+                    // Not a .NET assembly: not a plug-in.
+                    continue;
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteException("Plug-in assembly could not be loaded: " + file, "Error", "PluginContainer", ex);
                     continue;
                 }
                 foreach (var type in types)
