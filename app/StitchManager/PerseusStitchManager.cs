@@ -82,9 +82,7 @@ namespace Rendario.Applications.Perseus.StitchManager
             var project = projectManager.CurrentProject;
             if (project == null)
                 return;
-            var store = GetStitchingDataStore(layer, project.FileSystemLocation, true);
-            if (TileLayerRegistration.Register(store, layer, () => queue.StopRequested) >= 0)
-                SaveStitchingDataStore(store, layer, project.FileSystemLocation);
+            StitchingDataStoreManager.RegisterAndSave(layer, project.FileSystemLocation, () => queue.StopRequested);
         }
     }
 }

@@ -67,10 +67,9 @@ namespace Rendario.Applications.Perseus.Base.Interfaces
         protected override void Execute()
         {
             ReportProgress(0, "Placing tiles");
-            var store = StitchingDataStoreManager.GetSharedStore(TileLayer, projectLocation, true);
-            if (TileLayerRegistration.Register(store, TileLayer, () => StopRequested) < 0)
+            var store = StitchingDataStoreManager.RegisterAndSave(TileLayer, projectLocation, () => StopRequested);
+            if (store == null)
                 return;
-            StitchingDataStoreManager.SaveTileLayerStitchData(TileLayer, store, projectLocation);
             var positions = TileLayerRegistration.Place(store, TileLayer);
             var tiles = TileLayer.Tiles.Cast<TileData>()
                 .Where(t => t.Acquired && (selection == null || selection.IsEmpty || selection.Contains(t)) && positions.ContainsKey(new TileKey(t.Row, t.Column)))

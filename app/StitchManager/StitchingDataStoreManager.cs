@@ -68,6 +68,19 @@ namespace Rendario.Applications.Perseus.StitchManager
             return store;
         }
 
+        /// <summary>
+        /// Registers the layer's not yet registered tiles in its shared store (made when missing)
+        /// and saves it. Null, with nothing saved, when <paramref name="stopRequested"/> stopped it.
+        /// </summary>
+        public static StitchingDataStore RegisterAndSave(TileLayer layer, string projectLocation, Func<bool> stopRequested)
+        {
+            var store = GetSharedStore(layer, projectLocation, true);
+            if (TileLayerRegistration.Register(store, layer, stopRequested) < 0)
+                return null;
+            SaveTileLayerStitchData(layer, store, projectLocation);
+            return store;
+        }
+
         /// <summary>Forgets the shared stores of a layer (all projects), or of every layer.</summary>
         public static void Forget(TileLayer layer)
         {
