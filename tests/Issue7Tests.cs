@@ -53,35 +53,6 @@ namespace Perseus.Tests
 
         private PluginTileLayerManager PluginManager => app.PluginContainer.GetServices<PluginTileLayerManager>().First();
 
-        /// <summary>Acquired 64 x 64 tiles cut with 16 pixels (25 %) overlap from one textured image, every plane alike.</summary>
-        private TileLayer TexturedLayer(int columns, int rows, int planes, out RawImage whole)
-        {
-            var random = new Random(7);
-            var image = new RawImage(64 + 48 * (columns - 1), 64 + 48 * (rows - 1), RawImage.Encoding.Gray16, 16, RawImage.Access.ReadWrite);
-            for (int y = 0; y < image.Descriptor.Height; y++)
-                for (int x = 0; x < image.Descriptor.Width; x++)
-                    image.SetIntensity(x, y, random.Next(4096));
-            var layer = new TileLayer("Tiles", columns, rows)
-            {
-                Planes = planes, ScanResolution = new System.Drawing.Size(64, 64),
-                OverlapHorizontal = new Percentage(25), OverlapVertical = new Percentage(25)
-            };
-            foreach (TileData tile in layer.Tiles)
-            {
-                var part = new RawImage(64, 64, RawImage.Encoding.Gray16, 16, RawImage.Access.ReadWrite);
-                for (int y = 0; y < 64; y++)
-                    for (int x = 0; x < 64; x++)
-                        part.SetIntensity(x, y, image.GetIntensity(tile.Column * 48 + x, tile.Row * 48 + y));
-                for (int p = 0; p < planes; p++)
-                    TileImages.Save(part, layer, tile, project.FileSystemLocation, 0, p, 0);
-                tile.Acquired = true;
-            }
-            layer.ChannelDefinitions.Add(new ChannelDefinition("Channel 1"));
-            group.Layers.Add(layer);
-            whole = image;
-            return layer;
-        }
-
         [Fact]
         public void TheImagesThatThePackUrisNameAreInTheViewModelAssemblyResources()
         {

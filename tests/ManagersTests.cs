@@ -137,12 +137,7 @@ namespace Perseus.Tests
         [Fact]
         public void StitchJobRegistersTheTilesAndWritesTheMosaic()
         {
-            // Four 64 x 64 tiles cut from one textured image with 16 pixels overlap (25 %).
-            var random = new Random(3);
-            var whole = Gray(112, 112, (x, y) => random.Next(4096));
-            var layer = AcquiredLayer(2, 2, 1, 64, (c, r, p, ch) => Gray(64, 64, (x, y) => whole.GetIntensity(c * 48 + x, r * 48 + y)));
-            layer.OverlapHorizontal = new Percentage(25);
-            layer.OverlapVertical = new Percentage(25);
+            var layer = TexturedLayer(2, 2, 1, out RawImage whole);
             string output = Path.Combine(appData, "out", "stitched");
 
             var job = new StitchJob(layer, 0, 0, null, project.FileSystemLocation, output, false, false) { ImageFormat = ImageFormat.Raw };

@@ -5,6 +5,7 @@ using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Tiling;
 using Rendario.Applications.Perseus.ViewModels;
+using Rendario.Types;
 using Xunit;
 
 // The tests point PERSEUS_APPDATA (one process-wide variable) at their own folder, and ViewModelBase's events are static.
@@ -91,6 +92,29 @@ namespace Perseus.Tests
                 tile.Acquired = true;
             }
             group.Layers.Add(layer);
+            return layer;
+        }
+
+        /// <summary>Acquired 64 x 64 tiles cut with 16 pixels (25 %) overlap from one textured image, every plane alike, with one channel.</summary>
+        protected TileLayer TexturedLayer(int columns, int rows, int planes, out RawImage whole)
+        {
+            var random = new Random(7);
+            var texture = Gray(64 + 48 * (columns - 1), 64 + 48 * (rows - 1), (x, y) => random.Next(4096));
+            var layer = new TileLayer("Tiles", columns, rows)
+            {
+                Planes = planes, ScanResolution = new System.Drawing.Size(64, 64),
+                OverlapHorizontal = new Percentage(25), OverlapVertical = new Percentage(25)
+            };
+            foreach (TileData tile in layer.Tiles)
+            {
+                var part = Gray(64, 64, (x, y) => texture.GetIntensity(tile.Column * 48 + x, tile.Row * 48 + y));
+                for (int p = 0; p < planes; p++)
+                    TileImages.Save(part, layer, tile, project.FileSystemLocation, 0, p, 0);
+                tile.Acquired = true;
+            }
+            layer.ChannelDefinitions.Add(new ChannelDefinition("Channel 1"));
+            group.Layers.Add(layer);
+            whole = texture;
             return layer;
         }
 
