@@ -194,18 +194,7 @@ namespace Perseus.Tests
         /// <summary>A row of acquired tiles, flat (no registration can be found between them) or dark left and bright right.</summary>
         private TileLayer Row(int columns, int size, bool split)
         {
-            var layer = new TileLayer("Tiles", columns, 1) { ScanResolution = new System.Drawing.Size(size, size) };
-            foreach (TileData tile in layer.Tiles)
-            {
-                var image = new RawImage(size, size, RawImage.Encoding.Gray16, 16, RawImage.Access.ReadWrite);
-                for (int y = 0; y < size; y++)
-                    for (int x = 0; x < size; x++)
-                        image.SetIntensity(x, y, split && x >= size / 2 ? 30000 : 400);
-                TileImages.Save(image, layer, tile, project.FileSystemLocation, 0, 0, 0);
-                tile.Acquired = true;
-            }
-            group.Layers.Add(layer);
-            return layer;
+            return AcquiredLayer(columns, 1, 1, size, (c, r, p, ch) => Gray(size, size, (x, y) => split && x >= size / 2 ? 30000 : 400));
         }
 
         [Fact]
