@@ -1,9 +1,6 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using System.Linq;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Project;
@@ -11,25 +8,26 @@ using Rendario.Applications.Perseus.Project;
 namespace Rendario.Applications.Perseus.App
 {
     /// <summary>
-    /// Follows the current project: its layer groups and layers (at any depth), their property
-    /// changes and tile changes, and re-raises them as the events of <see cref="IProjectWatcher"/>.
+    /// Follows the current project through a <see cref="ProjectLayerObserver"/> (its layer groups
+    /// and layers at any depth, their property changes and tile changes) and re-raises what it
+    /// sees as the events of <see cref="IProjectWatcher"/>.
     /// </summary>
     public class ProjectWatcher : IProjectWatcher
     {
-        private readonly IProjectManager projectManager;
-        private readonly HashSet<object> hooked = new HashSet<object>();
-        private readonly Dictionary<INotifyCollectionChanged, NotifyCollectionChangedEventHandler> collectionHandlers =
-            new Dictionary<INotifyCollectionChanged, NotifyCollectionChangedEventHandler>();
-        private PerseusProject project;
+        private readonly ProjectLayerObserver observer;
         private HolderLayer holder;
 
         public ProjectWatcher(IProjectManager projectManager, ISelectionServiceHandler selection)
         {
-            this.projectManager = projectManager;
-            projectManager.CurrentProjectChanged += (s, e) => Attach(e.CurrentProject);
+            observer = new ProjectLayerObserver(projectManager);
+            observer.ProjectChanged += (s, e) => OnProjectChanged();
+            observer.ProjectPropertyChanged += (s, e) => { if (e.PropertyName == "Holder") CheckHolder(); };
+            observer.LayerPropertyChanged += Layer_PropertyChanged;
+            observer.TileChanged += (s, e) => TileChanged?.Invoke(s, e);
+            observer.CollectionChanged += Collection_Changed;
             if (selection != null)
                 selection.CurrentLayerChanged += (s, e) => CurrentLayerChanged?.Invoke(this, EventArgs.Empty);
-            Attach(projectManager.CurrentProject);
+            CheckHolder();
         }
 
         public event EventHandler<ProjectChangeEventArgs> ProjectChanged;
@@ -49,87 +47,23 @@ namespace Rendario.Applications.Perseus.App
         public event EventHandler<LayerChangedEventArgs> HolderLayerChanged;
         public event EventHandler<LayerChangedEventArgs> HolderFiducialChanged;
 
-        private void Attach(PerseusProject newProject)
+        private void OnProjectChanged()
         {
-            lock (hooked)
-            {
-                if (project != null)
-                {
-                    Unhook(project.LayerGroups, null);
-                    project.PropertyChanged -= Project_PropertyChanged;
-                }
-                hooked.Clear();
-                project = newProject;
-                if (project != null)
-                {
-                    Hook(project.LayerGroups, null);
-                    project.PropertyChanged += Project_PropertyChanged;
-                }
-            }
-            ProjectChanged?.Invoke(this, new ProjectChangeEventArgs(newProject));
+            ProjectChanged?.Invoke(this, new ProjectChangeEventArgs(observer.Project));
             CheckHolder();
             CurrentLayerChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        private void Project_PropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == "Holder")
-                CheckHolder();
-        }
-
         private void CheckHolder()
         {
-            var now = project?.Holder;
+            var now = observer.Project?.Holder;
             if (now == holder)
                 return;
             holder = now;
             HolderChanged?.Invoke(this, new HolderChangedEventArgs(now));
         }
 
-        private void Hook(IEnumerable layers, LayerGroup group)
-        {
-            if (layers is INotifyCollectionChanged collection && !collectionHandlers.ContainsKey(collection))
-            {
-                NotifyCollectionChangedEventHandler handler = (s, e) => Collection_Changed(e, group);
-                collectionHandlers.Add(collection, handler);
-                collection.CollectionChanged += handler;
-            }
-            foreach (ILayer layer in layers)
-                HookLayer(layer);
-        }
-
-        private void HookLayer(ILayer layer)
-        {
-            if (!hooked.Add(layer))
-                return;
-            layer.PropertyChanged += Layer_PropertyChanged;
-            if (layer is TileLayer tileLayer)
-                tileLayer.TileChanged += TileLayer_TileChanged;
-            if (layer is LayerGroup group)
-                Hook(group.Layers, group);
-        }
-
-        private void Unhook(IEnumerable layers, LayerGroup group)
-        {
-            NotifyCollectionChangedEventHandler handler;
-            if (layers is INotifyCollectionChanged collection && collectionHandlers.TryGetValue(collection, out handler))
-            {
-                collection.CollectionChanged -= handler;
-                collectionHandlers.Remove(collection);
-            }
-            foreach (ILayer layer in layers)
-            {
-                if (!hooked.Remove(layer))
-                    continue;
-                layer.PropertyChanged -= Layer_PropertyChanged;
-                if (layer is TileLayer tileLayer)
-                    tileLayer.TileChanged -= TileLayer_TileChanged;
-                if (layer is LayerGroup inner)
-                    Unhook(inner.Layers, inner);
-            }
-        }
-
-        private void Collection_Changed(NotifyCollectionChangedEventArgs e, LayerGroup group)
+        private void Collection_Changed(LayerGroup group, NotifyCollectionChangedEventArgs e)
         {
             if (e.Action == NotifyCollectionChangedAction.Move)
             {
@@ -137,39 +71,13 @@ namespace Rendario.Applications.Perseus.App
                     LayerMoved?.Invoke(this, new LayerTreeEventArgs(layer, group));
                 return;
             }
-            lock (hooked)
-            {
-                // Hooks are kept per layer; a layer still in the tree stays hooked.
-                foreach (ILayer layer in e.OldItems ?? new ILayer[0])
-                    if (!IsInProject(layer))
-                        Unhook(new[] { layer }, group);
-                foreach (ILayer layer in e.NewItems ?? new ILayer[0])
-                    HookLayer(layer);
-                if (e.Action == NotifyCollectionChangedAction.Reset && project != null)
-                {
-                    // A cleared collection names no removed layers: drop those no longer in the tree.
-                    foreach (var layer in hooked.OfType<ILayer>().Where(l => !IsInProject(l)).ToList())
-                        Unhook(new[] { layer }, null);
-                    Hook(project.LayerGroups, null);
-                }
-            }
             foreach (ILayer layer in e.OldItems ?? new ILayer[0])
                 LayerRemoved?.Invoke(this, new LayerTreeEventArgs(layer, group));
             foreach (ILayer layer in e.NewItems ?? new ILayer[0])
                 LayerAdded?.Invoke(this, new LayerTreeEventArgs(layer, group));
             if (e.Action == NotifyCollectionChangedAction.Reset)
-                ProjectChanged?.Invoke(this, new ProjectChangeEventArgs(project));
+                ProjectChanged?.Invoke(this, new ProjectChangeEventArgs(observer.Project));
             CheckHolder();
-        }
-
-        private bool IsInProject(ILayer layer)
-        {
-            return project != null && project.AllLayers<ILayer>(false).Contains(layer);
-        }
-
-        private void TileLayer_TileChanged(object sender, TileChangedEventArgs e)
-        {
-            TileChanged?.Invoke(sender, e);
         }
 
         private void Layer_PropertyChanged(object sender, PropertyChangedEventArgs e)

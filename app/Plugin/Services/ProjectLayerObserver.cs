@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Linq;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 
@@ -10,8 +11,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 {
     /// <summary>
     /// Follows the current project's layer tree: which project is open, the layers added to it,
-    /// and the property changes of the project and of every layer in it. Used by the services that
-    /// must notice changes made directly on the project.
+    /// the changes of its collections, and the property and tile changes of the project and of
+    /// every layer in it. Used by the project watcher and by the services that must notice changes
+    /// made directly on the project.
     /// </summary>
     internal sealed class ProjectLayerObserver
     {
@@ -34,6 +36,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         public event PropertyChangedEventHandler LayerPropertyChanged;
         /// <summary>A layer was added to the project or to one of its groups.</summary>
         public event Action<ILayer> LayerAdded;
+        /// <summary>A collection of the tree changed (raised once the tree is followed again): that of the group given, or the top-level groups (null).</summary>
+        public event Action<LayerGroup, NotifyCollectionChangedEventArgs> CollectionChanged;
+        /// <summary>A tile of a tile layer changed; the sender is the tile layer.</summary>
+        public event EventHandler<TileChangedEventArgs> TileChanged;
 
         public PerseusProject Project => projectManager.CurrentProject;
 
@@ -84,6 +90,25 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             LayerPropertyChanged?.Invoke(sender, e);
         }
 
+        private void OnTileChanged(object sender, TileChangedEventArgs e)
+        {
+            TileChanged?.Invoke(sender, e);
+        }
+
+        private void HookLayer(ILayer layer)
+        {
+            layer.PropertyChanged += OnLayerPropertyChanged;
+            if (layer is TileLayer tileLayer)
+                tileLayer.TileChanged += OnTileChanged;
+        }
+
+        private void UnhookLayer(ILayer layer)
+        {
+            layer.PropertyChanged -= OnLayerPropertyChanged;
+            if (layer is TileLayer tileLayer)
+                tileLayer.TileChanged -= OnTileChanged;
+        }
+
         private void Hook(IEnumerable collection, List<ILayer> added)
         {
             if (collection is INotifyCollectionChanged notify && hooked.Add(collection))
@@ -93,7 +118,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 if (hooked.Add(layer))
                 {
                     added?.Add(layer);
-                    layer.PropertyChanged += OnLayerPropertyChanged;
+                    HookLayer(layer);
                 }
                 if (layer is ILayerGroup group)
                     Hook(group.Layers, added);
@@ -107,7 +132,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             foreach (ILayer layer in collection)
             {
                 if (hooked.Remove(layer))
-                    layer.PropertyChanged -= OnLayerPropertyChanged;
+                    UnhookLayer(layer);
                 if (layer is ILayerGroup group)
                     Unhook(group.Layers);
             }
@@ -116,6 +141,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             var added = new List<ILayer>();
+            LayerGroup owner;
             lock (hooked)
             {
                 if (e.Action == NotifyCollectionChangedAction.Reset || e.OldItems != null)
@@ -138,14 +164,16 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                             continue;
                         hooked.Remove(gone);
                         if (gone is ILayer layer)
-                            layer.PropertyChanged -= OnLayerPropertyChanged;
+                            UnhookLayer(layer);
                         else if (gone is INotifyCollectionChanged collection)
                             collection.CollectionChanged -= OnCollectionChanged;
                     }
                 }
                 if (project != null)
                     Hook(project.LayerGroups, added);
+                owner = project?.AllLayers<LayerGroup>(false).FirstOrDefault(g => g.Layers == sender);
             }
+            CollectionChanged?.Invoke(owner, e);
             foreach (ILayer layer in added)
                 LayerAdded?.Invoke(layer);
         }
