@@ -1,23 +1,20 @@
 // Stands in for a microscope plug-in's tile layer manager: the kind of tile set the offline
-// microscope acquires, with its limits and the outline colour it draws each layer in.
+// microscope acquires, with its limits. Every tile set is outlined in one colour.
 using System;
-using System.Collections.Generic;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 
 namespace Perseus.Microscope.Offline
 {
     public class OfflineTileLayerManager : ITileLayerManager, ITileSetTemplateManager
     {
-        public const int DefaultOutlineColor = unchecked((int)0xFF00A0FF);
-
         private readonly OfflineMicroscope microscope;
-        private readonly Dictionary<Guid, int> outlineColors = new Dictionary<Guid, int>();
 
         public OfflineTileLayerManager(OfflineMicroscope microscope)
         {
             this.microscope = microscope;
         }
 
+        /// <summary>Not raised: the outline colour is the same for every tile set and does not change.</summary>
         public event EventHandler<OutlineEventArgs> OutlineColorChanged;
 
         public string DisplayName => "Offline tile set";
@@ -47,30 +44,9 @@ namespace Perseus.Microscope.Offline
         /// <summary>A tile set of this kind has at most 10000 tiles (e.g. 100 x 100).</summary>
         public ITileLayerLimits GetLimits(ITileLayer tileLayer) => new Limits(10000);
 
-        /// <summary>The channel layers are drawn in the colour of the layer they came from.</summary>
+        /// <summary>The channel layers are outlined like the layer they came from (one colour for all), so nothing is kept for them.</summary>
         public void OnSplitChannels(ITileLayer source, ITileLayer[] channelLayers)
         {
-            int color = GetOutlineColor(source);
-            foreach (ITileLayer channelLayer in channelLayers)
-                SetOutlineColor(channelLayer, color);
-        }
-
-        /// <summary>Colour (ARGB) the layer's outline is drawn in.</summary>
-        public int GetOutlineColor(ITileLayer tileLayer)
-        {
-            lock (outlineColors)
-                return outlineColors.TryGetValue(tileLayer.Guid, out int color) ? color : DefaultOutlineColor;
-        }
-
-        public void SetOutlineColor(ITileLayer tileLayer, int argb)
-        {
-            lock (outlineColors)
-            {
-                if (GetOutlineColor(tileLayer) == argb)
-                    return;
-                outlineColors[tileLayer.Guid] = argb;
-            }
-            OutlineColorChanged?.Invoke(this, new OutlineEventArgs(tileLayer.Guid));
         }
 
         private class Limits : ITileLayerLimits
