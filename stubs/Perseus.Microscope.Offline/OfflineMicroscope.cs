@@ -171,18 +171,11 @@ namespace Perseus.Microscope.Offline
         /// <summary>Starts a move that brings the given pixel of a frame of the given size to the image centre.</summary>
         public Task MoveWithinImage(System.Drawing.Point pixel, int width, int height)
         {
-            double u, v, angle;
+            double dx, dy;
             lock (sync)
-            {
-                double pixelSize = hfw / width;
-                u = (pixel.X - width / 2.0 + 0.5) * pixelSize;
-                v = (height / 2.0 - pixel.Y - 0.5) * pixelSize;
-                angle = r + scanRotation;
-            }
+                SampleImage.PixelOffset(pixel.X, pixel.Y, width, height, hfw / width, r + scanRotation, out dx, out dy);
             Position here = CurrentStagePosition;
-            return MoveToAsync(this, new Position(
-                here.X.Value + Length.FromMeters(u * Math.Cos(angle) - v * Math.Sin(angle)),
-                here.Y.Value + Length.FromMeters(u * Math.Sin(angle) + v * Math.Cos(angle))));
+            return MoveToAsync(this, new Position(here.X.Value + Length.FromMeters(dx), here.Y.Value + Length.FromMeters(dy)));
         }
 
         #endregion

@@ -21,21 +21,30 @@ namespace Perseus.Microscope.Offline
         public static void Render(ushort[] pixels, int width, int height, double x, double y, double angle, double hfw, double defocus, Random noise)
         {
             double pixelSize = hfw / width;
-            double cos = Math.Cos(angle), sin = Math.Sin(angle);
             double contrast = 1.0 / (1.0 + (defocus / DepthOfField) * (defocus / DepthOfField));
             for (int j = 0; j < height; j++)
             {
-                double v = (height / 2.0 - j - 0.5) * pixelSize;
                 for (int i = 0; i < width; i++)
                 {
-                    double u = (i - width / 2.0 + 0.5) * pixelSize;
-                    double sx = x + u * cos - v * sin;
-                    double sy = y + u * sin + v * cos;
+                    PixelOffset(i, j, width, height, pixelSize, angle, out double dx, out double dy);
+                    double sx = x + dx, sy = y + dy;
                     double pattern = 0.25 * Math.Sin(sx * 3.1e5) * Math.Cos(sy * 3.1e5) + 0.15 * Math.Sin((sx + 2 * sy) * 9e5);
                     double value = (0.5 + contrast * pattern + (noise.NextDouble() - 0.5) * 0.02) * MaxValue;
                     pixels[j * width + i] = (ushort)Math.Max(0, Math.Min(MaxValue, value));
                 }
             }
+        }
+
+        /// <summary>
+        /// Where the centre of pixel (<paramref name="i"/>, <paramref name="j"/>) of a frame lies on the stage relative
+        /// to the image centre (m), the image axes turned by <paramref name="angle"/> rad (y up, rows top down).
+        /// </summary>
+        public static void PixelOffset(int i, int j, int width, int height, double pixelSize, double angle, out double dx, out double dy)
+        {
+            double u = (i - width / 2.0 + 0.5) * pixelSize, v = (height / 2.0 - j - 0.5) * pixelSize;
+            double cos = Math.Cos(angle), sin = Math.Sin(angle);
+            dx = u * cos - v * sin;
+            dy = u * sin + v * cos;
         }
 
         /// <summary>Standard deviation of the pixel values: higher when the image is sharper.</summary>
