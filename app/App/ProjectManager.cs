@@ -200,7 +200,8 @@ namespace Rendario.Applications.Perseus.App
             ProjectLoadBegin?.Invoke(this, new ProjectLoadBeginEventArgs((s, e) => cancelled = true));
             try
             {
-                bool clone = importName != null && History.Projects.Any(p => p.Guid == ReadProjectGuid(folder));
+                var listed = History.Projects.Select(p => p.Guid).ToList();
+                bool clone = importName != null && listed.Count > 0 && listed.Contains(ReadProjectGuid(folder));
                 if (clone)
                 {
                     Activity("Copying project files");
