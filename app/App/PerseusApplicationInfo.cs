@@ -30,7 +30,7 @@ namespace Rendario.Applications.Perseus.App
             get
             {
                 var microscope = application.ActiveMicroscopeManager;
-                return microscope == null || microscope.PluginGuid == offlinePluginGuid || microscope.MicroscopeModel == "Offline";
+                return microscope == null || microscope.PluginGuid == offlinePluginGuid;
             }
         }
     }
