@@ -7,17 +7,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
     /// <summary>Queues work on the dispatcher of the thread that created the service (the user-interface thread).</summary>
     public class DispatcherService : IDispatcherService
     {
-        private readonly Dispatcher dispatcher;
-
-        public DispatcherService()
-            : this(Dispatcher.CurrentDispatcher)
-        {
-        }
-
-        public DispatcherService(Dispatcher dispatcher)
-        {
-            this.dispatcher = dispatcher;
-        }
+        private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
 
         public void BeginInvoke(Action action)
         {
