@@ -63,7 +63,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 bool changed;
                 lock (holders)
                 {
-                    changed = holders.Count == 0 || !holders.ContainsKey(holder) || holders[holder] != blocked;
+                    changed = !holders.TryGetValue(holder, out LayerPermission before) || before != blocked;
                     holders[holder] = blocked;
                 }
                 if (changed)
