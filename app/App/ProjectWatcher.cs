@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.App
 
         public ProjectWatcher(IProjectManager projectManager, ISelectionServiceHandler selection)
         {
-            observer = new ProjectLayerObserver(projectManager);
+            observer = ProjectLayerObserver.For(projectManager);
             observer.ProjectChanged += (s, e) => OnProjectChanged();
             observer.ProjectPropertyChanged += (s, e) => { if (e.PropertyName == "Holder") CheckHolder(); };
             observer.LayerPropertyChanged += Layer_PropertyChanged;

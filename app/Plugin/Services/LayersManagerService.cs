@@ -21,7 +21,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         public LayersManagerService(IProjectManager projectManager)
         {
             this.projectManager = projectManager;
-            observer = new ProjectLayerObserver(projectManager);
+            observer = ProjectLayerObserver.For(projectManager);
             // A layer moved between groups re-enters the tree; that is not an addition.
             observer.LayerAdded += layer => { if (moving == null || (layer != moving && !IsInside(layer, moving))) LayerAdded?.Invoke(this, new LayerEventArgs(layer.CreateAdapter())); };
         }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 
@@ -17,11 +18,20 @@ namespace Rendario.Applications.Perseus.Plugin.Services
     /// </summary>
     internal sealed class ProjectLayerObserver
     {
+        private static readonly ConditionalWeakTable<IProjectManager, ProjectLayerObserver> observers =
+            new ConditionalWeakTable<IProjectManager, ProjectLayerObserver>();
+
         private readonly IProjectManager projectManager;
         private readonly HashSet<object> hooked = new HashSet<object>();
         private PerseusProject project;
 
-        public ProjectLayerObserver(IProjectManager projectManager)
+        /// <summary>The one observer of <paramref name="projectManager"/>'s projects, shared by all who follow them.</summary>
+        public static ProjectLayerObserver For(IProjectManager projectManager)
+        {
+            return observers.GetValue(projectManager, m => new ProjectLayerObserver(m));
+        }
+
+        private ProjectLayerObserver(IProjectManager projectManager)
         {
             this.projectManager = projectManager;
             projectManager.CurrentProjectChanged += (s, e) => Attach(projectManager.CurrentProject);

@@ -20,7 +20,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public SelectionService(IProjectManager projectManager)
         {
-            observer = new ProjectLayerObserver(projectManager);
+            observer = ProjectLayerObserver.For(projectManager);
             observer.ProjectChanged += (s, e) => { OnSelectedLayersChanged(); OnCurrentLayerChanged(); };
             observer.ProjectPropertyChanged += (s, e) => { if (e.PropertyName == nameof(PerseusProject.CurrentLayer)) OnCurrentLayerChanged(); };
             observer.LayerPropertyChanged += (s, e) => { if (e.PropertyName == nameof(Project.ILayer.IsSelected)) OnSelectedLayersChanged(); };
