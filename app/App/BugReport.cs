@@ -16,7 +16,7 @@ namespace Rendario.Applications.Perseus.App
         /// <summary>Writes the report and returns its folder.</summary>
         public string GenerateBugReport(IPerseusApplication application, string description, string name, string email)
         {
-            string appData = application?.ConfigurationManager?.AppDataDirectoryPath ?? new PerseusConfigurationManager().AppDataDirectoryPath;
+            string appData = application?.ConfigurationManager?.AppDataDirectoryPath ?? PerseusConfigurationManager.AppDataFolder;
             string folderName = ConfigurationManager.AppSettings["BugReportFolderName"];
             string folder = Path.Combine(appData, string.IsNullOrEmpty(folderName) ? "BugReports" : folderName);
             Directory.CreateDirectory(folder);

@@ -22,9 +22,7 @@ namespace Rendario.Applications.Perseus.App
         public PerseusConfigurationManager()
         {
             string overridden = Environment.GetEnvironmentVariable(AppDataVariable);
-            AppDataDirectoryPath = !string.IsNullOrEmpty(overridden)
-                ? overridden
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Perseus");
+            AppDataDirectoryPath = AppDataFolder;
             string defaultDataFolder = !string.IsNullOrEmpty(overridden)
                 ? Path.Combine(overridden, "Projects")
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Perseus Projects");
@@ -45,6 +43,18 @@ namespace Rendario.Applications.Perseus.App
         }
 
         public string AppDataDirectoryPath { get; }
+
+        /// <summary>The folder named by PERSEUS_APPDATA, else LocalApplicationData\Perseus.</summary>
+        public static string AppDataFolder
+        {
+            get
+            {
+                string overridden = Environment.GetEnvironmentVariable(AppDataVariable);
+                return !string.IsNullOrEmpty(overridden)
+                    ? overridden
+                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Perseus");
+            }
+        }
 
         public T GetSettings<T>() where T : class
         {

@@ -247,10 +247,7 @@ namespace Rendario.Applications.Perseus.Project
 
         private string MachineFile(string kind)
         {
-            string appData = Environment.GetEnvironmentVariable("PERSEUS_APPDATA");
-            if (string.IsNullOrEmpty(appData))
-                appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Perseus");
-            return Path.Combine(appData, "Holders", HolderDefinition.Guid.ToString("N") + "." + kind + ".xml");
+            return Path.Combine(App.PerseusConfigurationManager.AppDataFolder, "Holders", HolderDefinition.Guid.ToString("N") + "." + kind + ".xml");
         }
 
         protected internal override void WriteXml(XElement element)
