@@ -523,48 +523,45 @@ namespace Perseus.Tests
             Assert.Equal(JobState.Stopped, jobs[0].State);
         }
 
-        private sealed class BackgroundTask : IJobTask
-        {
-            private JobState state;
-            public BackgroundTask(double progress, JobState state) { Progress = progress; this.state = state; }
-            public string DisplayName => "pyramid";
-            public double? Progress { get; }
-            public JobState State => state;
-            public string CurrentActivityDescription => "";
-            public TimeSpan? TimeRemaining => null;
-            public void Complete() { state = JobState.Completed; StateChanged?.Invoke(this, EventArgs.Empty); }
-            public event EventHandler DisplayNameChanged, ProgressChanged, StateChanged, CurrentActivityDescriptionChanged, TimeRemainingChanged;
-        }
-
         [Fact]
-        public void TheSelectedLayersBackgroundTasksAreListedAndSummed()
+        public void TheSelectedLayersQueuedAndRunningJobsAreListedAsItsTasks()
         {
             var project = app.ProjectManager.NewProject("Tasks", "", dataFolder, true);
-            var layer = new TileLayer("Grid", 1, 1);
-            var other = new TileLayer("Other", 1, 1);
+            var source = new TileLayer("Stack", 2, 2);
+            foreach (TileData tile in source.Tiles)
+                tile.Acquired = true;
+            var layer = new TileLayer("Projection", 2, 2);
+            project.LayerGroups[0].Layers.Add(source);
             project.LayerGroups[0].Layers.Add(layer);
-            project.LayerGroups[0].Layers.Add(other);
-            var service = app.ServiceContainer.GetService<JobTaskService>();
-            var running = new BackgroundTask(0.2, JobState.Running);
-            var waiting = new BackgroundTask(0.6, JobState.Idle);
-            service.AddTask(layer.Guid, running);
-            service.AddTask(layer.Guid, waiting);
-            service.AddTask(other.Guid, new BackgroundTask(0.9, JobState.Running));
             var tasks = new JobTasksViewModel(app);
-
             app.ServiceContainer.GetService<ISelectionServiceHandler>().Select(layer);
             Assert.Same(layer, tasks.Layer);
-            Assert.Equal(2, tasks.JobTaskViewModels.Count);
-            Assert.Equal(0.4, tasks.TasksProgress, 9);
-            Assert.True(tasks.TasksRunning);
-            Assert.False(tasks.TasksCompleted);
+            Assert.Empty(tasks.JobTaskViewModels);
 
-            // A completed task leaves the sum; a removed one leaves the list.
-            running.Complete();
-            Assert.Equal(0.6, tasks.TasksProgress, 9);
+            // Queued: the projection into the layer is its task, not yet running.
+            var job = new MipJob(source, layer, new List<int> { 0 }, false, ProjectionTechnique.MaximumIntensityProjection);
+            app.JobDirector.QueueJob(job);
+            var row = tasks.JobTaskViewModels.Single();
+            Assert.Same(job, row.JobTask);
+            Assert.False(tasks.TasksCompleted);
             Assert.False(tasks.TasksRunning);
-            service.RemoveTask(waiting);
-            Assert.Same(running, tasks.JobTaskViewModels.Single().JobTask);
+
+            // Running: the summed progress, the activity and a time remaining, as each tile is done.
+            var seen = new List<Tuple<double, bool, string>>();
+            row.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "TimeRemaining" && row.TimeRemaining.HasValue)
+                    seen.Add(Tuple.Create(tasks.TasksProgress, tasks.TasksRunning, row.CurrentActivity));
+            };
+            var done = new ManualResetEventSlim();
+            app.JobDirector.JobCompleted += (s, e) => done.Set();
+            app.JobDirector.Start();
+            Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(Tuple.Create(0.25, true, "Projecting tile 1 of 4"), seen.First());
+
+            // Completed: it leaves the director and the list.
+            Assert.Equal(JobState.Completed, job.State);
+            Assert.Empty(tasks.JobTaskViewModels);
             Assert.True(tasks.TasksCompleted);
             Assert.Equal(0, tasks.TasksProgress);
         }

@@ -7,8 +7,9 @@ namespace Rendario.Applications.Perseus.Base
     /// Base of the program's jobs: state, progress, activity text and time remaining are kept
     /// here; a job writes <see cref="Execute"/>, reports through <see cref="ReportProgress"/>, asks
     /// through <see cref="RaiseWarning"/> and returns early once <see cref="StopRequested"/> is true.
+    /// A job is also a background task (<see cref="IJobTask"/>), so a job on a tile layer is listed among that layer's tasks.
     /// </summary>
-    public abstract class Job : IJob
+    public abstract class Job : IJob, IJobTask
     {
         private volatile bool stopRequested;
         private JobState state = JobState.Idle;
@@ -26,6 +27,8 @@ namespace Rendario.Applications.Perseus.Base
         public event EventHandler CurrentActivityDescriptionChanged;
         public event EventHandler StateChanged;
         public event EventHandler<WarningEventArgs> Warning;
+        public event EventHandler DisplayNameChanged;
+        public event EventHandler TimeRemainingChanged;
 
         public Guid Guid { get; }
 
@@ -34,6 +37,8 @@ namespace Rendario.Applications.Perseus.Base
         public JobState State => state;
 
         public double Progress => progress;
+
+        double? IJobTask.Progress => progress;
 
         public string CurrentActivityDescription => currentActivityDescription;
 
@@ -116,6 +121,7 @@ namespace Rendario.Applications.Perseus.Base
             {
                 progress = value;
                 ProgressChanged?.Invoke(this, EventArgs.Empty);
+                TimeRemainingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
