@@ -290,6 +290,25 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void ATileSetDeletedWhileItsTilesAreRegisteredAndItsPyramidUpdatedLeavesWithItsFiles()
+        {
+            var layer = new TileLayer("Tiles", 4, 4) { ScanResolution = new System.Drawing.Size(256, 256) };
+            group.Layers.Add(layer);
+            var image = Gray(256, 256, (x, y) => (x ^ y) * 16);
+            foreach (TileData tile in layer.Tiles)
+            {
+                TileImages.Save(image, layer, tile, ProjectDir, 0, 0, 0);
+                tile.Acquired = true;
+            }
+
+            app.ServiceContainer.GetService<ILayersManagerService>().DeleteLayer(layer.CreateAdapter());
+
+            Assert.DoesNotContain(layer, group.Layers);
+            Assert.False(Directory.Exists(PerseusProject.GetLayerDataFolder(ProjectDir, layer.Guid)));
+            Assert.Empty(app.ProjectManager.ReadProject(ProjectDir, true).AllLayers<TileLayer>(false));
+        }
+
+        [Fact]
         public void SplittingChannelsLeavesAGroupOfOneLayerPerChannelWithItsOwnFiles()
         {
             var before = new AnnotationLayer { DisplayName = "Before" };

@@ -99,7 +99,7 @@ namespace Perseus.Tests
         public void LayersAreMovedAndDeletedThroughTheirAdapters()
         {
             var projects = new Rendario.Applications.Perseus.App.ProjectManager(null, null);
-            var manager = new LayersManagerService(projects);
+            var manager = new LayersManagerService(projects, null, null);
             var project = new PerseusProject("p", "", null);
             LayerGroup a = new LayerGroup { DisplayName = "A" }, b = new LayerGroup { DisplayName = "B" };
             LayerGroup x = new LayerGroup { DisplayName = "x" }, y = new LayerGroup { DisplayName = "y" }, z = new LayerGroup { DisplayName = "z" };
@@ -225,7 +225,7 @@ namespace Perseus.Tests
         public void DeletingALayerDeletesItsFilesAndSavesTheProject()
         {
             var projects = new Rendario.Applications.Perseus.App.ProjectManager(new Rendario.Applications.Perseus.App.PerseusConfigurationManager(), null);
-            var manager = new LayersManagerService(projects);
+            var manager = new LayersManagerService(projects, null, null);
             var project = new PerseusProject("p", "", System.IO.Path.Combine(appData, "p"));
             LayerGroup group = new LayerGroup { DisplayName = "A" }, inner = new LayerGroup { DisplayName = "inner" };
             group.Layers.Add(inner);

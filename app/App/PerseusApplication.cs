@@ -73,13 +73,13 @@ namespace Rendario.Applications.Perseus.App
             serviceContainer.AddService<IProjectManager>(projectManager);
             var selectionService = new SelectionService(projectManager);
             serviceContainer.AddService(selectionService);
-            serviceContainer.AddService(new LayersManagerService(projectManager));
             ProjectWatcher = new ProjectWatcher(projectManager, selectionService);
             serviceContainer.AddService<IProjectWatcher>(ProjectWatcher);
 
             pluginContainer = new PluginContainer();
             serviceContainer.AddService(pluginContainer);
             CreateManagers(selectionService);
+            serviceContainer.AddService(new LayersManagerService(projectManager, StitchManager, ImagePyramidManager));
 
             pluginContainer.Load(ApplicationFolder);
             pluginContainer.Initialize(this);

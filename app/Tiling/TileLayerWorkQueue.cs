@@ -59,7 +59,7 @@ namespace Rendario.Applications.Perseus.Tiling
             }
         }
 
-        /// <summary>Takes the layer out of the queue and asks the worker to stop when it is working on it.</summary>
+        /// <summary>Takes the layer out of the queue; when the worker is working on it, asks it to stop and waits until it has left it.</summary>
         public void Remove(TileLayer layer)
         {
             lock (sync)
@@ -69,6 +69,8 @@ namespace Rendario.Applications.Perseus.Tiling
                 rest.ForEach(queue.Enqueue);
                 if (current == layer)
                     stopCurrent = true;
+                while (current == layer)
+                    Monitor.Wait(sync);
             }
         }
 
@@ -79,10 +81,12 @@ namespace Rendario.Applications.Perseus.Tiling
                 TileLayer layer;
                 lock (sync)
                 {
+                    // The layer just worked on is left: a Remove waiting for it returns.
+                    current = null;
+                    Monitor.PulseAll(sync);
                     if (queue.Count == 0)
                     {
                         worker = null;
-                        current = null;
                         IsBusyChanged?.Invoke(this, new EventArgs<bool>(false));
                         return;
                     }

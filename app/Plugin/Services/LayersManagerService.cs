@@ -15,12 +15,18 @@ namespace Rendario.Applications.Perseus.Plugin.Services
     public class LayersManagerService : ILayersManagerService
     {
         private readonly IProjectManager projectManager;
+        private readonly IStitchManager stitchManager;
+        private readonly IImagePyramidManager pyramidManager;
         private readonly ProjectLayerObserver observer;
         private Project.ILayer moving;
 
-        public LayersManagerService(IProjectManager projectManager)
+        /// <param name="stitchManager">Its registration of a deleted tile layer is stopped.</param>
+        /// <param name="pyramidManager">Its pyramid updates of a deleted tile layer are stopped.</param>
+        public LayersManagerService(IProjectManager projectManager, IStitchManager stitchManager, IImagePyramidManager pyramidManager)
         {
             this.projectManager = projectManager;
+            this.stitchManager = stitchManager;
+            this.pyramidManager = pyramidManager;
             observer = ProjectLayerObserver.For(projectManager);
             // A layer moved between groups re-enters the tree; that is not an addition.
             observer.LayerAdded += layer => { if (moving == null || (layer != moving && !IsInside(layer, moving))) LayerAdded?.Invoke(this, new LayerEventArgs(layer.CreateAdapter())); };
@@ -31,27 +37,29 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// <summary>
         /// Removes the layer (a group with its content) from the project and deletes the data
         /// folders of the removed layers; when files were deleted the project is saved at once, so
-        /// its data file never names layers whose files are gone.
+        /// its data file never names layers whose files are gone. The registration and pyramid
+        /// updates of the removed tile layers are stopped (a running one is waited for) before
+        /// their folders are deleted, and the layer leaves the tree only once its folders are gone.
         /// </summary>
         public void DeleteLayer(IPluginLayer layer)
         {
             PerseusProject project = CurrentProject();
             Project.ILayer target = layer.ToProjectLayer();
+            var removedLayers = new[] { target }.Concat(ProjectLayerObserver.AllLayers(target)).ToList();
+            foreach (TileLayer tileLayer in removedLayers.OfType<TileLayer>())
+            {
+                stitchManager.StopRegistration(tileLayer);
+                pyramidManager.StopQueuedPyramidUpdates(tileLayer);
+            }
             bool filesDeleted = false;
             lock (project)
             {
                 LayerGroup owner = project.FindOwnerGroup(target);
                 if (owner == null)
                     throw new InvalidOperationException("The layer '" + target.DisplayName + "' is not part of the current project.");
-                if (owner == target)
-                    project.LayerGroups.Remove(owner);
-                else
-                    owner.Layers.Remove(target);
-                if (project.CurrentLayer != null && (project.CurrentLayer == target || IsInside(project.CurrentLayer, target)))
-                    project.CurrentLayer = null;
                 if (!string.IsNullOrEmpty(project.FileSystemLocation))
                 {
-                    foreach (Project.ILayer removed in new[] { target }.Concat(ProjectLayerObserver.AllLayers(target)))
+                    foreach (Project.ILayer removed in removedLayers)
                     {
                         string folder = PerseusProject.GetLayerDataFolder(project.FileSystemLocation, removed.Guid);
                         if (Directory.Exists(folder))
@@ -61,6 +69,12 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                         }
                     }
                 }
+                if (owner == target)
+                    project.LayerGroups.Remove(owner);
+                else
+                    owner.Layers.Remove(target);
+                if (project.CurrentLayer != null && (project.CurrentLayer == target || IsInside(project.CurrentLayer, target)))
+                    project.CurrentLayer = null;
             }
             if (filesDeleted)
                 projectManager.SaveProject(true);
