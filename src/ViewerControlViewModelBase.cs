@@ -1019,7 +1019,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 				var vm = new SaveImageSelectionViewModel()
 				{
 					Filename = IncrementFilename(lastSaveFilename) + ".tif",
-					ImageFormat = Project.ImageFormat.Tiff,
+					ImageFormat = Project.ImageFormat.OMETiff,
 					FullResolutionPixelWidth = maxWidth,
 					TargetImagePixelWidth = maxWidth,
 					AspectRatio = args.Size.Height / args.Size.Width,
