@@ -33,11 +33,11 @@ namespace Perseus.Tests
     /// The layer tree's jobs on a project in a temporary folder. The layer control and its rows don't
     /// load under Mono: their jobs are run here through the same back-end calls in the same order.
     /// </summary>
-    public class Issue6Tests : ProjectFixture
+    public class LayersTests : ProjectFixture
     {
         private readonly ISelectionServiceHandler selection;
 
-        public Issue6Tests() : base(synchronizeInline: true)
+        public LayersTests() : base(synchronizeInline: true)
         {
             // The test's group is the project's only one.
             foreach (var other in project.LayerGroups.Where(g => g != group).ToList())

@@ -14,11 +14,11 @@ using Services = Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 namespace Perseus.Tests
 {
     /// <summary>Messages, prompts and the small windows. The view-model prompts are answered by test subscribers.</summary>
-    public class Issue4Tests : AppDataFixture
+    public class MessagesTests : AppDataFixture
     {
         private readonly List<Action> unsubscribe = new List<Action>();
 
-        public Issue4Tests()
+        public MessagesTests()
         {
             On(h => ViewModelBase.SynchronizeRequested += h, h => ViewModelBase.SynchronizeRequested -= h, RunInline);
         }

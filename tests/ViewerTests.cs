@@ -42,11 +42,11 @@ namespace Perseus.Tests
     /// the back-end calls they make, in their order; AnnotationViewModel and ZPlaneSelectViewModel
     /// run themselves.
     /// </summary>
-    public class Issue7Tests : ProjectFixture
+    public class ViewerTests : ProjectFixture
     {
         private readonly IMicroscopeManager microscope;
 
-        public Issue7Tests()
+        public ViewerTests()
         {
             microscope = app.ActiveMicroscopeManager;
         }

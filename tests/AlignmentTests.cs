@@ -33,7 +33,7 @@ namespace Perseus.Tests
     /// The alignment jobs. Their view models do not load under Mono (WPF fields), so each test makes
     /// the back-end calls that the view model makes, in its order; the comments name the view-model step.
     /// </summary>
-    public class Issue8Tests : ProjectFixture
+    public class AlignmentTests : ProjectFixture
     {
 
         private TileLayer Layer(string name, LayerGroup parent = null)

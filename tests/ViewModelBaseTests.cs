@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Perseus.Tests
 {
-    public class Issue3Tests
+    public class ViewModelBaseTests
     {
         private sealed class ProbeViewModel : ViewModelBase
         {

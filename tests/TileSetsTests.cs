@@ -27,10 +27,10 @@ using PromptResult = Rendario.Applications.Perseus.ViewModels.PromptResult;
 
 namespace Perseus.Tests
 {
-    /// <summary>Tile set panel, tile set creation, templates, stitching, projection and channel histograms (issue 9).</summary>
-    public class Issue9Tests : ProjectFixture
+    /// <summary>Tile set panel, tile set creation, templates, stitching, projection and channel histograms.</summary>
+    public class TileSetsTests : ProjectFixture
     {
-        public Issue9Tests() : base(synchronizeInline: true)
+        public TileSetsTests() : base(synchronizeInline: true)
         {
         }
 

@@ -21,7 +21,7 @@ using PluginResult = Rendario.Applications.Perseus.Plugin.Interfaces.Services.Sh
 namespace Perseus.Tests
 {
     /// <summary>Projects, layer export, save-selection options and the job queue, through their view models.</summary>
-    public class Issue5Tests : AppDataFixture
+    public class ProjectsTests : AppDataFixture
     {
         private readonly PerseusApplication app;
         private readonly string dataFolder;
@@ -30,7 +30,7 @@ namespace Perseus.Tests
         private Func<ShowMessageEventArgs, ShowMessageResult?> answer = e => null;
         private readonly EventHandler<ShowMessageEventArgs> messageHandler;
 
-        public Issue5Tests()
+        public ProjectsTests()
         {
             app = Start();
             dataFolder = app.ProjectManager.ProjectDataFolder;
