@@ -200,7 +200,10 @@ namespace Rendario.Applications.Perseus.ViewModels
 
 			set
 			{
-				this.currentLayer.DisplayName = value;
+				if (this.currentLayer != null)
+				{
+					this.currentLayer.DisplayName = value;
+				}
 				this.OnPropertyChanged("DisplayName");
 			}
 		}
@@ -411,8 +414,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 		{
 			ColorPromptResults result = PromptForColor(this.Color.Color);
 
-			//if the user clicked OK
-			if (result.Result == PromptResult.Ok)
+			//if the user clicked OK while an annotation layer is selected
+			if (result.Result == PromptResult.Ok && this.CurrentAnnotationLayer != null)
 			{
 				//update the color
 				this.CurrentAnnotationLayer.Color = System.Drawing.Color.FromArgb(result.Color.A, result.Color.R, result.Color.G, result.Color.B);
@@ -450,6 +453,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 			{
 				OnPropertyChanged("Width");
 				OnPropertyChanged("Height");
+				OnPropertyChanged("IsArea");
 			}
 			else
 				OnPropertyChanged(e.PropertyName);

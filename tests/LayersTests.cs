@@ -367,6 +367,14 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void TheAnnotationPanelTakesANameWhileNoLayerIsSelected()
+        {
+            var panel = new AnnotationViewModel(app);
+            panel.DisplayName = "Dust";
+            Assert.Equal(string.Empty, panel.DisplayName);
+        }
+
+        [Fact]
         public void ExportingTheSelectionHandsItToTheLayerExportViewModelThatTheContainerHolds()
         {
             var registered = new LayerExportViewModel(app);
