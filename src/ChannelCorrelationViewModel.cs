@@ -184,6 +184,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     var vm = FindViewModel(colorMap);
                     if (vm != null)
                     {
+                        PropertyChanged -= vm.parent_PropertyChanged;
                         colorMaps.Remove(vm);
                         colorMapsChanged = true;
                     }
@@ -332,13 +333,19 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         private void histogramCalculator_HistogramChanged(object sender, HistogramChangeEventArgs e)
         {
-            // Create a copy to avoid threading issues
-            var hist = ((Histogram)this.histogramCalculator.Histogram).Clone();
+            // Create a copy to avoid threading issues. The raising calculator is read from the
+            // sender, since the field may be cleared or replaced meanwhile on the UI thread.
+            var calculator = (TileSetHistogramCalculator)sender;
+            var hist = ((Histogram)calculator.Histogram).Clone();
             // The update is queued asynchronously because the calculator may raise this event off
             // the UI thread. The clone is taken first so a later recalculation cannot change the
-            // data before the queued update runs.
+            // data before the queued update runs. A calculator replaced by then is ignored.
             Asynchronize(() =>
             {
+                if (calculator != histogramCalculator)
+                {
+                    return;
+                }
                 UpdateHistogram(hist);
 
                 var tileLayer = parent.CurrentLayer as TileLayer;
@@ -603,6 +610,15 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 channelDefinition.ColorMaps.CollectionChanged -= channelDefinition_ColorMaps_CollectionChanged;
                 channelDefinition.PropertyChanged -= channelDefinition_PropertyChanged;
+                foreach (var colorMap in channelDefinition.ColorMaps)
+                {
+                    colorMap.PropertyChanged -= colorMap_PropertyChanged;
+                }
+            }
+
+            if (histogramCalculator != null)
+            {
+                histogramCalculator.HistogramChanged -= histogramCalculator_HistogramChanged;
             }
         }
 

@@ -40,8 +40,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             this.parent = parent;
             this.colorMap = colorMap;
 
-            // This subscription keeps the view model reachable from the parent while the parent is
-            // alive.
+            // This subscription keeps the view model reachable from the parent until the parent
+            // drops this map's view model.
             parent.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(parent_PropertyChanged);
 
             UpdateSegment();
@@ -60,7 +60,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
         }
 
-        void parent_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
+        internal void parent_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
         {
             OnPropertyChanged(args.PropertyName); // plugged through
             
@@ -167,8 +167,12 @@ namespace Rendario.Applications.Perseus.ViewModels
             // and 256 bins, a value of 2048 goes to bin round(2048/4095*255) = 128.
             double grayRange = Histogram.MaxPixelIntensity - Histogram.MinPixelIntensity;
             // Convert.ToUInt16 rounds and throws OverflowException on negative or too large
-            // results. If MaxPixelIntensity equals MinPixelIntensity, grayRange is 0 and the
-            // result is NaN, which throws.
+            // results. A uniform image (MaxPixelIntensity equal to MinPixelIntensity) has its one
+            // intensity in the first bin, so its range counts as 1 instead of dividing by 0.
+            if (grayRange == 0)
+            {
+                grayRange = 1;
+            }
             int rangeStart = Convert.ToUInt16(((double)(colorMap.UserMinPixelIntensity - Histogram.MinPixelIntensity) / grayRange) * (Histogram.NumBins - 1));
             int rangeEnd = Convert.ToUInt16(((double)(colorMap.UserMaxPixelIntensity - Histogram.MinPixelIntensity) / grayRange) * (Histogram.NumBins - 1));
 
