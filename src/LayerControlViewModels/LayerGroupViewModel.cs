@@ -135,7 +135,10 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
                     if (match2 != null)
                     {
                         //because I am reversing the direction of the layers some duplicates would occur wthout this chunk of logic.
-                        var startingIndex = this.Layers.Count - e.NewStartingIndex;
+                        // The view is reversed, so the new row goes below every shown row whose layer comes
+                        // after it in the model; counting those rows also holds when a layer has no row.
+                        var modelIndex = LayerGroup.Layers.IndexOf(layer);
+                        var startingIndex = this.Layers.Count(row => LayerGroup.Layers.IndexOf(row.Layer) > modelIndex);
                         this.Layers.Insert(startingIndex, match2);
                     }
                 }
