@@ -95,12 +95,12 @@ namespace Rendario.Applications.Perseus.ViewModels
         
         /// <summary>
         /// Runs on a thread-pool thread of System.Timers.Timer, not on the UI thread, so
-        /// ApplyChanges is reached here without going through Synchronize.
+        /// ApplyChanges is passed to Asynchronize to run where Channels is changed.
         /// </summary>
         private void debounceTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             debounceTimer.Stop();
-            ApplyChanges();
+            Asynchronize(ApplyChanges);
         }
 
         private ILayer currentLayer;
@@ -288,8 +288,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
             
             // Re-applies the user's wish to expand, since IsExpanded also opens or closes the
-            // range editor.
-            IsExpanded = WantsExpanded;
+            // range editor; a disabled expander stays closed.
+            IsExpanded = WantsExpanded && ExpanderIsEnabled;
         }
 
         private void RefreshChannels()
@@ -470,7 +470,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     OnPropertyChanged("ExpanderIsEnabled");
                     // Re-evaluates expansion whenever the enabled flag flips, so the range editor
                     // follows the expander.
-                    IsExpanded = WantsExpanded;
+                    IsExpanded = WantsExpanded && ExpanderIsEnabled;
                 }
             }
         }
@@ -485,7 +485,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                     wantsExpanded = value;
                     OnPropertyChanged("WantsExpanded");
-                    IsExpanded = WantsExpanded;
+                    IsExpanded = WantsExpanded && ExpanderIsEnabled;
                 }
             }
         }
