@@ -365,10 +365,15 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         /// <summary>
         /// Re-derives the enabled flags for the new project and rebuilds the view models before
-        /// restoring the current layer from the selection service.
+        /// restoring the current layer from the selection service. The old project's group list
+        /// is let go, so its changes no longer reach the new view collection.
         /// </summary>
         private void projectManager_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e)
         {
+            if (e.PreviousProject != null)
+            {
+                e.PreviousProject.LayerGroups.CollectionChanged -= LayerGroups_CollectionChanged;
+            }
             this.AddGroupEnabled = this.Application.ProjectManager.CurrentProject != null && this.LicenseManager.IsLicensed(LicensingOption.TileGridOperations);
             this.RemoveEnabled = this.Application.ProjectManager.CurrentProject != null
                 && LicenseManager.IsLicensed(LicensingOption.TileGridOperations)
