@@ -733,8 +733,8 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         }
 
         /// <summary>
-        /// Exceptions are caught and logged here, so RunWorkerCompleted always runs, closes the
-        /// dialog and never sees an error.
+        /// Exceptions are caught and logged here and handed on in Result, so RunWorkerCompleted
+        /// always runs, closes the dialog and then tells the user that the reset failed.
         /// </summary>
         void resetWorker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -745,6 +745,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
             catch (System.Exception ex)
             {
                 Log.WriteException("Exception thrown while resetting tile set " + this.TileLayer.DisplayName, "InternalError", "TileLayerViewModel", ex);
+                e.Result = ex;
             }
         }
 
@@ -752,6 +753,10 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         {
             resetWorkDialog.Close();
             resetWorker = null;
+            if (e.Result is System.Exception)
+            {
+                this.ShowMessage(((System.Exception)e.Result).Message, "Error Resetting", ViewModels.ShowMessageButtons.Ok, ViewModels.ShowMessageImage.Error);
+            }
         }
 
         #endregion ResetTileSet
@@ -773,17 +778,22 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
 
         /// <summary>
         /// The copy runs on the calling thread, so the working dialog stays up for the whole copy.
-        /// If the copy throws, the dialog is not closed.
+        /// The dialog is closed even if the copy throws.
         /// </summary>
         public void CopyTileSet()
         {
             IWorkingDialog dialog = MessageService.ShowWorkingDialog("Please wait", "Copying tiles...", false, false);
-            TileLayer copyLayer = this.LayerControlViewModel.CopyTileSet(TileLayer, null, true);
+            try
+            {
+                TileLayer copyLayer = this.LayerControlViewModel.CopyTileSet(TileLayer, null, true);
 
-            // The new copy is selected so that it becomes the current layer.
-            selectionServiceHandler.Select(copyLayer);
-
-            dialog.Close();
+                // The new copy is selected so that it becomes the current layer.
+                selectionServiceHandler.Select(copyLayer);
+            }
+            finally
+            {
+                dialog.Close();
+            }
         }
 
         #endregion CopyTileSet
