@@ -116,8 +116,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             set
             {
                 // The comparison uses the getter, which returns an empty string when there is no
-                // layer; any other value then goes to CurrentLayer, which must not be null.
-                if (value != DisplayName)
+                // layer; without a layer nothing is renamed.
+                if (value != DisplayName && CurrentLayer != null)
                 {
                     CurrentLayer.DisplayName = value;
                     OnPropertyChanged("DisplayName");
@@ -154,9 +154,12 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
             set
             {
-                // Requires a current layer; there is no null check here, unlike the getter.
-                currentLayer.Opacity = value;
-                OnPropertyChanged("Opacity");
+                // Without a layer nothing is set, as the getter then shows full opacity.
+                if (currentLayer != null)
+                {
+                    currentLayer.Opacity = value;
+                    OnPropertyChanged("Opacity");
+                }
             }
         }
 
