@@ -480,9 +480,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                     rangeMax = value;
                     double tempLargeChange, tempSmallChange;
 
-                    // The steps are 10% and 1% of the range, floored when the range is above 1.
-                    // For example, 4095 gives 409 and 40, while a range of 1 keeps 0.1 and 0.01. A
-                    // range between 1 and 100 floors the small step to 0.
+                    // The steps are 10% and 1% of the range, floored when the range is above 1 but
+                    // at least 1. For example, 4095 gives 409 and 40, 50 gives 5 and 1, while a
+                    // range of 1 keeps 0.1 and 0.01.
                     tempLargeChange = rangeMax * 0.1;
                     tempSmallChange = rangeMax * 0.01;
 
@@ -490,8 +490,8 @@ namespace Rendario.Applications.Perseus.ViewModels
                     // are not floored to zero.
                     if (rangeMax > 1)
                     {
-                        LargeChange = Math.Floor(tempLargeChange);
-                        SmallChange = Math.Floor(tempSmallChange);
+                        LargeChange = Math.Max(1, Math.Floor(tempLargeChange));
+                        SmallChange = Math.Max(1, Math.Floor(tempSmallChange));
                     }
                     else
                     {
