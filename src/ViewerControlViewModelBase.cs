@@ -669,8 +669,9 @@ namespace Rendario.Applications.Perseus.ViewModels
 						SizeLength newSize;
 						// The derotated origin and size are used only when the manager supports
 						// stage rotation and scan rotation is not preferred. With scan rotation,
-						// the drawn origin is kept but the derotated size is used. In every other
-						// case the rotation is dropped and the drawn size is used.
+						// the drawn origin is kept but the derotated size is used, or the drawn
+						// size where none is given. In every other case the rotation is dropped
+						// and the drawn size is used.
 						if (result.TileLayerManager.IsStageRotationSupported
 							&& derotatedOrigin.HasValue && derotatedSize != null && !useScanRotation)
 						{
@@ -682,7 +683,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 						{
 							stagePosition = new PointLength(origin.X, origin.Y, LinearUnit.Meters);
 							newAdditionalRotation = additionalRotation;
-							newSize = derotatedSize;
+							newSize = derotatedSize ?? size;
 						}
 						else
 						{
