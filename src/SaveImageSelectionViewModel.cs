@@ -309,7 +309,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                 if(promptResult.SelectedFilterIndex > 0)
                 {
                     // The format is set before Filename so the Filename setter sees the new format
-                    // when it decides whether the name is OME.
+                    // when it decides whether the name is OME; the chosen name's .ome part is read
+                    // first so the check that the format setter runs already sees it.
+                    isOME = string.Compare(Path.GetExtension(Path.GetFileNameWithoutExtension(promptResult.SelectedFilename)), ".ome", true) == 0;
                     ImageFormat = formats[promptResult.SelectedFilterIndex - 1];
                 }
                 Filename = promptResult.SelectedFilename;

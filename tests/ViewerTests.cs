@@ -341,6 +341,37 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void PickingTheOmeTiffEntryForAWideMultichannelSelectionAsksNothingAndKeepsItsWidth()
+        {
+            // The save-selection dialog as tiled Tiff, wider than plain Tiff allows.
+            var viewModel = new SaveImageSelectionViewModel { Filename = "wide.tif", ImageFormat = ImageFormat.TiledTiff, IsMultichannel = true, TargetImagePixelWidth = 4000 };
+            var messages = new List<string>();
+            EventHandler<SaveFilePromptEventArgs> save = (s, e) =>
+            {
+                if (s == viewModel) { e.Result = PromptResult.Ok; e.FilterIndex = 2; e.SelectedFilename = "wide.ome.tif"; }
+            };
+            EventHandler<ShowMessageEventArgs> message = (s, e) =>
+            {
+                if (s == viewModel) { messages.Add(e.Message); e.Result = ShowMessageResult.No; }
+            };
+            ViewModelBase.SaveFilePrompted += save;
+            ViewModelBase.MessagePrompted += message;
+            try
+            {
+                viewModel.SelectFileCommand.Execute(null);
+            }
+            finally
+            {
+                ViewModelBase.SaveFilePrompted -= save;
+                ViewModelBase.MessagePrompted -= message;
+            }
+            Assert.Empty(messages);
+            Assert.Equal(4000, viewModel.TargetImagePixelWidth);
+            Assert.Equal("OME Tiff", viewModel.FileFormat);
+            Assert.True(viewModel.SeparateChannels);
+        }
+
+        [Fact]
         public void TheZStackBrowserPlacesTheNeighboursFromTheRegistrationsAndFocusesOnAPlane()
         {
             var layer = TexturedLayer(3, 3, 3, out _);
