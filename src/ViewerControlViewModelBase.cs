@@ -1166,14 +1166,16 @@ namespace Rendario.Applications.Perseus.ViewModels
 		{
 			// just check the intersection area of the selection and the layer
 
-			double left = Math.Max(tileLayer.Origin.X.Value, selection.Location.X);
-			// TotalHfw is used for both axes, and the selection's half size is added to its
-			// location only on the upper edge, so the result is not a symmetric box overlap.
+			double left = Math.Max(tileLayer.Origin.X.Value - tileLayer.TotalHfw.RawValue / 2,
+				selection.Location.X - selection.Size.Width.RawValue / 2);
+			// Both boxes lie half their size either side of their centres; TotalHfw is used for
+			// both axes of the layer.
 			double right = Math.Min(tileLayer.Origin.X.Value + tileLayer.TotalHfw.RawValue / 2,
 				selection.Location.X + selection.Size.Width.RawValue / 2);
-			double bottom = Math.Max(tileLayer.Origin.Y.Value, selection.Location.Y);
-			double top = Math.Min(tileLayer.Origin.Y.Value - tileLayer.TotalHfw.RawValue / 2,
+			double bottom = Math.Max(tileLayer.Origin.Y.Value - tileLayer.TotalHfw.RawValue / 2,
 				selection.Location.Y - selection.Size.Height.RawValue / 2);
+			double top = Math.Min(tileLayer.Origin.Y.Value + tileLayer.TotalHfw.RawValue / 2,
+				selection.Location.Y + selection.Size.Height.RawValue / 2);
 
 			if (right >= left && top >= bottom)
 			{
