@@ -882,7 +882,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 			                 			position.Y
 			                 	}};
 	
-			Log.Write("Offsetting layer: " + offSet, LogSeverity.Debug, "Notification", "ActionToolBoxViewModel");
+			Log.Write("Offsetting layer: " + offSet[0], LogSeverity.Debug, "Notification", "ActionToolBoxViewModel");
 
 			Matrix matrix = new Matrix();
 
@@ -1193,7 +1193,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 		{
 			get
 			{
-				return true;
+				return (ViewerControlViewModel != null);
 			}
 		}
 
