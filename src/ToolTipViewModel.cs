@@ -30,8 +30,8 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </param>
         public ToolTipViewModel(IVisibleLayer layer)
         {
-            // System.Timers.Timer raises Elapsed on a thread-pool thread, so ToolTipVisible
-            // changes are raised off the UI thread.
+            // System.Timers.Timer raises Elapsed on a thread-pool thread; the handlers hand
+            // their ToolTipVisible changes to the UI thread, where HitLayer is set.
             fadeTimer = new Timer(fadeTime);
             // One-shot timers; each hit layer change restarts them, so only the latest change
             // shows and fades the tooltip.
@@ -58,8 +58,9 @@ namespace Rendario.Applications.Perseus.ViewModels
         private void showTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Layers without tooltip content never make the tooltip visible, even though the
-            // timers still run.
-            ToolTipVisible = (ToolTipContent != null);
+            // timers still run. A call that a HitLayer change overtook finds the timer restarted
+            // and leaves the new layer to its own delay.
+            Synchronize(() => { if (!showTimer.Enabled) ToolTipVisible = (ToolTipContent != null); });
         }
         
         /// <summary>
@@ -73,7 +74,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </param>
         private void fadeTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            ToolTipVisible = false;
+            Synchronize(() => ToolTipVisible = false);
         }
         
         /// <summary>
