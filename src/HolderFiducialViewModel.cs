@@ -32,10 +32,11 @@ namespace Rendario.Applications.Perseus.ViewModels
         private RelayCommand reacquireCommand;
 
         /// <summary>
-        /// Offset in place before the first edit since the last undo; null means there is nothing
-        /// to go back to, and that keeps the back command disabled.
+        /// Offset in place before the first edit since the last undo; it may be null when the mark
+        /// had no offset yet. Whether there is anything to go back to is kept in backupTaken.
         /// </summary>
         private Point? backupOffset = null;
+        private bool backupTaken;
 
         public HolderFiducialViewModel(IPerseusApplication application, HolderAlignmentViewModel holderAlignmentViewModel, ViewerControlViewModel viewerControlViewModel, FiducialInfo fiducial)
         {
@@ -189,7 +190,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
 
             var bitmap = new BitmapImage();
-            using (var imageStream = new FileStream(imagePath, FileMode.Open))
+            using (var imageStream = new FileStream(imagePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 bitmap.BeginInit();
                 bitmap.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
@@ -238,7 +239,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         public string ReferenceImagePath
         {
-            get { return this.fiducialInfo.GetReferenceImage().FilePath; }
+            get { return this.fiducialInfo.GetReferenceImage()?.FilePath; }
         }
 
         public ImageSource ReferenceImageSource
@@ -339,7 +340,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 this.backupOffset = value;
                 // The back command is available only while there is a saved offset to return to.
-                this.BackCommand.SetCanExecute(this.backupOffset != null);
+                this.BackCommand.SetCanExecute(this.backupTaken);
             }
         }
 
@@ -365,8 +366,9 @@ namespace Rendario.Applications.Perseus.ViewModels
             get { return this.fiducialInfo.TargetOffset; }
             set
             {
-                if (this.BackupOffset == null)
+                if (!this.backupTaken)
                 {
+                    this.backupTaken = true;
                     this.BackupOffset = this.fiducialInfo.TargetOffset;
                 }
 
@@ -587,6 +589,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             // Restores the stored offset, which may be null when the mark had no offset before the
             // edit.
             this.fiducialInfo.SetTargetLocation(this.BackupOffset);
+            this.backupTaken = false;
             this.BackupOffset = null;
             // Raised here as well because the setter above is bypassed.
             this.OnPropertyChanged("TargetOffset");
