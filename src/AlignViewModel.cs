@@ -188,9 +188,10 @@ namespace Rendario.Applications.Perseus.ViewModels
 			bool currentState = !mainWindowViewModel.HolderAlignmentInProgress
 				&& (mainViewerViewModel.AlignmentMode == AlignmentMode.Align || mainViewerViewModel.AlignmentMode == AlignmentMode.None || mainViewerViewModel.AlignmentMode == AlignmentMode.Holder);
 
-			// Align can run only after both points are placed. Cancel becomes available as soon as
-			// either point is placed.
-			AlignCommand.SetCanExecute(currentState && AlignmentPoint1Enabled && AlignmentPoint2Enabled);
+			// Align can run only after both points are placed, and only while the stage can rotate,
+			// since it turns the stage. Cancel becomes available as soon as either point is placed.
+			AlignCommand.SetCanExecute(currentState && AlignmentPoint1Enabled && AlignmentPoint2Enabled
+				&& perseusApplication.ActiveMicroscopeManager != null && perseusApplication.ActiveMicroscopeManager.CanRotateStage);
 			CancelAlignCommand.SetCanExecute(AlignmentPoint1Enabled || AlignmentPoint2Enabled);
 
 		}
@@ -305,7 +306,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 			else
 			{
 				// With only one kind of rotation, Ok returns Yes, which always leads to Align.
-				// Align uses the stage path only if the stage can rotate at that moment.
+				// Align uses the stage path, so Ok is enabled only while the stage can rotate.
 				string promptMessage = perseusApplication.ActiveMicroscopeManager.IsStageRotationSupported
 					? "Would you like to rotate the stage and align the points?"
 					: "Would you like to set the scan rotation and align the points?";
@@ -322,7 +323,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 					, ShowMessageImage.Question
 					, null
 					, new[] {
-						new MessageBoxViewButton("Ok", ShowMessageResult.Yes) {IsCancel = false, IsDefault = true, ToolTip = tooltip },
+						new MessageBoxViewButton("Ok", ShowMessageResult.Yes) {IsCancel = false, IsDefault = true, IsEnabled = perseusApplication.ActiveMicroscopeManager.CanRotateStage, ToolTip = tooltip },
 						new MessageBoxViewButton("Cancel", ShowMessageResult.Cancel) {IsCancel = true, IsDefault = false, ToolTip = "Cancel the rotation" },
 					}
 				);
@@ -451,12 +452,17 @@ namespace Rendario.Applications.Perseus.ViewModels
 
 		/// <summary>
 		/// BackgroundWorker raises this on the thread that called RunWorkerAsync, here the UI
-		/// thread. It runs whichever path was taken, and Close then restores the previous viewer
-		/// mode.
+		/// thread. It runs whichever path was taken, tells the user when the work failed, and
+		/// Close then restores the previous viewer mode.
 		/// </summary>
 		void alignWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			mainWindowViewModel.AlignmentInProgress = false;
+
+			if (e.Error != null)
+			{
+				this.ShowMessage(e.Error.Message, "Rotational Alignment", ShowMessageButtons.Ok, ShowMessageImage.Error);
+			}
 
 			//close the alignment tool
 			Close();
