@@ -47,7 +47,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             this.holderLayer = null;
             this.mainWindowViewModel = mainWindowViewModel;
             mainWindowViewModel.PropertyChanged += new PropertyChangedEventHandler(mainWindowViewModel_PropertyChanged);
-            
+            this.UpdateState();
         }
         /// <summary>
         /// Clear commands must stay disabled while an alignment is running, so they are refreshed
@@ -84,10 +84,11 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         /// <summary>
         /// Clearing applies only when no alignment is running and the holder has the calibration or
-        /// offset in question.
+        /// offset in question; saving the offset needs a holder.
         /// </summary>
         private void UpdateState()
         {
+            this.SaveLocalOffsetCommand.SetCanExecute(this.holderLayer != null);
             this.ClearLocalCalibrationCommand.SetCanExecute(!this.mainWindowViewModel.HolderAlignmentInProgress && this.holderLayer != null && this.holderLayer.Calibrated);
             this.ClearLocalOffsetCommand.SetCanExecute(!this.mainWindowViewModel.HolderAlignmentInProgress && this.holderLayer != null && this.holderLayer.LocalOffsetAvailable);
         }
@@ -122,10 +123,13 @@ namespace Rendario.Applications.Perseus.ViewModels
                     counter++;
                 }
 
-                // With a null holder the old list stays in place; only the bound properties are
-                // refreshed.
                 this.SampleAreas = sampleAreaViewModels;
                 holder.CalibratedChanged += new EventHandler<EventArgs>(holder_CalibratedChanged);
+            }
+            else
+            {
+                // Without a holder there are no sample areas to show.
+                this.SampleAreas = null;
             }
 
             this.OnPropertyChanged("DisplayName");
