@@ -306,10 +306,10 @@ namespace Rendario.Applications.Perseus.ViewModels
                 if(autoRangeOnce || autoRangeEnabled)
                 {
                     // Converts the frame extremes to fractions, e.g. min 100 and max 3000 with
-                    // range 4095 give about 0.024 and 0.733. The values are assigned through the
-                    // setters, so they also reach the source.
-                    GrayMinFloat = newHistogram.PixelMin / PixelRangeMax;
-                    GrayMaxFloat = newHistogram.PixelMax / PixelRangeMax;
+                    // range 4095 give about 0.024 and 0.733; pixels above the range count as 1.
+                    // The values are assigned through the setters, so they also reach the source.
+                    GrayMinFloat = Math.Min(1.0, newHistogram.PixelMin / PixelRangeMax);
+                    GrayMaxFloat = Math.Min(1.0, newHistogram.PixelMax / PixelRangeMax);
                     autoRangeOnce = false;
                 }
 
@@ -545,7 +545,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             // Ignored while the system is locked. The click point is truncated to whole pixels
             // before the stage moves.
-            if (microscopeManager != null && !systemLockService.IsLocked)
+            if (microscopeManager != null && source != null && !systemLockService.IsLocked)
             {
                 // The parameter must be a WPF Point, or the cast throws.
                 Point p = (Point) param;
