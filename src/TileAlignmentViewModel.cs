@@ -498,6 +498,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     g.FillRectangle(System.Drawing.Brushes.Black, 0, 0, bitmap.Width, bitmap.Height);
                     g.DrawString(label, tahomaFont, System.Drawing.Brushes.White, 5, 5);
                 }
+                tahomaFont.Dispose();
 
                 newRawImage = new RawImage(bitmap.Width,
                     bitmap.Height, displayImage.Descriptor.Encoding, displayImage.Descriptor.Bits,
@@ -1180,11 +1181,11 @@ namespace Rendario.Applications.Perseus.ViewModels
 
 
         /// <summary>
-        /// Disposes the tile views and detaches from the histogram. The projectWatcher subscription
-        /// made in the constructor is left in place.
+        /// Disposes the tile views and detaches from the histogram and from the projectWatcher.
         /// </summary>
         public void Dispose()
         {
+            projectWatcher.TileLayerChanged -= projectWatcher_TileLayerChanged;
             if (centerTile != null)
             {
                 centerTile.Dispose();
