@@ -96,12 +96,21 @@ namespace Rendario.Applications.Perseus.ViewModels
                 // starting another round of updates with the viewer.
                 if (scanRotationAngle != requestedType)
                 {
+                    Angle appliedAngle = scanRotationAngle;
                     scanRotationAngle = requestedType;
                    
                     if (!inScanRotationEventHandler)
                     {
-                        //Might throw an exception:
-                        scanRotationManager.ScanRotationAngle = requestedType.ToBase();
+                        //Might throw an exception; the field then keeps the angle last applied:
+                        try
+                        {
+                            scanRotationManager.ScanRotationAngle = requestedType.ToBase();
+                        }
+                        catch
+                        {
+                            scanRotationAngle = appliedAngle;
+                            throw;
+                        }
                     }
                     if (LinkWithViewer)
                     {
