@@ -201,10 +201,10 @@ namespace Rendario.Applications.Perseus.ViewModels
             set 
             {
                 tileLayerName = value;
-                // Notification precedes validation, so the OkEnabled change raised by validation
-                // follows the name change.
-                OnPropertyChanged(tileLayerNamePropertyName);
+                // Validation precedes notification, so a view that re-reads the errors on the
+                // name change sees the error of the new name.
                 ValidateTileLayerName();
+                OnPropertyChanged(tileLayerNamePropertyName);
             }
         }
         

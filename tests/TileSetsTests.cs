@@ -175,6 +175,18 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void TheNameErrorIsCurrentWhenTheNameChangeIsAnnounced()
+        {
+            var dialog = new TileSetCreateViewModel(app);
+            var seen = new List<string>();
+            dialog.PropertyChanged += (s, e) => { if (e.PropertyName == "TileLayerName") seen.Add(dialog["TileLayerName"]); };
+            dialog.TileLayerName = "a/b";
+            dialog.TileLayerName = "Scan";
+            Assert.NotNull(seen[0]);
+            Assert.Null(seen[1]);
+        }
+
+        [Fact]
         public void ATemplateMadeFromALayerIsStoredListedAppliedAndDeleted()
         {
             var layer = new TileLayer("Layer", 1, 1) { TileHfw = new Length(2e-4, LinearUnit.Meters) };
