@@ -153,6 +153,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                     zPlane = value;
                     OnPropertyChanged("ZPlane");
+                    OnPropertyChanged("ZPlaneVisible");
                 }
             }
         }

@@ -256,6 +256,19 @@ namespace Perseus.Tests
             Assert.NotSame(histogram, Calculator(source).Histogram);
         }
 
+        [Fact]
+        public void ThePlaneDepthShowsOnceAPlaneIsChosen()
+        {
+            var layer = AcquiredLayer(1, 1, 3, 8, (c, r, p, ch) => Gray(8, 8, (x, y) => 1), "Channel 1");
+            var dialog = new ZPlaneSelectViewModel(layer, layer.Planes);
+            var changed = new List<string>();
+            dialog.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            Assert.False(dialog.ZPlaneVisible);
+            dialog.ZIndex = 2;
+            Assert.True(dialog.ZPlaneVisible);
+            Assert.Contains("ZPlaneVisible", changed);
+        }
+
         private TileSetHistogramCalculator Calculator(TileLayer layer)
         {
             var calculator = (TileSetHistogramCalculator)app.ImageAnalysisManager.GetAnalyzers(layer.ChannelDefinitions[0].Guid, typeof(TileSetHistogramCalculator)).Single();
