@@ -445,10 +445,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             
             /// <summary>
             /// Asks for a plane when the layer has several, then requests alignment. Any exception,
-            /// including a missing licence, is logged and shown to the user.
+            /// including a missing licence, is logged and shown to the user. Without a layer
+            /// nothing happens.
             /// </summary>
             public void Stitch(TileLayer tileLayer)
             {
+                if (tileLayer == null)
+                {
+                    return;
+                }
+
                 try
                 {
                     if (!LicenseManager.IsLicensed(LicensingOption.StitchingJob))
