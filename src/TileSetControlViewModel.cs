@@ -127,12 +127,13 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
 
             /// <summary>
-            /// Runs on a thread-pool thread, not on the UI thread.
+            /// Runs on a thread-pool thread, not on the UI thread, so the update is passed to the UI
+            /// thread, where the layer and its tiles change.
             /// </summary>
             private void debounceTimer_Elapsed(object sender, ElapsedEventArgs e)
             {
                 debounceTimer.Stop();
-                UpdateState();
+                Asynchronize(UpdateState);
             }
 
             /// <summary>
