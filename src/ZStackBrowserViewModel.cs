@@ -215,13 +215,16 @@ namespace Rendario.Applications.Perseus.ViewModels
 
             var microscopeFocus = (application.ActiveMicroscopeManager) as IMicroscopeFocus;
             IsGotoPlaneVisible = (microscopeFocus != null);
-            // TileLayer may be null here when the current layer is not a TileLayer. The check runs
-            // after the browser is shown.
-            bool gotoIsEnabled = (microscopeFocus != null) && microscopeFocus.CanSetFocusFromZStack(TileLayer.CreateAdapter());
+            // TileLayer is null here when the current layer is not a TileLayer; going to a plane
+            // is then disabled and the viewer is not centred.
+            bool gotoIsEnabled = (microscopeFocus != null) && (TileLayer != null) && microscopeFocus.CanSetFocusFromZStack(TileLayer.CreateAdapter());
             GotoPlaneCommand.SetCanExecute(gotoIsEnabled);
 
             this.parent.TileAlignmentViewModel.ViewerViewModel.CurrentLayer = this.tileLayer;
-            this.parent.TileAlignmentViewModel.ViewerViewModel.CenterOn(this.tileLayer);
+            if (this.tileLayer != null)
+                {
+                this.parent.TileAlignmentViewModel.ViewerViewModel.CenterOn(this.tileLayer);
+                }
             }
 
         #endregion
