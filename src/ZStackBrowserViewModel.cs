@@ -101,6 +101,15 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                 imageStack.Dispose();
                 }
+
+            if (this.currentLayer != null)
+                {
+                this.currentLayer.PropertyChanged -= this.currentLayer_PropertyChanged;
+                }
+            if (this.tileLayer != null)
+                {
+                this.tileLayer.SelectedTilesChanged -= this.tileLayer_SelectedTilesChanged;
+                }
             }
 
         #endregion
