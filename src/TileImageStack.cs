@@ -481,11 +481,16 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         private void imageLoader_ImageAvailable(object sender, ImageLoaderImageAvailableEventArgs args)
         {
-            // Image loaded, add to list
-            images[args.Plane] = args.BitmapSource;
-            // update current image source, if this is the active plane
-            // (or if not in list of queued images)
-            UpdateImageSource();
+            // Runs on the loader's thread; the lock keeps a plane change on the UI thread from
+            // interleaving, so the image shown is always the one of the current plane.
+            lock (images)
+            {
+                // Image loaded, add to list
+                images[args.Plane] = args.BitmapSource;
+                // update current image source, if this is the active plane
+                // (or if not in list of queued images)
+                UpdateImageSource();
+            }
 
             // Update pixel depth
             PixelDepth = args.PixelDepth;
@@ -650,8 +655,11 @@ namespace Rendario.Applications.Perseus.ViewModels
                 // is refreshed.
                 if (planeIndex != value)
                 {
-                    planeIndex = value;
-                    UpdateImageSource();
+                    lock (images)
+                    {
+                        planeIndex = value;
+                        UpdateImageSource();
+                    }
                     UpdateLoaderQueue();
                 }
             }
