@@ -269,10 +269,9 @@ namespace Rendario.Applications.Perseus.ViewModels {
                 if (this.projectionTechnique != value) {
                     
                     // The name is rewritten only if it still ends with the old technique's suffix,
-                    // so a name the user typed is left as is; Replace swaps every occurrence of
-                    // that suffix, not just the ending.
+                    // so a name the user typed is left as is; only that ending is swapped.
                     if (this.MipLayerName.EndsWith(this.GetTechSuffix(this.projectionTechnique)) ) {
-                        this.MipLayerName = this.MipLayerName.Replace(this.GetTechSuffix(this.projectionTechnique), this.GetTechSuffix(value));
+                        this.MipLayerName = this.MipLayerName.Substring(0, this.MipLayerName.Length - this.GetTechSuffix(this.projectionTechnique).Length) + this.GetTechSuffix(value);
                     }
 
                     // The stored technique changes after the rename, because the rename needs the
