@@ -127,12 +127,13 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
 
             /// <summary>
-            /// Runs on a thread-pool thread, not on the UI thread.
+            /// Runs on a thread-pool thread, not on the UI thread, so the update is passed to the UI
+            /// thread, where the layer and its tiles change.
             /// </summary>
             private void debounceTimer_Elapsed(object sender, ElapsedEventArgs e)
             {
                 debounceTimer.Stop();
-                UpdateState();
+                Asynchronize(UpdateState);
             }
 
             /// <summary>
@@ -445,10 +446,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             
             /// <summary>
             /// Asks for a plane when the layer has several, then requests alignment. Any exception,
-            /// including a missing licence, is logged and shown to the user.
+            /// including a missing licence, is logged and shown to the user. Without a layer
+            /// nothing happens.
             /// </summary>
             public void Stitch(TileLayer tileLayer)
             {
+                if (tileLayer == null)
+                {
+                    return;
+                }
+
                 try
                 {
                     if (!LicenseManager.IsLicensed(LicensingOption.StitchingJob))

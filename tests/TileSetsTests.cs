@@ -175,6 +175,18 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void TheNameErrorIsCurrentWhenTheNameChangeIsAnnounced()
+        {
+            var dialog = new TileSetCreateViewModel(app);
+            var seen = new List<string>();
+            dialog.PropertyChanged += (s, e) => { if (e.PropertyName == "TileLayerName") seen.Add(dialog["TileLayerName"]); };
+            dialog.TileLayerName = "a/b";
+            dialog.TileLayerName = "Scan";
+            Assert.NotNull(seen[0]);
+            Assert.Null(seen[1]);
+        }
+
+        [Fact]
         public void ATemplateMadeFromALayerIsStoredListedAppliedAndDeleted()
         {
             var layer = new TileLayer("Layer", 1, 1) { TileHfw = new Length(2e-4, LinearUnit.Meters) };
@@ -242,6 +254,19 @@ namespace Perseus.Tests
             Assert.Equal(1000, histogram.PixelMin);
             Assert.Equal(1007, histogram.PixelMax);
             Assert.NotSame(histogram, Calculator(source).Histogram);
+        }
+
+        [Fact]
+        public void ThePlaneDepthShowsOnceAPlaneIsChosen()
+        {
+            var layer = AcquiredLayer(1, 1, 3, 8, (c, r, p, ch) => Gray(8, 8, (x, y) => 1), "Channel 1");
+            var dialog = new ZPlaneSelectViewModel(layer, layer.Planes);
+            var changed = new List<string>();
+            dialog.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            Assert.False(dialog.ZPlaneVisible);
+            dialog.ZIndex = 2;
+            Assert.True(dialog.ZPlaneVisible);
+            Assert.Contains("ZPlaneVisible", changed);
         }
 
         private TileSetHistogramCalculator Calculator(TileLayer layer)
