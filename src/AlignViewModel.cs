@@ -305,8 +305,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 			}
 			else
 			{
-				// With only one kind of rotation, Ok returns Yes, which always leads to Align.
-				// Align uses the stage path, so Ok is enabled only while the stage can rotate.
+				// With only one kind of rotation, Ok returns Yes (stage, enabled only while the stage
+				// can rotate) or No (scan rotation), whichever the microscope has.
 				string promptMessage = perseusApplication.ActiveMicroscopeManager.IsStageRotationSupported
 					? "Would you like to rotate the stage and align the points?"
 					: "Would you like to set the scan rotation and align the points?";
@@ -323,7 +323,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 					, ShowMessageImage.Question
 					, null
 					, new[] {
-						new MessageBoxViewButton("Ok", ShowMessageResult.Yes) {IsCancel = false, IsDefault = true, IsEnabled = perseusApplication.ActiveMicroscopeManager.CanRotateStage, ToolTip = tooltip },
+						new MessageBoxViewButton("Ok", perseusApplication.ActiveMicroscopeManager.IsStageRotationSupported ? ShowMessageResult.Yes : ShowMessageResult.No) {IsCancel = false, IsDefault = true, IsEnabled = !perseusApplication.ActiveMicroscopeManager.IsStageRotationSupported || perseusApplication.ActiveMicroscopeManager.CanRotateStage, ToolTip = tooltip },
 						new MessageBoxViewButton("Cancel", ShowMessageResult.Cancel) {IsCancel = true, IsDefault = false, ToolTip = "Cancel the rotation" },
 					}
 				);
