@@ -77,7 +77,6 @@ namespace Rendario.Applications.Perseus.ViewModels {
 
             errors = new Dictionary<string,string>();
 
-            this.projectManager.ProjectLoadInBackgroundFinished += ProjectManager_LoadInBackgroundFinished;
             this.projectManager.ProjectDeleteInBackgroundFinished += ProjectManager_DeleteInBackgroundFinished;
             this.projectManager.CurrentProjectChanged += ProjectManager_CurrentProjectChanged;
 
@@ -483,15 +482,6 @@ namespace Rendario.Applications.Perseus.ViewModels {
             }
         }
 
-        void ProjectManager_LoadInBackgroundFinished(object sender, ProjectLoadInBackgroundFinishedEventArgs e)
-        {
-            if (e.Exception != null)
-            {
-                Log.WriteException("Exception while loading project.", "InternalError", "ProjectHistoryViewModel", e.Exception);
-                ShowMessage(e.Exception.Message, "Error Opening Project", ShowMessageButtons.Ok, ShowMessageImage.Error);                
-            }
-        }
-
         public void GoToProject()
         {
             // Opens the folder in the shell only if it exists. A missing folder is ignored without
@@ -632,9 +622,7 @@ namespace Rendario.Applications.Perseus.ViewModels {
 
             EventHandler<ProjectLoadInBackgroundFinishedEventArgs> onFinished = null;
             // One-shot handler. It removes itself on first call, so it reacts only to the load
-            // that this import starts. The constructor's permanent
-            // ProjectManager_LoadInBackgroundFinished handler runs alongside it for the same
-            // event.
+            // that this import starts.
             onFinished = (object o, ProjectLoadInBackgroundFinishedEventArgs e) =>
             {
                 this.projectManager.ProjectLoadInBackgroundFinished -= onFinished;

@@ -146,7 +146,11 @@ namespace Perseus.Tests
 
             Directory.Delete(listed.FileSystemLocation, true);
             Assert.NotNull(Loaded(view.OpenProject));
-            Assert.True(Asked("Error Opening Project"));
+            // The failure is shown once, not once per handler of the load's end.
+            Until(() => Asked("Error Opening Project"));
+            Thread.Sleep(200);
+            lock (messages)
+                Assert.Single(messages, m => m.Caption == "Error Opening Project");
         }
 
         [Fact]
