@@ -615,9 +615,9 @@ namespace Rendario.Applications.Perseus.ViewModels {
 
         public void ImportProject(bool openByDefault = false)
         {
-            // Captures the input state before the import starts. It is restored in the finally
-            // block below as soon as ImportProjectInBackground returns or throws, and again by
-            // onFinished when the background load ends.
+            // Captures the input state before the import starts. It is restored by onFinished
+            // when the background load ends, or in the catch below when the import fails to
+            // start.
             var initialAcceptsInput = AcceptsInput;
 
             EventHandler<ProjectLoadInBackgroundFinishedEventArgs> onFinished = null;
@@ -752,15 +752,12 @@ namespace Rendario.Applications.Perseus.ViewModels {
                         }
                         catch
                         {
-                            // Detaches the one-shot handler when the import fails to start.
-                            // Otherwise it would fire on the next unrelated load. The rethrow
+                            // Detaches the one-shot handler and gives input back when the import
+                            // fails to start. Otherwise it would fire on the next unrelated load. The rethrow
                             // reaches the outer catch, which shows the message.
                             this.projectManager.ProjectLoadInBackgroundFinished -= onFinished;
-                            throw;
-                        }
-                        finally
-                        {                            
                             this.AcceptsInput = initialAcceptsInput;
+                            throw;
                         }
                     }
                     

@@ -195,9 +195,16 @@ namespace Perseus.Tests
             Assert.Equal("Field trip", view.NewProjectName);
             Assert.Equal(source.FileSystemLocation, new PerseusConfigurationManager().GetSettings<IProjectSettings>().DefaultImportProjectFolder);
             view.NewProjectName = "Field trip 2";
+            // Input stays off until the background import has ended.
+            bool? acceptsInputDuringImport = null;
+            var returned = new ManualResetEventSlim();
+            app.ProjectManager.ProjectLoadBegin += (s, e) => { returned.Wait(TimeSpan.FromSeconds(20)); acceptsInputDuringImport = view.AcceptsInput; };
             view.ImportProject();
+            returned.Set();
 
             Until(() => pulses == 1);
+            Assert.False(acceptsInputDuringImport);
+            Assert.True(view.AcceptsInput);
             Assert.Equal(source.Guid, app.ProjectManager.CurrentProject.Guid);
             Assert.Equal("Field trip 2", app.ProjectManager.ReadProjectName(source.FileSystemLocation));
             Assert.Equal(source.FileSystemLocation, History.Single().FileSystemLocation);
