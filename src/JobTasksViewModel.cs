@@ -37,6 +37,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 
             jobTaskServiceHandler = application.ServiceContainer.GetService<IJobTaskServiceHandler>();
             jobTaskServiceHandler.JobTaskCollectionChanged += new EventHandler<JobTasksChangedEventArgs>(jobTaskServiceHandler_JobTaskCollectionChanged);
+
+            Layer = selectionServiceHandler.CurrentLayer;
         }
 
         /// <summary>

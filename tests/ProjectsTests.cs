@@ -554,6 +554,8 @@ namespace Perseus.Tests
             app.JobDirector.QueueJob(job);
             var row = tasks.JobTaskViewModels.Single();
             Assert.Same(job, row.JobTask);
+            // One made while the layer is already selected shows its tasks at once.
+            Assert.Same(job, new JobTasksViewModel(app).JobTaskViewModels.Single().JobTask);
             Assert.False(tasks.TasksCompleted);
             Assert.False(tasks.TasksRunning);
 
