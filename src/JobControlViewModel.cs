@@ -116,9 +116,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                     BringToFrontEnabled = SelectedQueueItem != null &&
                                           selectedIndex > 0;
                     SendBackEnabled = SelectedQueueItem != null &&
-                                      selectedIndex < queue.Count - 1;
+                                      selectedIndex >= 0 && selectedIndex < queue.Count - 1;
                     SendToBackEnabled = SelectedQueueItem != null &&
-                                      selectedIndex < queue.Count - 1;
+                                      selectedIndex >= 0 && selectedIndex < queue.Count - 1;
                     break;
                 // While running, the current job cannot be moved or removed. Moving forward needs
                 // index 2 or more, so jobs at indices 0 and 1 are never moved forward.
@@ -135,10 +135,10 @@ namespace Rendario.Applications.Perseus.ViewModels
                                           selectedIndex > 1;
                     SendBackEnabled = SelectedQueueItem != null &&
                                       CurrentQueueItem != SelectedQueueItem &&
-                                      selectedIndex < queue.Count - 1;
+                                      selectedIndex >= 0 && selectedIndex < queue.Count - 1;
                     SendToBackEnabled = SelectedQueueItem != null &&
                                       CurrentQueueItem != SelectedQueueItem &&
-                                      selectedIndex < queue.Count - 1;
+                                      selectedIndex >= 0 && selectedIndex < queue.Count - 1;
                     break;
                 // Every other director state disables all controls, including Stop.
                 default:
