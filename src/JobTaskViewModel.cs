@@ -32,6 +32,18 @@ namespace Rendario.Applications.Perseus.ViewModels
             JobTask.TimeRemainingChanged += new EventHandler(JobTaskChanged);
         }
 
+        /// <summary>
+        /// Detaches from the task's events once this view model is dropped from the list.
+        /// </summary>
+        public void UnHookFromTask()
+        {
+            JobTask.ProgressChanged -= new EventHandler(JobTaskChanged);
+            JobTask.DisplayNameChanged -= new EventHandler(JobTaskChanged);
+            JobTask.StateChanged -= new EventHandler(JobTaskChanged);
+            JobTask.CurrentActivityDescriptionChanged -= new EventHandler(JobTaskChanged);
+            JobTask.TimeRemainingChanged -= new EventHandler(JobTaskChanged);
+        }
+
         private void JobTaskChanged(object sender, EventArgs e)
         {
             // All five task events share this handler; Update re-reads every field, and the

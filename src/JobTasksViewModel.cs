@@ -97,7 +97,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     if (!tasks.Contains(jobTask))
                     {
                         // Unhooks before removal so a dropped task's changes no longer recompute
-                        // the totals.
+                        // the totals nor update its view model.
                         UnHookFromTask(jobTasksViewModels[i]);
                         jobTasksViewModels.RemoveAt(i);
                     }
@@ -165,6 +165,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         private void UnHookFromTask(JobTaskViewModel jobTaskVM)
         {
             jobTaskVM.PropertyChanged -= new PropertyChangedEventHandler(jobTaskVM_PropertyChanged);
+            jobTaskVM.UnHookFromTask();
         }
 
         private void jobTaskVM_PropertyChanged(object sender, PropertyChangedEventArgs e)
