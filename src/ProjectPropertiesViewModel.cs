@@ -24,6 +24,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         private readonly BackgroundWorker sizeCountWorker;
         private readonly ISystemLockService systemLockService;
         private long? spaceUsed;
+        private readonly object spaceUsedLock = new object();
         private string projectDescription;
         private HolderDefinition holderDefinition;
         private ILicenseManager licenseManager;
@@ -80,9 +81,9 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         private void Init()
         {
-            // The cached size is cleared only while no count is running; a running worker keeps
-            // writing spaceUsed, and a reset here would be overwritten.
-            if( !sizeCountWorker.IsBusy )
+            // The cached size is cleared even while a count is running: the worker's additions keep
+            // a cleared size null, so the first read after that count ends counts again.
+            lock( spaceUsedLock )
             {
                 spaceUsed = null;
             }
@@ -102,7 +103,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         private void projectManager_CurrentProjectHasBeenSaved( object sender, CurrentProjectHasBeenSavedEventArgs e )
         {
-            if( !sizeCountWorker.IsBusy )
+            lock( spaceUsedLock )
             {
                 spaceUsed = null;
             }
@@ -232,15 +233,18 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             get
             {
-                if( spaceUsed == null )
+                lock( spaceUsedLock )
                 {
-                    if( !sizeCountWorker.IsBusy )
+                    if( spaceUsed == null )
                     {
-                        sizeCountWorker.RunWorkerAsync( this );
+                        if( !sizeCountWorker.IsBusy )
+                        {
+                            sizeCountWorker.RunWorkerAsync( this );
+                        }
+                        return 0;
                     }
-                    return 0;
+                    return spaceUsed.Value;
                 }
-                return spaceUsed.Value;
             }
         }
 
@@ -248,7 +252,10 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             // spaceUsed is set to 0 at once so reads made during the count show the running total
             // instead of starting a second worker.
-            spaceUsed = 0;
+            lock( spaceUsedLock )
+            {
+                spaceUsed = 0;
+            }
 
             string fileSystemLocation = projectManager.CurrentProject.FileSystemLocation;
             DirectoryInfo myDirinfo = new DirectoryInfo( fileSystemLocation );
@@ -257,7 +264,10 @@ namespace Rendario.Applications.Perseus.ViewModels
 
             foreach( FileInfo fileInfoIter in myDirinfo.EnumerateFiles( "*.*", SearchOption.AllDirectories ) )
             {
-                spaceUsed += fileInfoIter.Length;
+                lock( spaceUsedLock )
+                {
+                    spaceUsed += fileInfoIter.Length;
+                }
                 // Progress is reported every 10 files, e.g. after files 10, 20 and 30, so a large
                 // folder does not flood the view with changes.
                 if( ++i % 10 == 0 )
