@@ -90,6 +90,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             holderDefinition = projectManager.CurrentProject.HolderDefinition;
             projectDescription = projectManager.CurrentProject.Description;
             EnableCommands();
+            // An empty name tells the view that every property changed with the project.
+            OnPropertyChanged( string.Empty );
         }
 
         private void EnableCommands()
