@@ -282,6 +282,12 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         private void SizeCounter_Completed( object sender, RunWorkerCompletedEventArgs e )
         {
+            // A failed count (e.g. the folder removed or unreadable) is shown, so its partial total
+            // is not taken for the project's size.
+            if( e.Error != null )
+            {
+                ShowMessage( e.Error.Message, "Error counting project size", ShowMessageButtons.Ok, ShowMessageImage.Error );
+            }
             OnPropertyChanged( "ProjectSpaceUsage" );
         }
 
