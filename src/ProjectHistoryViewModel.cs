@@ -77,7 +77,6 @@ namespace Rendario.Applications.Perseus.ViewModels {
 
             errors = new Dictionary<string,string>();
 
-            this.projectManager.ProjectLoadInBackgroundFinished += ProjectManager_LoadInBackgroundFinished;
             this.projectManager.ProjectDeleteInBackgroundFinished += ProjectManager_DeleteInBackgroundFinished;
             this.projectManager.CurrentProjectChanged += ProjectManager_CurrentProjectChanged;
 
@@ -483,15 +482,6 @@ namespace Rendario.Applications.Perseus.ViewModels {
             }
         }
 
-        void ProjectManager_LoadInBackgroundFinished(object sender, ProjectLoadInBackgroundFinishedEventArgs e)
-        {
-            if (e.Exception != null)
-            {
-                Log.WriteException("Exception while loading project.", "InternalError", "ProjectHistoryViewModel", e.Exception);
-                ShowMessage(e.Exception.Message, "Error Opening Project", ShowMessageButtons.Ok, ShowMessageImage.Error);                
-            }
-        }
-
         public void GoToProject()
         {
             // Opens the folder in the shell only if it exists. A missing folder is ignored without
@@ -625,16 +615,14 @@ namespace Rendario.Applications.Perseus.ViewModels {
 
         public void ImportProject(bool openByDefault = false)
         {
-            // Captures the input state before the import starts. It is restored in the finally
-            // block below as soon as ImportProjectInBackground returns or throws, and again by
-            // onFinished when the background load ends.
+            // Captures the input state before the import starts. It is restored by onFinished
+            // when the background load ends, or in the catch below when the import fails to
+            // start.
             var initialAcceptsInput = AcceptsInput;
 
             EventHandler<ProjectLoadInBackgroundFinishedEventArgs> onFinished = null;
             // One-shot handler. It removes itself on first call, so it reacts only to the load
-            // that this import starts. The constructor's permanent
-            // ProjectManager_LoadInBackgroundFinished handler runs alongside it for the same
-            // event.
+            // that this import starts.
             onFinished = (object o, ProjectLoadInBackgroundFinishedEventArgs e) =>
             {
                 this.projectManager.ProjectLoadInBackgroundFinished -= onFinished;
@@ -764,15 +752,12 @@ namespace Rendario.Applications.Perseus.ViewModels {
                         }
                         catch
                         {
-                            // Detaches the one-shot handler when the import fails to start.
-                            // Otherwise it would fire on the next unrelated load. The rethrow
+                            // Detaches the one-shot handler and gives input back when the import
+                            // fails to start. Otherwise it would fire on the next unrelated load. The rethrow
                             // reaches the outer catch, which shows the message.
                             this.projectManager.ProjectLoadInBackgroundFinished -= onFinished;
-                            throw;
-                        }
-                        finally
-                        {                            
                             this.AcceptsInput = initialAcceptsInput;
+                            throw;
                         }
                     }
                     

@@ -146,7 +146,11 @@ namespace Perseus.Tests
 
             Directory.Delete(listed.FileSystemLocation, true);
             Assert.NotNull(Loaded(view.OpenProject));
-            Assert.True(Asked("Error Opening Project"));
+            // The failure is shown once, not once per handler of the load's end.
+            Until(() => Asked("Error Opening Project"));
+            Thread.Sleep(200);
+            lock (messages)
+                Assert.Single(messages, m => m.Caption == "Error Opening Project");
         }
 
         [Fact]
@@ -191,9 +195,16 @@ namespace Perseus.Tests
             Assert.Equal("Field trip", view.NewProjectName);
             Assert.Equal(source.FileSystemLocation, new PerseusConfigurationManager().GetSettings<IProjectSettings>().DefaultImportProjectFolder);
             view.NewProjectName = "Field trip 2";
+            // Input stays off until the background import has ended.
+            bool? acceptsInputDuringImport = null;
+            var returned = new ManualResetEventSlim();
+            app.ProjectManager.ProjectLoadBegin += (s, e) => { returned.Wait(TimeSpan.FromSeconds(20)); acceptsInputDuringImport = view.AcceptsInput; };
             view.ImportProject();
+            returned.Set();
 
             Until(() => pulses == 1);
+            Assert.False(acceptsInputDuringImport);
+            Assert.True(view.AcceptsInput);
             Assert.Equal(source.Guid, app.ProjectManager.CurrentProject.Guid);
             Assert.Equal("Field trip 2", app.ProjectManager.ReadProjectName(source.FileSystemLocation));
             Assert.Equal(source.FileSystemLocation, History.Single().FileSystemLocation);
@@ -543,6 +554,8 @@ namespace Perseus.Tests
             app.JobDirector.QueueJob(job);
             var row = tasks.JobTaskViewModels.Single();
             Assert.Same(job, row.JobTask);
+            // One made while the layer is already selected shows its tasks at once.
+            Assert.Same(job, new JobTasksViewModel(app).JobTaskViewModels.Single().JobTask);
             Assert.False(tasks.TasksCompleted);
             Assert.False(tasks.TasksRunning);
 
