@@ -85,32 +85,33 @@ namespace Rendario.Applications.Perseus.ViewModels
         public bool DoNothing
         {
             get { return Solution == DuplicateProjectSolution.DoNothing; }
-            // Setting any of these flags selects that option; a false value still selects it.
-            set { Solution = DuplicateProjectSolution.DoNothing; }
+            // Setting any of these flags to true selects that option; a false value, written when the
+            // radio group unchecks the option, leaves the choice as it is.
+            set { if (value) Solution = DuplicateProjectSolution.DoNothing; }
         }
 
         public bool LoadNormally
         {
             get { return Solution == DuplicateProjectSolution.LoadNormally; }
-            set { Solution = DuplicateProjectSolution.LoadNormally; }
+            set { if (value) Solution = DuplicateProjectSolution.LoadNormally; }
         }
 
         public bool ImportCopy
         {
             get { return Solution == DuplicateProjectSolution.ImportCopy; }
-            set { Solution = DuplicateProjectSolution.ImportCopy; }
+            set { if (value) Solution = DuplicateProjectSolution.ImportCopy; }
         }
 
         public bool UpdateHistory
         {
             get { return Solution == DuplicateProjectSolution.UpdateHistory; }
-            set { Solution = DuplicateProjectSolution.UpdateHistory; }
+            set { if (value) Solution = DuplicateProjectSolution.UpdateHistory; }
         }
 
         public bool ImportAsNew
         {
             get { return Solution == DuplicateProjectSolution.ImportAsNew; }
-            set { Solution = DuplicateProjectSolution.ImportAsNew; }
+            set { if (value) Solution = DuplicateProjectSolution.ImportAsNew; }
         }
 
         public string Introduction

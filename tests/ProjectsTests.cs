@@ -224,7 +224,8 @@ namespace Perseus.Tests
                 view.ImportProject();
                 Assert.Null(app.ProjectManager.CurrentProject);
 
-                choose = d => d.LoadNormally = true;
+                // Choosing an option unchecks the previous one of the radio group, which writes false to its flag.
+                choose = d => { d.LoadNormally = true; d.DoNothing = false; };
                 Assert.Null(Loaded(() => view.ImportProject()));
                 Assert.Equal(listed.Guid, app.ProjectManager.CurrentProject.Guid);
                 // Chosen from a new-project or import attempt, the same folder opens without asking.
