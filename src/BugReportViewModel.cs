@@ -89,14 +89,17 @@ namespace Rendario.Applications.Perseus.ViewModels
         #region Constructor        
 
         /// <summary>
-        /// The description is written to the field without validation, so GenerateEnabled stays
-        /// false until a field setter runs.
+        /// Every field is validated here, so a field the user never touches still holds its
+        /// error and GenerateEnabled stays false until all fields are valid.
         /// </summary>
         public BugReportViewModel(string description = "")
         {
             WindowCaption = "Bug Report";
             errors = new Dictionary<string, string>();
             bugDescription = description;
+            ValidateBugDescription();
+            ValidateContactName();
+            ValidateContactEmail();
         }
 
         #endregion
@@ -201,16 +204,17 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 AddError(contactEmailProperyName, "An email address is required");
             }
-
-            // This also runs for an empty value, and the second AddError overwrites the "required"
-            // message with "not valid".
-            try
+            else
             {
-                MailAddress m = new MailAddress(contactEmail);
-            }
-            catch
-            {
-                AddError(contactEmailProperyName, "Email address is not valid");
+                // Only a given address is parsed, so an empty one keeps the "required" message.
+                try
+                {
+                    MailAddress m = new MailAddress(contactEmail);
+                }
+                catch
+                {
+                    AddError(contactEmailProperyName, "Email address is not valid");
+                }
             }
 
             //set whether the generate button should be enabled

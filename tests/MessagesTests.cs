@@ -162,6 +162,7 @@ namespace Perseus.Tests
             Assert.Equal("Stitching failed: out of memory", report.BugDescription);
             Assert.False(report.GenerateEnabled);
             report.ContactName = "Ann";
+            Assert.False(report.GenerateEnabled);      // the email, never entered, is still required
             report.ContactEmail = "ann at example";
             Assert.Equal("Email address is not valid", report["ContactEmail"]);
             Assert.False(report.GenerateEnabled);
@@ -171,6 +172,9 @@ namespace Perseus.Tests
             Assert.Equal("A description is required", report["BugDescription"]);
             Assert.False(report.GenerateEnabled);
             report.BugDescription = "Stitching failed";
+            var blank = new BugReportViewModel();
+            blank.BugDescription = "The stage stops";
+            Assert.False(blank.GenerateEnabled);
 
             // The command (BugReportViewModel.cs:118-127) takes the application from the WPF main
             // window; with none there it passes null, and the report goes to the application data folder.
