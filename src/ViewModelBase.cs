@@ -1078,7 +1078,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 		}
 
 		/// <summary>
-		/// Parses a string comprised of 2 floating point coordinates seperated by a semi-colon into a PointD
+		/// Parses a string comprised of 2 floating point coordinates seperated by a semi-colon into a PointD;
+		/// the coordinates are written with a dot whatever the machine's regional settings
 		/// </summary>
 		/// <param name="cmd"></param>
 		/// <returns></returns>
@@ -1090,7 +1091,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 			// A null cmd throws here before any check is made.
 			var arr = cmd.Split(';');
 			if (arr.Length >= 2 && !string.IsNullOrEmpty(arr[0]) && !string.IsNullOrEmpty(arr[1]))
-				point = new PointD(float.Parse(arr[0]), float.Parse(arr[1]));
+				point = new PointD(double.Parse(arr[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(arr[1], System.Globalization.CultureInfo.InvariantCulture));
 			return point;
 		}
 

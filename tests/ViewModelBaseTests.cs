@@ -37,6 +37,25 @@ namespace Perseus.Tests
         }
 
         [Fact]
+        public void CommandParametersWrittenAsTextAreReadBack()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var point = ViewModelBase.ParseCommandParameter("0.0123456789;-1250.5");
+                Assert.Equal(0.0123456789, point.X);
+                Assert.Equal(-1250.5, point.Y);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+            object parameters = new AlignCommandParameters { NumAlignmentPoints = 5 };
+            Assert.Equal(5, AlignCommandParameters.Parse(parameters.ToString()).NumAlignmentPoints);
+        }
+
+        [Fact]
         public void SynchronizeRunsThroughTheSubscriberAndThrowsWithoutOne()
         {
             var viewModel = new ProbeViewModel();
