@@ -90,7 +90,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             OpenProjectFolderEnabled = application.ProjectManager.CurrentProject != null;
 
             //Update the "Save As" filename
-            if (e.PreviousProject != null && e.CurrentProject != null
+            if (e.PreviousProject != null
                 && lastSaveFilename.StartsWith(e.PreviousProject.FileSystemLocation))
             {
                 //The last screenshot filename is in the previous project directory. Change the directory to the current project directory.
@@ -100,8 +100,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                 if (fileName != null)
                 {
                     // Keeps the last screenshot name but moves it into the new project's folder,
-                    // so the next screenshot does not land in the old project.
-                    lastSaveFilename = Path.Combine(e.CurrentProject.FileSystemLocation, fileName);
+                    // so the next screenshot does not land in the old project. With no project the
+                    // bare name is kept, so the next project's folder is used.
+                    lastSaveFilename = e.CurrentProject != null ? Path.Combine(e.CurrentProject.FileSystemLocation, fileName) : fileName;
                 }
             }
 
