@@ -503,6 +503,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     lastSaveFilename = filename;
                     switch (Path.GetExtension(filename).ToLower())
                     {
+                        case ".tif": lastFilterIndex = 1; break;
                         case ".jpg": lastFilterIndex = 2; break;
                         case ".bmp": lastFilterIndex = 3; break;
                     }
