@@ -42,7 +42,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 SubProducts.Add(plugin);
             }
-            Versions = new List<Tuple<string, string>>();
+            Versions = new ObservableCollection<Tuple<string, string>>();
             {
                 var execDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 ApplicationVersion = GetVersion(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -87,8 +87,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         private void GetMicroscopeInfo(IMicroscopeManager microscopeManager)
         {
             Versions.Add(new Tuple<string, string>("Microscope Model", microscopeManager.MicroscopeModel));
-            // Versions is a plain List, so rows added after the view has bound to it may not show
-            // until the list is rebound.
+            // Versions notifies its view, so rows added after the view has bound to it show.
             Versions.Add(new Tuple<string, string>("Microscope Version", microscopeManager.MicroscopeVersion.ToString()));
         }
                 
@@ -102,7 +101,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             if (microscopeManager.IsConnected)
             {
                 microscopeManager.IsConnectedChanged -= microscopeManager_IsConnectedChanged;
-                GetMicroscopeInfo(microscopeManager);
+                // The rows are added on the interface thread, which the bound view requires.
+                Asynchronize(() => GetMicroscopeInfo(microscopeManager));
             }
         }
 
@@ -118,7 +118,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         public string MicroscopeVersion { get; private set; }
         public string MicroscopeModel { get; private set; }
         public string ApplicationVersion { get; private set; }
-        public List<Tuple<string, string>> Versions { get; private set; }
+        public ObservableCollection<Tuple<string, string>> Versions { get; private set; }
         public List<string> EnabledOptions { get; private set; }
 
         public bool IsTrialLicense
