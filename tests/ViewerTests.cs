@@ -354,17 +354,9 @@ namespace Perseus.Tests
             {
                 if (s == viewModel) { messages.Add(e.Message); e.Result = ShowMessageResult.No; }
             };
-            ViewModelBase.SaveFilePrompted += save;
-            ViewModelBase.MessagePrompted += message;
-            try
-            {
-                viewModel.SelectFileCommand.Execute(null);
-            }
-            finally
-            {
-                ViewModelBase.SaveFilePrompted -= save;
-                ViewModelBase.MessagePrompted -= message;
-            }
+            WithHandler(h => ViewModelBase.SaveFilePrompted += h, h => ViewModelBase.SaveFilePrompted -= h, save,
+                () => WithHandler(h => ViewModelBase.MessagePrompted += h, h => ViewModelBase.MessagePrompted -= h, message,
+                    () => viewModel.SelectFileCommand.Execute(null)));
             Assert.Empty(messages);
             Assert.Equal(4000, viewModel.TargetImagePixelWidth);
             Assert.Equal("OME Tiff", viewModel.FileFormat);
