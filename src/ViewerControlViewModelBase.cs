@@ -1474,7 +1474,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 		private void ZoomToSelection(AreaSelectionEventArgs param)
 		{
 			var fov = new FovRectangle(new PointLength(param.Location.X, param.Location.Y, LinearUnit.Meters),
-				(SizeLength)param.Size);
+				param.Size);
 			if (PerseusApplication.ActiveMicroscopeManager != null)
 			{
 				// The zoom angle is the stage rotation, defaulting to zero, plus the viewer
