@@ -78,7 +78,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             this.application = application;
             projectManager = application.ProjectManager;
             stitchManager = application.StitchManager;
-            layoutService = ((IServiceFactory)application.ServiceContainer).GetService<ILayoutService>();
+            layoutService = application.ServiceContainer.GetService<ILayoutService>();
             this.parent = parent;
 
             this.imageStacks = new List<TileImageStack>();
