@@ -523,7 +523,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                 string tilesLocation = this.TileLayer.GetTilesLocation(
                     this.projectManager.CurrentProject.FileSystemLocation);
-                var tileSize = new SizeF(this.TileLayer.ScanResolution.Width, (float)this.TileLayer.ScanResolution.Height);
+                var tileSize = new SizeF(this.TileLayer.ScanResolution.Width, this.TileLayer.ScanResolution.Height);
                 for (int rowOffset = 0; rowOffset < 3; ++rowOffset)
                     {
                     for (int columnOffset = 0; columnOffset < 3; ++columnOffset)
