@@ -56,13 +56,13 @@ namespace Rendario.Applications.Perseus.ViewModels {
             // default such as "Stack 1 MIP".
             this.MipLayerName = this.GetDefaultMipLayerName(this.SourceTileLayer.DisplayName);
             this.InverseProjection = false;
-            var plane = this.SourceTileLayer.PlaneSpacing;
+            var planeSpacing = this.SourceTileLayer.PlaneSpacing;
             var zDistance = this.SourceTileLayer.FirstPlaneDistance;
             int planes = this.SourceTileLayer.Planes;
             
             // Plane count, first-plane distance and spacing come from the source layer so the
             // range selector starts from its real geometry.
-            this.ZPlaneSelectViewModel = new ZPlaneSelectViewModel(tileLayer, planes, zDistance, plane) { UseAllPlanesIsVisible = true };
+            this.ZPlaneSelectViewModel = new ZPlaneSelectViewModel(tileLayer, planes, zDistance, planeSpacing) { UseAllPlanesIsVisible = true };
 
             if (this.ShowMipOptions(this) == PromptResult.Ok) {         
                 // Captured before the prompt, because only an empty (or cleared) queue should make
