@@ -31,7 +31,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             this.application = application;
             // Job state gates most menu items, so every state change re-evaluates them; the
             // handler ignores both event arguments.
-            this.application.JobDirector.StateChanged += (param0, param1) => { UpdateState(); };
+            this.application.JobDirector.StateChanged += (sender, e) => { UpdateState(); };
             this.application.ProjectManager.CurrentProjectChanged += CurrentProjectChanged;
             this.mainWindowViewModel = mainWindowViewModel;
             layoutService = application.ServiceContainer.GetService<ILayoutService>();
