@@ -442,14 +442,14 @@ namespace Rendario.Applications.Perseus.ViewModels
             if (filenameParts.Length > 1)
             {
                 // Get the last number of the file if possible
-                int num;
+                int lastNumber;
                 // The numeric suffix is only used when the last '_' part parses as an int;
                 // otherwise the whole name is kept and numbering starts at 1.
-                if (int.TryParse(filenameParts[filenameParts.Length - 1], out num))
+                if (int.TryParse(filenameParts[filenameParts.Length - 1], out lastNumber))
                 {
                     // Add 1 to each version number
                     numberCount = filenameParts[filenameParts.Length - 1].Length;
-                    currentFileVersion = num + 1;
+                    currentFileVersion = lastNumber + 1;
                     Array.Resize(ref filenameParts, filenameParts.Length - 1);
                     filename = string.Join("_", filenameParts);
                 }
