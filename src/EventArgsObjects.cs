@@ -30,8 +30,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         public override string ToString()
         {
             // Writes the bare number, so "5" round-trips through Parse to five alignment points.
-            string result = string.Format("{0}", NumAlignmentPoints);
-            return result;
+            return string.Format("{0}", NumAlignmentPoints);
         }
 
         /// <summary>
@@ -47,8 +46,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     AlignCommandParameters args = new AlignCommandParameters();
                     if(!string.IsNullOrEmpty(value))
                     {    
-                        int num = int.Parse(value);
-                        args.NumAlignmentPoints = num;
+                        args.NumAlignmentPoints = int.Parse(value);
                     }
                     else
                     {
