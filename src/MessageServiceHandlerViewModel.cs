@@ -138,9 +138,9 @@ namespace Rendario.Applications.Perseus.ViewModels {
                 this.Synchronize(() => {
                     // A local is needed because an event-args property cannot be passed as an out
                     // argument; it starts with the plugin's current NotAgain value.
-                    bool b = e.NotAgain;
-                    e.Result = this.Convert(this.ShowMessage(e.Message, e.Caption, Convert(e.Buttons), this.Convert(e.Image), e.CustomImageSource, out b, null));
-                    e.NotAgain = b;
+                    bool notAgain = e.NotAgain;
+                    e.Result = this.Convert(this.ShowMessage(e.Message, e.Caption, Convert(e.Buttons), this.Convert(e.Image), e.CustomImageSource, out notAgain, null));
+                    e.NotAgain = notAgain;
                 });
                 return;
             }
