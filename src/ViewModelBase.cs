@@ -1073,7 +1073,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 			// "0.#" format keeps at most one decimal, so 1048576 bytes prints as "1 MB". Sizes
 			// under 1024, zero and negative values keep shift 0 and print as whole bytes, such as
 			// "512 B".
-			double val = (double)size / (double)(1L << shift);
+			double val = (double)size / (1L << shift);
 			return string.Format("{0:0.#} {1}B", val, prefix);
 		}
 
