@@ -730,7 +730,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 var lastPlatform = e.CurrentProject.FindPreviousPlatform();
                 var currentPlatform = PerseusApplication.ActiveMicroscopeManager != null ? PerseusApplication.ActiveMicroscopeManager.PluginGuid : Guid.Empty;
 
-                var message = null as string;
+                string message = null;
                 var fixAlign = false;
 
                 var offlinePluginGuid = Guid.Parse(ConfigurationManager.AppSettings["OfflinePluginGuid"]);
