@@ -129,7 +129,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             lock (lockObject)
             {
                 double totalCompleted = 0;
-                bool state = true;
+                bool allCompleted = true;
                 int total = 0;
                 bool anyRunning = false;
 
@@ -140,13 +140,13 @@ namespace Rendario.Applications.Perseus.ViewModels
                         // A task with no progress yet counts as 0 but still adds to the divisor.
                         totalCompleted += jobTask.Progress.GetValueOrDefault(0);
                         total++;
-                        state = false;
+                        allCompleted = false;
 
                         anyRunning |= jobTask.JobState == JobState.Running;
                     }
                 }
 
-                TasksCompleted = state;
+                TasksCompleted = allCompleted;
                 TasksRunning = anyRunning;
 
                 if (total > 0)
