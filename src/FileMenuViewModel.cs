@@ -31,7 +31,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             this.application = application;
             // Job state gates most menu items, so every state change re-evaluates them; the
             // handler ignores both event arguments.
-            this.application.JobDirector.StateChanged += (param0, param1) => { UpdateState(); };
+            this.application.JobDirector.StateChanged += (sender, e) => { UpdateState(); };
             this.application.ProjectManager.CurrentProjectChanged += CurrentProjectChanged;
             this.mainWindowViewModel = mainWindowViewModel;
             layoutService = application.ServiceContainer.GetService<ILayoutService>();
@@ -442,14 +442,14 @@ namespace Rendario.Applications.Perseus.ViewModels
             if (filenameParts.Length > 1)
             {
                 // Get the last number of the file if possible
-                int num;
+                int lastNumber;
                 // The numeric suffix is only used when the last '_' part parses as an int;
                 // otherwise the whole name is kept and numbering starts at 1.
-                if (int.TryParse(filenameParts[filenameParts.Length - 1], out num))
+                if (int.TryParse(filenameParts[filenameParts.Length - 1], out lastNumber))
                 {
                     // Add 1 to each version number
                     numberCount = filenameParts[filenameParts.Length - 1].Length;
-                    currentFileVersion = num + 1;
+                    currentFileVersion = lastNumber + 1;
                     Array.Resize(ref filenameParts, filenameParts.Length - 1);
                     filename = string.Join("_", filenameParts);
                 }
