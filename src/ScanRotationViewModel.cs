@@ -90,21 +90,21 @@ namespace Rendario.Applications.Perseus.ViewModels
             set
             {
                 //Coerce the system's angle into something that's allowed:
-                Angle requestedType = FitToLimits(value);
+                Angle requestedAngle = FitToLimits(value);
 
                 // Comparing the clamped value keeps repeated or out-of-range requests from
                 // starting another round of updates with the viewer.
-                if (scanRotationAngle != requestedType)
+                if (scanRotationAngle != requestedAngle)
                 {
                     Angle appliedAngle = scanRotationAngle;
-                    scanRotationAngle = requestedType;
+                    scanRotationAngle = requestedAngle;
                    
                     if (!inScanRotationEventHandler)
                     {
                         //Might throw an exception; the field then keeps the angle last applied:
                         try
                         {
-                            scanRotationManager.ScanRotationAngle = requestedType.ToBase();
+                            scanRotationManager.ScanRotationAngle = requestedAngle.ToBase();
                         }
                         catch
                         {
