@@ -471,7 +471,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 pixelFormat = PixelFormat.Format32bppArgb;
             }
 
-            Font tahomaFont;
+            Font labelFont;
             SizeF textBounds;
             // A 1x1 bitmap exists only to get a Graphics object for measuring the text before the
             // label bitmap is created.
@@ -483,8 +483,8 @@ namespace Rendario.Applications.Perseus.ViewModels
                     // screen. A 1024-pixel-wide tile gets 24, a 2048-pixel tile gets 48, and a
                     // 512-pixel tile gets 12.
                     var fontSize = (int)(24 * (displayImage.Descriptor.Width / (1024.0f)));
-                    tahomaFont = new Font("Arial", fontSize);
-                    textBounds = tempGraphics.MeasureString(label, tahomaFont);
+                    labelFont = new Font("Arial", fontSize);
+                    textBounds = tempGraphics.MeasureString(label, labelFont);
                 }
             }
             RawImage newRawImage;
@@ -496,9 +496,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                     // Draw the text offset a few pixels from a rectangle.
                     g.FillRectangle(System.Drawing.Brushes.Black, 0, 0, bitmap.Width, bitmap.Height);
-                    g.DrawString(label, tahomaFont, System.Drawing.Brushes.White, 5, 5);
+                    g.DrawString(label, labelFont, System.Drawing.Brushes.White, 5, 5);
                 }
-                tahomaFont.Dispose();
+                labelFont.Dispose();
 
                 newRawImage = new RawImage(bitmap.Width,
                     bitmap.Height, displayImage.Descriptor.Encoding, displayImage.Descriptor.Bits,
