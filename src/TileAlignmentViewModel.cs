@@ -78,18 +78,18 @@ namespace Rendario.Applications.Perseus.ViewModels
                 tileAlignmentMaxTileWidth = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["TileAlignmentMaxTileWidth"]);
             }
 
-            var stringC = System.Configuration.ConfigurationManager.AppSettings["TileStatusAlignedGood"];
-            if (!string.IsNullOrEmpty(stringC))
+            var colorName = System.Configuration.ConfigurationManager.AppSettings["TileStatusAlignedGood"];
+            if (!string.IsNullOrEmpty(colorName))
             {
                 // Readonly fields can still be assigned inside the constructor, so configuration
                 // can replace the defaults.
-                TileValidColor = GetColorFromString(stringC);    
+                TileValidColor = GetColorFromString(colorName);    
             }
 
-            stringC = System.Configuration.ConfigurationManager.AppSettings["TileEdgeGoodToBad"];
-            if (!string.IsNullOrEmpty(stringC))
+            colorName = System.Configuration.ConfigurationManager.AppSettings["TileEdgeGoodToBad"];
+            if (!string.IsNullOrEmpty(colorName))
             {
-                TileInvalidColor = GetColorFromString(stringC);
+                TileInvalidColor = GetColorFromString(colorName);
             }
 
             centerTileSelectedColor = TransparentColor.FromString(configurationManager.GetSettings<IUserInterfaceSettings>().CenterTileSelectedColor);
