@@ -262,8 +262,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 if (tile.IsSelected)
                 {
-                    var reg = stitchingData.Registrations.GetNeighborRegistrationsToTile(new TileKey(tile.Row, tile.Column));
-                    foreach (var registration in reg)
+                    var registrations = stitchingData.Registrations.GetNeighborRegistrationsToTile(new TileKey(tile.Row, tile.Column));
+                    foreach (var registration in registrations)
                     {
                         if (isValid == null) isValid = registration.Value.IsValid;
                         isSame &= (isValid == registration.Value.IsValid);
