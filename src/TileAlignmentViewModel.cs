@@ -335,11 +335,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             // Color.FromName accepts only known colour names. An unknown name yields a colour with
             // every component 0, which is fully transparent black.
             var color = System.Drawing.Color.FromName(colorName);
-            byte a = color.A;
-            byte r = color.R;
-            byte g = color.G;
-            byte b = color.B;
-            return Color.FromArgb(a, r, g, b);
+            return Color.FromArgb(color.A, color.R, color.G, color.B);
         }
 
 
