@@ -82,7 +82,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             if (IsCompucentricVisible)
             {
-                compucentricCenter = new Point((double)alignmentLayers[0].StagePosition.X.GetValue(Rendario.Common.Types.SIPrefix.None), (double)alignmentLayers[0].StagePosition.Y.GetValue(Rendario.Common.Types.SIPrefix.None));
+                compucentricCenter = new Point(alignmentLayers[0].StagePosition.X.GetValue(Rendario.Common.Types.SIPrefix.None), alignmentLayers[0].StagePosition.Y.GetValue(Rendario.Common.Types.SIPrefix.None));
                 Point[] points = new Point[] { compucentricCenter };
                 // Point is a struct, so the transform has to write into an array; the result is
                 // read back from points[0].
@@ -90,11 +90,11 @@ namespace Rendario.Applications.Perseus.ViewModels
                 Matrix transform = new Matrix();
                 if (PerseusApplication.ActiveMicroscopeManager != null)
                 {
-                    transform.Rotate((double)alignmentLayers[0].Angle.GetValue(Rendario.Types.AngleUnit.Degrees) - ((double)PerseusApplication.ActiveMicroscopeManager.CurrentStagePosition.R.GetValueOrDefault().Degrees));
+                    transform.Rotate(alignmentLayers[0].Angle.GetValue(Rendario.Types.AngleUnit.Degrees) - PerseusApplication.ActiveMicroscopeManager.CurrentStagePosition.R.GetValueOrDefault().Degrees);
                 }
                 else
                 {
-                    transform.Rotate((double)alignmentLayers[0].Angle.GetValue(Rendario.Types.AngleUnit.Degrees));
+                    transform.Rotate(alignmentLayers[0].Angle.GetValue(Rendario.Types.AngleUnit.Degrees));
                 }
                 transform.Transform(points);
                 compucentricCenter = new Point(points[0].X, points[0].Y);
