@@ -253,7 +253,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 // to 1024.
                 if(e.PixelRangeMax > 0)
                 {
-                    PixelRangeMax = (double)e.PixelRangeMax;
+                    PixelRangeMax = e.PixelRangeMax;
                     GrayMin = Convert.ToUInt16(grayMinFloat * pixelRangeMax);
                     GrayMax = Convert.ToUInt16(grayMaxFloat * pixelRangeMax);
                 }
@@ -395,7 +395,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
 
             // For an empty frame the min stays at 65535 and the max at 0.
-            Histogram newHistogram = new Histogram(histogramArray, (ushort)0 /*pixelMin*/, e.PixelRangeMax, minValue, maxValue);
+            Histogram newHistogram = new Histogram(histogramArray, 0 /*pixelMin*/, e.PixelRangeMax, minValue, maxValue);
             return newHistogram;
         }
 
@@ -432,7 +432,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     byte gray = *currentSourcePtr;
 
                     // Save the new image
-                    *currentDestinationPtr = (byte)gray;
+                    *currentDestinationPtr = gray;
 
                     // Fill the Histogram
                     histogramArray[gray]++;
@@ -453,7 +453,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 }
             }
 
-            Histogram newHistogram = new Histogram(histogramArray, (ushort)0, e.PixelRangeMax, minValue, maxValue);
+            Histogram newHistogram = new Histogram(histogramArray, 0, e.PixelRangeMax, minValue, maxValue);
             return newHistogram;
         }
 
@@ -658,7 +658,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// Until a frame reports its range, gray levels and histogram bins are scaled to the full
         /// 16-bit range.
         /// </summary>
-        double pixelRangeMax = (double)ushort.MaxValue;
+        double pixelRangeMax = ushort.MaxValue;
 
         public ushort GrayMax
         {
