@@ -395,8 +395,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
 
             // For an empty frame the min stays at 65535 and the max at 0.
-            Histogram newHistogram = new Histogram(histogramArray, 0 /*pixelMin*/, e.PixelRangeMax, minValue, maxValue);
-            return newHistogram;
+            return new Histogram(histogramArray, 0 /*pixelMin*/, e.PixelRangeMax, minValue, maxValue);
         }
 
         /// <summary>
@@ -453,8 +452,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 }
             }
 
-            Histogram newHistogram = new Histogram(histogramArray, 0, e.PixelRangeMax, minValue, maxValue);
-            return newHistogram;
+            return new Histogram(histogramArray, 0, e.PixelRangeMax, minValue, maxValue);
         }
 
         public Histogram Histogram
@@ -846,8 +844,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             get
             {
                 // Without a source this reports a neutral 1.0, and setting it has no effect.
-                double gamma = (source != null) ? source.Gamma : 1.0;
-                return gamma;
+                return (source != null) ? source.Gamma : 1.0;
             }
             set
             {
@@ -863,8 +860,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             get
             {
-                double gamma = (source != null) ? source.DefaultGamma : 1.0;
-                return gamma;
+                return (source != null) ? source.DefaultGamma : 1.0;
             }
         }
         
