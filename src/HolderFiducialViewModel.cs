@@ -225,8 +225,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     return null;
                 }
 
-                string tagetPath = this.fiducialInfo.TargetImage.GetFullImagePath(this.Application.ProjectManager.CurrentProject.FileSystemLocation);
-                return tagetPath;
+                return this.fiducialInfo.TargetImage.GetFullImagePath(this.Application.ProjectManager.CurrentProject.FileSystemLocation);
             }
         }
 
@@ -301,8 +300,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     Position stagePosition = this.Application.ActiveMicroscopeManager.CurrentStagePosition;
                     if (stagePosition.R != null)
                     {
-                        double theta = this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity()).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
-                        return theta;
+                        return this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity()).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
                     }
                 }
 
@@ -324,8 +322,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     Position stagePosition = this.Application.ActiveMicroscopeManager.CurrentStagePosition;
                     if (stagePosition.R != null)
                     {
-                        double theta = this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity() + (Rendario.Common.Quantities.Angle)this.ViewerControlViewModel.ViewerRotation).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
-                        return theta;
+                        return this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity() + (Rendario.Common.Quantities.Angle)this.ViewerControlViewModel.ViewerRotation).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
                     }
                 }
 
