@@ -572,13 +572,13 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// Setting the opposite value first ensures the property really changes and raises its
         /// notification, even when it is already at the requested value.
         /// </summary>
-        public void GotoFiducial(bool param)
+        public void GotoFiducial(bool centerOnFiducial)
         {
             // setting to false and then true
             // preserves the center on fiducial toggle switch's functionality 
             // with the target image's center bar
-            this.CenterOnFiducial = !param;
-            this.CenterOnFiducial = param;
+            this.CenterOnFiducial = !centerOnFiducial;
+            this.CenterOnFiducial = centerOnFiducial;
         }
 
         public void Undo()
