@@ -167,20 +167,20 @@ namespace Rendario.Applications.Perseus.ViewModels
 
             // Both point sets must use the same matrix so the layer and viewer triangles stay in
             // step.
-            var points1 = new[] { layerPointOne, layerPointTwo, layerPointThree };
+            var layerPoints = new[] { layerPointOne, layerPointTwo, layerPointThree };
             //this method modifies the array in place, so no need for assignment.
-            stageRotationMatrix.Transform(points1);
-            AlignmentPoint1 = points1[0];
-            AlignmentPoint2 = points1[1];
-            AlignmentPoint3 = points1[2];
+            stageRotationMatrix.Transform(layerPoints);
+            AlignmentPoint1 = layerPoints[0];
+            AlignmentPoint2 = layerPoints[1];
+            AlignmentPoint3 = layerPoints[2];
 
             //Set up the main viewer to display the alignment points
-            var points2 = new[] { microscopePointOne, microscopePointTwo, microscopePointThree };
-            stageRotationMatrix.Transform(points2);
+            var microscopePoints = new[] { microscopePointOne, microscopePointTwo, microscopePointThree };
+            stageRotationMatrix.Transform(microscopePoints);
 
-            mainViewerViewModel.AlignmentPoint1 = points2[0];
-            mainViewerViewModel.AlignmentPoint2 = points2[1];
-            mainViewerViewModel.AlignmentPoint3 = points2[2];
+            mainViewerViewModel.AlignmentPoint1 = microscopePoints[0];
+            mainViewerViewModel.AlignmentPoint2 = microscopePoints[1];
+            mainViewerViewModel.AlignmentPoint3 = microscopePoints[2];
 
             /* Don't draw the layer currently being aligned. */
             mainViewerViewModel.LayerIgnoreList = new List<ILayer>() { aligningLayer };
