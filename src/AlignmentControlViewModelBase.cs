@@ -332,9 +332,9 @@ namespace Rendario.Applications.Perseus.ViewModels
 	    /// </summary>
 	    private void Undo()
 	    {
-            foreach (var k in cancelHistory)
+            foreach (var entry in cancelHistory)
 	        {
-	            k.Key.TransformHistory.Remove(k.Value);
+	            entry.Key.TransformHistory.Remove(entry.Value);
 	        }
 
             // Clearing the list makes a second Undo a no-op.
