@@ -412,8 +412,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             var position = CurrentStagePosition;
             if (position.HasR)
             {
-                var R2 = new Rendario.Types.Angle(CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees), Rendario.Types.AngleUnit.Degrees);
-                R = R2 - angle;
+                var stageR = new Rendario.Types.Angle(CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees), Rendario.Types.AngleUnit.Degrees);
+                R = stageR - angle;
             }
             else
             {
