@@ -249,7 +249,6 @@ namespace Rendario.Applications.Perseus.ViewModels
                   var changesApplied = false;
                   if (Available)
                   {
-                        AdjacentPosition adjacentPosition = this.AdjacentPosition;
                         if (this.parent.GetIsValid(this.AdjacentPosition) != this.IsValid)
                         {
                               this.parent.SetTileIsValid(this.AdjacentPosition, this.IsValid);
@@ -257,7 +256,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                         }
                         if (Moved)
                         {
-                              this.parent.SetTilePosition(adjacentPosition, this.Position);
+                              this.parent.SetTilePosition(this.AdjacentPosition, this.Position);
                               changesApplied = true;
                         }
                   }
