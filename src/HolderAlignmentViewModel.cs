@@ -615,9 +615,8 @@ namespace Rendario.Applications.Perseus.ViewModels
          // Button states are refreshed first, because this is also the follow-up after an acquire
          // job.
          UpdateState();
-         HolderLayer holder = Holder;
 
-         if (holder.FiducialInitialized == true)
+         if (Holder.FiducialInitialized == true)
          {
             AlignToHolder();
          }
