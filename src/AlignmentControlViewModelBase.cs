@@ -332,9 +332,9 @@ namespace Rendario.Applications.Perseus.ViewModels
 	    /// </summary>
 	    private void Undo()
 	    {
-            foreach (var k in cancelHistory)
+            foreach (var entry in cancelHistory)
 	        {
-	            k.Key.TransformHistory.Remove(k.Value);
+	            entry.Key.TransformHistory.Remove(entry.Value);
 	        }
 
             // Clearing the list makes a second Undo a no-op.
@@ -412,8 +412,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             var position = CurrentStagePosition;
             if (position.HasR)
             {
-                var R2 = new Rendario.Types.Angle(CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees), Rendario.Types.AngleUnit.Degrees);
-                R = R2 - angle;
+                var stageR = new Rendario.Types.Angle(CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees), Rendario.Types.AngleUnit.Degrees);
+                R = stageR - angle;
             }
             else
             {

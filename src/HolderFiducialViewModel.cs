@@ -225,8 +225,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     return null;
                 }
 
-                string tagetPath = this.fiducialInfo.TargetImage.GetFullImagePath(this.Application.ProjectManager.CurrentProject.FileSystemLocation);
-                return tagetPath;
+                return this.fiducialInfo.TargetImage.GetFullImagePath(this.Application.ProjectManager.CurrentProject.FileSystemLocation);
             }
         }
 
@@ -301,8 +300,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     Position stagePosition = this.Application.ActiveMicroscopeManager.CurrentStagePosition;
                     if (stagePosition.R != null)
                     {
-                        double theta = this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity()).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
-                        return theta;
+                        return this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity()).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
                     }
                 }
 
@@ -324,8 +322,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     Position stagePosition = this.Application.ActiveMicroscopeManager.CurrentStagePosition;
                     if (stagePosition.R != null)
                     {
-                        double theta = this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity() + (Rendario.Common.Quantities.Angle)this.ViewerControlViewModel.ViewerRotation).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
-                        return theta;
+                        return this.Fiducial.GetFiducialAngle(this.Application.ActiveMicroscopeManager.CurrentStagePosition.R.Value.ToQuantity() + (Rendario.Common.Quantities.Angle)this.ViewerControlViewModel.ViewerRotation).GetValue(Rendario.Common.Quantities.AngleUnit.Degree);
                     }
                 }
 
@@ -575,13 +572,13 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// Setting the opposite value first ensures the property really changes and raises its
         /// notification, even when it is already at the requested value.
         /// </summary>
-        public void GotoFiducial(bool param)
+        public void GotoFiducial(bool centerOnFiducial)
         {
             // setting to false and then true
             // preserves the center on fiducial toggle switch's functionality 
             // with the target image's center bar
-            this.CenterOnFiducial = !param;
-            this.CenterOnFiducial = param;
+            this.CenterOnFiducial = !centerOnFiducial;
+            this.CenterOnFiducial = centerOnFiducial;
         }
 
         public void Undo()

@@ -78,18 +78,18 @@ namespace Rendario.Applications.Perseus.ViewModels
                 tileAlignmentMaxTileWidth = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["TileAlignmentMaxTileWidth"]);
             }
 
-            var stringC = System.Configuration.ConfigurationManager.AppSettings["TileStatusAlignedGood"];
-            if (!string.IsNullOrEmpty(stringC))
+            var colorName = System.Configuration.ConfigurationManager.AppSettings["TileStatusAlignedGood"];
+            if (!string.IsNullOrEmpty(colorName))
             {
                 // Readonly fields can still be assigned inside the constructor, so configuration
                 // can replace the defaults.
-                TileValidColor = GetColorFromString(stringC);    
+                TileValidColor = GetColorFromString(colorName);    
             }
 
-            stringC = System.Configuration.ConfigurationManager.AppSettings["TileEdgeGoodToBad"];
-            if (!string.IsNullOrEmpty(stringC))
+            colorName = System.Configuration.ConfigurationManager.AppSettings["TileEdgeGoodToBad"];
+            if (!string.IsNullOrEmpty(colorName))
             {
-                TileInvalidColor = GetColorFromString(stringC);
+                TileInvalidColor = GetColorFromString(colorName);
             }
 
             centerTileSelectedColor = TransparentColor.FromString(configurationManager.GetSettings<IUserInterfaceSettings>().CenterTileSelectedColor);
@@ -262,8 +262,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 if (tile.IsSelected)
                 {
-                    var reg = stitchingData.Registrations.GetNeighborRegistrationsToTile(new TileKey(tile.Row, tile.Column));
-                    foreach (var registration in reg)
+                    var registrations = stitchingData.Registrations.GetNeighborRegistrationsToTile(new TileKey(tile.Row, tile.Column));
+                    foreach (var registration in registrations)
                     {
                         if (isValid == null) isValid = registration.Value.IsValid;
                         isSame &= (isValid == registration.Value.IsValid);
@@ -335,11 +335,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             // Color.FromName accepts only known colour names. An unknown name yields a colour with
             // every component 0, which is fully transparent black.
             var color = System.Drawing.Color.FromName(colorName);
-            byte a = color.A;
-            byte r = color.R;
-            byte g = color.G;
-            byte b = color.B;
-            return Color.FromArgb(a, r, g, b);
+            return Color.FromArgb(color.A, color.R, color.G, color.B);
         }
 
 
@@ -471,7 +467,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 pixelFormat = PixelFormat.Format32bppArgb;
             }
 
-            Font tahomaFont;
+            Font labelFont;
             SizeF textBounds;
             // A 1x1 bitmap exists only to get a Graphics object for measuring the text before the
             // label bitmap is created.
@@ -483,8 +479,8 @@ namespace Rendario.Applications.Perseus.ViewModels
                     // screen. A 1024-pixel-wide tile gets 24, a 2048-pixel tile gets 48, and a
                     // 512-pixel tile gets 12.
                     var fontSize = (int)(24 * (displayImage.Descriptor.Width / (1024.0f)));
-                    tahomaFont = new Font("Arial", fontSize);
-                    textBounds = tempGraphics.MeasureString(label, tahomaFont);
+                    labelFont = new Font("Arial", fontSize);
+                    textBounds = tempGraphics.MeasureString(label, labelFont);
                 }
             }
             RawImage newRawImage;
@@ -496,9 +492,9 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                     // Draw the text offset a few pixels from a rectangle.
                     g.FillRectangle(System.Drawing.Brushes.Black, 0, 0, bitmap.Width, bitmap.Height);
-                    g.DrawString(label, tahomaFont, System.Drawing.Brushes.White, 5, 5);
+                    g.DrawString(label, labelFont, System.Drawing.Brushes.White, 5, 5);
                 }
-                tahomaFont.Dispose();
+                labelFont.Dispose();
 
                 newRawImage = new RawImage(bitmap.Width,
                     bitmap.Height, displayImage.Descriptor.Encoding, displayImage.Descriptor.Bits,
