@@ -287,10 +287,10 @@ namespace Rendario.Applications.Perseus.ViewModels
 			{
 				if (CurrentAnnotationLayer != null)
 				{
-					var zzzOriginPos = CurrentAnnotationLayer.StagePosition;
+					var pos = CurrentAnnotationLayer.StagePosition;
 					// A position without rotation returns Angle.Empty instead of casting a missing
 					// value.
-					if (zzzOriginPos.HasR)
+					if (pos.HasR)
 					{
 						return (Angle)CurrentAnnotationLayer.StagePosition.R;
 					}
