@@ -3,8 +3,6 @@ using System;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
 
-using Quantity = Rendario.Common.Quantities.Quantity;
-
 namespace Rendario.Applications.Perseus.ViewModels
 {
     /// <summary>
@@ -62,9 +60,9 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             get
             {
-                // The stage coordinate is converted through Quantity to a double and presented as
+                // The stage coordinate is converted to a double and presented as
                 // a length in meters.
-                return new Length((double)(Quantity)layer.StagePosition.X, LinearUnit.Meters);
+                return new Length((double)layer.StagePosition.X, LinearUnit.Meters);
             }
         }
         
@@ -75,7 +73,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             get
             {
-                return new Length((double)(Quantity)layer.StagePosition.Y, LinearUnit.Meters);
+                return new Length((double)layer.StagePosition.Y, LinearUnit.Meters);
             }
         }
     }
