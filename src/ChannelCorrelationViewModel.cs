@@ -295,7 +295,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </summary>
         public TileSetHistogramCalculator HistogramCalculator
         {
-            get { return histogramCalculator != null ? histogramCalculator : null; }
+            get { return histogramCalculator; }
             set
             {
                 // Assigning the same calculator again does nothing. A new calculator is
