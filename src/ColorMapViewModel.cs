@@ -173,8 +173,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 grayRange = 1;
             }
-            int rangeStart = Convert.ToUInt16(((double)(colorMap.UserMinPixelIntensity - Histogram.MinPixelIntensity) / grayRange) * (Histogram.NumBins - 1));
-            int rangeEnd = Convert.ToUInt16(((double)(colorMap.UserMaxPixelIntensity - Histogram.MinPixelIntensity) / grayRange) * (Histogram.NumBins - 1));
+            int rangeStart = Convert.ToUInt16(((colorMap.UserMinPixelIntensity - Histogram.MinPixelIntensity) / grayRange) * (Histogram.NumBins - 1));
+            int rangeEnd = Convert.ToUInt16(((colorMap.UserMaxPixelIntensity - Histogram.MinPixelIntensity) / grayRange) * (Histogram.NumBins - 1));
 
             for (int i = rangeStart; i <= rangeEnd; i++)
             {
@@ -182,7 +182,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
             
             // Divides by NumValues, so an empty histogram gives NaN or infinity.
-            HistogranPercentage = new Percentage((double)matchingPixels / (double)totalPixels * 100.0);
+            HistogranPercentage = new Percentage((double)matchingPixels / totalPixels * 100.0);
         }
 
         void UpdateSegment()
