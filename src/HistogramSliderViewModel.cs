@@ -102,7 +102,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         protected virtual void UpdateHistogram(ProjectHistogram histogram)
         {
             Histogram = histogram;
-            if (((histogram != null) && (histogram.NumValues > 0)))
+            if ((histogram != null) && (histogram.NumValues > 0))
             {
                 RangeMin = histogram.MinPixelIntensity;
                 RangeMax = histogram.MaxPixelIntensity;
