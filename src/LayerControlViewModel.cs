@@ -268,7 +268,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     {
                         // The last item wins: for a multi-item payload, the current layer is the
                         // final element, for example the third of three ctrl-clicked items.
-                        Application.ProjectManager.CurrentProject.CurrentLayer = (ILayer)addItems[addItems.Count - 1] as ILayer;
+                        Application.ProjectManager.CurrentProject.CurrentLayer = addItems[addItems.Count - 1];
                     }
                     else
                     {
@@ -1763,7 +1763,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
             catch (Exception ex)
             {
-                Log.WriteException("Exception in SquareUpThreadProc", "InternalError", "LayerControlViewModel", (Exception)ex);
+                Log.WriteException("Exception in SquareUpThreadProc", "InternalError", "LayerControlViewModel", ex);
                 ShowMessage(ex.Message, "Error Moving Stage", ShowMessageButtons.Ok, ShowMessageImage.Error);
             }
         }
