@@ -1073,7 +1073,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             // if parent group is null or not supports adding
             if (layerGroup == null || !layerGroup.Permissions.HasFlag(LayerPermission.AddTileLayer))
             {
-                List<LayerGroup> layerGroups = Application.ProjectManager.CurrentProject.LayerGroups.Where(layerGroup2 => layerGroup2.Permissions.HasFlag(LayerPermission.AddTileLayer)).ToList();
+                List<LayerGroup> layerGroups = Application.ProjectManager.CurrentProject.LayerGroups.Where(candidate => candidate.Permissions.HasFlag(LayerPermission.AddTileLayer)).ToList();
 
                 if (layerGroups.Count >= 1)
                 {
