@@ -1723,12 +1723,12 @@ namespace Rendario.Applications.Perseus.ViewModels
 
                 // The angle is atan(dy/dx) of the transformed top edge. For dx = 1 and dy = 1 it
                 // is pi/4; for a vertical edge (dx = 0) it stays 0.
-                double topWidth = points[1].Y - points[0].Y;
-                double topHeight = points[1].X - points[0].X;
+                double topHeight = points[1].Y - points[0].Y;
+                double topWidth = points[1].X - points[0].X;
                 double angleRadians = 0;
-                if (topHeight != 0)
+                if (topWidth != 0)
                 {
-                    angleRadians = Math.Atan(topWidth / topHeight);
+                    angleRadians = Math.Atan(topHeight / topWidth);
                 }
 
                 // Trying to move the stage first so that we get some feedback as to whether or not the command we are sending
