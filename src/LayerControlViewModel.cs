@@ -2541,11 +2541,8 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </summary>
         public void MoveTo(ILayer moveLayer, ILayer targetLayer)
         {
-            bool lockTaken = false;
-            PerseusProject project = null;
-            try
+            lock (Application.ProjectManager.CurrentProject)
             {
-                Monitor.Enter(project = Application.ProjectManager.CurrentProject, ref lockTaken);
                 var layersManagerService = Application.ServiceContainer.GetService<ILayersManagerService>();
 
                 LayerGroup layerGroup;
@@ -2576,13 +2573,6 @@ namespace Rendario.Applications.Perseus.ViewModels
                 var selectArgs = new ItemSelectArgs(moveLayer, true, false, true, false);
                 SelectItems(selectArgs);
             }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(project);
-                }
-            }
         }
 
         /// <summary>
@@ -2592,11 +2582,8 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </summary>
         public void MoveLayerTo(ILayer layerToMove, ILayer targetLayer, bool insertAbove)
         {
-            bool lockTaken = false;
-            PerseusProject project = null;
-            try
+            lock (Application.ProjectManager.CurrentProject)
             {
-                Monitor.Enter(project = Application.ProjectManager.CurrentProject, ref lockTaken);
                 var layersManagerService = Application.ServiceContainer.GetService<ILayersManagerService>();
                 LayerGroup ownerGroup = Application.ProjectManager.CurrentProject.FindOwnerGroup(targetLayer);
                 if (ownerGroup != targetLayer)
@@ -2628,13 +2615,6 @@ namespace Rendario.Applications.Perseus.ViewModels
                 selectionServiceHandler.Select(layerToMove);
                 var selectArgs = new ItemSelectArgs(layerToMove, true, false, true, false);
                 SelectItems(selectArgs);
-            }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(project);
-                }
             }
         }
 
