@@ -1888,36 +1888,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 get
                 {
-                    bool lockTaken = false;
-                    bool value;
-                    try
+                    lock (syncCancelled)
                     {
-                        Monitor.Enter(syncCancelled, ref lockTaken);
-                        value = this.cancelled;
+                        return this.cancelled;
                     }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncCancelled);
-                        }
-                    }
-                    return value;
                 }
                 set
                 {
-                    bool lockTaken = false;
-                    try
+                    lock (syncCancelled)
                     {
-                        Monitor.Enter(syncCancelled, ref lockTaken);
                         this.cancelled = value;
-                    }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncCancelled);
-                        }
                     }
                 }
             }
@@ -1932,36 +1912,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 get
                 {
-                    bool lockTaken = false;
-                    IImagePyramidCreator value;
-                    try
+                    lock (syncActiveCreator)
                     {
-                        Monitor.Enter(syncActiveCreator, ref lockTaken);
-                        value = this.activeCreator;
+                        return this.activeCreator;
                     }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncActiveCreator);
-                        }
-                    }
-                    return value;
                 }
                 set
                 {
-                    bool lockTaken = false;
-                    try
+                    lock (syncActiveCreator)
                     {
-                        Monitor.Enter(syncActiveCreator, ref lockTaken);
                         this.activeCreator = value;
-                    }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncActiveCreator);
-                        }
                     }
                 }
             }
@@ -1972,36 +1932,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 get
                 {
-                    bool lockTaken = false;
-                    IBackgroundProcess value;
-                    try
+                    lock (syncHistogramCalculator)
                     {
-                        Monitor.Enter(syncHistogramCalculator, ref lockTaken);
-                        value = this.histogramCalculator;
+                        return this.histogramCalculator;
                     }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncHistogramCalculator);
-                        }
-                    }
-                    return value;
                 }
                 set
                 {
-                    bool lockTaken = false;
-                    try
+                    lock (syncHistogramCalculator)
                     {
-                        Monitor.Enter(syncHistogramCalculator, ref lockTaken);
                         this.histogramCalculator = value;
-                    }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncHistogramCalculator);
-                        }
                     }
                 }
             }
