@@ -132,7 +132,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     // unsubscribed here; keep the two checks in step.
                     if (currentLayer != null && currentLayer is TileLayer)
                     {
-                        (currentLayer as INotifyPropertyChanged).PropertyChanged -= currentLayer_PropertyChanged;
+                        currentLayer.PropertyChanged -= currentLayer_PropertyChanged;
                     }
                     currentLayer = value;
 
@@ -149,7 +149,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                         if (currentLayer is TileLayer)
                         {
                             visible = true;
-                            (currentLayer as INotifyPropertyChanged).PropertyChanged += currentLayer_PropertyChanged;
+                            currentLayer.PropertyChanged += currentLayer_PropertyChanged;
                             channelsVisible = true;
                             // Channels are rebuilt asynchronously for every non-null layer,
                             // including unknown types; RefreshChannels falls back to an empty list

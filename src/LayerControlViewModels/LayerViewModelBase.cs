@@ -46,7 +46,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
             this.LayerControlViewModel = layerControlViewModel;
             this.Layer = layer;
 
-            ((INotifyPropertyChanged)layer).PropertyChanged += new PropertyChangedEventHandler(layer_PropertyChanged);
+            layer.PropertyChanged += new PropertyChangedEventHandler(layer_PropertyChanged);
             // Must follow the assignment of Layer, because the job-task view model is tied to that
             // layer for its lifetime.
             this.JobTasksViewModel = new JobTasksViewModel(this.LayerControlViewModel.Application, this.Layer);
