@@ -178,7 +178,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 {
                     if (targetGroup.Permissions.HasFlag(Rendario.Applications.Perseus.Base.Interfaces.LayerPermission.CanExport))
                     {
-                        selectionServiceHandler.Select(targetGroup as ILayer);
+                        selectionServiceHandler.Select(targetGroup);
                         break;
                     }
                 }

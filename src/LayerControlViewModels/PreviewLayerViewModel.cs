@@ -52,7 +52,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
             // The preview layer is treated as a group of its children; iterating a copy lets
             // deletions change the real collection safely. The command does not check
             // CanClearPreview itself.
-            foreach (ILayer pyramid in ((LayerGroup)PreviewLayer).Layers.ToList())
+            foreach (ILayer pyramid in PreviewLayer.Layers.ToList())
             {
                 layersManager.DeleteLayer(pyramid.CreateAdapter());
             }
