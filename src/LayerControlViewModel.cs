@@ -268,7 +268,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     {
                         // The last item wins: for a multi-item payload, the current layer is the
                         // final element, for example the third of three ctrl-clicked items.
-                        Application.ProjectManager.CurrentProject.CurrentLayer = (ILayer)addItems[addItems.Count - 1] as ILayer;
+                        Application.ProjectManager.CurrentProject.CurrentLayer = addItems[addItems.Count - 1];
                     }
                     else
                     {
@@ -1073,7 +1073,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             // if parent group is null or not supports adding
             if (layerGroup == null || !layerGroup.Permissions.HasFlag(LayerPermission.AddTileLayer))
             {
-                List<LayerGroup> layerGroups = Application.ProjectManager.CurrentProject.LayerGroups.Where(layerGroup2 => layerGroup2.Permissions.HasFlag(LayerPermission.AddTileLayer)).ToList();
+                List<LayerGroup> layerGroups = Application.ProjectManager.CurrentProject.LayerGroups.Where(candidate => candidate.Permissions.HasFlag(LayerPermission.AddTileLayer)).ToList();
 
                 if (layerGroups.Count >= 1)
                 {
@@ -1723,12 +1723,12 @@ namespace Rendario.Applications.Perseus.ViewModels
 
                 // The angle is atan(dy/dx) of the transformed top edge. For dx = 1 and dy = 1 it
                 // is pi/4; for a vertical edge (dx = 0) it stays 0.
-                double topWidth = points[1].Y - points[0].Y;
-                double topHeight = points[1].X - points[0].X;
+                double topHeight = points[1].Y - points[0].Y;
+                double topWidth = points[1].X - points[0].X;
                 double angleRadians = 0;
-                if (topHeight != 0)
+                if (topWidth != 0)
                 {
-                    angleRadians = Math.Atan(topWidth / topHeight);
+                    angleRadians = Math.Atan(topHeight / topWidth);
                 }
 
                 // Trying to move the stage first so that we get some feedback as to whether or not the command we are sending
@@ -1763,7 +1763,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
             catch (Exception ex)
             {
-                Log.WriteException("Exception in SquareUpThreadProc", "InternalError", "LayerControlViewModel", (Exception)ex);
+                Log.WriteException("Exception in SquareUpThreadProc", "InternalError", "LayerControlViewModel", ex);
                 ShowMessage(ex.Message, "Error Moving Stage", ShowMessageButtons.Ok, ShowMessageImage.Error);
             }
         }
@@ -1888,36 +1888,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 get
                 {
-                    bool lockTaken = false;
-                    bool value;
-                    try
+                    lock (syncCancelled)
                     {
-                        Monitor.Enter(syncCancelled, ref lockTaken);
-                        value = this.cancelled;
+                        return this.cancelled;
                     }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncCancelled);
-                        }
-                    }
-                    return value;
                 }
                 set
                 {
-                    bool lockTaken = false;
-                    try
+                    lock (syncCancelled)
                     {
-                        Monitor.Enter(syncCancelled, ref lockTaken);
                         this.cancelled = value;
-                    }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncCancelled);
-                        }
                     }
                 }
             }
@@ -1932,36 +1912,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 get
                 {
-                    bool lockTaken = false;
-                    IImagePyramidCreator value;
-                    try
+                    lock (syncActiveCreator)
                     {
-                        Monitor.Enter(syncActiveCreator, ref lockTaken);
-                        value = this.activeCreator;
+                        return this.activeCreator;
                     }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncActiveCreator);
-                        }
-                    }
-                    return value;
                 }
                 set
                 {
-                    bool lockTaken = false;
-                    try
+                    lock (syncActiveCreator)
                     {
-                        Monitor.Enter(syncActiveCreator, ref lockTaken);
                         this.activeCreator = value;
-                    }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncActiveCreator);
-                        }
                     }
                 }
             }
@@ -1972,36 +1932,16 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 get
                 {
-                    bool lockTaken = false;
-                    IBackgroundProcess value;
-                    try
+                    lock (syncHistogramCalculator)
                     {
-                        Monitor.Enter(syncHistogramCalculator, ref lockTaken);
-                        value = this.histogramCalculator;
+                        return this.histogramCalculator;
                     }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncHistogramCalculator);
-                        }
-                    }
-                    return value;
                 }
                 set
                 {
-                    bool lockTaken = false;
-                    try
+                    lock (syncHistogramCalculator)
                     {
-                        Monitor.Enter(syncHistogramCalculator, ref lockTaken);
                         this.histogramCalculator = value;
-                    }
-                    finally
-                    {
-                        if (lockTaken)
-                        {
-                            Monitor.Exit(syncHistogramCalculator);
-                        }
                     }
                 }
             }
@@ -2541,11 +2481,8 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </summary>
         public void MoveTo(ILayer moveLayer, ILayer targetLayer)
         {
-            bool lockTaken = false;
-            PerseusProject project = null;
-            try
+            lock (Application.ProjectManager.CurrentProject)
             {
-                Monitor.Enter(project = Application.ProjectManager.CurrentProject, ref lockTaken);
                 var layersManagerService = Application.ServiceContainer.GetService<ILayersManagerService>();
 
                 LayerGroup layerGroup;
@@ -2576,13 +2513,6 @@ namespace Rendario.Applications.Perseus.ViewModels
                 var selectArgs = new ItemSelectArgs(moveLayer, true, false, true, false);
                 SelectItems(selectArgs);
             }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(project);
-                }
-            }
         }
 
         /// <summary>
@@ -2592,11 +2522,8 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// </summary>
         public void MoveLayerTo(ILayer layerToMove, ILayer targetLayer, bool insertAbove)
         {
-            bool lockTaken = false;
-            PerseusProject project = null;
-            try
+            lock (Application.ProjectManager.CurrentProject)
             {
-                Monitor.Enter(project = Application.ProjectManager.CurrentProject, ref lockTaken);
                 var layersManagerService = Application.ServiceContainer.GetService<ILayersManagerService>();
                 LayerGroup ownerGroup = Application.ProjectManager.CurrentProject.FindOwnerGroup(targetLayer);
                 if (ownerGroup != targetLayer)
@@ -2628,13 +2555,6 @@ namespace Rendario.Applications.Perseus.ViewModels
                 selectionServiceHandler.Select(layerToMove);
                 var selectArgs = new ItemSelectArgs(layerToMove, true, false, true, false);
                 SelectItems(selectArgs);
-            }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(project);
-                }
             }
         }
 
